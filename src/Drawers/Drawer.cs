@@ -188,7 +188,7 @@ namespace TortaTra.Drawers
         /// True only once this client owns the ZDO. If the claim does not take effect at once, the
         /// caller gets false and changes nothing.
         /// </summary>
-        private bool Claim()
+        internal bool Claim()
         {
             if (_nview == null || !_nview.IsValid()) return false;
             if (_nview.IsOwner()) return true;

@@ -15,8 +15,6 @@ namespace TortaTra.UI
         private const int MinPages = 1;
         private const int MaxPages = 3;
         private const int StoredPages = 6;
-        private const int Equipment = 5;
-        private const int Backpack = 6;
         private const int FirstLayout = 1;
         private const int CurrentLayout = 4;
         private const float RailButtonSize = 50f;

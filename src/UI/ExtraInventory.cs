@@ -19,7 +19,6 @@ namespace TortaTra.UI
     {
         public const int Width = 8;
         public const int Height = 5;
-        public const int MaxPages = 5;
         public const int EquipmentPage = 5;
         public const int BackpackPage = 6;
         public const int AllPages = 6;

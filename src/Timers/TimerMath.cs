@@ -1,0 +1,6 @@
+namespace TortaTra.Timers
+{
+    internal static class TimerMath
+    {
+    }
+}
