@@ -6,6 +6,7 @@ using TortaTra.Config;
 using TortaTra.Core;
 using TortaTra.Crafting;
 using TortaTra.Drawers;
+using TortaTra.UI;
 using HarmonyLib;
 using UnityEngine;
 

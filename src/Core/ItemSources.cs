@@ -562,7 +562,7 @@ namespace TortaTra.Core
                 if (capture != null && (dropPrefab == null || dropPrefab.GetComponent<ItemDrop>() == null)) continue;
 
                 int before = taken;
-                taken += DrawerIndex.Withdraw(origin, Cfg.CraftRange.Value, prefabNames[i], amount - taken);
+                taken += DrawerIndex.Withdraw(origin, Cfg.CraftRange.Value, prefabNames[i], amount - taken, null, false);
                 if (capture != null && taken > before)
                 {
                     ItemDrop.ItemData drawerItem = dropPrefab.GetComponent<ItemDrop>().m_itemData.Clone();
@@ -770,11 +770,11 @@ namespace TortaTra.Core
             {
                 if (_dropListLooked) return _dropList;
                 _dropListLooked = true;
-                FieldInfo field = typeof(ItemDrop).GetField("s_instances",
+                FieldInfo @field = typeof(ItemDrop).GetField("s_instances",
                     BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
                 // Reflection keeps the lookup working whether the field is public or private; it
                 // runs once, and a miss is cached.
-                _dropList = field != null && field.IsStatic ? field.GetValue(null) as List<ItemDrop> : null;
+                _dropList = @field != null && @field.IsStatic ? @field.GetValue(null) as List<ItemDrop> : null;
                 if (_dropList == null)
                     Log.Warning("The game's list of loose items was not found; loose items are found by a physics query.");
                 return _dropList;

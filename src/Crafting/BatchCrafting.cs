@@ -540,7 +540,7 @@ internal static class BatchCrafting
             gui.m_crafting.Find("Bkg") ?? gui.m_crafting,
             300f,
             112f,
-            anchorAndPivot: Vector2.zero,
+            draggable: false, anchor: Vector2.zero,
             position: new Vector2(-12f, 0f));
         var panelRect = _panel.GetComponent<RectTransform>();
         panelRect.pivot = new Vector2(1f, 0f);

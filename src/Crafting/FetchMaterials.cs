@@ -66,9 +66,9 @@ namespace TortaTra.Crafting {
                 // even if taking throws, so other callers see carts again.
                 ItemSources.NoCarts = true;
                 int took;
-                // Items taken from storage arrive through the sink into Taken and are handed out
+                // Items taken from storage arrive through capture into Taken and are handed out
                 // only after the call returns. The count returned is what the summary reports.
-                try { took = ItemSources.TakeShared(origin, prototype.m_shared.m_name, resource.m_amount, -1, earlyFirst: true, sink: Taken.Add); }
+                try { took = ItemSources.TakeShared(origin, prototype.m_shared.m_name, resource.m_amount, -1, matchWorldLevel: false, capture: Taken.Add); }
                 finally { ItemSources.NoCarts = false; }
 
                 foreach (ItemDrop.ItemData item in Taken)

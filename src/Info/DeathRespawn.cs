@@ -173,7 +173,7 @@ namespace TortaTra.Info
                 _title.fontSizeMax = 22f;
                 MarkerUi.Place(_title.gameObject, 20f, 20f, 18f, 52f);
 
-                _note = MarkerUi.Label(string.Empty, _panel.transform, 15, color: CaltabexUi.Hint, wrap: true);
+                _note = MarkerUi.Label(string.Empty, _panel.transform, 15, bold: false, color: CaltabexUi.Hint, body: true);
                 _note.alignment = CaltabexUi.Align(TextAnchor.MiddleCenter);
                 _note.enableWordWrapping = true;
                 _note.enableAutoSizing = true;

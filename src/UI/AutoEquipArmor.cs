@@ -157,7 +157,7 @@ namespace TortaTra.UI
             if (item.m_equipped || (item.m_shared.m_useDurability && item.m_durability <= 0f))
                 return;
 
-            ItemDrop.ItemData holded = ExtraInventory.Holding(player, item);
+            Inventory holded = ExtraInventory.Holding(player, item);
             // Equips only items actually held and only into an empty slot.
             if (holded == null || Worn(player, item.m_shared.m_itemType) != null)
                 return;

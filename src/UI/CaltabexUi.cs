@@ -759,6 +759,30 @@ namespace TortaTra.UI
         }
 
         /// <summary>
+        /// A tab dressed as a flat button. The game makes the chosen tab not interactable, so its
+        /// disabled colour is the lit one.
+        /// </summary>
+        public static void FlatTab(Selectable control, Image image)
+        {
+            Flat(image, Color.white);
+            CaltabexUiDecor.Shade(image, true);
+            control.transition = Selectable.Transition.ColorTint;
+            control.spriteState = default;
+            var block = Colours(ButtonColour, ButtonHover, ButtonDown);
+            block.disabledColor = LitColour;
+            Tint(control, block);
+        }
+
+        /// <summary>
+        /// Takes the tint that FlatTab pushed onto the tab's graphic off again: the game's tab
+        /// swaps sprites and would keep it.
+        /// </summary>
+        public static void UnTab(Selectable control, Image image)
+        {
+            if (control.targetGraphic != null) control.targetGraphic.canvasRenderer.SetColor(Color.white);
+        }
+
+        /// <summary>
         /// A button with a centred label: Jotunn's stock button while this is off, else a
         /// flat shaded one with the game's click sounds.
         /// </summary>

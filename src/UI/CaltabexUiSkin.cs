@@ -252,6 +252,9 @@ namespace TortaTra.UI
             return this;
         }
 
+        // `Pictures` with nothing or a few single parts to skip.
+        public CaltabexUiSkin Pictures(params Transform[] skip) => Pictures((IList<Transform>)skip);
+
         // the game's own boxes: every picture under this window that is not a collected button
         // or skipped is sorted by its sprite and remembered.
         public CaltabexUiSkin Pictures(IList<Transform> skip)

@@ -117,14 +117,32 @@ namespace TortaTra.UI
         /// <summary>Whether the storage pages are shown; the equipment page is switched separately.</summary>
         public static bool PagesOn { get { return Cfg.ExtraInventory == null || Cfg.ExtraInventory.Value; } }
 
+        /// <summary>Whether the equipment page is shown; a missing setting counts as on.</summary>
+        internal static bool EquipmentOn { get { return Cfg.EquipmentPage == null || Cfg.EquipmentPage.Value; } }
+
+        /// <summary>The equipment page's inventory, or null before the pages are read.</summary>
+        private static Inventory Equipment { get { return _pages != null ? _pages[EquipmentPage] : null; } }
+
+        /// <summary>True for the equipment page, whose cells each take their own kind of item.</summary>
+        private static bool IsEquipment(Inventory inventory)
+        {
+            return inventory != null && inventory == Equipment;
+        }
+
+        /// <summary>An empty page for this slot: storage pages and the equipment are all 8 by 5.</summary>
+        private static Inventory NewPage(int index)
+        {
+            return new Inventory(index == EquipmentPage ? "Equipment" : "Extra page " + (index + 1), null, Width, Height);
+        }
+
         /// <summary>Whether the page at this index is in use: a carried storage page, or the equipment
         /// while it is shown.</summary>
         private static bool Counts(int index)
         {
             // Equipment and backpack are checked before the page count, because their indices (5
             // and 6) lie past MaxPages and would otherwise always count as unused.
-            if (index == Equipment) return EquipmentOn;
-            if (index == Backpack) return false;
+            if (index == EquipmentPage) return EquipmentOn;
+            if (index == BackpackPage) return false;
             if (!PagesOn) return false;
             return index < PageCount;
         }
@@ -135,7 +153,7 @@ namespace TortaTra.UI
             get
             {
                 // The backpack slot may hold a null _backpack when none is worn.
-                if (_page == Backpack) return _backpack;
+                if (_page == BackpackPage) return _backpack;
                 return _pages != null ? _pages[_page] : null;
             }
         }
@@ -321,7 +339,7 @@ namespace TortaTra.UI
             foreach (Transform child in _grid.m_gridRoot) UnityEngine.Object.Destroy(child.gameObject);
 
             // The copy wears the same skin as the chest panel.
-            CaltabexUiSkin.Dress(_panel, _grid.m_gridRoot).Pictures(_grid.m_gridRoot);
+            CaltabexUiSkin.Dress(_panel, _grid.m_gridRoot).Pictures(new[] { _grid.m_gridRoot });
 
             // Both grids share the handlers of the chest's grid, so whichever panel is shown drives both.
             Handlers(ChestGrid.Invoke(gui), _grid);
@@ -350,6 +368,163 @@ namespace TortaTra.UI
             _panel.SetActive(false);
         }
 
+        /// <summary>The part of the copy that stands where this part stands in the chest panel, found by
+        /// its place among its siblings at each level; null for a part outside the chest panel.</summary>
+        private static Transform Counterpart(Component part, Transform copy)
+        {
+            if (part == null) return null;
+            List<int> path = new List<int>();
+            Transform at = part.transform;
+            for (; at != null && at != _chest; at = at.parent) path.Add(at.GetSiblingIndex());
+            if (at == null) return null;
+            Transform found = copy;
+            for (int i = path.Count - 1; i >= 0 && found != null; i--)
+                found = path[i] < found.childCount ? found.GetChild(path[i]) : null;
+            return found;
+        }
+
+        /// <summary>Switches a part of the copy off; a part the copy lacks is left alone.</summary>
+        private static void Hide(Transform part)
+        {
+            if (part != null) part.gameObject.SetActive(false);
+        }
+
+        /// <summary>Gives the copied grid the chest grid's handlers, which a copy does not carry over.</summary>
+        private static void Handlers(InventoryGrid from, InventoryGrid to)
+        {
+            if (from == null) return;
+            foreach (FieldInfo field in HandlerFields()) field.SetValue(to, field.GetValue(from));
+        }
+
+        /// <summary>The grid's own delegate fields: what it calls when a slot is clicked or left.</summary>
+        private static IEnumerable<FieldInfo> HandlerFields()
+        {
+            foreach (FieldInfo field in typeof(InventoryGrid).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                if (typeof(Delegate).IsAssignableFrom(field.FieldType)) yield return field;
+        }
+
+        /// <summary>The rail beside the panel, each button a copy of the given one: the chest tab, the
+        /// backpack, one tab per storage page, the equipment, and the pack and sort buttons.</summary>
+        private static void Rail(Transform template)
+        {
+            if (template == null || template.GetComponent<Button>() == null) return;
+            GameObject rail = new GameObject("EW_ExtraRail", typeof(RectTransform));
+            _rail = (RectTransform)rail.transform;
+            // Beside the panel, not inside it, so the rail stays while the panel is folded away.
+            _rail.SetParent(_panel.transform.parent, false);
+            _rail.anchorMin = _rail.anchorMax = _rail.pivot = new Vector2(0f, 1f);
+            _rail.sizeDelta = new Vector2(ButtonSize, ButtonSize);
+
+            // Clicking the chest tab shows the open chest in the pages' place.
+            _chestButton = MakeButton(template, CollapseSlotsMax, Loc.T("extra.chest"), delegate { _chestTab = true; });
+            _chestIcon = ChestIcon(_chestButton.transform);
+            _chestLabel = _chestButton.GetComponentInChildren<TMP_Text>(true);
+            _dressedFor = null;   // the new button is dressed on the next pass
+
+            MakeBackpackButton(template);
+            // Every tab opens its page and leaves the chest tab.
+            _tabs = new Button[MostPages];
+            for (int i = 0; i < _tabs.Length; i++)
+            {
+                int page = i;
+                _tabs[i] = MakeButton(template, CollapseSlotsMax + 2 + i, (i + 1).ToString(), delegate { ChangePage(page); _chestTab = false; });
+            }
+
+            _equipButton = MakeButton(template, CollapseSlotsMax + 2 + MostPages, string.Empty, delegate { ChangePage(EquipmentPage); _chestTab = false; });
+            _equipIcon = ChestIcon(_equipButton.transform);
+            _equipIcon.name = "EW_EquipIcon";
+            GameObject face = new GameObject("EW_EquipFace", typeof(RectTransform), typeof(CanvasRenderer), typeof(RawImage));
+            RectTransform faceRect = (RectTransform)face.transform;
+            faceRect.SetParent(_equipButton.transform, false);
+            faceRect.anchorMin = Vector2.zero;
+            faceRect.anchorMax = Vector2.one;
+            faceRect.offsetMin = new Vector2(6f, 6f);
+            faceRect.offsetMax = new Vector2(-6f, -6f);
+            _equipFace = face.GetComponent<RawImage>();
+            _equipFace.raycastTarget = false;
+            _equipFace.enabled = false;
+            _nextEquipFace = 0f;   // the new button gets its face on the next pass
+
+            MakeTidyButtons(template);
+        }
+
+        /// <summary>A copy of the template on the rail, the given number of rows down, with its own label
+        /// and click.</summary>
+        private static Button MakeButton(Transform template, int index, string label, UnityEngine.Events.UnityAction onClick)
+        {
+            GameObject copy = UnityEngine.Object.Instantiate(template.gameObject, _rail);
+            copy.name = "EW_RailButton" + index;
+            copy.SetActive(true);
+            RectTransform rect = (RectTransform)copy.transform;
+            rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0f, 1f);
+            rect.sizeDelta = new Vector2(ButtonSize, ButtonSize);
+            rect.anchoredPosition = new Vector2(0f, -index * RailButtonSize);
+            Button button = copy.GetComponent<Button>();
+            button.interactable = true;
+            // The copied button's own listeners are dropped so a click only does this.
+            button.onClick.RemoveAllListeners();
+            button.onClick.AddListener(onClick);
+            // The label is set after dressing, so the dressing cannot overwrite it.
+            CaltabexUiSkin.DressCopy(copy, template.gameObject);
+            TMP_Text text = copy.GetComponentInChildren<TMP_Text>(true);
+            if (text != null) text.text = label;
+            return button;
+        }
+
+        /// <summary>Keeps the rail a gap right of the panel shown now, top edges level, and dressed.</summary>
+        private static void PlaceRail()
+        {
+            if (_rail == null) return;
+            VisiblePanel().GetWorldCorners(Corners);
+            MoveTopLeft(_rail, new Vector2(Corners[2].x + RailGap(), Corners[1].y));
+            RailLook();
+        }
+
+        /// <summary>The gap between the panel and the rail, in world units: a share of the slot spacing,
+        /// so its scale is the slots' scale.</summary>
+        private static float RailGap()
+        {
+            if (_grid == null || _grid.m_gridRoot == null) return 0f;
+            return _grid.m_gridRoot.TransformVector(new Vector3(GapSlots * _grid.m_elementSpace, 0f, 0f)).x;
+        }
+
+        /// <summary>The panel shown in the group's place: the chest while its tab is up, else the group's own.</summary>
+        private static RectTransform VisiblePanel()
+        {
+            return _chestTab && _chest != null ? _chest : (RectTransform)_panel.transform;
+        }
+
+        /// <summary>Shows or hides the chest's weight: the row it sits in, or the text alone.</summary>
+        private static void ShowChestWeight(InventoryGui gui, bool show)
+        {
+            Transform weight = gui.m_containerWeight != null ? gui.m_containerWeight.transform : null;
+            if (weight != null && weight.parent != _chest) weight = weight.parent;
+            if (weight != null && weight.gameObject.activeSelf != show) weight.gameObject.SetActive(show);
+        }
+
+        /// <summary>The equipment tab wears the character's face, drawn again at most once a second; without
+        /// a face it shows the chest armour's faint picture, and without either its title.</summary>
+        private static void DressEquipmentButton()
+        {
+            if (Time.unscaledTime < _nextEquipFace) return;
+            _nextEquipFace = Time.unscaledTime + 1f;
+            CharacterView.KeepFace();
+            Texture face = CharacterView.Face;
+            if (_equipFace != null)
+            {
+                if (_equipFace.texture != face) _equipFace.texture = face;
+                _equipFace.enabled = face != null;
+            }
+            Sprite icon = face == null ? Silhouette(EquipmentSlots.Kind.Chest) : null;
+            if (_equipIcon != null)
+            {
+                _equipIcon.sprite = icon;
+                _equipIcon.enabled = icon != null;
+            }
+            TMP_Text label = _equipButton.GetComponentInChildren<TMP_Text>(true);
+            if (label != null) label.text = face == null && icon == null ? Loc.T("equipment.title") : string.Empty;
+        }
+
         /// <summary>True when this container is drawn as the group's own page.</summary>
         private static bool OwnPage(Container chest)
         {
@@ -370,12 +545,12 @@ namespace TortaTra.UI
             bool ready = Enabled && Ready;
 
             // A page that is no longer there hands over to one that is.
-            if (ready && _page == Backpack && WornBackpack == null) ChangePage(EquipmentOn ? Equipment : 0);
+            if (ready && _page == BackpackPage && WornBackpack == null) ChangePage(EquipmentOn ? EquipmentPage : 0);
             // With a count lowered from 3 to 2 while page 3 (index 2) was shown, the page moves to
             // index 1.
-            if (ready && _page != Equipment && _page != Backpack && _page >= PageCount) ChangePage(PageCount - 1);
-            if (ready && _page == Equipment && !EquipmentOn) ChangePage(0);   // switched off between them
-            if (ready && _page != Equipment && _page != Backpack && !PagesOn) ChangePage(Equipment);
+            if (ready && _page != EquipmentPage && _page != BackpackPage && _page >= PageCount) ChangePage(PageCount - 1);
+            if (ready && _page == EquipmentPage && !EquipmentOn) ChangePage(0);   // switched off between them
+            if (ready && _page != EquipmentPage && _page != BackpackPage && !PagesOn) ChangePage(EquipmentPage);
 
             // A chest newly opened shows its own tab; closing it drops the tab.
             bool hasChest = ready && _chest != null && _chest.gameObject.activeInHierarchy && OpenChest.Invoke(gui) != null;
@@ -425,16 +600,16 @@ namespace TortaTra.UI
             ArrangeCollapseButton(gui);
 
             if (!ready) return;
-            if (_title != null) _title.text = _page == Equipment ? Loc.T("equipment.title") : (_page == Backpack ? BackpackTitle() : PageTitle());
+            if (_title != null) _title.text = _page == EquipmentPage ? Loc.T("equipment.title") : (_page == BackpackPage ? BackpackTitle() : PageTitle());
 
             // Every tab but the shown one can be clicked, and all of them while the group is folded away.
             for (int i = 0; _tabs != null && i < _tabs.Length; i++)
                 _tabs[i].interactable = collapsed || i != _page;
             // Same here: while the group is folded away, every tab is ready to bring it back.
-            if (_equipButton != null) _equipButton.interactable = collapsed || _page != Equipment;
+            if (_equipButton != null) _equipButton.interactable = collapsed || _page != EquipmentPage;
             // Tidy buttons show only for a page that holds storage: a worn backpack, or a storage
             // page; never for equipment.
-            ShowTidyButtons(!collapsed && (_page == Backpack ? _backpack != null : PagesOn && _page != Equipment));
+            ShowTidyButtons(!collapsed && (_page == BackpackPage ? _backpack != null : PagesOn && _page != EquipmentPage));
             ShowStorageButtons();
         }
 
@@ -461,7 +636,7 @@ namespace TortaTra.UI
             {
                 _grid.UpdateInventory(Current, Player.m_localPlayer, DragItem.Invoke(gui));
                 // The slots are dressed for the equipment page or for a storage page.
-                DressSlots(_page == Equipment);
+                DressSlots(_page == EquipmentPage);
             }
             catch (Exception error)
             {

@@ -100,6 +100,81 @@ namespace TortaTra.UI
             AlignTurnHint(cells);
         }
 
+        /// <summary>Dresses the page's slots after each draw: the equipment page in its own layout with its
+        /// groups and figure, any other page on its plain grid.</summary>
+        private static void DressSlots(bool equipment)
+        {
+            DressGroups(equipment);
+        }
+
+        /// <summary>Whether a kind's slots show on the page: the backpack's only while backpacks are on.</summary>
+        private static bool SlotVisible(EquipmentSlots.Kind kind)
+        {
+            return kind != EquipmentSlots.Kind.Backpack || BackpackOn;
+        }
+
+        /// <summary>
+        /// Lays a field behind each group of slots, a little larger than the cells it holds; a group
+        /// with no cell on the page has its field hidden.
+        /// </summary>
+        private static void Groups(List<Cell> cells)
+        {
+            Transform parent = _grid.m_gridRoot;
+            // Fields made under an older grid are let go, and new ones are made under this one.
+            if (_fieldsParent != parent)
+            {
+                _fieldsParent = parent;
+                for (int g = 0; g < Fields.Length; g++)
+                {
+                    if (Fields[g] != null) UnityEngine.Object.Destroy(Fields[g].gameObject);
+                    Fields[g] = null;
+                }
+            }
+
+            Sprite sprite = SlotSprite();
+            for (int g = 0; g < PageGroups.Length; g++)
+            {
+                bool any = false;
+                float xMin = float.MaxValue, xMax = float.MinValue;
+                float yMin = float.MaxValue, yMax = float.MinValue;
+                foreach (Cell cell in cells)
+                {
+                    if (!PageGroups[g].Holds(cell.Spot)) continue;
+                    any = true;
+                    xMin = Mathf.Min(xMin, cell.Box.xMin);  xMax = Mathf.Max(xMax, cell.Box.xMax);
+                    yMin = Mathf.Min(yMin, cell.Box.yMin);  yMax = Mathf.Max(yMax, cell.Box.yMax);
+                }
+
+                Image field = Fields[g];
+                if (!any)
+                {
+                    if (field != null && field.gameObject.activeSelf) field.gameObject.SetActive(false);
+                    continue;
+                }
+
+                if (field == null)
+                {
+                    var go = new GameObject("EW_Field" + g, typeof(RectTransform), typeof(CanvasRenderer), typeof(Image));
+                    go.transform.SetParent(parent, false);
+                    go.transform.SetAsFirstSibling();        // under the slots
+                    field = Fields[g] = go.GetComponent<Image>();
+                    field.type = Image.Type.Sliced;
+                    field.raycastTarget = false;             // the page's own drag and drop is not its to stop
+                    FieldLooks[g] = -1;
+                }
+
+                CaltabexUi.GroupField(field, sprite, FieldColour);
+                // The edge is drawn again only when the look changes.
+                if (FieldLooks[g] != CaltabexUi.Version)
+                {
+                    FieldLooks[g] = CaltabexUi.Version;
+                    CaltabexUiDecor.Window(field, CaltabexUi.On, FieldEdge);
+                }
+                Place(field.rectTransform, Rect.MinMaxRect(xMin - FieldPadding, yMin - FieldPadding, xMax + FieldPadding, yMax + FieldPadding));
+                if (!field.gameObject.activeSelf) field.gameObject.SetActive(true);
+            }
+        }
+
         private static bool At(ref Spot spot, int col, int row)
         {
             spot.Col = col;
@@ -556,6 +631,31 @@ namespace TortaTra.UI
             if (rect.localScale != Vector3.one) rect.localScale = Vector3.one;
         }
 
+        /// <summary>Remembers where an item lay, as "page,x,y", so that it can go back there from the
+        /// grave; page -1 is the main inventory.</summary>
+        private static void MarkHome(ItemDrop.ItemData item, int page, Vector2i pos)
+        {
+            item.m_customData[HomeKey] = page + "," + pos.x + "," + pos.y;
+        }
+
+        /// <summary>Where the item was marked to lie; false when it carries no readable mark.</summary>
+        private static bool TryHome(ItemDrop.ItemData item, out int page, out Vector2i pos)
+        {
+            page = MainHome;
+            pos = new Vector2i(-1, -1);
+            if (item == null || item.m_customData == null || !item.m_customData.TryGetValue(HomeKey, out string value)) return false;
+            string[] bits = value.Split(',');
+            if (bits.Length != 3 || !int.TryParse(bits[0], out page) || !int.TryParse(bits[1], out int x) || !int.TryParse(bits[2], out int y)) return false;
+            pos = new Vector2i(x, y);
+            return true;
+        }
+
+        /// <summary>Forgets the item's home; with no item there is nothing to forget.</summary>
+        private static void ClearHome(ItemDrop.ItemData item)
+        {
+            if (item != null && item.m_customData != null) item.m_customData.Remove(HomeKey);
+        }
+
         /// <summary>
         /// Puts one item back where it was recorded. Returns how much of the stack came home, so the
         /// caller can tell that at least part of it did.
@@ -638,6 +738,35 @@ namespace TortaTra.UI
                 if (target.GetItemAt(cell.x, cell.y) == null) return true;
             }
             return false;
+        }
+
+        /// <summary>
+        /// Moves an item the player carries elsewhere into its own equipment slot, when it has one. An
+        /// item already in that slot takes the moved item's old place, as a swap by hand would; an
+        /// item already on the equipment page stays where it is.
+        /// </summary>
+        private static void SendToSlot(ItemDrop.ItemData item)
+        {
+            Inventory slots = Equipment;
+            Inventory from = Holding(_owner, item);
+            if (slots == null || from == null || from == slots) return;
+            Vector2i home = EquipmentSlots.Home(slots, item);
+            if (home.x < 0) return;
+
+            // The lists are changed directly, so the item stays the same object and stays worn.
+            ItemDrop.ItemData displaced = slots.GetItemAt(home.x, home.y);
+            Vector2i origin = item.m_gridPos;
+            Items(from).Remove(item);
+            if (displaced != null)
+            {
+                Items(slots).Remove(displaced);
+                displaced.m_gridPos = origin;
+                Items(from).Add(displaced);
+            }
+            item.m_gridPos = home;
+            Items(slots).Add(item);
+            Notify(from);
+            Notify(slots);
         }
 
         /// <summary>

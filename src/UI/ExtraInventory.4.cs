@@ -412,6 +412,69 @@ namespace TortaTra.UI
         }
 
         /// <summary>
+        /// The faint picture an empty slot of this kind shows: a bolt for the quick slots, drawn from its
+        /// outline, otherwise the icon of the first item the kind takes. Null while there is none, and
+        /// only a found picture is kept, so a kind asked before the items exist is asked again.
+        /// </summary>
+        private static Sprite Silhouette(EquipmentSlots.Kind kind)
+        {
+            if (Silhouettes.TryGetValue(kind, out Sprite known))
+            {
+                return known;
+            }
+            Sprite sprite = null;
+            if (kind == EquipmentSlots.Kind.Quick)
+            {
+                if (_bolt == null)
+                {
+                    const int size = 64;
+                    Color[] pixels = new Color[size * size];
+                    for (int y = 0; y < size; y++)
+                    {
+                        for (int x = 0; x < size; x++)
+                        {
+                            // Even-odd rule: a pixel centre is inside when a ray to its right
+                            // crosses the outline an odd number of times.
+                            bool inside = false;
+                            for (int i = 0, j = Bolt.Length - 1; i < Bolt.Length; j = i++)
+                            {
+                                Vector2 a = Bolt[i], b = Bolt[j];
+                                if ((a.y > y + 0.5f) != (b.y > y + 0.5f)
+                                    && x + 0.5f < a.x + (y + 0.5f - a.y) * (b.x - a.x) / (b.y - a.y))
+                                {
+                                    inside = !inside;
+                                }
+                            }
+                            pixels[y * size + x] = inside ? Color.white : Color.clear;
+                        }
+                    }
+                    Texture2D texture = new Texture2D(size, size, TextureFormat.RGBA32, false);
+                    texture.SetPixels(pixels);
+                    texture.Apply();
+                    _bolt = Sprite.Create(texture, new Rect(0f, 0f, size, size), new Vector2(0.5f, 0.5f));
+                }
+                sprite = _bolt;
+            }
+            else if (ObjectDB.instance != null)
+            {
+                foreach (GameObject prefab in ObjectDB.instance.m_items)
+                {
+                    ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+                    if (drop != null && EquipmentSlots.Fits(kind, drop.m_itemData))
+                    {
+                        sprite = drop.m_itemData.GetIcon();
+                        break;
+                    }
+                }
+            }
+            if (sprite != null)
+            {
+                Silhouettes[kind] = sprite;
+            }
+            return sprite;
+        }
+
+        /// <summary>
         /// Clones the hotbar element prefab for each slot, row by row. Returns false without
         /// building when there is no hotbar or prefab.
         /// </summary>

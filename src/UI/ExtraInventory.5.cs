@@ -956,7 +956,7 @@ namespace TortaTra.UI
 
                     // Accepted only inside the 8 by 5 grid, on a slot not yet taken, and on
                     // equipment page 5 only where the item fits.
-                    if ((kind != 5 || Fits(slot, PrefabItem(prefab))) &&
+                    if ((kind != 5 || EquipmentSlots.Fits(slot, PrefabItem(prefab))) &&
                         slot.x < 8 &&
                         slot.y < 5 && taken[kind].Add(slot))
                     {

@@ -68,6 +68,13 @@ namespace TortaTra.UI
             return entries[number - 1].Value;
         }
 
+        // The key shown for a slot's cell, or null when the slot has no key.
+        private static string Hotkey(Vector2i pos)
+        {
+            KeyboardShortcut key = SlotShortcut(EquipmentSlots.At(pos), EquipmentSlots.Number(pos));
+            return key.MainKey == KeyCode.None ? null : key.ToString();
+        }
+
         // Only for the owner, with the equipment columns on, the mod's panel neither shown nor
         // holding a key, and the player taking input.
         private static bool SlotKeysAllowed(Player player)

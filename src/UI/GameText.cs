@@ -9,9 +9,12 @@ internal static class GameText
 {
     /// <summary>
     /// The model may be null; the label then keeps TextMeshPro's defaults. With takeColor false the
-    /// model's font is used but not its colour.
+    /// model's font is used but not its colour. crisp takes the font's own material instead of the
+    /// model's, without its softness or shadow; outline puts a dark edge around the letters, so
+    /// they read on any background; enrich also takes the model's style, spacing and rich text.
     /// </summary>
-    public static TextMeshProUGUI Add(GameObject go, TMP_Text model, bool takeColor = true)
+    public static TextMeshProUGUI Add(GameObject go, TMP_Text model, bool takeColor = true,
+        bool crisp = false, bool outline = false, bool enrich = false)
     {
         // Added INACTIVE, configured, then turned on, so TextMeshPro's Awake does not run before the font
         // and colour are set.
@@ -25,11 +28,21 @@ internal static class GameText
         if (model != null)
         {
             added.font                 = model.font;
-            added.fontSharedMaterial   = model.fontSharedMaterial;
+            added.fontSharedMaterial   = crisp && model.font != null ? model.font.material : model.fontSharedMaterial;
             if (takeColor)
             {
                 added.color = model.color;
             }
+            if (enrich)
+            {
+                added.fontStyle   = model.fontStyle;
+                added.lineSpacing = model.lineSpacing;
+                added.richText    = model.richText;
+            }
+        }
+        if (outline)
+        {
+            CornerHud.Edged(added);
         }
 
         // Only a GameObject that was active when passed in is turned back on, so an inactive one
