@@ -87,7 +87,7 @@ public class InventoryGui : MonoBehaviour
         m_tabCraft = GuiMake.Button("TabCraft", m_crafting, "$inventory_craftingtab", OnTabCraftPressed);
         m_tabUpgrade = GuiMake.Button("TabUpgrade", m_crafting, "$inventory_upgradetab", OnTabUpgradePressed);
         RectTransform repair = GuiMake.Rect("RepairSimple", m_crafting, typeof(Image));
-        m_repairButton = GuiMake.Button("RepairButton", repair, "", OnRepairPressed);
+        m_repairButton = GuiMake.Button("RepairButton", repair, "", RepairOneItem);
         RectTransform reqs = GuiMake.Rect("Requirements", m_crafting);
         m_recipeRequirementList = new GameObject[4];
         for (int i = 0; i < 4; i++)
@@ -106,6 +106,9 @@ public class InventoryGui : MonoBehaviour
         m_containerGrid.m_onRightClick = OnRightClickItem;
         m_playerGrid.OnMoveToUpperInventoryGrid = MoveToUpperInventoryGrid;
         m_containerGrid.OnMoveToLowerInventoryGrid = MoveToLowerInventoryGrid;
+        GuiMake.Place(m_player, 0f, 200f, 600f, 340f);
+        GuiMake.Place(m_container, 0f, -200f, 600f, 340f);
+        GuiMake.Place(m_crafting, -620f, 0f, 570f, 640f);
         m_inventoryRoot.gameObject.SetActive(false);
     }
 
@@ -116,11 +119,7 @@ public class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 
-    public bool IsContainerOpen() => m_currentContainer != null;
-
     public bool InCraftTab() => !m_tabCraft.interactable;
-
-    public bool InUpradeTab() => !m_tabUpgrade.interactable;
 
     public void Show(Container container, int activeGroup = 1)
     {
@@ -156,7 +155,7 @@ public class InventoryGui : MonoBehaviour
         if (player == null) return;
         if (!m_visible)
         {
-            if (ZInput.GetButtonDown("Inventory") && !player.IsDead() && !Menu.IsVisible() && !TextInput.IsVisible()) Show(null);
+            if (ZInput.GetButtonDown("Inventory") && !player.IsDead() && player.TakeInput()) Show(null);
             return;
         }
         if (player.IsDead() || ZInput.GetButtonDown("Inventory") || ZInput.GetKeyDown(KeyCode.Escape))
@@ -592,8 +591,6 @@ public class InventoryGui : MonoBehaviour
                 return;
             }
     }
-
-    public void OnRepairPressed() => RepairOneItem();
 }
 
 public class InventoryGrid : MonoBehaviour
@@ -621,6 +618,7 @@ public class InventoryGrid : MonoBehaviour
         m_uiGroup = gameObject.AddComponent<UIGroupHandler>();
         RectTransform prefab = GuiMake.Rect("InventoryElement", transform, typeof(Image), typeof(Button), typeof(InventoryElement), typeof(UITooltip));
         m_elementPrefab = prefab.gameObject;
+        GuiMake.Place(prefab, 0f, 0f, 64f, 64f);
         InventoryElement element = m_elementPrefab.GetComponent<InventoryElement>();
         element.m_button = m_elementPrefab.GetComponent<Button>();
         element.m_tooltip = m_elementPrefab.GetComponent<UITooltip>();
@@ -818,6 +816,12 @@ namespace StandIn
             go.transform.SetParent(parent, false);
             foreach (Type type in components) go.AddComponent(type);
             return (RectTransform)go.transform;
+        }
+
+        public static void Place(RectTransform rect, float x, float y, float width, float height)
+        {
+            rect.anchoredPosition = new Vector2(x, y);
+            rect.sizeDelta = new Vector2(width, height);
         }
 
         public static TMP_Text Text(string name, Transform parent, string text)

@@ -30,6 +30,7 @@ public class Hud : MonoBehaviour
         if (m_rootObject != null) return;
         Transform root = (m_rootObject = GuiMake.Rect("hudroot", transform).gameObject).transform;
         m_healthPanel = GuiMake.Rect("HealthPanel", root);
+        GuiMake.Place(m_healthPanel, -860f, -440f, 220f, 60f);
         m_healthText = GuiMake.Text("HealthText", m_healthPanel, "");
         m_healthBarFast = Bar("HealthFast", m_healthPanel);
         m_healthBarSlow = Bar("HealthSlow", m_healthPanel);
@@ -37,8 +38,10 @@ public class Hud : MonoBehaviour
         m_foodTime = new TMP_Text[3];
         for (int i = 0; i < 3; i++)
         {
-            m_foodIcons[i] = GuiMake.Rect("food" + i, m_healthPanel, typeof(Image)).GetComponent<Image>();
-            m_foodTime[i] = GuiMake.Text("time", m_foodIcons[i].transform, "");
+            RectTransform square = GuiMake.Rect("food" + i, m_healthPanel, typeof(Image));
+            GuiMake.Place(square, 80f + i * 46f, 0f, 42f, 42f);
+            m_foodIcons[i] = GuiMake.Rect("foodicon", square, typeof(Image)).GetComponent<Image>();
+            m_foodTime[i] = GuiMake.Text("time", square, "");
         }
         RectTransform stamina = GuiMake.Rect("staminapanel", root, typeof(Animator));
         m_staminaAnimator = stamina.GetComponent<Animator>();
@@ -95,8 +98,6 @@ public class Hud : MonoBehaviour
     public bool IsVisible() => m_rootObject != null && m_rootObject.activeSelf;
 
     public static bool IsPieceSelectionVisible() => instance != null && instance.m_buildHud.activeSelf && instance.m_pieceSelectionWindow.activeSelf;
-
-    public static bool InRadial() => false;
 
     public void Update()
     {
@@ -226,17 +227,9 @@ public class GuiBar : MonoBehaviour
         if (m_bar != null) m_bar.sizeDelta = new Vector2(m_maxValue > 0f ? m_width * m_value / m_maxValue : 0f, m_bar.sizeDelta.y);
     }
 
-    public float GetSmoothValue() => m_value;
-
     public void SetMaxValue(float value)
     {
         m_maxValue = value;
-        SetValue(m_value);
-    }
-
-    public void SetWidth(float width)
-    {
-        m_width = width;
         SetValue(m_value);
     }
 
@@ -315,7 +308,7 @@ public class HotkeyBar : MonoBehaviour
 public class KeyHints : MonoBehaviour
 {
     public static KeyHints instance;
-    public GameObject m_buildHints, m_combatHints, m_inventoryHints;
+    public GameObject m_buildHints;
 
     public void Awake()
     {
@@ -330,8 +323,6 @@ public class KeyHints : MonoBehaviour
         GuiMake.Text("Text", entry, "$hud_place").gameObject.AddComponent<Localize>();
         RectTransform key = GuiMake.Rect("key_bkg", entry, typeof(Image));
         GuiMake.Text("Key", key, "LMB");
-        m_combatHints = GuiMake.Rect("CombatHints", transform).gameObject;
-        m_inventoryHints = GuiMake.Rect("InventoryHints", transform).gameObject;
     }
 
     public void OnDestroy()
@@ -344,10 +335,7 @@ public class KeyHints : MonoBehaviour
     public void UpdateHints()
     {
         Player player = Player.m_localPlayer;
-        bool build = player != null && player.InPlaceMode() && !InventoryGui.IsVisible();
-        m_buildHints.SetActive(build);
-        m_inventoryHints.SetActive(InventoryGui.IsVisible());
-        m_combatHints.SetActive(player != null && !build && !InventoryGui.IsVisible());
+        m_buildHints.SetActive(player != null && player.InPlaceMode() && !InventoryGui.IsVisible());
     }
 }
 
@@ -386,8 +374,6 @@ public class MessageHud : MonoBehaviour
         m_shown.Add(new KeyValuePair<MessageType, string>(type, text));
         (type == MessageType.Center ? m_messageCenterText : m_messageText).text = text;
     }
-
-    public void MessageAll(int type, string text) => ShowMessage((MessageType)type, text);
 }
 
 public class DamageText : MonoBehaviour

@@ -127,11 +127,6 @@ public class Minimap : MonoBehaviour
         return new Vector3(m_mapCenter.x + (mousePos.x - Screen.width * 0.5f) * m_largeZoom, 0f, m_mapCenter.z + (mousePos.y - Screen.height * 0.5f) * m_largeZoom);
     }
 
-    public Vector3 WorldToScreenPoint(Vector3 worldPos)
-    {
-        return new Vector3((worldPos.x - m_mapCenter.x) / m_largeZoom + Screen.width * 0.5f, (worldPos.z - m_mapCenter.z) / m_largeZoom + Screen.height * 0.5f, 0f);
-    }
-
     public void OnMapLeftClick()
     {
         PinData pin = GetClosestPin(ScreenToWorldPoint(ZInput.pointerPosition), PinInteractRadius);
@@ -244,8 +239,7 @@ public class Menu : MonoBehaviour
         if (m_root != null) return;
         m_root = GuiMake.Rect("Menu", transform).gameObject;
         m_menuDialog = GuiMake.Rect("MenuRoot", m_root.transform).gameObject;
-        GuiMake.Button("Continue", m_menuDialog.transform, "$menu_continue", OnClose);
-        GuiMake.Button("Logout", m_menuDialog.transform, "$menu_logout", OnClose);
+        GuiMake.Button("Continue", m_menuDialog.transform, "$menu_continue", Hide);
         m_root.SetActive(false);
     }
 
@@ -285,8 +279,6 @@ public class Menu : MonoBehaviour
         m_visible = false;
         m_root.SetActive(false);
     }
-
-    public void OnClose() => Hide();
 }
 
 public class TextInput : MonoBehaviour
@@ -320,7 +312,11 @@ public class TextInput : MonoBehaviour
         m_visibleFrame = m_panel.activeSelf;
         if (!m_visibleFrame) return;
         if (ZInput.GetKeyDown(KeyCode.Escape)) Hide();
-        else if (ZInput.GetKeyDown(KeyCode.Return) || ZInput.GetKeyDown(KeyCode.KeypadEnter)) OnEnter();
+        else if (ZInput.GetKeyDown(KeyCode.Return) || ZInput.GetKeyDown(KeyCode.KeypadEnter))
+        {
+            m_queuedSign?.SetText(m_inputField.text);
+            Hide();
+        }
     }
 
     public void RequestText(TextReceiver sender, string topic, int charLimit)
@@ -331,17 +327,6 @@ public class TextInput : MonoBehaviour
         m_inputField.text = sender.GetText();
         m_panel.SetActive(true);
         m_visibleFrame = true;
-    }
-
-    public void OnEnter()
-    {
-        setText(m_inputField.text);
-        Hide();
-    }
-
-    public void setText(string text)
-    {
-        if (m_queuedSign != null) m_queuedSign.SetText(text);
     }
 
     public void Hide()
@@ -355,12 +340,8 @@ public class TextInput : MonoBehaviour
 public class Terminal : MonoBehaviour
 {
     public bool m_focused;
-    public TMP_InputField m_input;
-    public List<string> m_chatBuffer = new List<string>();
 
     public bool HasFocus() => m_focused;
-
-    public void AddString(string text) => m_chatBuffer.Add(text);
 }
 
 public class Chat : Terminal
@@ -642,11 +623,6 @@ public class BuildUi : MonoBehaviour
         gameObject.SetActive(true);
         UpdateTagButtons();
         UpdatePieceButtons();
-    }
-
-    public void CloseBuildMenu()
-    {
-        gameObject.SetActive(false);
     }
 
     public void UpdatePieceButtons()

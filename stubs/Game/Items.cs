@@ -481,9 +481,10 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
         m_floating = GetComponent<Floating>();
         m_spawnTime = Time.time;
-        if (!s_instances.Contains(this)) s_instances.Add(this);
         if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null) m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(PrefabName(gameObject.name));
+        // Only live, networked drops are listed (a prefab template has no valid view).
         if (m_nview == null || !m_nview.IsValid()) return;
+        if (!s_instances.Contains(this)) s_instances.Add(this);
         m_nview.Register("RequestOwn", RPC_RequestOwn);
         if (m_nview.GetZDO().GetBool("hasItemData", false)) LoadFromZDO(m_itemData, m_nview.GetZDO());
         else if (m_nview.IsOwner()) SaveToZDO(m_itemData, m_nview.GetZDO());

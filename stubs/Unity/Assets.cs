@@ -205,10 +205,7 @@ namespace UnityEngine
         public static Texture2D blackTexture => s_black ? s_black : s_black = Filled(new Color32(0, 0, 0, 255), "UnityBlack");
         static Texture2D Filled(Color32 c, string n) { var t = new Texture2D(4, 4) { name = n }; t.SetPixels32(Enumerable.Repeat(c, 16).ToArray()); return t; }
 
-        public Color GetPixel(int x, int y) => m_pixels[Wrap(y, m_height) * m_width + Wrap(x, m_width)];
-        int Wrap(int i, int n) => wrapMode == TextureWrapMode.Repeat ? ((i % n) + n) % n : Math.Max(0, Math.Min(n - 1, i));
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < m_width && y < m_height) m_pixels[y * m_width + x] = color; }
-        public Color[] GetPixels() => m_pixels.Select(c => (Color)c).ToArray();
         public Color32[] GetPixels32() => (Color32[])m_pixels.Clone();
         public void SetPixels(Color[] colors) { Check(colors.Length); m_pixels = colors.Select(c => (Color32)c).ToArray(); }
         public void SetPixels32(Color32[] colors) { Check(colors.Length); m_pixels = (Color32[])colors.Clone(); }
@@ -447,8 +444,6 @@ namespace UnityEngine
             return a + dir * t;
         }
         public Vector3 ScreenToWorldPoint(Vector3 p) => ViewportToWorldPoint(new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z));
-        public Vector3 ScreenToViewportPoint(Vector3 p) => new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z);
-        public Ray ViewportPointToRay(Vector3 v) { var a = ViewportToWorldPoint(new Vector3(v.x, v.y, nearClipPlane)); var b = ViewportToWorldPoint(new Vector3(v.x, v.y, farClipPlane)); return new Ray(a, b - a); }
     }
 
     public class Light : Behaviour
