@@ -6,8 +6,20 @@ using Type = ItemDrop.ItemData.ItemType;
 
 namespace TortaTra.Host
 {
-    public static class Content
+    public static partial class Content
     {
+        // Each job's own content, in the files Content.<Job>.cs.
+        static partial void MakeStorage();
+        static partial void MakeStations();
+        static partial void MakeCrafting();
+        static partial void MakePieces();
+        static partial void MakeWorldJobs();
+        static partial void MakeInfo();
+        static partial void MakePortals();
+        static partial void MakeHud();
+        static partial void MakeExtraInventory();
+        static partial void MakeCore();
+
         // Prefabs live below an inactive object, as assets do: none of them wakes or is found in
         // the world until it is instantiated.
         private static GameObject _prefabs;
@@ -45,9 +57,6 @@ namespace TortaTra.Host
             Item("ArmorLeatherLegs", Type.Legs, 1, 5f);
             Item("CapeDeerHide", Type.Shoulder, 1, 1f);
             Item("ArrowWood", Type.Ammo, 100, 0.1f);
-            foreach (GameObject item in Prefabs.Values)
-                if (item.GetComponent<ItemDrop>() != null) db.m_items.Add(item);
-
             Station("piece_workbench", "$piece_workbench");
             Station("piece_artisanstation", "$piece_artisanstation");
             Station("piece_stonecutter", "$piece_stonecutter");
@@ -59,14 +68,24 @@ namespace TortaTra.Host
             Piece("portal_wood", "$piece_portal").AddComponent<TeleportWorld>();
             Prefab("sfx_gui_button");
             Prefab("sfx_gui_select");
+            MakeStorage();
+            MakeStations();
+            MakeCrafting();
+            MakePieces();
+            MakeWorldJobs();
+            MakeInfo();
+            MakePortals();
+            MakeHud();
+            MakeExtraInventory();
+            MakeCore();
+            foreach (GameObject item in Prefabs.Values)
+                if (item.GetComponent<ItemDrop>() != null) db.m_items.Add(item);
 
+            // The scene's prefab list is filled before it wakes, as the game's is.
             var scene = new GameObject("_NetScene");
-            ZNetScene netScene = scene.GetComponent<ZNetScene>() ?? scene.AddComponent<ZNetScene>();
-            foreach (GameObject prefab in Prefabs.Values)
-            {
-                netScene.m_prefabs.Add(prefab);
-                netScene.m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
-            }
+            scene.SetActive(false);
+            scene.AddComponent<ZNetScene>().m_prefabs.AddRange(Prefabs.Values);
+            scene.SetActive(true);
         }
 
         public static void MakeGui()
@@ -100,7 +119,7 @@ namespace TortaTra.Host
             return go;
         }
 
-        private static ItemDrop.ItemData.SharedData Item(string name, Type type, int stack, float weight)
+        public static ItemDrop.ItemData.SharedData Item(string name, Type type, int stack, float weight)
         {
             GameObject go = Prefab(name);
             go.AddComponent<ZNetView>();
@@ -116,7 +135,7 @@ namespace TortaTra.Host
             return shared;
         }
 
-        private static GameObject Piece(string name, string token)
+        public static GameObject Piece(string name, string token)
         {
             GameObject go = Prefab(name);
             go.AddComponent<ZNetView>();
@@ -126,12 +145,12 @@ namespace TortaTra.Host
             return go;
         }
 
-        private static void Station(string name, string token)
+        public static void Station(string name, string token)
         {
             Piece(name, token).AddComponent<CraftingStation>().m_name = token;
         }
 
-        private static void Chest(string name, string token, int width, int height)
+        public static void Chest(string name, string token, int width, int height)
         {
             Container container = Piece(name, token).AddComponent<Container>();
             container.m_name = token;

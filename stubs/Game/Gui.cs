@@ -112,10 +112,7 @@ public class InventoryGui : MonoBehaviour
         m_inventoryRoot.gameObject.SetActive(false);
     }
 
-    public void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
+    public void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 
@@ -271,10 +268,7 @@ public class InventoryGui : MonoBehaviour
         UpdateCraftingPanel();
     }
 
-    public void ShowSplitDialog(ItemDrop.ItemData item, Inventory fromInventory)
-    {
-        SetupDragItem(item, fromInventory, item.m_stack / 2);
-    }
+    public void ShowSplitDialog(ItemDrop.ItemData item, Inventory fromInventory) { SetupDragItem(item, fromInventory, item.m_stack / 2); }
 
     public void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
     {
@@ -501,10 +495,7 @@ public class InventoryGui : MonoBehaviour
         return true;
     }
 
-    public static void HideRequirement(Transform elementRoot)
-    {
-        elementRoot.gameObject.SetActive(false);
-    }
+    public static void HideRequirement(Transform elementRoot) { elementRoot.gameObject.SetActive(false); }
 
     public void OnCraftPressed()
     {
@@ -521,10 +512,7 @@ public class InventoryGui : MonoBehaviour
         }
     }
 
-    public void OnCraftCancelPressed()
-    {
-        m_craftTimer = -1f;
-    }
+    public void OnCraftCancelPressed() { m_craftTimer = -1f; }
 
     public void DoCrafting(Player player)
     {
@@ -767,10 +755,7 @@ public class InventoryGrid : MonoBehaviour
         return m_inventory.MoveItemToThis(fromInventory, item, amount, pos.x, pos.y);
     }
 
-    public void ResetView()
-    {
-        m_selected = new Vector2i(0, 0);
-    }
+    public void ResetView() { m_selected = new Vector2i(0, 0); }
 
     public void SetGamepadSelection(Vector2i pos)
     {

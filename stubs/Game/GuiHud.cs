@@ -90,10 +90,7 @@ public class Hud : MonoBehaviour
 
     private static GuiBar Bar(string name, Transform parent) => GuiMake.Rect(name, parent, typeof(GuiBar)).GetComponent<GuiBar>();
 
-    public void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
+    public void OnDestroy() { if (instance == this) instance = null; }
 
     public bool IsVisible() => m_rootObject != null && m_rootObject.activeSelf;
 
@@ -269,10 +266,7 @@ public class HotkeyBar : MonoBehaviour
         m_elementPrefab.SetActive(false);
     }
 
-    public void Update()
-    {
-        if (Player.m_localPlayer != null) UpdateIcons(Player.m_localPlayer);
-    }
+    public void Update() { if (Player.m_localPlayer != null) UpdateIcons(Player.m_localPlayer); }
 
     public void UpdateIcons(Player player)
     {
@@ -325,10 +319,7 @@ public class KeyHints : MonoBehaviour
         GuiMake.Text("Key", key, "LMB");
     }
 
-    public void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
+    public void OnDestroy() { if (instance == this) instance = null; }
 
     public void Update() => UpdateHints();
 
@@ -362,10 +353,7 @@ public class MessageHud : MonoBehaviour
         m_unlockMsgPrefab.SetActive(false);
     }
 
-    public void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
+    public void OnDestroy() { if (instance == this) instance = null; }
 
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool insertFront = false)
     {
@@ -393,10 +381,7 @@ public class DamageText : MonoBehaviour
         m_worldTextBase.SetActive(false);
     }
 
-    public void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
+    public void OnDestroy() { if (instance == this) instance = null; }
 
     public void ShowText(TextType type, Vector3 pos, float dmg, bool player = false)
     {
@@ -412,8 +397,5 @@ public class LoadingIndicator : MonoBehaviour
 {
     public Image m_spinner;
 
-    public void Awake()
-    {
-        if (m_spinner == null) m_spinner = GuiMake.Rect("Spinner", transform, typeof(Image)).GetComponent<Image>();
-    }
+    public void Awake() { if (m_spinner == null) m_spinner = GuiMake.Rect("Spinner", transform, typeof(Image)).GetComponent<Image>(); }
 }

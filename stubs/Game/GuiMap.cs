@@ -74,15 +74,9 @@ public class Minimap : MonoBehaviour
         m_largeRoot.SetActive(false);
     }
 
-    public void Start()
-    {
-        SetMapMode(MapMode.Small);
-    }
+    public void Start() { SetMapMode(MapMode.Small); }
 
-    public void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
+    public void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsOpen() => instance != null && instance.m_mode == MapMode.Large;
 
@@ -243,15 +237,9 @@ public class Menu : MonoBehaviour
         m_root.SetActive(false);
     }
 
-    public void Start()
-    {
-        Hide();
-    }
+    public void Start() { Hide(); }
 
-    public void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
+    public void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 
@@ -300,10 +288,7 @@ public class TextInput : MonoBehaviour
         m_panel.SetActive(false);
     }
 
-    public void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
+    public void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() => instance != null && instance.m_visibleFrame;
 
@@ -348,15 +333,9 @@ public class Chat : Terminal
 {
     public static Chat instance;
 
-    public void Awake()
-    {
-        instance = this;
-    }
+    public void Awake() { instance = this; }
 
-    public void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
+    public void OnDestroy() { if (instance == this) instance = null; }
 }
 
 public class Console : Terminal
@@ -364,15 +343,9 @@ public class Console : Terminal
     public static Console instance;
     public bool m_visible;
 
-    public void Awake()
-    {
-        instance = this;
-    }
+    public void Awake() { instance = this; }
 
-    public void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
+    public void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 
@@ -392,10 +365,7 @@ public class StoreGui : MonoBehaviour
         m_rootPanel.SetActive(false);
     }
 
-    public void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
+    public void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() => instance != null && instance.m_rootPanel.activeSelf;
 }
@@ -412,10 +382,7 @@ public class TextViewer : MonoBehaviour
         m_root.SetActive(false);
     }
 
-    public void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
+    public void OnDestroy() { if (instance == this) instance = null; }
 
     public bool IsVisible() => m_root.activeSelf;
 }
@@ -444,29 +411,17 @@ public class UnifiedPopup : MonoBehaviour
     public static UnifiedPopup instance;
     public Stack<PopupBase> m_popupStack = new Stack<PopupBase>();
 
-    public void Awake()
-    {
-        instance = this;
-    }
+    public void Awake() { instance = this; }
 
-    public void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
+    public void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsAvailable() => instance != null;
 
     public static bool IsVisible() => instance != null && instance.m_popupStack.Count > 0;
 
-    public static void Push(PopupBase popup)
-    {
-        if (instance != null) instance.m_popupStack.Push(popup);
-    }
+    public static void Push(PopupBase popup) { if (instance != null) instance.m_popupStack.Push(popup); }
 
-    public static void Pop()
-    {
-        if (instance != null && instance.m_popupStack.Count > 0) instance.m_popupStack.Pop();
-    }
+    public static void Pop() { if (instance != null && instance.m_popupStack.Count > 0) instance.m_popupStack.Pop(); }
 }
 
 public class UIGroupHandler : MonoBehaviour
@@ -520,10 +475,7 @@ public class UIDragHandler : MonoBehaviour
 {
     public Action<UIDragHandler> m_onReleasedOn;
 
-    public void OnEndDrag(PointerEventData eventData)
-    {
-        m_onReleasedOn?.Invoke(this);
-    }
+    public void OnDrop(PointerEventData eventData) { m_onReleasedOn?.Invoke(this); }
 }
 
 public class SkillsDialog : MonoBehaviour
@@ -580,20 +532,11 @@ public class FejdStartup : MonoBehaviour
         m_showEulaButton.AddComponent<Localize>();
     }
 
-    public void Start()
-    {
-        SetupGui();
-    }
+    public void Start() { SetupGui(); }
 
-    public void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
+    public void OnDestroy() { if (instance == this) instance = null; }
 
-    public void SetupGui()
-    {
-        m_mainMenu.SetActive(true);
-    }
+    public void SetupGui() { m_mainMenu.SetActive(true); }
 }
 
 public class BuildUi : MonoBehaviour

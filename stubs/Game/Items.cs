@@ -73,7 +73,6 @@ public class Inventory
     }
 
     public string GetName() => m_name;
-    public Sprite GetBkg() => m_bkg;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public void SetHeight(int height) { m_height = height; Changed(); }
@@ -105,7 +104,6 @@ public class Inventory
         return m_width * m_height - m_inventory.Count;
     }
 
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
 
     // The first free cell; items that do not go first fill row 1 and below before row 0 (the hotbar).
     public Vector2i FindEmptySlot(bool topFirst)
@@ -130,13 +128,6 @@ public class Inventory
     public static bool Stackable(ItemDrop.ItemData a, ItemDrop.ItemData b)
     {
         return a.m_shared.m_name == b.m_shared.m_name && a.m_quality == b.m_quality && a.m_worldLevel == b.m_worldLevel && a.m_shared.m_maxStackSize > 1;
-    }
-
-    public ItemDrop.ItemData FindFreeStackItem(string name, int quality, float worldLevel)
-    {
-        foreach (ItemDrop.ItemData item in m_inventory)
-            if (item.m_shared.m_name == name && item.m_quality == quality && item.m_worldLevel == (int)worldLevel && item.m_stack < item.m_shared.m_maxStackSize) return item;
-        return null;
     }
 
     public int FindFreeStackSpace(string name, float worldLevel)
@@ -470,8 +461,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
     public static List<ItemDrop> s_instances = new List<ItemDrop>();
     public ItemData m_itemData = new ItemData();
-    public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     public ZNetView m_nview;
     public Floating m_floating;
     public float m_spawnTime;
@@ -573,12 +562,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return drop;
     }
 
-    public static void OnCreateNew(GameObject go)
-    {
-        ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
-        if (drop != null) OnCreateNew(drop, false);
-    }
-
     // A freshly spawned drop: full durability, this world level, saved to its ZDO.
     public static void OnCreateNew(ItemDrop item, bool cheated = false)
     {
@@ -642,7 +625,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public string m_crafterName = "";
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public GameObject m_dropPrefab;
-        public float m_lastAttackTime;
 
         public ItemData Clone()
         {
@@ -751,24 +733,18 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public class SharedData
         {
             public string m_name = "";
-            public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
-            public ItemType m_attachOverride;
             public string m_description = "";
             public int m_maxStackSize = 1;
-            public bool m_autoStack = true;
             public int m_maxQuality = 1;
-            public float m_scaleFood;
             public float m_scaleWeightByQuality;
             public float m_weight = 1f;
             public int m_value;
             public bool m_teleportable = true;
             public bool m_questItem;
             public float m_equipDuration = 1f;
-            public int m_variants;
             public PieceTable m_buildPieces;
-            public bool m_centerCamera;
             public string m_setName = "";
             public int m_setSize;
             public StatusEffect m_setStatusEffect;
@@ -776,7 +752,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public StatusEffect m_consumeStatusEffect;
             public float m_movementModifier;
             public float m_eitrRegenModifier;
-            public float m_homeItemsStaminaModifier;
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
@@ -804,10 +779,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public Attack m_attack;
             public Attack m_secondaryAttack;
             public EffectList m_hitEffect = new EffectList();
-            public EffectList m_blockEffect = new EffectList();
             public EffectList m_equipEffect = new EffectList();
             public EffectList m_unequipEffect = new EffectList();
-            public EffectList m_triggerEffect = new EffectList();
         }
     }
 }

@@ -60,7 +60,6 @@ public class Smelter : MonoBehaviour
     }
     public string m_name = "Smelter";
     public string m_addOreTooltip = "$piece_smelter_additem";
-    public string m_emptyOreTooltip = "$piece_smelter_empty";
     public Switch m_addWoodSwitch;
     public Switch m_addOreSwitch;
     public Switch m_emptyOreSwitch;
@@ -218,7 +217,6 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
     public bool m_canOvercookItems = true;
     public bool m_requireFire = true;
     public Transform[] m_fireCheckPoints = new Transform[0];
-    public float m_fireCheckRadius = 0.25f;
     public bool m_useFuel;
     public ItemDrop m_fuelItem;
     public int m_maxFuel = 10;

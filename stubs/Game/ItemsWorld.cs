@@ -6,10 +6,6 @@ using UnityEngine;
 public class DropTable
 {
     public List<DropData> m_drops = new List<DropData>();
-    public int m_dropMin = 1;
-    public int m_dropMax = 1;
-    public float m_dropChance = 1f;
-    public bool m_oneOfEach;
 
     public class DropData
     {
@@ -268,8 +264,6 @@ public class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
-    public int m_listSortWeight = 100;
     public CraftingStation m_craftingStation;
     public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
@@ -289,7 +283,6 @@ public class Recipe : ScriptableObject
 public class Piece : StaticTarget
 {
     public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6, Meads = 7, Max = 8, All = 100 }
-    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
     public static List<Piece> s_allPieces = new List<Piece>();
     public bool m_targetNonPlayerBuilt = true;
     public Sprite m_icon;
@@ -297,16 +290,11 @@ public class Piece : StaticTarget
     public string m_description = "";
     public bool m_enabled = true;
     public PieceCategory m_category;
-    public ComfortGroup m_comfortGroup;
-    public int m_comfort;
     public bool m_groundPiece;
-    public bool m_allowAltGroundPlacement;
     public bool m_groundOnly;
     public bool m_cultivatedGroundOnly;
     public bool m_waterPiece;
-    public bool m_clipGround;
     public bool m_clipEverything;
-    public bool m_noInWater;
     public bool m_notOnWood;
     public bool m_notOnTiltingSurface;
     public bool m_inCeilingOnly;
@@ -315,14 +303,10 @@ public class Piece : StaticTarget
     public bool m_onlyInTeleportArea;
     public bool m_allowedInDungeons;
     public bool m_vegetationGroundOnly;
-    public float m_spaceRequirement;
-    public bool m_repairPiece;
     public bool m_canBeRemoved = true;
-    public bool m_allowRotatedOverlap;
     public bool m_primaryTarget;
     public bool m_randomTarget = true;
     public CraftingStation m_craftingStation;
-    public EffectList m_placeEffect = new EffectList();
     public Requirement[] m_resources = new Requirement[0];
     public ZNetView m_nview;
     public long m_creator;
@@ -381,10 +365,7 @@ public class StaticTarget : MonoBehaviour { }
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public List<Piece.PieceCategory> m_categories = new List<Piece.PieceCategory>();
-    public List<string> m_categoryLabels = new List<string>();
     public bool m_useCategories = true;
-    public bool m_canRemovePieces = true;
     public Piece.PieceCategory m_selectedCategory;
     public List<List<Piece>> m_availablePieces = new List<List<Piece>>();
     public Vector2i[] m_selectedPiece = new Vector2i[(int)Piece.PieceCategory.Max];
@@ -422,14 +403,7 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public Sprite m_icon;
     public float m_discoverRange = 4f;
     public float m_rangeBuild = 10f;
-    public bool m_craftRequireRoof = true;
-    public bool m_craftRequireFire = true;
-    public bool m_showBasicRecipies;
-    public float m_useDistance = 2f;
     public bool m_hasCraftTab = true;
-    public int m_useAnimation;
-    public GameObject m_inUseObject;
-    public GameObject m_haveFireObject;
     public EffectList m_craftItemEffects = new EffectList();
     public EffectList m_craftItemDoneEffects = new EffectList();
     public EffectList m_repairItemDoneEffects = new EffectList();
@@ -467,13 +441,6 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
             if (s.m_name == name && Vector3.Distance(s.transform.position, point) <= s.m_rangeBuild) return s;
         return null;
     }
-
-    public static CraftingStation GetCraftingStation(Vector3 point)
-    {
-        foreach (CraftingStation s in m_allStations)
-            if (Vector3.Distance(s.transform.position, point) <= s.m_discoverRange) return s;
-        return null;
-    }
 }
 
 public class WearNTear : MonoBehaviour
@@ -481,8 +448,6 @@ public class WearNTear : MonoBehaviour
     public static List<WearNTear> s_allInstances = new List<WearNTear>();
     public Action m_onDestroyed;
     public Action m_onDamaged;
-    public bool m_noRoofWear = true;
-    public bool m_noSupportWear = true;
     public bool m_supports = true;
     public float m_health = 100f;
     public EffectList m_destroyedEffect = new EffectList();
@@ -500,7 +465,6 @@ public class WearNTear : MonoBehaviour
 
     public void OnDestroy() => s_allInstances.Remove(this);
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", m_health) : m_health;
-    public float GetHealthPercentage() => Mathf.Clamp01(GetHealth() / m_health);
 
     public void Damage(HitData hit)
     {
@@ -550,17 +514,8 @@ public class EffectList
         public int m_variant = -1;
         public bool m_attach;
         public bool m_follow;
-        public bool m_inheritParentRotation;
-        public bool m_inheritParentScale;
         public bool m_randomRotation;
         public bool m_scale;
-    }
-
-    public bool HasEffects()
-    {
-        foreach (EffectData e in m_effectPrefabs)
-            if (e.m_enabled) return true;
-        return false;
     }
 
     // Spawns every enabled effect prefab at the position (attached to the parent when asked).
@@ -649,7 +604,6 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
 
 public class TeleportWorld : MonoBehaviour, Hoverable, Interactable, TextReceiver
 {
-    public float m_activationRange = 5f;
     public float m_exitDistance = 1f;
     public bool m_allowAllItems;
     public ZNetView m_nview;

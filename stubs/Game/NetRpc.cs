@@ -109,7 +109,11 @@ public class RpcHandlers
             else if (a != null && !t.IsInstanceOfType(a)) a = t.IsEnum ? Enum.ToObject(t, a) : Convert.ChangeType(a, t);
             args[i] = a;
         }
-        f.DynamicInvoke(args);
+        try { f.DynamicInvoke(args); }
+        catch (System.Reflection.TargetInvocationException e) when (e.InnerException != null)
+        {
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+        }
         return true;
     }
 }

@@ -199,9 +199,11 @@ namespace UnityEngine
         }
 
         // This object and everything under it, depth first; inactive branches only when asked.
+        // Whether the searched object's parents are active does not matter: the plug-in looks up
+        // parts of windows that it builds while they are hidden.
         internal IEnumerable<GameObject> Below(bool includeInactive)
         {
-            if (m_destroyed || !includeInactive && !activeInHierarchy) yield break;
+            if (m_destroyed || !includeInactive && !activeSelf) yield break;
             yield return this;
             for (int i = 0; i < m_transform.m_children.Count; i++)
                 foreach (var g in m_transform.m_children[i].m_gameObject.Below(includeInactive)) yield return g;
