@@ -36,7 +36,7 @@ namespace TortaTra.Host
             main.AddComponent<ZNet>();
             main.AddComponent<ZoneSystem>();
             main.AddComponent<EnvMan>();
-            main.AddComponent<Game>();
+            main.AddComponent<Game>().m_playerProfile = new PlayerProfile("Tester", 1L);
 
             var db = new GameObject("_ObjectDB").AddComponent<ObjectDB>();
             var table = Prefab("_HammerPieceTable").AddComponent<PieceTable>();
@@ -93,7 +93,7 @@ namespace TortaTra.Host
             var gui = new GameObject("_GUI", typeof(RectTransform), typeof(Canvas));
             new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
             foreach (System.Type type in new[] { typeof(Hud), typeof(InventoryGui), typeof(Minimap), typeof(MessageHud), typeof(Chat),
-                                                 typeof(Menu), typeof(TextInput), typeof(KeyHints), typeof(EnemyHud) })
+                                                 typeof(Menu), typeof(TextInput), typeof(KeyHints), typeof(EnemyHud), typeof(DamageText), typeof(UnifiedPopup) })
             {
                 var go = new GameObject(type.Name, typeof(RectTransform));
                 go.transform.SetParent(gui.transform, false);
@@ -105,8 +105,10 @@ namespace TortaTra.Host
         {
             GameObject prefab = Prefab("Player");
             prefab.AddComponent<ZNetView>();
+            prefab.AddComponent<VisEquipment>();
             prefab.AddComponent<Player>();
-            GameObject player = Object.Instantiate(prefab, position, Quaternion.identity);
+            Game.instance.m_playerPrefab = prefab;
+            GameObject player = Game.instance.SpawnPlayer(position);
             Player.m_localPlayer.GetInventory().AddItem(Prefabs["Hammer"].GetComponent<ItemDrop>().m_itemData.Clone());
             return player.GetComponent<Player>();
         }

@@ -66,8 +66,8 @@ namespace TortaTra.Host
             Start.Launch(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx"));
             Engine.Frames(frames);
             Start.Stop();
-            foreach (Exception error in Engine.Errors) Console.WriteLine("Exception in a frame: " + error);
-            Console.WriteLine($"{frames} frames run, {Engine.Errors.Count} exception(s).");
+            foreach (Exception error in Engine.Errors) System.Console.WriteLine("Exception in a frame: " + error);
+            System.Console.WriteLine($"{frames} frames run, {Engine.Errors.Count} exception(s).");
             return Engine.Errors.Count == 0 ? 0 : 1;
         }
     }

@@ -15,8 +15,8 @@ namespace TortaTra.Compat
     public static class WorldControlApi
     {
         private const string WorldControlGuid = "zenderen.valheim.windcontrol";
-        private static readonly Version FirstWithPortals = new Version(2, 7, 0);
-        private static readonly Version FirstWithout = new Version(3, 0, 0);
+        private static readonly System.Version FirstWithPortals = new System.Version(2, 7, 0);
+        private static readonly System.Version FirstWithout = new System.Version(3, 0, 0);
         private static bool _checked;
         private static bool _hasPortals;
 

@@ -11,8 +11,8 @@ namespace TortaTra.Portals
     internal static class WorldControlCheck
     {
         private const string WorldControlGuid = "zenderen.valheim.windcontrol";
-        private static readonly Version FirstWithPortals = new Version(2, 7, 0);
-        private static readonly Version FirstWithout     = new Version(3, 0, 0);
+        private static readonly System.Version FirstWithPortals = new System.Version(2, 7, 0);
+        private static readonly System.Version FirstWithout     = new System.Version(3, 0, 0);
 
         private static bool _checked;
         private static bool _hasPortals;
@@ -29,7 +29,7 @@ namespace TortaTra.Portals
                 // A missing plugin, metadata or version leaves the network on; the range includes
                 // 2.7.0 and excludes 3.0.0, so 3.0.0 itself does not count.
                 if (Chainloader.PluginInfos.TryGetValue(WorldControlGuid, out PluginInfo info)
-                    && info?.Metadata?.Version is Version v
+                    && info?.Metadata?.Version is System.Version v
                     && v >= FirstWithPortals && v < FirstWithout)
                 {
                     _hasPortals = true;

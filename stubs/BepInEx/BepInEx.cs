@@ -22,6 +22,14 @@ namespace BepInEx
             {
                 if (_info != null) return _info;
                 var meta = GetType().GetCustomAttribute<BepInPlugin>();
+                // The loader's own entry for this plug-in, when the start made one first.
+                if (meta != null && Bootstrap.Chainloader.PluginInfos.TryGetValue(meta.GUID, out var known) && (known.Instance == null || known.Instance == this))
+                {
+                    known.Instance = this;
+                    known.Metadata ??= meta;
+                    known.Location ??= GetType().Assembly.Location;
+                    return _info = known;
+                }
                 return _info = new PluginInfo { Metadata = meta, Instance = this, Location = GetType().Assembly.Location };
             }
         }
@@ -36,14 +44,13 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        // The game's global Version type (which converts to System.Version), as the plug-in compares it with one.
-        public global::Version Version { get; }
+        public System.Version Version { get; }
 
         public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = global::Version.TryParse(Version, out var v) ? v : null;
+            this.Version = System.Version.TryParse(Version, out var v) ? v : null;
         }
     }
 
@@ -123,7 +130,7 @@ namespace BepInEx.Logging
         {
             string text = data?.ToString() ?? "null";
             Listeners?.Invoke(level, source, text);
-            if (ToConsole) Console.WriteLine($"[{level,-7}:{source,10}] {text}");
+            if (ToConsole) System.Console.WriteLine($"[{level,-7}:{source,10}] {text}");
         }
     }
 }

@@ -164,6 +164,7 @@ public class Humanoid : Character
     }
 
     public Inventory GetInventory() => m_inventory;
+    public virtual GameObject GetHoverObject() => null;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem;
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
     public override bool InAttack() => m_currentAttack != null && m_currentAttack.m_running;
@@ -337,6 +338,10 @@ public class Humanoid : Character
     {
         if (inventory == null) inventory = m_inventory;
         if (item == null || !inventory.ContainsItem(item)) return;
+        // Used on what is looked at first (a hotbar item only), as when a stack is put into a piece.
+        GameObject hover = fromInventoryGui ? null : GetHoverObject();
+        Interactable target = hover != null ? hover.GetComponentInParent<Interactable>() : null;
+        if (target != null && target.UseItem(this, item)) return;
         if (item.IsEquipable()) { ToggleEquipped(item); return; }
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable && ConsumeItem(inventory, item)) inventory.RemoveOneItem(item);
     }
@@ -570,7 +575,7 @@ public class Attack
 
     public HitData NewHit()
     {
-        HitData hit = new HitData { m_damage = m_weapon != null ? m_weapon.GetDamage() : new HitData.DamageTypes { m_blunt = 2f }, m_toolTier = (short)(m_weapon?.m_shared.m_toolTier ?? 0) };
+        HitData hit = new HitData { m_damage = m_weapon != null ? m_weapon.GetDamage() : new HitData.DamageTypes { m_blunt = 2f }, m_toolTier = (short)(m_weapon?.m_shared.m_toolTier ?? 0), m_skill = m_weapon?.m_shared.m_skillType ?? Skills.SkillType.None };
         hit.SetAttacker(m_character);
         return hit;
     }

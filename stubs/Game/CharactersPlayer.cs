@@ -79,6 +79,14 @@ public class Player : Humanoid
         m_inventory.m_onChanged += OnInventoryChanged;
         m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
         m_skills.m_player = this;
+        // The player prefab's model carries the animator and its event relay.
+        if (GetComponentInChildren<CharacterAnimEvent>() == null)
+        {
+            GameObject visual = new GameObject("Visual");
+            visual.transform.SetParent(transform, false);
+            visual.AddComponent<Animator>();
+            visual.AddComponent<CharacterAnimEvent>();
+        }
         m_faction = Faction.Players;
         m_health = m_baseHP;
         m_hitPoints = m_baseHP;
@@ -106,7 +114,7 @@ public class Player : Humanoid
     public override Skills GetSkills() => m_skills;
     public override bool IsTeleporting() => m_teleporting;
     public bool IsTeleportable(bool allowAllItems = false) => m_inventory.IsTeleportable(allowAllItems);
-    public GameObject GetHoverObject() => m_hovering;
+    public override GameObject GetHoverObject() => m_hovering;
 
     // What the player looks at within reach (from the eyes along the facing).
     public void UpdateHover()
@@ -171,9 +179,36 @@ public class Player : Humanoid
         UpdateEquipment(dt);
         m_currentAttack?.Update(dt);
         AutoPickup(dt);
-        if (TakeInput())
-            for (int i = 1; i <= 8; i++)
-                if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
+        if (!TakeInput()) return;
+        for (int i = 1; i <= 8; i++)
+            if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
+        if (ZInput.GetButtonDown("Use")) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
+        if (InPlaceMode() && ZInput.GetButtonDown("Remove")) RemovePiece();
+        if (!InPlaceMode() && ZInput.GetButtonDown("Attack")) StartAttack(null, false);
+    }
+
+    // Use on what the player looks at: the first Interactable up its parents.
+    public bool Interact(GameObject go, bool hold, bool alt)
+    {
+        Interactable target = go != null ? go.GetComponentInParent<Interactable>() : null;
+        return target != null && target.Interact(this, hold, alt);
+    }
+
+    // The hammer's remove: the piece looked at goes, with its resources, when it may be removed.
+    public bool RemovePiece()
+    {
+        Piece piece = m_hovering != null ? m_hovering.GetComponentInParent<Piece>() : null;
+        if (piece == null) return false;
+        if (!piece.CanBeRemoved())
+        {
+            Message(MessageHud.MessageType.Center, "$msg_cantremovenow");
+            return false;
+        }
+        WearNTear wear = piece.GetComponent<WearNTear>();
+        if (wear != null) wear.Remove();
+        else ZNetScene.instance.Destroy(piece.gameObject);
+        m_removeEffects.Create(piece.transform.position, Quaternion.identity);
+        return true;
     }
 
     public bool TakeInput() => !InventoryGui.IsVisible() && !Menu.IsVisible() && !TextInput.IsVisible() && !Minimap.IsOpen()
@@ -285,6 +320,7 @@ public class Player : Humanoid
     public void OnInventoryChanged()
     {
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) m_knownMaterial.Add(item.m_shared.m_name);
+        UpdateKnownRecipesList();
         UpdateModifiers();
     }
 
@@ -513,6 +549,8 @@ public class Player : Humanoid
         UnequipAllItems();
         GameObject go = m_tombstone != null ? Instantiate(m_tombstone, transform.position, transform.rotation) : new GameObject("Player_tombstone");
         go.transform.position = transform.position;
+        // A grave is a network object, as the game's grave prefab is.
+        if (go.GetComponent<ZNetView>() == null) go.AddComponent<ZNetView>();
         Container container = go.GetComponent<Container>() ?? go.AddComponent<Container>();
         TombStone stone = go.GetComponent<TombStone>() ?? go.AddComponent<TombStone>();
         Inventory grave = container.GetInventory();

@@ -44,7 +44,18 @@ public class Skills : MonoBehaviour
     public Player m_player;
     public float m_DeathLowerFactor = 0.05f;
 
-    public void Awake() => m_player = GetComponent<Player>();
+    // The player prefab's list holds a definition for every skill; Jotunn then adds the skills
+    // registered with its SkillManager.
+    public void Awake()
+    {
+        m_player = GetComponent<Player>();
+        if (m_skills.Count == 0)
+            foreach (SkillType type in Enum.GetValues(typeof(SkillType)))
+                if (type != SkillType.None && type != SkillType.All) m_skills.Add(new SkillDef { m_skill = type });
+        foreach (Jotunn.Configs.SkillConfig config in Jotunn.Managers.SkillManager.Instance.Skills)
+            if (GetSkillDef(config.UID) == null)
+                m_skills.Add(new SkillDef { m_skill = config.UID, m_icon = config.Icon, m_description = config.Description, m_increseStep = config.IncreaseStep });
+    }
 
     public SkillDef GetSkillDef(SkillType type) => m_skills.Find(d => d.m_skill == type);
 

@@ -34,10 +34,12 @@ public class InventoryGui : MonoBehaviour
     public int m_multiCraftAmount = 1, m_activeGroup = 1, m_selectedVariant, m_dragAmount = 1;
     public bool m_multiCrafting, m_visible;
     public Container m_currentContainer;
+    public SkillsDialog m_skillsDialog;
+    public TextsDialog m_textsDialog;
     public ItemDrop.ItemData m_dragItem, m_craftUpgradeItem;
     public Inventory m_dragInventory;
     public Recipe m_craftRecipe;
-    public int m_craftVariant, m_hideFrame = -1;
+    public int m_craftVariant;
     public RecipeDataPair m_selectedRecipe;
     public List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
     public Color m_minStationLevelBasecolor = Color.white;
@@ -106,7 +108,12 @@ public class InventoryGui : MonoBehaviour
         m_containerGrid.m_onRightClick = OnRightClickItem;
         m_playerGrid.OnMoveToUpperInventoryGrid = MoveToUpperInventoryGrid;
         m_containerGrid.OnMoveToLowerInventoryGrid = MoveToLowerInventoryGrid;
-        GuiMake.Place(m_player, 0f, 200f, 600f, 340f);
+        m_skillsDialog = GuiMake.Rect("SkillsDialog", transform).gameObject.AddComponent<SkillsDialog>();
+        m_skillsDialog.gameObject.SetActive(false);
+        m_textsDialog = GuiMake.Rect("TextsDialog", transform).gameObject.AddComponent<TextsDialog>();
+        m_textsDialog.gameObject.SetActive(false);
+        GuiMake.Button("Skills", m_player, "$inventory_skills", OnOpenSkills);
+                GuiMake.Place(m_player, 0f, 200f, 600f, 340f);
         GuiMake.Place(m_container, 0f, -200f, 600f, 340f);
         GuiMake.Place(m_crafting, -620f, 0f, 570f, 640f);
         m_inventoryRoot.gameObject.SetActive(false);
@@ -139,10 +146,10 @@ public class InventoryGui : MonoBehaviour
     {
         if (!m_visible) return;
         m_visible = false;
-        m_hideFrame = Time.frameCount;
         SetupDragItem(null, null, 1);
         CloseContainer();
         m_craftTimer = -1f;
+        m_skillsDialog.gameObject.SetActive(false);
         m_inventoryRoot.gameObject.SetActive(false);
     }
 
@@ -157,6 +164,7 @@ public class InventoryGui : MonoBehaviour
         }
         if (player.IsDead() || ZInput.GetButtonDown("Inventory") || ZInput.GetKeyDown(KeyCode.Escape))
         {
+            ZInput.ResetButtonStatus("Menu");
             Hide();
             return;
         }
@@ -166,6 +174,11 @@ public class InventoryGui : MonoBehaviour
         UpdateInventoryWeight(player);
         UpdateContainerWeight();
         UpdateRecipe(player, Time.deltaTime);
+    }
+
+    public void OnOpenSkills()
+    {
+        if (Player.m_localPlayer != null) m_skillsDialog.Setup(Player.m_localPlayer);
     }
 
     public void SetActiveGroup(int index, bool playSound)
@@ -223,8 +236,7 @@ public class InventoryGui : MonoBehaviour
         if (player == null || player.IsTeleporting()) return;
         if (m_dragGo != null)
         {
-            bool ownMove = m_dragInventory == player.GetInventory() && grid.GetInventory() == player.GetInventory();
-            if (m_dragItem.m_shared.m_questItem && !ownMove && m_dragInventory != grid.GetInventory())
+            if (m_dragItem.m_shared.m_questItem && m_dragInventory != grid.GetInventory())
             {
                 player.Message(MessageHud.MessageType.Center, "$msg_cantoffer");
                 return;
@@ -258,7 +270,7 @@ public class InventoryGui : MonoBehaviour
         }
         else if (mod == InventoryGrid.Modifier.Drop)
         {
-            m_dragItem = item; m_dragInventory = grid.GetInventory(); m_dragAmount = item.m_stack;
+            SetupDragItem(item, grid.GetInventory(), item.m_stack);
             OnDropOutside();
         }
         else
@@ -277,13 +289,10 @@ public class InventoryGui : MonoBehaviour
 
     public void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
     {
-        if (m_dragGo != null)
-        {
-            Destroy(m_dragGo);
-            m_dragGo = null;
-            m_dragItem = null;
-            m_dragInventory = null;
-        }
+        if (m_dragGo != null) Destroy(m_dragGo);
+        m_dragGo = null;
+        m_dragItem = null;
+        m_dragInventory = null;
         if (item == null) return;
         m_dragGo = GuiMake.Rect("drag_item", transform, typeof(Image)).gameObject;
         m_dragGo.GetComponent<Image>().sprite = item.GetIcon();

@@ -84,6 +84,7 @@ public class Hud : MonoBehaviour
         m_loadingProgress = GuiMake.Rect("progress", loading).gameObject;
         m_loadingIndicator = GuiMake.Rect("LoadingIndicator", m_loadingProgress.transform).gameObject.AddComponent<LoadingIndicator>();
         m_loadingTip = GuiMake.Text("Tip", loading, "");
+        GuiMake.Rect("Logotype", loading, typeof(Image));
         GuiMake.Rect("TopFade", loading, typeof(Image));
         GuiMake.Rect("BottomFade", loading, typeof(Image));
     }
@@ -114,6 +115,17 @@ public class Hud : MonoBehaviour
         Hoverable hoverable = hover != null ? hover.GetComponentInParent<Hoverable>() : null;
         m_hoverName.text = hoverable != null ? hoverable.GetHoverText() : "";
         m_buildHud.SetActive(player.InPlaceMode());
+        if (!player.InPlaceMode()) m_pieceSelectionWindow.SetActive(false);
+    }
+
+    public void TogglePieceSelection()
+    {
+        Player player = Player.m_localPlayer;
+        bool show = !m_pieceSelectionWindow.activeSelf && player != null && player.InPlaceMode();
+        m_pieceSelectionWindow.SetActive(show);
+        if (!show) return;
+        m_buildUi.m_pieceTable = player.m_buildPieces;
+        m_buildUi.OpenBuildMenu();
     }
 
     public void UpdateBlackScreen(Player player, float dt)
@@ -308,15 +320,22 @@ public class KeyHints : MonoBehaviour
     {
         instance = this;
         if (m_buildHints != null) return;
-        m_buildHints = GuiMake.Rect("BuildHints", transform).gameObject;
-        RectTransform hint = GuiMake.Rect("Place", m_buildHints.transform, typeof(UIInputHint));
-        RectTransform mouse = GuiMake.Rect("Keyboard", hint);
-        UIInputHint input = hint.GetComponent<UIInputHint>();
-        input.m_mouseKeyboardHint = mouse.gameObject;
-        RectTransform entry = GuiMake.Rect("Place", mouse);
-        GuiMake.Text("Text", entry, "$hud_place").gameObject.AddComponent<Localize>();
-        RectTransform key = GuiMake.Rect("key_bkg", entry, typeof(Image));
-        GuiMake.Text("Key", key, "LMB");
+        m_buildHints = GuiMake.Rect("BuildHints", transform, typeof(UIInputHint)).gameObject;
+        RectTransform row = GuiMake.Rect("Keyboard", m_buildHints.transform);
+        m_buildHints.GetComponent<UIInputHint>().m_mouseKeyboardHint = row.gameObject;
+        Hint(row, "Place", "$hud_place", "LMB");
+        Hint(row, "Copy", "$hud_copy", "Ctrl", "MMB");
+    }
+
+    private static void Hint(Transform row, string name, string label, params string[] keys)
+    {
+        RectTransform hint = GuiMake.Rect(name, row);
+        GuiMake.Text("Text", hint, label).gameObject.AddComponent<Localize>();
+        for (int i = 0; i < keys.Length; i++)
+        {
+            if (i > 0) GuiMake.Text("plus", hint, "+");
+            GuiMake.Text("Key", GuiMake.Rect("key_bkg", hint, typeof(Image)), keys[i]);
+        }
     }
 
     public void OnDestroy() { if (instance == this) instance = null; }

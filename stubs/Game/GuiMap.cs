@@ -88,7 +88,11 @@ public class Minimap : MonoBehaviour
         if (player == null) return;
         bool takeInput = !InventoryGui.IsVisible() && !Menu.IsVisible() && !TextInput.IsVisible() && !InTextInput();
         if (takeInput && ZInput.GetButtonDown("Map")) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
-        else if (m_mode == MapMode.Large && ZInput.GetKeyDown(KeyCode.Escape)) SetMapMode(MapMode.Small);
+        else if (m_mode == MapMode.Large && ZInput.GetKeyDown(KeyCode.Escape))
+        {
+            ZInput.ResetButtonStatus("Menu");
+            SetMapMode(MapMode.Small);
+        }
         UpdateMap(player, Time.deltaTime, takeInput);
         UpdatePins();
     }
@@ -245,15 +249,9 @@ public class Menu : MonoBehaviour
 
     public void Update()
     {
-        if (!ZInput.GetKeyDown(KeyCode.Escape)) return;
-        if (m_visible)
-        {
-            Hide();
-            return;
-        }
-        InventoryGui gui = InventoryGui.instance;
-        bool taken = InventoryGui.IsVisible() || (gui != null && gui.m_hideFrame == Time.frameCount) || Minimap.IsOpen() || TextInput.IsVisible() || StoreGui.IsVisible();
-        if (!taken) Show();
+        if (!ZInput.GetButtonDown("Menu")) return;
+        if (m_visible) Hide();
+        else if (!InventoryGui.IsVisible() && !Minimap.IsOpen() && !TextInput.IsVisible() && !StoreGui.IsVisible()) Show();
     }
 
     public void Show()
@@ -296,7 +294,11 @@ public class TextInput : MonoBehaviour
     {
         m_visibleFrame = m_panel.activeSelf;
         if (!m_visibleFrame) return;
-        if (ZInput.GetKeyDown(KeyCode.Escape)) Hide();
+        if (ZInput.GetKeyDown(KeyCode.Escape))
+        {
+            ZInput.ResetButtonStatus("Menu");
+            Hide();
+        }
         else if (ZInput.GetKeyDown(KeyCode.Return) || ZInput.GetKeyDown(KeyCode.KeypadEnter))
         {
             m_queuedSign?.SetText(m_inputField.text);
@@ -312,6 +314,7 @@ public class TextInput : MonoBehaviour
         m_inputField.text = sender.GetText();
         m_panel.SetActive(true);
         m_visibleFrame = true;
+        m_inputField.ActivateInputField();
     }
 
     public void Hide()
@@ -348,9 +351,6 @@ public class Console : Terminal
     public void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() => instance != null && instance.m_visible;
-
-    // Keeps System.Console's common call working where the game's Console shadows it.
-    public static void WriteLine(string value) => System.Console.WriteLine(value);
 }
 
 public class StoreGui : MonoBehaviour
@@ -503,9 +503,10 @@ public class SkillsDialog : MonoBehaviour
         {
             GameObject element = Instantiate(m_elementPrefab, m_listRoot);
             element.SetActive(true);
-            element.transform.Find("name").GetComponent<TMP_Text>().text = skill.m_info.m_skill.ToString();
+            string name = Localization.instance.Localize("$skill_" + skill.m_info.m_skill.ToString().ToLowerInvariant());
+            element.transform.Find("name").GetComponent<TMP_Text>().text = name;
             element.transform.Find("leveltext").GetComponent<TMP_Text>().text = ((int)skill.m_level).ToString();
-            element.GetComponent<UITooltip>().Set(skill.m_info.m_skill.ToString(), "");
+            element.GetComponent<UITooltip>().Set(name, Localization.instance.Localize(skill.m_info.m_description));
             m_elements.Add(element);
         }
     }

@@ -40,6 +40,7 @@ public class ZInput
         };
         foreach (var (name, key) in keys)
             Add(name, key >= KeyCode.Mouse0 ? MouseButton(key) : Keyboard.current[KeyMap.ToKey(key)]);
+        for (int i = 1; i <= 8; i++) Add("Hotbar" + i, Keyboard.current[KeyMap.ToKey(KeyCode.Alpha0 + i)]);
         var pad = new (string, GamepadButton)[]
         {
             ("JoyButtonA", GamepadButton.South), ("JoyButtonB", GamepadButton.East), ("JoyButtonX", GamepadButton.West),

@@ -526,10 +526,10 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || user == null || !CanPickup(false)) return false;
-        return Pickup(user);
+        return user.Pickup(gameObject, true, false);
     }
 
-    // Moves this drop into the user's inventory (what fits); the drop goes away when all of it fitted.
+    // Moves this drop into the user's inventory (what fits); the drop goes away when all of it fitted (Humanoid.Pickup calls this).
     public bool Pickup(Humanoid user)
     {
         Inventory inv = user.GetInventory();
@@ -778,6 +778,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public string m_ammoType = "";
             public Attack m_attack;
             public Attack m_secondaryAttack;
+            public Skills.SkillType m_skillType;
             public EffectList m_hitEffect = new EffectList();
             public EffectList m_equipEffect = new EffectList();
             public EffectList m_unequipEffect = new EffectList();

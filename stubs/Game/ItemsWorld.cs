@@ -208,8 +208,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         try { m_inventory.Load(new ZPackage(data)); }
         finally { m_loading = false; }
     }
-
-    public void OnDestroy() { }
 }
 
 public class ObjectDB : MonoBehaviour

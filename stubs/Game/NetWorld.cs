@@ -49,8 +49,14 @@ public class Game : MonoBehaviour
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
 
-    public GameObject SpawnPlayer(Vector3 spawnPoint) =>
-        m_playerPrefab != null ? UnityEngine.Object.Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity) : null;
+    // The player is made from its prefab and given the profile's saved data.
+    public GameObject SpawnPlayer(Vector3 spawnPoint)
+    {
+        if (m_playerPrefab == null) return null;
+        GameObject player = UnityEngine.Object.Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity);
+        m_playerProfile?.LoadPlayerData(player.GetComponent<Player>());
+        return player;
+    }
 
     public void RequestRespawn(float delay, bool afterDeath = false)
     {
@@ -242,26 +248,56 @@ public class ZSFX : MonoBehaviour
     public bool IsPlaying() => m_played > 0;
 }
 
+// Remembered answers of Localization.Localize, until evicted.
+public class LRUCache<T>
+{
+    private readonly Dictionary<string, T> m_items = new Dictionary<string, T>();
+    private readonly int m_capacity;
+
+    public LRUCache(int capacity) { m_capacity = capacity; }
+    public bool TryGetValue(string key, out T value) => m_items.TryGetValue(key, out value);
+
+    public void Put(string key, T value)
+    {
+        if (m_items.Count >= m_capacity) m_items.Clear();
+        m_items[key] = value;
+    }
+
+    public void EvictAll() => m_items.Clear();
+}
+
 // The game's texts: "$token"s in a text are replaced from the table of the selected language.
 public class Localization
 {
     private static Localization m_instance;
     private static readonly Regex m_wordRegex = new Regex(@"\$\w+(\.\w+)*");
     public Dictionary<string, string> m_translations = new Dictionary<string, string>();
+    public LRUCache<string> m_cache = new LRUCache<string>(500);
     public string m_language = "English";
 
     public static Localization instance => m_instance ??= new Localization();
 
     public string GetSelectedLanguage() => m_language;
 
-    public void SetLanguage(string language) => m_language = language;
+    public void SetLanguage(string language)
+    {
+        m_language = language;
+        m_cache.EvictAll();
+    }
 
-    public void AddWord(string key, string text) => m_translations[key.TrimStart('$')] = text;
+    public void AddWord(string key, string text)
+    {
+        m_translations[key.TrimStart('$')] = text;
+        m_cache.EvictAll();
+    }
 
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text)) return text;
-        return m_wordRegex.Replace(text, m => Translate(m.Value.Substring(1)));
+        if (m_cache.TryGetValue(text, out string done)) return done;
+        string result = m_wordRegex.Replace(text, m => Translate(m.Value.Substring(1)));
+        m_cache.Put(text, result);
+        return result;
     }
 
     // A word with no text is shown in brackets, as the game shows a missing key.

@@ -1,0 +1,231 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Configuration;
+using HarmonyLib;
+using Jotunn.Managers;
+using StandIn;
+using TortaTra.Config;
+using TortaTra.Core;
+using TortaTra.UI;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace TortaTra.Tests
+{
+    [Collection("Game")]
+    public class CoreTests
+    {
+        public CoreTests(GameFixture game) { }
+
+        // Every line the plug-in logs while the action runs.
+        private static List<string> Logged(Action action)
+        {
+            var lines = new List<string>();
+            Action<BepInEx.Logging.LogLevel, string, string> listen = (level, source, text) => lines.Add(text);
+            BepInEx.Logging.Logger.Listeners += listen;
+            try { action(); }
+            finally { BepInEx.Logging.Logger.Listeners -= listen; }
+            return lines;
+        }
+
+        private static GameObject Chest(Vector3 at) =>
+            Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), at, Quaternion.identity);
+
+        private static int ChestsNear(Vector3 at)
+        {
+            var found = new List<Container>();
+            ContainerIndex.CollectNearby(at, 5f, found, true);
+            return found.Count;
+        }
+
+        [Fact]
+        public void ConfigAdoptsTheOldFileAndCarriesRenamedMovedAndRetiredValues()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "tortatra-cfg-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string path = Path.Combine(dir, Plugin.Guid + ".cfg");
+            File.WriteAllText(Path.Combine(dir, "zenderen.valheim.easywork.cfg"),
+                "[2 - Sources]\nUse ground items = true\nContainer range = 60\n[4 - Refill]\nMaterial reserve = 12\n" +
+                "[9 - Inventory]\nExtra inventory = true\n[12 - Interface (local)]\nQuick slot key = RightControl\n" +
+                "[13 - Positions (local)]\nHud slots X = 120\nHud slots Y = 40\n");
+            try
+            {
+                var file = new ConfigFile(path, false, Plugin.Instance.Info.Metadata);
+                Cfg.AdoptOldFile(file);
+                Cfg.Bind(file);
+                Assert.True(Cfg.UseGroundItems.Value);                 // moved
+                Assert.True(Cfg.ExtraInventory.Value);                 // renamed section, then moved
+                Assert.Equal(60f, Cfg.CraftRange.Value);               // retired ranges
+                Assert.Equal(12, Cfg.KeepInContainer.Value);           // retired reserves
+                Assert.Equal(new KeyboardShortcut(KeyCode.Alpha1, KeyCode.RightControl), Cfg.QuickSlotKeys[0].Value);
+                Assert.True(Cfg.TakeOldHudSlotsPlace(out Vector2 place));
+                Assert.Equal(new Vector2(120, 40), place);
+                Assert.False(Cfg.TakeOldHudSlotsPlace(out _));
+                string text = File.ReadAllText(path);
+                Assert.Contains("[1 - General]", text);
+                Assert.Contains("[11 - Keys (local)]", text);
+                Assert.DoesNotContain("[4 - Refill]", text);
+                Assert.DoesNotContain("Hud slots X", text);
+                // Adopted once: a second start keeps the file it has.
+                Cfg.AdoptOldFile(new ConfigFile(path, false));
+                Assert.Equal(text, File.ReadAllText(path));
+            }
+            finally
+            {
+                Cfg.Bind(Plugin.Instance.Config);
+                Directory.Delete(dir, true);
+            }
+            Assert.Same(Plugin.Instance.Config, Cfg.ModEnabled.ConfigFile);
+        }
+
+        [Fact]
+        public void ServerConfigurationRestartsThePassesOnlyForThisPlugin()
+        {
+            long passes = Perf.Passes;
+            for (int i = 0; i < 300 && Perf.Passes == passes; i++) Engine.Frame();
+            passes = Perf.Passes;
+            var lines = Logged(() =>
+            {
+                SynchronizationManager.RaiseConfigurationSynchronized(false, "other.mod");
+                Engine.Frame();
+                Assert.Equal(passes, Perf.Passes);
+                SynchronizationManager.RaiseConfigurationSynchronized(false, Plugin.Guid);
+                Engine.Frame();
+            });
+            Assert.Equal(passes + 1, Perf.Passes);
+            Assert.Equal(1, lines.Count(l => l == "Server configuration updated."));
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void OwnKeyClaimsItsKeyFromTheGameUnlessChatHasFocus()
+        {
+            Assert.False(TortaTraPanel.IsVisible);
+            Keys.Tap(KeyCode.F11);
+            Assert.False(ZInput.GetKeyDown(KeyCode.F11));   // the game's read is blocked
+            Engine.Frame();
+            Assert.True(TortaTraPanel.IsVisible);
+            Engine.Frame();
+            Keys.Tap(KeyCode.F11);
+            Engine.Frame();
+            Assert.False(TortaTraPanel.IsVisible);
+            Engine.Frame();
+
+            Chat.instance.m_focused = true;
+            try
+            {
+                Keys.Tap(KeyCode.F11);
+                Assert.True(ZInput.GetKeyDown(KeyCode.F11));
+                Engine.Frame();
+                Assert.False(TortaTraPanel.IsVisible);
+            }
+            finally { Chat.instance.m_focused = false; }
+            Engine.Frame();
+            Assert.Empty(Engine.Errors);
+        }
+
+        // Loc reads its files once; the test makes it read them again, as a fresh start would.
+        private static void ReloadLanguages()
+        {
+            AccessTools.Field(typeof(Loc), "_loaded").SetValue(null, false);
+            ((System.Collections.IList)AccessTools.Field(typeof(Loc), "All").GetValue(null)).Clear();
+            Loc.Refresh();
+        }
+
+        [Fact]
+        public void LanguageFollowsTheGameUnlessChosenAndFolderFilesReplaceBuiltIns()
+        {
+            string folder = Path.Combine(Path.GetDirectoryName(typeof(Loc).Assembly.Location), "locales");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "de_DE.json"), "{ \"_name\": \"Deutsch\", \"_language\": \"German\", \"test.word\": \"Wort\" }");
+            File.WriteAllText(Path.Combine(folder, "en_EN.json"), "{ \"_name\": \"English\", \"_language\": \"English\", \"test.word\": \"Word\" }");
+            string game = Localization.instance.GetSelectedLanguage();
+            string chosen = Cfg.Language.Value;
+            try
+            {
+                ReloadLanguages();
+                Assert.Equal("Word", Loc.T("test.word"));      // the folder's English replaced the built-in one
+                Cfg.Language.Value = Loc.Auto;
+                Localization.instance.SetLanguage("German");
+                Loc.Refresh();
+                Assert.Equal("Wort", Loc.T("test.word"));
+                Cfg.Language.Value = "en_EN";
+                Loc.Refresh();
+                Assert.Equal("Word", Loc.T("test.word"));
+                Localization.instance.SetLanguage("French");
+                Cfg.Language.Value = "xx_XX";
+                Loc.Refresh();
+                Assert.Equal("Word", Loc.T("test.word"));
+            }
+            finally
+            {
+                File.Delete(Path.Combine(folder, "de_DE.json"));
+                File.Delete(Path.Combine(folder, "en_EN.json"));
+                Localization.instance.SetLanguage(game);
+                Cfg.Language.Value = chosen;
+                ReloadLanguages();
+            }
+            Assert.Equal("test.word", Loc.T("test.word"));
+        }
+
+        [Fact]
+        public void NewSceneAndLogoutForgetTheWorldsContainers()
+        {
+            Vector3 at = new Vector3(40f, 0f, 40f);
+            GameObject chest = Chest(at);
+            GameObject scene = null;
+            ZNetScene current = ZNetScene.instance;
+            try
+            {
+                Assert.Equal(1, ChestsNear(at));
+                scene = new GameObject("_NextScene");
+                scene.AddComponent<ZNetScene>();
+                ZNetScene.instance = current;
+                Assert.Equal(0, ChestsNear(at));
+
+                Object.Destroy(chest);
+                chest = Chest(at);
+                Assert.Equal(1, ChestsNear(at));
+                Game.instance.Logout();
+                Assert.Equal(0, ChestsNear(at));
+            }
+            finally
+            {
+                Game.instance.m_shuttingDown = false;
+                ZNetScene.instance = current;
+                Object.Destroy(scene);
+                Object.Destroy(chest);
+                Engine.Frame();
+            }
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void VerboseLogWritesMultiplayerLinesAndSummaries()
+        {
+            Assert.DoesNotContain(Logged(() => Engine.Frames(200, 0.5f)), l => l.StartsWith("[TortaTra:MP]"));
+            Cfg.VerboseLog.Value = true;
+            try
+            {
+                var lines = Logged(() =>
+                {
+                    Engine.Frames(70, 0.5f);
+                    Game.instance.Logout();
+                }).Where(l => l.StartsWith("[TortaTra:MP] session=")).ToList();
+                Assert.Contains(lines, l => l.Contains(" SESSION start version=5.1.11"));
+                Assert.Contains(lines, l => l.Contains(" SUMMARY reason=periodic seconds=3") && l.Contains(" refillPasses="));
+                Assert.Contains(lines, l => l.Contains(" SUMMARY reason=world-change"));
+                Assert.Contains(lines, l => l.Contains(" WORLD state=changed caches=cleared"));
+            }
+            finally
+            {
+                Cfg.VerboseLog.Value = false;
+                Game.instance.m_shuttingDown = false;
+            }
+            Assert.Empty(Engine.Errors);
+        }
+    }
+}

@@ -1,0 +1,197 @@
+using System.Linq;
+using StandIn;
+using TMPro;
+using TortaTra.Config;
+using TortaTra.Host;
+using TortaTra.Info;
+using UnityEngine;
+using Xunit;
+
+namespace TortaTra.Tests
+{
+    [Collection("Game")]
+    public class InfoTests
+    {
+        private readonly GameFixture _game;
+
+        public InfoTests(GameFixture game) => _game = game;
+
+        private static Player P => Player.m_localPlayer;
+
+        private static ItemDrop.ItemData Give(string name)
+        {
+            ItemDrop.ItemData item = Content.Prefabs[name].GetComponent<ItemDrop>().m_itemData.Clone();
+            Assert.True(P.GetInventory().AddItem(item));
+            return item;
+        }
+
+        // The inventory's right click uses (equips) the item; equipping takes its time.
+        private static void RightClick(ItemDrop.ItemData item)
+        {
+            InventoryGui.instance.Show(null);
+            InventoryGrid grid = InventoryGui.instance.m_playerGrid;
+            grid.OnRightClick(grid.GetElement(item.m_gridPos.x, item.m_gridPos.y, P.GetInventory().GetWidth()));
+            InventoryGui.instance.Hide();
+            Engine.Frames(100);
+        }
+
+        private static string Tooltip(ItemDrop.ItemData item)
+        {
+            InventoryGui.instance.Show(null);
+            Engine.Frame();
+            InventoryGrid grid = InventoryGui.instance.m_playerGrid;
+            string text = grid.GetElement(item.m_gridPos.x, item.m_gridPos.y, P.GetInventory().GetWidth()).m_tooltip.m_text;
+            InventoryGui.instance.Hide();
+            return text;
+        }
+
+        private static void TakeAway(params ItemDrop.ItemData[] items)
+        {
+            foreach (ItemDrop.ItemData item in items)
+            {
+                P.UnequipItem(item, false);
+                P.GetInventory().RemoveItem(item);
+            }
+        }
+
+        [Fact]
+        public void SkillProgressTellsLevelAndPercentAtMostOnceInThreeSeconds()
+        {
+            Skills.Skill run = P.GetSkills().GetSkill(Skills.SkillType.Run);
+            run.m_level = 10f;
+            var shown = MessageHud.instance.m_shown;
+            int before = shown.Count;
+            try
+            {
+                P.RaiseSkill(Skills.SkillType.Run);
+                int percent = Mathf.FloorToInt(run.GetLevelPercentage() * 100f);
+                Assert.True(percent > 0);
+                Assert.EndsWith(" 10 · " + percent + " %", shown.Last().Value);
+                P.RaiseSkill(Skills.SkillType.Run);
+                Assert.Equal(before + 1, shown.Count);
+                Engine.Frames(151, 0.02f);
+                P.RaiseSkill(Skills.SkillType.Run);
+                Assert.Equal(before + 2, shown.Count);
+                Assert.EndsWith(" 10 · " + Mathf.FloorToInt(run.GetLevelPercentage() * 100f) + " %", shown.Last().Value);
+                Assert.Empty(Engine.Errors);
+            }
+            finally { P.GetSkills().m_skillData.Remove(Skills.SkillType.Run); }
+        }
+
+        [Fact]
+        public void TooltipComparesWithTheHeldSword()
+        {
+            ItemDrop.ItemData bronze = Give("SwordBronze"), iron = Give("SwordIron");
+            try
+            {
+                RightClick(bronze);
+                Assert.Same(bronze, P.m_rightItem);
+                string text = Tooltip(iron);
+                Assert.Contains("<color=#86E07A>+20</color>", text);
+                Assert.Contains("$item_weight: <color=#86E07A>-0.5</color>", text);
+                Assert.DoesNotContain("$item_blockarmor", text);
+                Assert.DoesNotContain("<color=#86E07A>", Tooltip(bronze));
+                Assert.Empty(Engine.Errors);
+            }
+            finally { TakeAway(bronze, iron); }
+        }
+
+        [Fact]
+        public void WornSetPiecesAddHealthAndStaminaAndTheTooltipShowsThem()
+        {
+            float health = P.GetMaxHealth(), stamina = P.GetMaxStamina();
+            Cfg.ArmorSetBonus.Value = true;
+            ItemDrop.ItemData helmet = Give("HelmetLeather"), chest = Give("ArmorLeatherChest");
+            try
+            {
+                RightClick(helmet);
+                Assert.Same(helmet, P.m_helmetItem);
+                Assert.Equal(health + 2f, P.GetMaxHealth());
+                Assert.Equal(stamina + 2f, P.GetMaxStamina());
+                string text = Tooltip(chest);
+                Assert.Contains("$item_food_health: <color=orange>2</color>", text);
+                Assert.Contains("<color=orange>1/3</color>", text);
+                Assert.Contains("$item_food_stamina: <color=orange>6</color>", text);
+                Assert.DoesNotContain("$item_food_eitr", text);
+                Assert.Empty(Engine.Errors);
+            }
+            finally { TakeAway(helmet, chest); Cfg.ArmorSetBonus.Value = false; Engine.Frame(); }
+            Assert.Equal(health, P.GetMaxHealth());
+        }
+
+        [Fact]
+        public void ImprovedSkillsLearnFasterAndGiveHealthRegenAndDialogTexts()
+        {
+            Skills skills = P.GetSkills();
+            float health = P.GetMaxHealth();
+            Cfg.CaltabexSkills.Value = true;
+            skills.GetSkill(Skills.SkillType.Blocking).m_level = 60f;
+            Skills.Skill dodge = skills.GetSkill(Skills.SkillType.Dodge);
+            dodge.m_level = 10f;
+            try
+            {
+                P.RaiseSkill(Skills.SkillType.Dodge);
+                Assert.Equal(1.5f, dodge.m_accumulator);
+                Engine.Frame();
+                Assert.Equal(health + 30f, P.GetMaxHealth());
+                P.m_hitPoints = 10f;
+                P.m_healthRegenTimer = 0f;
+                Engine.Frames(501, 0.02f);
+                Assert.Equal(13.4f, P.GetHealth(), 3);
+
+                InventoryGui.instance.Show(null);
+                InventoryGui.instance.OnOpenSkills();
+                SkillsDialog dialog = InventoryGui.instance.m_skillsDialog;
+                GameObject row = dialog.m_elements.Single(e => e.transform.Find("name").GetComponent<TMP_Text>().text == "Blocking");
+                Assert.Contains("30", row.GetComponent<UITooltip>().m_text);
+                Assert.Contains("3.4", row.GetComponent<UITooltip>().m_text);
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                InventoryGui.instance.Hide();
+                Cfg.CaltabexSkills.Value = false;
+                skills.m_skillData.Remove(Skills.SkillType.Blocking);
+                skills.m_skillData.Remove(Skills.SkillType.Dodge);
+                Engine.Frame();
+                P.m_hitPoints = P.GetMaxHealth();
+            }
+        }
+
+        [Fact]
+        public void CombatTempoGainsOncePerLandedAttackAndSpeedsUpAttacks()
+        {
+            ItemDrop.ItemData sword = Give("SwordBronze");
+            GameObject deer = Object.Instantiate(Content.Prefabs["Deer"], new Vector3(0f, 0f, 1f), Quaternion.identity);
+            GameObject deer2 = Object.Instantiate(Content.Prefabs["Deer"], new Vector3(0.3f, 0f, 1f), Quaternion.identity);
+            Skills.Skill tempo = P.GetSkills().GetSkill(AttackSpeed.Skill);
+            Cfg.CaltabexSkills.Value = Cfg.CombatTempo.Value = true;
+            try
+            {
+                RightClick(sword);
+                Keys.Tap(KeyCode.Mouse0);
+                Engine.Frames(60);
+                Assert.Equal(965f, deer.GetComponent<Character>().GetHealth());
+                Assert.Equal(965f, deer2.GetComponent<Character>().GetHealth());
+                Assert.Equal(0.375f, tempo.m_accumulator);
+
+                tempo.m_level = 50f;
+                Keys.Tap(KeyCode.Mouse0);
+                Engine.Frame();
+                Assert.Equal(1.25f, P.GetComponentInChildren<Animator>().speed);
+                Engine.Frames(60);
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                Object.Destroy(deer);
+                Object.Destroy(deer2);
+                TakeAway(sword);
+                Cfg.CaltabexSkills.Value = Cfg.CombatTempo.Value = false;
+                P.GetSkills().m_skillData.Remove(AttackSpeed.Skill);
+                P.GetComponentInChildren<Animator>().speed = 1f;
+                Engine.Frame();
+            }
+        }
+    }
+}

@@ -1,0 +1,219 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Configuration;
+using Jotunn.Managers;
+using StandIn;
+using TortaTra.Config;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace TortaTra.Tests
+{
+    // Storage: quick stack, restock, chest rules and their window, the chest A-Z button, favourites
+    // and the ground collector, each run as the player does from the keys, clicks and placed chests.
+    [Collection("Game")]
+    public class StorageTests : IDisposable
+    {
+        private readonly GameFixture _game;
+        private readonly List<GameObject> _spawned = new List<GameObject>();
+        private readonly List<Action> _undo = new List<Action>();
+
+        public StorageTests(GameFixture game) => _game = game;
+
+        private static Player Me => Player.m_localPlayer;
+
+        public void Dispose()
+        {
+            if (InventoryGui.instance != null) InventoryGui.instance.Hide();
+            foreach (GameObject go in _spawned) if (go != null) ZNetScene.instance.Destroy(go);
+            foreach (Action undo in _undo) undo();
+            foreach (ItemDrop.ItemData item in Me.GetInventory().GetAllItems().ToList())
+                if (item.m_shared.m_name != "$item_hammer") Me.GetInventory().RemoveItem(item);
+            Engine.Frame();
+        }
+
+        private void Set<T>(ConfigEntry<T> entry, T value)
+        {
+            T old = entry.Value;
+            _undo.Add(() => entry.Value = old);
+            entry.Value = value;
+        }
+
+        private GameObject Place(string prefab, Vector3 at, long creator = 0L)
+        {
+            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
+            go.GetComponent<Piece>().SetCreator(creator != 0L ? creator : Me.GetPlayerID());
+            _spawned.Add(go);
+            return go;
+        }
+
+        private Container Chest(float x, params (string, int)[] items)
+        {
+            Container chest = Place("piece_chest_wood", new Vector3(x, 0f, 0f)).GetComponent<Container>();
+            foreach ((string prefab, int amount) in items) chest.GetInventory().AddItem(Item(prefab, amount));
+            return chest;
+        }
+
+        private static ItemDrop.ItemData Item(string prefab, int amount)
+        {
+            ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_stack = amount;
+            return item;
+        }
+
+        private static ItemDrop.ItemData Carry(string prefab, int amount, int x, int y)
+        {
+            Assert.True(Me.GetInventory().AddItem(Item(prefab, amount), amount, x, y, false));
+            return Me.GetInventory().GetItemAt(x, y);
+        }
+
+        private static int Count(Container chest, string prefab) => Count(chest.GetInventory(), prefab);
+        private static int Count(Inventory inv, string prefab) => inv.CountItems("$item_" + prefab.ToLowerInvariant());
+
+        private static void Press(KeyCode key)
+        {
+            Keys.Tap(key);
+            Engine.Frame();
+        }
+
+        private static void Click(Button button) => button.onClick.Invoke();
+
+        [Fact]
+        public void QuickStackKeyStoresCarriedItemsOnlyInNearbyChestsTheyMayUse()
+        {
+            Container near = Chest(2f, ("Wood", 1));
+            Container inUse = Chest(3f, ("Stone", 1));
+            ZDO other = inUse.m_nview.GetZDO();
+            other.SetOwner(424242L);
+            other.Set(ZDOVars.s_inUse, 1);
+            Container far = Chest(20f, ("Coal", 1));
+            Container warded = Chest(-3f, ("Resin", 1));
+            warded.m_checkGuardStone = true;
+            Place("guard_stone", new Vector3(-4f, 0f, 0f), 777L).GetComponent<PrivateArea>().SetEnabled(true);
+            Carry("Wood", 10, 0, 1);
+            Carry("Stone", 5, 1, 1);
+            Carry("Coal", 5, 2, 1);
+            Carry("Resin", 5, 3, 1);
+            Carry("Wood", 7, 1, 0);
+
+            Press(KeyCode.K);
+
+            Assert.Empty(Engine.Errors);
+            Assert.Equal(11, Count(near, "Wood"));
+            Assert.Equal(7, Count(Me.GetInventory(), "Wood"));
+            Assert.Equal(1, Count(inUse, "Stone"));
+            Assert.Equal(1, Count(far, "Coal"));
+            Assert.Equal(1, Count(warded, "Resin"));
+            Assert.Equal(15, Count(Me.GetInventory(), "Stone") + Count(Me.GetInventory(), "Coal") + Count(Me.GetInventory(), "Resin"));
+        }
+
+        [Fact]
+        public void RestockKeyTopsUpPartialStacksFromNearbyChests()
+        {
+            Container chest = Chest(2f, ("ArrowWood", 80), ("CookedMeat", 5), ("Wood", 30));
+            ItemDrop.ItemData arrows = Carry("ArrowWood", 37, 0, 1);
+            ItemDrop.ItemData meat = Carry("CookedMeat", 18, 1, 1);
+            Carry("Wood", 10, 2, 1);
+
+            Press(KeyCode.L);
+
+            Assert.Empty(Engine.Errors);
+            Assert.Equal(100, arrows.m_stack);
+            Assert.Equal(20, meat.m_stack);
+            Assert.Equal(17, Count(chest, "ArrowWood"));
+            Assert.Equal(3, Count(chest, "CookedMeat"));
+            Assert.Equal(30, Count(chest, "Wood"));
+        }
+
+        [Fact]
+        public void ChestRulesWindowEditsRulesThatQuickStackAndTheCollectorFollow()
+        {
+            Set(Cfg.ChestCategories, true);
+            Set(Cfg.CollectEnabled, true);
+            Container plain = Chest(2f, ("Wood", 1), ("Stone", 1));
+            Container ruled = Chest(3f);
+
+            ruled.Interact(Me, false, true);
+            Engine.Frame();
+            Transform window = GUIManager.CustomGUIFront.transform.Find("TortaTra_ChestRules");
+            Assert.True(window.gameObject.activeSelf);
+            Click(window.Find("Groups").GetChild(4).Find("Box").GetComponent<Button>());
+            Press(KeyCode.Escape);
+            Assert.False(window.gameObject.activeSelf);
+
+            Carry("Wood", 10, 0, 1);
+            Press(KeyCode.K);
+            ItemDrop drop = ItemDrop.DropItem(Item("Stone", 4), 4, new Vector3(4f, 0f, 3f), Quaternion.identity);
+            _spawned.Add(drop.gameObject);
+            Engine.Frames(250, 0.02f);
+
+            Assert.Empty(Engine.Errors);
+            Assert.Equal(10, Count(ruled, "Wood"));
+            Assert.Equal(4, Count(ruled, "Stone"));
+            Assert.Equal(2, Count(plain, "Wood") + Count(plain, "Stone"));
+            Assert.True(drop == null);
+        }
+
+        [Fact]
+        public void ChestSortButtonSortsTheOpenChestByName()
+        {
+            Set(Cfg.ChestSortButton, true);
+            Container chest = Chest(2f, ("Wood", 3), ("Stone", 2), ("Coal", 1));
+            InventoryGui.instance.Show(chest);
+            Engine.Frame();
+
+            Click(InventoryGui.instance.m_stackAllButton.transform.parent.Find("BV_ChestSort").GetComponent<Button>());
+
+            Assert.Empty(Engine.Errors);
+            Inventory inv = chest.GetInventory();
+            Assert.Equal(new[] { "$item_coal", "$item_stone", "$item_wood" },
+                new[] { inv.GetItemAt(0, 0), inv.GetItemAt(1, 0), inv.GetItemAt(2, 0) }.Select(i => i.m_shared.m_name));
+        }
+
+        [Fact]
+        public void FavouriteStaysWithThePlayerOnQuickStackAndStackAll()
+        {
+            Container chest = Chest(2f, ("Wood", 1), ("Stone", 1));
+            ItemDrop.ItemData wood = Carry("Wood", 10, 0, 1);
+            Carry("Stone", 5, 1, 1);
+            InventoryGui.instance.Show(null);
+            Keys.Press(KeyCode.LeftAlt);
+            Click(InventoryGui.instance.m_playerGrid.GetElement(0, 1, 8).m_button);
+            Keys.Release(KeyCode.LeftAlt);
+
+            Press(KeyCode.K);
+            Assert.Equal(10, Count(Me.GetInventory(), "Wood"));
+            Assert.Equal(6, Count(chest, "Stone"));
+
+            InventoryGui.instance.Show(chest);
+            Carry("Stone", 5, 1, 1);
+            Click(InventoryGui.instance.m_stackAllButton);
+            Engine.Frame();
+
+            Assert.Empty(Engine.Errors);
+            Assert.Equal(10, wood.m_stack);
+            Assert.True(Me.GetInventory().ContainsItem(wood));
+            Assert.Equal(11, Count(chest, "Stone"));
+        }
+
+        [Fact]
+        public void CollectorStoresLooseDropsInChestsThatHoldThem()
+        {
+            Set(Cfg.CollectEnabled, true);
+            Container chest = Chest(20f, ("Wood", 1));
+            ItemDrop wood = ItemDrop.DropItem(Item("Wood", 6), 6, new Vector3(15f, 0f, 0f), Quaternion.identity);
+            ItemDrop stone = ItemDrop.DropItem(Item("Stone", 3), 3, new Vector3(16f, 0f, 0f), Quaternion.identity);
+            _spawned.Add(wood.gameObject);
+            _spawned.Add(stone.gameObject);
+
+            Engine.Frames(250, 0.02f);
+
+            Assert.Empty(Engine.Errors);
+            Assert.Equal(7, Count(chest, "Wood"));
+            Assert.True(wood == null);
+            Assert.True(stone != null);
+        }
+    }
+}
