@@ -141,7 +141,10 @@ namespace TortaTra.Host
         {
             GameObject go = Prefab(name);
             go.AddComponent<ZNetView>();
-            go.AddComponent<BoxCollider>();
+            // A blank box as the piece's model, with a material of its own.
+            GameObject model = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            model.transform.SetParent(go.transform, false);
+            model.GetComponent<MeshRenderer>().sharedMaterial.name = name + "_mat";
             go.AddComponent<Piece>().m_name = token;
             go.AddComponent<WearNTear>();
             return go;

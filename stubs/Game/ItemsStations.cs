@@ -428,7 +428,7 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     public Transform m_outputPoint;
     public EffectList m_addedEffects = new EffectList();
     public EffectList m_tapEffects = new EffectList();
-    public bool m_hasRoof = true;
+    public bool m_hasRoof;
     public bool m_exposed;
     public ZNetView m_nview;
 
@@ -459,11 +459,20 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     {
         if (Zdo.GetInt(ZDOVars.s_content, 0) == 0) return Status.Empty;
         if (GetFermentationTime() > m_fermentationDuration) return Status.Ready;
+        UpdateCover(0f);
         return m_exposed ? Status.Exposed : Status.Fermenting;
     }
 
-    // The barrel's cover: tests and the start set m_hasRoof/m_exposed; nothing is ray-cast here.
-    public void UpdateCover(float dt, bool forceUpdate = false) { }
+    // The barrel has a roof when a collider other than its own lies straight above it (within 30 m).
+    public void UpdateCover(float dt, bool forceUpdate = false)
+    {
+        RaycastHit[] hits = new RaycastHit[8];
+        int n = Physics.RaycastNonAlloc(transform.position + Vector3.up * 0.5f, Vector3.up, hits, 30f);
+        m_hasRoof = false;
+        for (int i = 0; i < n; i++)
+            if (hits[i].collider != null && !hits[i].collider.transform.IsChildOf(transform)) m_hasRoof = true;
+        m_exposed = !m_hasRoof;
+    }
 
     public ItemDrop.ItemData FindCookableItem(Inventory inventory)
     {

@@ -100,30 +100,41 @@ namespace TortaTra.Tests
             Assert.Empty(Engine.Errors);
         }
 
+        // A game part that reads the key in its own Update, after the plug-in's.
+        private sealed class GameRead : MonoBehaviour
+        {
+            public readonly List<bool> Seen = new List<bool>();
+            private void Update() { if (Keys.IsDown(KeyCode.F11)) Seen.Add(ZInput.GetKeyDown(KeyCode.F11)); }
+        }
+
         [Fact]
         public void OwnKeyClaimsItsKeyFromTheGameUnlessChatHasFocus()
         {
-            Assert.False(TortaTraPanel.IsVisible);
-            Keys.Tap(KeyCode.F11);
-            Assert.False(ZInput.GetKeyDown(KeyCode.F11));   // the game's read is blocked
-            Engine.Frame();
-            Assert.True(TortaTraPanel.IsVisible);
-            Engine.Frame();
-            Keys.Tap(KeyCode.F11);
-            Engine.Frame();
-            Assert.False(TortaTraPanel.IsVisible);
-            Engine.Frame();
-
-            Chat.instance.m_focused = true;
+            var reader = new GameObject("GameRead").AddComponent<GameRead>();
             try
             {
-                Keys.Tap(KeyCode.F11);
-                Assert.True(ZInput.GetKeyDown(KeyCode.F11));
                 Engine.Frame();
                 Assert.False(TortaTraPanel.IsVisible);
+                Keys.Tap(KeyCode.F11);
+                Engine.Frame();
+                Assert.True(TortaTraPanel.IsVisible);
+                Engine.Frame();
+                Keys.Tap(KeyCode.F11);
+                Engine.Frame();
+                Assert.False(TortaTraPanel.IsVisible);
+                Engine.Frame();
+                Chat.instance.m_focused = true;
+                Keys.Tap(KeyCode.F11);
+                Engine.Frame();
+                Assert.False(TortaTraPanel.IsVisible);
+                Assert.Equal(new[] { false, false, true }, reader.Seen);   // blocked while the mod took it
             }
-            finally { Chat.instance.m_focused = false; }
-            Engine.Frame();
+            finally
+            {
+                Chat.instance.m_focused = false;
+                Object.Destroy(reader.gameObject);
+                Engine.Frame();
+            }
             Assert.Empty(Engine.Errors);
         }
 

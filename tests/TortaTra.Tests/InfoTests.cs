@@ -142,7 +142,8 @@ namespace TortaTra.Tests
                 InventoryGui.instance.Show(null);
                 InventoryGui.instance.OnOpenSkills();
                 SkillsDialog dialog = InventoryGui.instance.m_skillsDialog;
-                GameObject row = dialog.m_elements.Single(e => e.transform.Find("name").GetComponent<TMP_Text>().text == "Blocking");
+                string name = Core.Loc.T("betrskills.prefix").Replace("{0}", "Blocking");
+                GameObject row = dialog.m_elements.Single(e => e.transform.Find("name").GetComponent<TMP_Text>().text == name);
                 Assert.Contains("30", row.GetComponent<UITooltip>().m_text);
                 Assert.Contains("3.4", row.GetComponent<UITooltip>().m_text);
                 Assert.Empty(Engine.Errors);

@@ -106,5 +106,60 @@ namespace TortaTra.Tests
             Clear("Wood", "Stone");
             Assert.Empty(Engine.Errors);
         }
+
+        [Fact]
+        public void ADrawerWithItemsCannotBeRemovedAndSuppliesWhatIsBuilt()
+        {
+            Drawer drawer = Build("DV_Drawer_Wood", 3.5f).GetComponent<Drawer>();
+            Carry("Wood", 30, 1);
+            Keys.Tap(KeyCode.Alpha2);
+            Engine.Frames(2);
+            Piece piece = Hammer.m_pieces.Single(p => p.name == "DV_Drawer_Stone").GetComponent<Piece>();
+            Carry("Stone", 10, 1);
+            Assert.True(Me.HaveRequirements(piece, Player.RequirementMode.CanBuild));
+            Me.ConsumeResources(piece.m_resources, 0);
+            Assert.Equal(26, drawer.Count);
+            Assert.Equal(0, Carried("Stone"));
+
+            Me.m_buildPieces = Hammer;
+            Keys.Tap(KeyCode.Mouse1);
+            Engine.Frame();
+            Me.m_buildPieces = null;
+            Assert.True(drawer != null);
+            Assert.Equal(TortaTra.Core.Loc.T("drawer.notempty"), MessageHud.instance.m_shown.Last().Value);
+            Object.Destroy(drawer.gameObject);
+            Clear("Wood", "Stone");
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void TouchingBeeBoxesShareOneLeaderThatMakesHoneyOverTimeWhichUseExtracts()
+        {
+            Piece piece = Hammer.m_pieces.Single(p => p.name == "BV_BeeBox").GetComponent<Piece>();
+            Assert.Equal("Wood10 Iron2", string.Join(" ", piece.m_resources.Select(r => r.m_resItem.name + r.m_amount)));
+            Container leader = Build("BV_BeeBox", 3f).GetComponent<Container>();
+            Engine.Frame();
+            Container other = Build("BV_BeeBox", 3f).GetComponent<Container>();
+            other.transform.position += Vector3.right;
+            Engine.Frame();
+            ItemDrop.ItemData queens = ObjectDB.instance.GetItemPrefab("QueenBee").GetComponent<ItemDrop>().m_itemData.Clone();
+            queens.m_stack = 3;
+            leader.GetInventory().AddItem(queens);
+            other.GetInventory().AddItem(queens);
+            Assert.Equal(1, queens.m_stack);
+
+            Engine.Frames(200, 10f);
+            Assert.Equal(2, leader.GetInventory().GetWidth());
+            Assert.Equal(2, leader.GetInventory().NrOfItems());
+            Assert.Equal(0, other.GetInventory().NrOfItems());
+            Use();
+            Assert.Equal(3, Lying("Honey"));
+            Use();
+            Assert.Equal(3, Lying("Honey"));
+            Object.Destroy(leader.gameObject);
+            Object.Destroy(other.gameObject);
+            Clear("Honey", "QueenBee");
+            Assert.Empty(Engine.Errors);
+        }
     }
 }

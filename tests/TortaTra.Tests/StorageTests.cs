@@ -157,6 +157,34 @@ namespace TortaTra.Tests
         }
 
         [Fact]
+        public void RuledChestsRankByPriorityTakeNoExcludedItemsAndAloneTakeUnstackables()
+        {
+            Set(Cfg.ChestCategories, true);
+            Container all = Chest(2f);
+            Container first = Chest(4f);
+            Container swords = Chest(3f, ("SwordBronze", 1));
+            var everything = new TortaTra.Storage.ChestRules.Rules();
+            everything.Links.Add("*");
+            everything.Include.Add("Wood");
+            var materials = new TortaTra.Storage.ChestRules.Rules { Priority = 1 };
+            materials.Links.Add("materials");
+            materials.Exclude.Add("Stone");
+            TortaTra.Storage.ChestRules.Save(all, everything);
+            TortaTra.Storage.ChestRules.Save(first, materials);
+            Carry("Wood", 10, 0, 1);
+            Carry("Stone", 5, 1, 1);
+            Carry("SwordBronze", 1, 2, 1);
+
+            Press(KeyCode.K);
+
+            Assert.Empty(Engine.Errors);
+            Assert.Equal(10, Count(first, "Wood"));
+            Assert.Equal(5, Count(all, "Stone"));
+            Assert.Equal(1, Count(all, "SwordBronze"));
+            Assert.Equal(1, Count(swords, "SwordBronze"));
+        }
+
+        [Fact]
         public void ChestSortButtonSortsTheOpenChestByName()
         {
             Set(Cfg.ChestSortButton, true);
