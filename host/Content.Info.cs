@@ -1,7 +1,5 @@
 // The content the info jobs need: the game's English skill names, two swords to compare, a deer to
-// strike, the goblin totem that buys a rise at the grave, the player's profile, and the player prefab
-// the game respawns from.
-using StandIn;
+// strike and the goblin totem that buys a rise at the grave.
 using UnityEngine;
 using Type = ItemDrop.ItemData.ItemType;
 
@@ -13,7 +11,6 @@ namespace TortaTra.Host
         {
             foreach (Skills.SkillType skill in System.Enum.GetValues(typeof(Skills.SkillType)))
                 Localization.instance.AddWord("skill_" + skill.ToString().ToLowerInvariant(), skill.ToString());
-            if (Game.instance.m_playerProfile == null) Game.instance.m_playerProfile = new PlayerProfile("Tester", 1001L);
 
             Sword("SwordBronze", 35f, 2f);
             Sword("SwordIron", 55f, 1.5f);
@@ -25,16 +22,6 @@ namespace TortaTra.Host
             Character body = deer.AddComponent<Character>();
             body.m_name = "$enemy_deer";
             body.m_health = 1000f;
-
-            // The game's scene names the player prefab, which the start makes with the player.
-            Engine.FrameStarted += PlayerPrefab;
-        }
-
-        private static void PlayerPrefab()
-        {
-            if (!Prefabs.TryGetValue("Player", out GameObject player) || Game.instance == null) return;
-            Game.instance.m_playerPrefab = player;
-            Engine.FrameStarted -= PlayerPrefab;
         }
 
         private static void Sword(string name, float slash, float weight)

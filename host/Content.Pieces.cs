@@ -14,6 +14,7 @@ namespace TortaTra.Host
             boar.AddComponent<ZSyncAnimation>();
             boar.AddComponent<Humanoid>().m_name = "$enemy_boar";
             MonsterAI ai = boar.AddComponent<MonsterAI>();
+            ai.m_consumeSearchRange = 10f;
             ai.m_consumeItems.Add(Prefabs["Raspberry"].GetComponent<ItemDrop>());
             ai.m_consumeItems.Add(Prefabs["Carrot"].GetComponent<ItemDrop>());
             boar.AddComponent<Tameable>();

@@ -538,8 +538,6 @@ public class Player : Humanoid
             Game.instance.IncrementPlayerStat(PlayerStatType.Deaths);
             Game.instance.RequestRespawn(10f, true);
         }
-        if (m_nview != null && m_nview.IsValid()) m_nview.Destroy();
-        else Destroy(gameObject);
     }
 
     // Everything carried goes into a grave at the player's place.
@@ -582,6 +580,8 @@ public class Player : Humanoid
         pkg.ReadInt();
         m_health = pkg.ReadSingle();
         m_hitPoints = pkg.ReadSingle();
+        // A player saved dead rises with full health.
+        if (m_hitPoints <= 0f) m_hitPoints = m_health;
         m_stamina = pkg.ReadSingle();
         m_inventory.Load(pkg);
         ReadSet(pkg, m_knownRecipes);

@@ -166,9 +166,10 @@ public class Minimap : MonoBehaviour
     {
         PinData best = null;
         float bestDistance = radius;
+        // Only the player's own (saved) pins answer to a click.
         foreach (PinData pin in m_pins)
         {
-            if (mustBeVisible && (pin.m_uiElement == null || !pin.m_uiElement.gameObject.activeInHierarchy)) continue;
+            if (!pin.m_save || mustBeVisible && (pin.m_uiElement == null || !pin.m_uiElement.gameObject.activeInHierarchy)) continue;
             float distance = Utils.DistanceXZ(pos, pin.m_pos);
             if (distance < bestDistance)
             {

@@ -369,7 +369,8 @@ public class Inventory
 
     public bool IsTeleportable(bool allowAllItems = false)
     {
-        if (allowAllItems) return true;
+        // The world modifier that lets everything through counts as well.
+        if (allowAllItems || (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.TeleportAll))) return true;
         foreach (ItemDrop.ItemData item in m_inventory)
             if (!item.m_shared.m_teleportable) return false;
         return true;

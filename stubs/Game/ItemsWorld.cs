@@ -684,9 +684,21 @@ public class Floating : MonoBehaviour
     public EffectList m_impactEffects = new EffectList();
 }
 
-public class MapTable : MonoBehaviour
+public class MapTable : MonoBehaviour, Interactable
 {
     public EffectList m_writeEffects = new EffectList();
+
+    // Use writes the player's shared map (the saved pins) onto the table.
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        ZNetView nview = GetComponent<ZNetView>();
+        if (hold || nview == null || !nview.IsValid() || Minimap.instance == null) return false;
+        nview.GetZDO().Set("data", Minimap.instance.GetSharedMapData(nview.GetZDO().GetByteArray("data")));
+        m_writeEffects.Create(transform.position, transform.rotation);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 public class EffectArea : MonoBehaviour

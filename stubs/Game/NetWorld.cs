@@ -67,6 +67,12 @@ public class Game : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void _RequestRespawn()
     {
+        // The dead player lies until the respawn is asked for: then it is saved and goes.
+        if (Player.m_localPlayer != null)
+        {
+            m_playerProfile?.SavePlayerData(Player.m_localPlayer);
+            ZNetScene.instance.Destroy(Player.m_localPlayer.gameObject);
+        }
         m_respawnWait = 0f;
         m_requestRespawn = true;
     }

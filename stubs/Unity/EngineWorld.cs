@@ -159,6 +159,27 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = -5, AllLayers = -1;
         public static QueryTriggerInteraction queriesHitTriggers = QueryTriggerInteraction.Collide;
 
+        // Trigger contacts, after each fixed step: a trigger whose bounds meet another collider's (one
+        // of the two on a rigidbody) gets OnTriggerEnter(other) on its object's behaviours when they
+        // start touching, and OnTriggerExit(other) when they part.
+        static HashSet<(Collider, Collider)> s_touching = new HashSet<(Collider, Collider)>();
+        internal static void Step()
+        {
+            var live = Live(AllLayers, QueryTriggerInteraction.Collide).ToArray();
+            var now = new HashSet<(Collider, Collider)>();
+            foreach (var t in live.Where(c => c.isTrigger))
+                foreach (var o in live)
+                    if (o != t && (o.attachedRigidbody != null || t.attachedRigidbody != null) && o.attachedRigidbody != t.attachedRigidbody && t.bounds.Intersects(o.bounds))
+                        now.Add((t, o));
+            foreach (var p in now) if (!s_touching.Contains(p)) Tell(p.Item1, "OnTriggerEnter", p.Item2);
+            foreach (var p in s_touching) if (!now.Contains(p) && p.Item1 != null && p.Item2 != null) Tell(p.Item1, "OnTriggerExit", p.Item2);
+            s_touching = now;
+        }
+        static void Tell(Collider trigger, string message, Collider other)
+        {
+            foreach (var b in trigger.GetComponents<MonoBehaviour>()) if (b.isActiveAndEnabled) StandIn.Engine.Message(b, message, other);
+        }
+
         static IEnumerable<Collider> Live(int layerMask, QueryTriggerInteraction q) =>
             Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0
                 && (!c.isTrigger || (q == QueryTriggerInteraction.UseGlobal ? queriesHitTriggers : q) == QueryTriggerInteraction.Collide));

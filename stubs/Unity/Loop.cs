@@ -101,6 +101,7 @@ namespace StandIn
             {
                 Time.fixedTime += Time.fixedDeltaTime;
                 Each("FixedUpdate");
+                Physics.Step();
             }
             Time.inFixedTimeStep = false;
             Each("Update");

@@ -2,14 +2,22 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Managers;
 using StandIn;
 using TortaTra.Config;
+using TortaTra.Compat;
 using TortaTra.Core;
+using TortaTra.Crafting;
+using TortaTra.Portals;
+using TMPro;
 using TortaTra.UI;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -236,6 +244,148 @@ namespace TortaTra.Tests
                 Cfg.VerboseLog.Value = false;
                 Game.instance.m_shuttingDown = false;
             }
+            Assert.Empty(Engine.Errors);
+        }
+
+        // ---- Compatibility: the other mods' stand-ins (stubs/Mods) are loaded here, and only here.
+
+        private static Assembly _mods;
+
+        private static BaseUnityPlugin Install(string type)
+        {
+            _mods ??= Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "Mods.dll"));
+            var plugin = (BaseUnityPlugin)new GameObject(type).AddComponent(_mods.GetType(type, true));
+            Chainloader.PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
+            return plugin;
+        }
+
+        private static void Again(Type compat, string flag = "_tried") => AccessTools.Field(compat, flag).SetValue(null, false);
+
+        private static Button TabButton(string title)
+        {
+            var panel = (GameObject)AccessTools.Field(typeof(TortaTraPanel), "_panel").GetValue(null);
+            return panel.GetComponentsInChildren<TMP_Text>(true).Where(t => t.text == title)
+                .Select(t => t.GetComponentInParent<Button>(true)).FirstOrDefault(b => b != null);
+        }
+
+        private static bool PanelShows(string text)
+        {
+            var panel = (GameObject)AccessTools.Field(typeof(TortaTraPanel), "_panel").GetValue(null);
+            return panel.GetComponentsInChildren<TMP_Text>(true).Any(t => t.text == text);
+        }
+
+        private static bool HealthShown()
+        {
+            GameObject neck = Object.Instantiate(ZNetScene.instance.GetPrefab("Neck"), new Vector3(3f, 0f, 0f), Quaternion.identity);
+            Engine.Frames(2);
+            bool shown = EnemyHud.instance.m_huds[neck.GetComponent<Character>()].m_healthText.gameObject.activeSelf;
+            ZNetScene.instance.Destroy(neck);
+            Engine.Frame();
+            return shown;
+        }
+
+        [Fact]
+        public void CompatStandsDownWithoutTheOtherModsAndWorksWithThem()
+        {
+            // Absent: nothing of the other mods is found, and each part stands down.
+            Assert.Null(AccessTools.TypeByName("EpicLoot.API"));
+            Assert.Null(AccessTools.TypeByName("CaptainSkillTree.SkillTree.SkillTreeManager"));
+            Assert.False(PortalNetwork.StoodDown);
+            Assert.Null(ContainerIndex.BuiltInView);
+            Assert.Null(Salvage.IsEnchanted);
+            var tabs = new[] { ("LetsBuild.LetsBuildPlugin", "cat.letsbuild", "Snap to grid"),
+                               ("CaltabexCompanion.CaltabexCompanionPlugin", "cat.caltabexcompanion", "Companion follows"),
+                               ("CaltabexTame.CaltabexTamePlugin", "cat.caltabextame", "Creature health display") };
+            foreach (var (_, title, _) in tabs) Assert.Null(TabButton(Loc.T(title)));
+            Assert.True(HealthShown());
+
+            var installed = new List<BaseUnityPlugin>();
+            Player me = Player.m_localPlayer;
+            GameObject forge = null;
+            Container chest = null;
+            ItemDrop.ItemData helmet = null;
+            Inventory equipment = null;
+            try
+            {
+                // World Control 2.8.0 runs its own portal network, so TortaTra's stands down.
+                installed.Add(Install("WorldControl.WorldControlPlugin"));
+                Again(typeof(WorldControlApi), "_checked");
+                WorldControlApi.Hook();
+                Assert.True(PortalNetwork.StoodDown);
+
+                // The game wakes ObjectDB with the world: Armory, Epic Loot and Captain's Skill Tree hook in then.
+                installed.Add(Install("Armory.ArmoryPlugin"));
+                Again(typeof(ArmoryCompat));
+                Again(typeof(EpicLootCompat));
+                Again(typeof(CaptainSkillTreeCompat));
+                ObjectDB.instance.Awake();
+
+                // Captain's Skill Tree sees the helmet worn on the equipment page.
+                helmet = ObjectDB.instance.GetItemPrefab("HelmetLeather").GetComponent<ItemDrop>().m_itemData.Clone();
+                helmet.m_equipped = true;
+                equipment = ((Inventory[])AccessTools.Field(typeof(ExtraInventory), "_pages").GetValue(null))[ExtraInventory.EquipmentPage];
+                Assert.True(equipment.AddItem(helmet));
+                Assert.True((bool)AccessTools.Method("CaptainSkillTree.SkillTree.SkillTreeManager:IsItemEquipped").Invoke(null, new object[] { me, helmet.m_shared.m_name }));
+
+                // Armory's forge keeps its storage on a child: quick stack fills it.
+                forge = Object.Instantiate(ZNetScene.instance.GetPrefab("Armory_TW"), new Vector3(2f, 0f, 0f), Quaternion.identity);
+                forge.GetComponent<Piece>().SetCreator(me.GetPlayerID());
+                Container storage = forge.GetComponentInChildren<Container>();
+                storage.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.Clone());
+                ItemDrop.ItemData wood = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.Clone();
+                wood.m_stack = 10;
+                Assert.True(me.GetInventory().AddItem(wood, 10, 0, 1, false));
+                Keys.Tap(KeyCode.K);
+                Engine.Frame();
+                Assert.Equal(11, storage.GetInventory().CountItems(wood.m_shared.m_name));
+
+                // Epic Loot's enchanting table lists what a nearby chest holds, and its magic check reaches salvage.
+                chest = Chest(new Vector3(-2f, 0f, 0f)).GetComponent<Container>();
+                ItemDrop.ItemData stone = ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>().m_itemData.Clone();
+                chest.GetInventory().AddItem(stone);
+                var sacrifice = (List<ItemDrop.ItemData>)AccessTools.Method("EpicLoot.CraftingV2.EnchantingUIController:GetSacrificeItems").Invoke(null, null);
+                Assert.Contains(chest.GetInventory().GetAllItems()[0], sacrifice);
+                stone.m_customData["EpicLoot.MagicItem"] = "1";
+                Assert.True(Salvage.IsEnchanted(stone));
+
+                // Let's Build, the companion and CaltabexTame get their tabs in the F11 window.
+                foreach (var (type, _, _) in tabs) installed.Add(Install(type));
+                Again(typeof(TortaTra.Compat.CaltabexTame), "_looked");
+                TortaTraPanel.Destroy();
+                TortaTraPanel.Build();
+                foreach (var (_, title, setting) in tabs)
+                {
+                    TabButton(Loc.T(title)).onClick.Invoke();
+                    Assert.True(PanelShows(setting));
+                }
+                // CaltabexTame's own creature display covers the health bar.
+                Assert.False(HealthShown());
+            }
+            finally
+            {
+                foreach (BaseUnityPlugin plugin in installed)
+                {
+                    Chainloader.PluginInfos.Remove(plugin.Info.Metadata.GUID);
+                    Object.Destroy(plugin.gameObject);
+                }
+                foreach (ItemDrop.ItemData item in me.GetInventory().GetAllItems().ToList())
+                    if (item.m_shared.m_name != "$item_hammer") me.GetInventory().RemoveItem(item);
+                if (helmet != null) equipment.RemoveItem(helmet);
+                if (forge != null) ZNetScene.instance.Destroy(forge);
+                if (chest != null) ZNetScene.instance.Destroy(chest.gameObject);
+                Again(typeof(WorldControlApi), "_checked");
+                Again(typeof(WorldControlApi), "_hasPortals");
+                ContainerIndex.BuiltInView = null;
+                Salvage.IsEnchanted = null;
+                foreach (string field in new[] { "_display", "_starCount" }) AccessTools.Field(typeof(TortaTra.Compat.CaltabexTame), field).SetValue(null, null);
+                Again(typeof(TortaTra.Compat.CaltabexTame), "_looked");
+                EnemyBars.StarSettings.Clear();
+                TortaTraPanel.Destroy();
+                TortaTraPanel.Build();
+                Engine.Frame();
+            }
+            Assert.False(PortalNetwork.StoodDown);
+            Assert.True(HealthShown());
             Assert.Empty(Engine.Errors);
         }
     }

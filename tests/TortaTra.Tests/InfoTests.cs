@@ -194,5 +194,47 @@ namespace TortaTra.Tests
                 Engine.Frame();
             }
         }
+        [Fact]
+        public void DeathWithATotemOffersTheGraveAndRisesThereForOneTotem()
+        {
+            ItemDrop.ItemData totem = Give("GoblinTotem");
+            InventoryGui.instance.Show(null);
+            Engine.Frame();
+            InventoryGrid main = InventoryGui.instance.m_playerGrid;
+            InventoryGrid gear = Object.FindObjectsOfType<InventoryGrid>(false).Single(g => g.GetInventory()?.GetName() == "Equipment");
+            main.OnLeftClick(main.GetElement(totem.m_gridPos.x, totem.m_gridPos.y, P.GetInventory().GetWidth()));
+            gear.OnLeftClick(gear.GetElement(1, 3, 8));
+            Assert.Equal("GoblinTotem", gear.GetInventory().GetItemAt(1, 3)?.m_dropPrefab.name);
+            InventoryGui.instance.Hide();
+
+            Player dead = P;
+            dead.transform.position = new Vector3(20f, 0f, 30f);
+            var hit = new HitData();
+            hit.m_damage.m_blunt = 1000f;
+            dead.Damage(hit);
+            Engine.Frame();
+            TombStone grave = Object.FindObjectsOfType<TombStone>(false).Single(t => t.GetOwner() == dead.GetPlayerID());
+            GameObject window = GameObject.Find("TortaTra_RiseWindow");
+            Assert.True(window.activeSelf);
+            Assert.Contains(window.GetComponentsInChildren<TMP_Text>(), t => t.text == Core.Loc.T("rise.note").Replace("{0}", "1"));
+            Engine.Frames(600, 0.05f);
+            Assert.Same(dead, P);
+
+            window.GetComponentsInChildren<UnityEngine.UI.Button>()[0].onClick.Invoke();
+            Assert.False(window.activeSelf);
+            Assert.Null(gear.GetInventory().GetItemAt(1, 3));
+            Engine.Frames(400, 0.05f);
+            Assert.NotSame(dead, P);
+            Assert.False(P.IsDead());
+            Assert.Equal(P.GetMaxHealth(), P.GetHealth());
+            Assert.Equal(grave.transform.position + Vector3.up * 0.5f, P.transform.position);
+            Assert.Empty(Engine.Errors);
+
+            // The player takes everything back from the grave and walks home.
+            Assert.True(grave.Interact(P, false, false));
+            P.transform.position = Vector3.zero;
+            Engine.Frame();
+            Assert.NotNull(P.GetInventory().GetItemAt(0, 0));
+        }
     }
 }

@@ -47,12 +47,12 @@ namespace TortaTra.Tests
         }
 
         private static int Lying(string prefab) => Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
-            .Where(d => d.m_itemData.m_dropPrefab != null && d.m_itemData.m_dropPrefab.name == prefab).Sum(d => d.m_itemData.m_stack);
+            .Where(d => ItemDrop.PrefabName(d.name) == prefab).Sum(d => d.m_itemData.m_stack);
 
         private static void Clear(params string[] prefabs)
         {
             foreach (ItemDrop drop in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
-                if (prefabs.Contains(drop.m_itemData.m_dropPrefab?.name)) Object.Destroy(drop.gameObject);
+                if (prefabs.Contains(ItemDrop.PrefabName(drop.name))) Object.Destroy(drop.gameObject);
             foreach (ItemDrop.ItemData item in Me.GetInventory().GetAllItems().ToArray())
                 if (prefabs.Contains(item.m_dropPrefab?.name)) Me.GetInventory().RemoveItem(item);
             Engine.Frame();
@@ -148,7 +148,9 @@ namespace TortaTra.Tests
             other.GetInventory().AddItem(queens);
             Assert.Equal(1, queens.m_stack);
 
-            Engine.Frames(200, 10f);
+            Engine.Frames(16, 1f);
+            ZNet.instance.m_netTime += 1800.0;
+            Engine.Frames(10, 1f);
             Assert.Equal(2, leader.GetInventory().GetWidth());
             Assert.Equal(2, leader.GetInventory().NrOfItems());
             Assert.Equal(0, other.GetInventory().NrOfItems());
@@ -159,6 +161,31 @@ namespace TortaTra.Tests
             Object.Destroy(leader.gameObject);
             Object.Destroy(other.gameObject);
             Clear("Honey", "QueenBee");
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void AHungryTameWalksToTheTroughAndEatsOneUnitOfTheAnimalFoodItTakes()
+        {
+            Piece piece = Hammer.m_pieces.Single(p => p.name == "BV_FeedingTrough").GetComponent<Piece>();
+            Assert.Equal("FineWood5 BronzeNails10", string.Join(" ", piece.m_resources.Select(r => r.m_resItem.name + r.m_amount)));
+            GameObject trough = Object.Instantiate(ZNetScene.instance.GetPrefab("BV_FeedingTrough"), new Vector3(0f, 0f, -6f), Quaternion.identity);
+            Engine.Frame();
+            Inventory food = trough.GetComponent<Container>().GetInventory();
+            ItemDrop.ItemData wood = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.Clone();
+            Assert.False(food.AddItem(wood));
+            ItemDrop.ItemData berries = ObjectDB.instance.GetItemPrefab("Raspberry").GetComponent<ItemDrop>().m_itemData.Clone();
+            berries.m_stack = 5;
+            Assert.True(food.AddItem(berries));
+
+            GameObject boar = Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), new Vector3(9f, 0f, -6f), Quaternion.identity);
+            Engine.Frames(60, 0.5f);
+            Assert.Equal(4, food.CountItems("$item_raspberry"));
+            Assert.InRange(boar.transform.position.x, 3f, 4f);
+            Assert.False(boar.GetComponent<Tameable>().IsHungry());
+            Object.Destroy(boar);
+            Object.Destroy(trough);
+            Engine.Frame();
             Assert.Empty(Engine.Errors);
         }
     }

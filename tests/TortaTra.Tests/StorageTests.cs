@@ -27,7 +27,11 @@ namespace TortaTra.Tests
         public void Dispose()
         {
             if (InventoryGui.instance != null) InventoryGui.instance.Hide();
-            foreach (GameObject go in _spawned) if (go != null) ZNetScene.instance.Destroy(go);
+            foreach (GameObject go in _spawned.Where(go => go != null))
+            {
+                go.GetComponent<ZNetView>().GetZDO()?.SetLocal();
+                ZNetScene.instance.Destroy(go);
+            }
             foreach (Action undo in _undo) undo();
             foreach (ItemDrop.ItemData item in Me.GetInventory().GetAllItems().ToList())
                 if (item.m_shared.m_name != "$item_hammer") Me.GetInventory().RemoveItem(item);

@@ -1,0 +1,253 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Configuration;
+using StandIn;
+using TortaTra.Config;
+using TortaTra.UI;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace TortaTra.Tests
+{
+    // Extra inventory: the extra pages and their rail, the equipment page and HUD, pages counted as
+    // carried, pickup routing, death and the grave, the backpack page, the storage and tidy buttons,
+    // switch-off rescue and old save layouts, each run as the player does.
+    [Collection("Game")]
+    public class ExtraInventoryTests : IDisposable
+    {
+        private readonly GameFixture _game;
+        private readonly List<GameObject> _spawned = new List<GameObject>();
+        private readonly List<Action> _undo = new List<Action>();
+
+        public ExtraInventoryTests(GameFixture game) => _game = game;
+
+        private static Player Me => Player.m_localPlayer;
+
+        public void Dispose()
+        {
+            if (InventoryGui.instance != null) InventoryGui.instance.Hide();
+            foreach (GameObject go in _spawned) if (go != null) ZNetScene.instance.Destroy(go);
+            foreach (Action undo in _undo) undo();
+            foreach (Inventory inv in All()) foreach (ItemDrop.ItemData item in inv.GetAllItems().ToList())
+                if (item.m_shared.m_name != "$item_hammer") { Me.UnequipItem(item, false); Items(inv).Remove(item); }
+            Engine.Frame();
+        }
+
+        private static List<ItemDrop.ItemData> Items(Inventory inv) => HarmonyLib.AccessTools.FieldRefAccess<Inventory, List<ItemDrop.ItemData>>("m_inventory")(inv);
+
+        private static List<Inventory> All()
+        {
+            var all = new List<Inventory> { Me.GetInventory() };
+            ExtraInventory.ShownPages(all, true);
+            if (ExtraInventory.Backpack != null) all.Add(ExtraInventory.Backpack);
+            return all;
+        }
+
+        private void Set<T>(ConfigEntry<T> entry, T value)
+        {
+            T old = entry.Value;
+            _undo.Add(() => entry.Value = old);
+            entry.Value = value;
+        }
+
+        private static ItemDrop.ItemData Item(string prefab, int amount = 1)
+        {
+            ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_stack = amount;
+            return item;
+        }
+
+        private static void SaveAndLoad()
+        {
+            Game.instance.m_playerProfile.SavePlayerData(Me);
+            Game.instance.m_playerProfile.LoadPlayerData(Me);
+            Engine.Frame();
+        }
+
+        private static void Click(string name)
+        {
+            Transform t = InventoryGui.instance.transform.root.GetComponentsInChildren<Transform>(true).First(c => c.name == name && c.gameObject.activeInHierarchy);
+            t.GetComponent<Button>().onClick.Invoke();
+            Engine.Frame();
+        }
+
+        private static List<Inventory> Pages() => ExtraInventory.Carried();
+
+        private static Inventory Gear()
+        {
+            var all = new List<Inventory>();
+            ExtraInventory.ShownPages(all, true);
+            return all.Single(i => i.GetName() == "Equipment");
+        }
+
+        private static InventoryGrid Grid(string inventory) =>
+            UnityEngine.Object.FindObjectsOfType<InventoryGrid>(false).Single(g => g.GetInventory()?.GetName() == inventory);
+
+        // Drags an item from one grid's cell to another's, as the player clicks them.
+        private static void Drag(InventoryGrid from, Vector2i at, InventoryGrid to, int x, int y)
+        {
+            from.OnLeftClick(from.GetElement(at.x, at.y, from.GetInventory().GetWidth()));
+            to.OnLeftClick(to.GetElement(x, y, to.GetInventory().GetWidth()));
+            Engine.Frame();
+        }
+
+        private GameObject Drop(string prefab, int amount)
+        {
+            GameObject go = ItemDrop.DropItem(Item(prefab), amount, new Vector3(1f, 0f, 0f), Quaternion.identity).gameObject;
+            _spawned.Add(go);
+            return go;
+        }
+
+        private void PagesOn(int count = 3)
+        {
+            Set(Cfg.ExtraInventory, true);
+            Set(Cfg.ExtraPageCount, count);
+            Engine.Frame();
+        }
+
+        [Fact]
+        public void ExtraPagesAreSavedWithThePlayerAndTheRailTurnsAndFoldsThem()
+        {
+            PagesOn();
+            Set(Cfg.FoldButton, true);
+            List<Inventory> pages = Pages();
+            Assert.Equal(3, pages.Count);
+            Assert.All(pages, p => Assert.Equal((8, 5), (p.GetWidth(), p.GetHeight())));
+            Assert.True(pages[1].AddItem(Item("Wood", 7), 7, 3, 2, false));
+            SaveAndLoad();
+            Assert.Equal(7, Pages()[1].GetItemAt(3, 2)?.m_stack);
+
+            InventoryGui.instance.Show(null);
+            Engine.Frame();
+            Click("EW_RailButton4");
+            Assert.Same(Pages()[1], ExtraInventory.Current);
+            Assert.Same(Pages()[1], Grid(Pages()[1].GetName()).GetInventory());
+            Click("EW_ExtraCollapse");
+            Assert.False(GameObject.Find("EW_ExtraInventory").activeSelf);
+            Click("EW_ExtraCollapse");
+            Assert.True(GameObject.Find("EW_ExtraInventory").activeSelf);
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void EquipmentPageTakesOnlyItsKindsAndTheHudAndSlotKeysUseIt()
+        {
+            PagesOn();
+            ItemDrop.ItemData helmet = Item("HelmetLeather");
+            Assert.True(Me.GetInventory().AddItem(helmet));
+            InventoryGui.instance.Show(null);
+            Engine.Frame();
+            Click("EW_RailButton6");
+            InventoryGrid gear = Grid("Equipment"), main = InventoryGui.instance.m_playerGrid;
+            Drag(main, helmet.m_gridPos, gear, 6, 0);
+            Assert.Null(Gear().GetItemAt(6, 0));
+            InventoryGui.instance.Hide();
+
+            // Worn, the helmet goes to its slot.
+            Assert.True(Me.EquipItem(helmet));
+            Engine.Frame();
+            Assert.Same(helmet, Gear().GetItemAt(0, 0));
+
+            // Food in the first food slot shows on the HUD and is eaten by its key.
+            ItemDrop.ItemData meat = Item("CookedMeat", 5);
+            Assert.True(Gear().AddItem(meat));
+            Assert.Equal(new Vector2i(6, 0), meat.m_gridPos);
+            Engine.Frame();
+            Assert.True(GameObject.Find("EW_HudSlot_Food1").activeInHierarchy);
+            Keys.Press(KeyCode.LeftShift);
+            Keys.Tap(KeyCode.Alpha1);
+            Engine.Frame();
+            Keys.Release(KeyCode.LeftShift);
+            Engine.Frame();
+            Assert.Equal(4, meat.m_stack);
+            Assert.Contains(Me.GetFoods(), f => f.m_name == "CookedMeat");
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void PagesCountAsCarriedForCostsCountsRemovalsAndWeight()
+        {
+            PagesOn();
+            Set(Cfg.ExtraInventoryWeight, 50);
+            float empty = Me.GetInventory().GetTotalWeight();
+            Assert.True(Me.GetInventory().AddItem(Item("Wood", 3)));
+            Assert.True(Pages()[2].AddItem(Item("Wood", 40), 40, 5, 4, false));
+            Engine.Frame();
+            Assert.Equal(43, Me.GetInventory().CountItems("$item_wood"));
+            Assert.Equal(empty + 3f + 20f, Me.GetInventory().GetTotalWeight(), 3);
+            var wood = new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 10 };
+            Me.ConsumeResources(new[] { wood }, 1);
+            Assert.Equal(33, Me.GetInventory().CountItems("$item_wood"));
+            Set(Cfg.ExtraInventoryWeight, 0);
+            Assert.Equal(empty + Me.GetInventory().CountItems("$item_wood") - Pages()[2].CountItems("$item_wood"), Me.GetInventory().GetTotalWeight(), 3);
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void PickedUpItemsGoToThePagesOrTheMainInventoryAsSet()
+        {
+            PagesOn();
+            Set(Cfg.MainInventoryFirst, false);
+            Assert.True(Me.Pickup(Drop("Stone", 9), true, false));
+            Assert.Equal(9, Pages()[0].CountItems("$item_stone"));
+            Assert.Equal(0, Items(Me.GetInventory()).Count(i => i.m_shared.m_name == "$item_stone"));
+            Set(Cfg.MainInventoryFirst, true);
+            Assert.True(Me.Pickup(Drop("Flint", 4), true, false));
+            Assert.Equal(4, Items(Me.GetInventory()).Where(i => i.m_shared.m_name == "$item_flint").Sum(i => i.m_stack));
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void PageItemsGoIntoTheGraveAndBackToTheirCells()
+        {
+            PagesOn();
+            Assert.True(Pages()[1].AddItem(Item("Coal", 12), 12, 4, 3, false));
+            Assert.True(Me.GetInventory().AddItem(Item("Resin", 5)));
+            Player dead = Me;
+            var hit = new HitData();
+            hit.m_damage.m_blunt = 1000f;
+            dead.Damage(hit);
+            Engine.Frame();
+            Assert.Equal(0, Pages()[1].CountItems("$item_coal"));
+            TombStone grave = UnityEngine.Object.FindObjectsOfType<TombStone>(false).Single(t => t.GetOwner() == dead.GetPlayerID() && t.m_container.GetInventory().CountItems("$item_coal") == 12);
+            _spawned.Add(grave.gameObject);
+            Engine.Frames(400, 0.05f);
+            Assert.NotSame(dead, Me);
+            Assert.True(grave.Interact(Me, false, false));
+            Engine.Frame();
+            Assert.Equal(12, Pages()[1].GetItemAt(4, 3)?.m_stack);
+            Assert.Equal(5, Me.GetInventory().CountItems("$item_resin"));
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void AWornBackpackOpensItsOwnPageAndKeepsItsContentsInTheItem()
+        {
+            Set(Cfg.ExtraInventory, false);
+            Set(Cfg.Backpack, true);
+            Set(Cfg.EquipmentPage, true);
+            Engine.Frame();
+            ItemDrop.ItemData bag = Item("BV_Backpack");
+            Assert.True(Me.GetInventory().AddItem(bag));
+            Me.UseItem(null, bag, true);
+            Engine.Frames(20);
+            Assert.Same(bag, Gear().GetItemAt(1, 4));
+            Inventory pack = ExtraInventory.Backpack;
+            Assert.NotNull(pack);
+            Assert.Equal((Cfg.BackpackColumns[0].Value, Cfg.BackpackRows[0].Value), (pack.GetWidth(), pack.GetHeight()));
+            Assert.True(Me.Pickup(Drop("Stone", 6), true, false));
+            Assert.Equal(6, pack.CountItems("$item_stone"));
+            Assert.True(pack.AddItem(Item("Coal", 3), 3, 1, 1, false));
+            Assert.True(bag.m_customData.ContainsKey("TortaTra_backpack"));
+            SaveAndLoad();
+            Engine.Frames(20);
+            Assert.Equal(3, ExtraInventory.Backpack.GetItemAt(1, 1)?.m_stack);
+            Me.UseItem(null, Gear().GetItemAt(1, 4), true);
+            Engine.Frames(20);
+            Assert.Null(ExtraInventory.Backpack);
+            Assert.Empty(Engine.Errors);
+        }
+    }
+}

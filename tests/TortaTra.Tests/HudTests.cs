@@ -1,0 +1,343 @@
+using System.Linq;
+using BepInEx.Configuration;
+using Jotunn.Managers;
+using StandIn;
+using TMPro;
+using TortaTra.Config;
+using TortaTra.Core;
+using TortaTra.Host;
+using TortaTra.Markers;
+using TortaTra.UI;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace TortaTra.Tests
+{
+    [Collection("Game")]
+    public class HudTests
+    {
+        private readonly GameFixture _game;
+
+        public HudTests(GameFixture game) => _game = game;
+
+        private static Player P => Player.m_localPlayer;
+
+        private static void Click(Component control) => ((UnityEngine.EventSystems.IPointerClickHandler)control.GetComponent<Selectable>()).OnPointerClick(null);
+
+        private static GameObject Panel => GUIManager.CustomGUIFront.transform.Cast<Transform>().Select(t => t.gameObject).Last(g => g.GetComponentInChildren<ScrollRect>(true) != null);
+
+        private static Button PanelButton(string key) => Panel.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<TMP_Text>()?.text == Loc.T(key));
+
+        // The shown rows of the window's list, by their setting's label.
+        private static GameObject[] Rows => Panel.GetComponentInChildren<ScrollRect>().content.Cast<Transform>()
+            .Select(t => t.gameObject).Where(g => g.activeSelf && g.name == "Row").ToArray();
+
+        private static GameObject Row(string key) => Rows.First(r => r.GetComponentInChildren<TMP_Text>().text.StartsWith(Loc.T(key)));
+
+        private static void Edit(GameObject row, string text)
+        {
+            TMP_InputField field = row.GetComponentInChildren<TMP_InputField>();
+            field.ActivateInputField();
+            field.text = text;
+            field.DeactivateInputField();
+        }
+
+        [Fact]
+        public void SettingsWindowOpensWithItsKeyAndItsControlsChangeTheSettings()
+        {
+            int pushes = SynchronizationManager.Instance.Pushes;
+            try
+            {
+                Keys.Tap(KeyCode.F11);
+                Engine.Frame();
+                Assert.True(TortaTraPanel.IsVisible);
+                Assert.True(GUIManager.InputBlocks > 0);
+                foreach (string category in new[] { "cat.general", "cat.inventory", "cat.backpack", "cat.crafting", "cat.sources", "cat.storage",
+                                                     "cat.stations", "cat.portals", "cat.world", "cat.map", "cat.hud", "cat.display", "cat.keys" })
+                {
+                    Click(PanelButton(category));
+                    Assert.NotEmpty(Rows);
+                }
+
+                Click(PanelButton("cat.general"));
+                Click(Row("ArmorSetBonus").GetComponentInChildren<Button>());
+                Assert.True(Cfg.ArmorSetBonus.Value);
+                Row("Language").GetComponentInChildren<TMP_Dropdown>().value = 1;
+                Assert.Equal("en_EN", Cfg.Language.Value);
+
+                Click(PanelButton("cat.inventory"));
+                Edit(Row("StackFactor"), "3");
+                Assert.Equal(3, Cfg.StackFactor.Value);
+                Click(PanelButton("cat.sources"));
+                Assert.DoesNotContain(Rows, r => r.GetComponentInChildren<TMP_Text>().text.StartsWith(Loc.T("ReservedItems")));
+                int simple = Rows.Length;
+                Click(PanelButton("view.all"));
+                Assert.True(Rows.Length > simple);
+                Edit(Row("ReservedItems"), "Wood, Coal");
+                Assert.Equal("Wood, Coal", Cfg.ReservedItems.Value);
+
+                Click(PanelButton("cat.keys"));
+                Click(Row("ToggleKey").GetComponentInChildren<Button>());
+                Keys.Press(KeyCode.LeftControl);
+                Keys.Tap(KeyCode.F10);
+                Engine.Frame();
+                Keys.Release(KeyCode.LeftControl);
+                Assert.Equal(new KeyboardShortcut(KeyCode.F10, KeyCode.LeftControl).ToString(), Cfg.ToggleKey.Value.ToString());
+                Assert.True(TortaTraPanel.IsVisible);
+
+                Keys.Tap(KeyCode.Escape);
+                Engine.Frame();
+                Assert.False(TortaTraPanel.IsVisible);
+                Assert.False(Menu.IsVisible());
+                Assert.Equal(pushes + 1, SynchronizationManager.Instance.Pushes);
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                TortaTraPanel.SetVisible(false);
+                foreach (ConfigEntryBase entry in new ConfigEntryBase[] { Cfg.ArmorSetBonus, Cfg.StackFactor, Cfg.Language, Cfg.ReservedItems, Cfg.ToggleKey, Cfg.SimpleView })
+                    entry.BoxedValue = entry.DefaultValue;
+                Engine.Frame();
+            }
+        }
+
+        private static GameObject Find(string name) => Engine.Objects.OfType<GameObject>().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
+
+        private static string[] Texts(GameObject root) => root.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray();
+
+        [Fact]
+        public void CaltabexUiLookSwitchesTheGamesAndOwnWindows()
+        {
+            InventoryGui.instance.Show(null);
+            TMP_Text title = InventoryGui.instance.m_containerName;
+            TMP_FontAsset gameFont = title.font;
+            try
+            {
+                Cfg.CaltabexUi.Value = true;
+                Engine.Frame();
+                Assert.NotNull(Cursor.texture);
+                Assert.NotSame(gameFont, title.font);
+                TortaTraPanel.Toggle();
+                Click(PanelButton("cat.general"));
+                Assert.Equal("CaltabexUI Window", Panel.name);
+                Assert.Equal(Loc.T("btn.betrui"), Row("CaltabexUi").GetComponentInChildren<Button>().GetComponentInChildren<TMP_Text>().text);
+
+                Click(Row("CaltabexUi").GetComponentInChildren<Button>());
+                Assert.False(Cfg.CaltabexUi.Value);
+                Engine.Frame();
+                Assert.Null(Cursor.texture);
+                Assert.Same(gameFont, title.font);
+                Assert.Equal("Woodpanel", Panel.name);
+                Assert.True(TortaTraPanel.IsVisible);
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                TortaTraPanel.SetVisible(false);
+                InventoryGui.instance.Hide();
+                Cfg.CaltabexUi.Value = false;
+                Engine.Frame();
+            }
+        }
+
+        [Fact]
+        public void CornerHudAndStatusListShowThePlayersHealthFoodEffectsAndProgress()
+        {
+            StatusEffect rested = ScriptableObject.CreateInstance<StatusEffect>();
+            rested.name = "Rested";
+            rested.m_icon = Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), Vector2.zero);
+            rested.m_ttl = 300f;
+            ItemDrop.ItemData meat = Content.Prefabs["CookedMeat"].GetComponent<ItemDrop>().m_itemData.Clone();
+            ItemDrop.ItemData helmet = Content.Prefabs["HelmetLeather"].GetComponent<ItemDrop>().m_itemData.Clone();
+            helmet.m_shared.m_equipDuration = 1f;
+            meat.m_shared.m_foodBurnTime = 1800f;
+            Assert.True(P.GetInventory().AddItem(helmet));
+            try
+            {
+                Cfg.CaltabexUi.Value = true;
+                P.m_hitPoints = 17f;
+                P.EatFood(meat);
+                P.GetSEMan().AddStatusEffect(rested);
+                P.QueueEquipAction(helmet);
+                Engine.Frames(25);
+
+                GameObject corner = Find("EW_CornerHud");
+                Assert.NotNull(corner);
+                Assert.Contains("17", Texts(corner));
+                Assert.Contains(corner.GetComponentsInChildren<Image>(), i => i.sprite == meat.GetIcon());
+                GameObject list = Find("BV_StatusEffectList");
+                Assert.NotNull(list);
+                Assert.Contains("Rested", Texts(list));
+                Image ring = Find("CaltabexUI ActionRing").GetComponentsInChildren<Image>().First(i => i.type == Image.Type.Filled);
+                Assert.InRange(ring.fillAmount, 0.3f, 0.7f);
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                P.m_foods.Clear();
+                P.GetSEMan().RemoveStatusEffect(rested.NameHash(), true);
+                P.RemoveEquipAction(helmet);
+                P.UnequipItem(helmet, false);
+                P.GetInventory().RemoveItem(helmet);
+                P.m_hitPoints = P.GetMaxHealth();
+                helmet.m_shared.m_equipDuration = meat.m_shared.m_foodBurnTime = 0f;
+                Cfg.CaltabexUi.Value = false;
+                Engine.Frame();
+            }
+        }
+
+        [Fact]
+        public void InventoryGetsItsSideColumnAndRepairWindowAndTheBinDestroysWhatIsDroppedOnIt()
+        {
+            ItemDrop.ItemData wood = Content.Prefabs["Wood"].GetComponent<ItemDrop>().m_itemData.Clone();
+            wood.m_stack = 20;
+            Assert.True(P.GetInventory().AddItem(wood));
+            try
+            {
+                Cfg.CaltabexUi.Value = true;
+                Engine.Frame();
+                InventoryGui gui = InventoryGui.instance;
+                gui.Show(null);
+                Engine.Frames(3);
+                Assert.NotNull(Find("CaltabexUI Side"));
+                Assert.Contains(Loc.T("inv.armour"), Texts(gui.m_player.gameObject));
+                var flap = (RectTransform)gui.m_crafting.Find("RepairSimple");
+                Assert.True(flap.sizeDelta.x > 0f);
+                Assert.Equal(flap.sizeDelta.x, flap.sizeDelta.y);
+
+                InventoryGrid grid = gui.m_playerGrid;
+                grid.OnLeftClick(grid.GetElement(wood.m_gridPos.x, wood.m_gridPos.y, P.GetInventory().GetWidth()));
+                Click(Find("EW_TrashTarget").GetComponent<Button>());
+                Assert.False(P.GetInventory().ContainsItem(wood));
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                InventoryGui.instance.Hide();
+                P.GetInventory().RemoveItem(wood);
+                Cfg.CaltabexUi.Value = false;
+                Engine.Frame();
+            }
+        }
+
+        [Fact]
+        public void LoadingScreenOverlayShowsWhileTheScreenIsBlack()
+        {
+            try
+            {
+                P.m_teleporting = true;
+                Engine.Frames(3);
+                GameObject overlay = Find("EW_LoadingScreen");
+                Assert.NotNull(overlay);
+                Assert.Contains(BuildInfo.Display, Texts(overlay));
+                Assert.False(Hud.instance.m_loadingTip.enabled);
+                P.m_teleporting = false;
+                Engine.Frames(3);
+                Assert.Null(Find("EW_LoadingScreen"));
+                Assert.Empty(Engine.Errors);
+            }
+            finally { P.m_teleporting = false; }
+        }
+
+        [Fact]
+        public void MainMenuLinkOpensOnlyAnHttpsAddressAfterYes()
+        {
+            var startup = new GameObject("FejdStartup", typeof(RectTransform));
+            startup.transform.SetParent(Hud.instance.transform.parent, false);
+            startup.AddComponent<FejdStartup>();
+            Application.m_openedUrls.Clear();
+            try
+            {
+                Engine.Frame();
+                Button link = Find("EW_MoreFrom").GetComponent<Button>();
+                Assert.Contains(Loc.T("menu.more"), Texts(link.gameObject));
+                Click(link);
+                ((YesNoPopup)UnifiedPopup.instance.m_popupStack.Peek()).noCallback();
+                Assert.Empty(Application.m_openedUrls);
+                Click(link);
+                ((YesNoPopup)UnifiedPopup.instance.m_popupStack.Peek()).yesCallback();
+                Assert.Equal(new[] { Cfg.MoreFromLink.Value }, Application.m_openedUrls);
+                Assert.False(UnifiedPopup.IsVisible());
+
+                Cfg.MoreFromLink.Value = "http://example.org";
+                Click(link);
+                Assert.False(UnifiedPopup.IsVisible());
+                Assert.Single(Application.m_openedUrls);
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                Object.Destroy(startup);
+                Cfg.MoreFromLink.Value = (string)Cfg.MoreFromLink.DefaultValue;
+                Engine.Frame();
+            }
+        }
+
+        private static float X(TMP_Text text) => text.rectTransform.anchoredPosition.x;
+
+        [Fact]
+        public void CompassShowsHeadingMarkersBossesAndTheGraveUntilVisited()
+        {
+            Cfg.Compass.Value = Cfg.CompassMarkers.Value = true;
+            Assert.Equal(MarkerStore.AddResult.Added, MarkerStore.Add("Copper", new Vector3(0f, 0f, 100f)));
+            Minimap.PinData grave = Minimap.instance.AddPin(new Vector3(10f, 0f, 0f), Minimap.PinType.Death, "", false, false);
+            Minimap.PinData boss = Minimap.instance.AddPin(new Vector3(0f, 0f, -300f), Minimap.PinType.Boss, "Eikthyr", false, false);
+            Transform camera = Utils.GetMainCamera().transform;
+            try
+            {
+                Engine.Frame();
+                GameObject compass = Find("BV_Compass");
+                TMP_Text[] texts = compass.GetComponentsInChildren<TMP_Text>();
+                TMP_Text north = texts.First(t => t.text == Loc.T("compass.n")), east = texts.First(t => t.text == Loc.T("compass.e"));
+                Assert.Equal(0f, X(north), 1);
+                Assert.Contains("COPPER  100 m", Texts(compass));
+                camera.rotation = Quaternion.Euler(0f, 90f, 0f);
+                Engine.Frame();
+                Assert.Equal(0f, X(east), 1);
+                Assert.True(X(north) < -100f);
+                Assert.Contains("GRAVE  10 m", Texts(compass));
+                camera.rotation = Quaternion.Euler(0f, 180f, 0f);
+                Engine.Frame();
+                Assert.Contains("EIKTHYR  300 m", Texts(compass));
+
+                Engine.Frames(200);
+                Assert.DoesNotContain(grave, Minimap.instance.m_pins);
+                Assert.Contains(boss, Minimap.instance.m_pins);
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                camera.rotation = Quaternion.identity;
+                MarkerStore.Remove(MarkerStore.All.First(m => m.Name == "Copper"));
+                Minimap.instance.RemovePin(grave);
+                Minimap.instance.RemovePin(boss);
+                Cfg.Compass.Value = Cfg.CompassMarkers.Value = false;
+                Engine.Frame();
+            }
+        }
+
+        [Fact]
+        public void MinimapShowsTheDayAndTimeAndTheLogo()
+        {
+            ZNet.instance.m_netTime = (System.Math.Floor(ZNet.instance.m_netTime / 1200.0) + 2.0) * 1200.0 + 631.0;
+            int day = EnvMan.instance.GetDay();
+            try
+            {
+                Cfg.MinimapClock.Value = true;
+                Engine.Frame();
+                Assert.Equal("Day " + day + "  12:37", Find("BV_MinimapClock").GetComponent<TMP_Text>().text);
+                Assert.NotNull(Find("BV_MinimapLogo"));
+                Cfg.MinimapLogo.Value = false;
+                Assert.Null(Find("BV_MinimapLogo"));
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                Cfg.MinimapClock.Value = false;
+                Cfg.MinimapLogo.Value = true;
+                Engine.Frame();
+            }
+        }
+    }
+}
