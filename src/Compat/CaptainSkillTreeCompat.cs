@@ -110,13 +110,13 @@ namespace TortaTra.Compat
         /// Runs after CST's own prefix: remembers where the upgraded item sits when it is on one
         /// of this mod's pages, for the lookup that follows.
         /// </summary>
-        private static void NoteUpgrade(InventoryGui __instance, Player player)
+        private static void NoteUpgrade(InventoryGui __0, Player player)
         {
             _page = null;
-            if (!Plugin.Active || __instance == null || player == null) {
+            if (!Plugin.Active || __0 == null || player == null) {
                 return;
             }
-            ItemDrop.ItemData result = UpgradeItem(__instance);
+            ItemDrop.ItemData result = UpgradeItem(__0);
             Inventory holder = ExtraInventory.Holding(player, result);
             if (holder == null || holder == player.GetInventory()) {
                 return;

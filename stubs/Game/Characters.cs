@@ -342,7 +342,8 @@ public class Humanoid : Character
         GameObject hover = fromInventoryGui ? null : GetHoverObject();
         Interactable target = hover != null ? hover.GetComponentInParent<Interactable>() : null;
         if (target != null && target.UseItem(this, item)) return;
-        if (item.IsEquipable()) { ToggleEquipped(item); return; }
+        // ToggleEquipped judges the item itself (a patch may take over items it would refuse).
+        if (ToggleEquipped(item)) return;
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable && ConsumeItem(inventory, item)) inventory.RemoveOneItem(item);
     }
 

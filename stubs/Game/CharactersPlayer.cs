@@ -527,7 +527,7 @@ public class Player : Humanoid
 
     public override void OnDeath()
     {
-        UnequipDeathDropItems();
+        // What is worn and held is still on when the grave is made, which takes it all off.
         CreateTombStone();
         m_foods.Clear();
         m_actionQueue.Clear();
@@ -726,8 +726,7 @@ public class TombStone : MonoBehaviour, Hoverable, Interactable
         if (hold || player == null || !IsOwner()) return false;
         Inventory from = m_container.GetInventory();
         if (!EasyFitInInventory(player)) return false;
-        foreach (ItemDrop.ItemData item in from.GetAllItems().ToArray())
-            if (player.GetInventory().AddItem(item)) from.RemoveItem(item);
+        m_container.TakeAll(player);
         if (from.NrOfItems() == 0)
         {
             if (m_nview != null && m_nview.IsValid()) m_nview.Destroy();

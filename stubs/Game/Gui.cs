@@ -416,8 +416,10 @@ public class InventoryGui : MonoBehaviour
                 AddRecipeToList(player, recipe, null, player.HaveRequirements(recipe, false, 1));
                 continue;
             }
-            foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
-                if (item.m_shared.m_name == recipe.m_item.m_itemData.m_shared.m_name && item.m_quality < item.m_shared.m_maxQuality)
+            var items = new List<ItemDrop.ItemData>();
+            player.GetInventory().GetAllItems(recipe.m_item.m_itemData.m_shared.m_name, items);
+            foreach (ItemDrop.ItemData item in items)
+                if (item.m_quality < item.m_shared.m_maxQuality)
                     AddRecipeToList(player, recipe, item, player.HaveRequirements(recipe, false, item.m_quality + 1));
         }
         int keep = m_availableRecipes.FindIndex(p => p.Recipe == selected && p.ItemData == selectedItem);
@@ -616,6 +618,8 @@ public class InventoryGrid : MonoBehaviour
         RectTransform prefab = GuiMake.Rect("InventoryElement", transform, typeof(Image), typeof(Button), typeof(InventoryElement), typeof(UITooltip));
         m_elementPrefab = prefab.gameObject;
         GuiMake.Place(prefab, 0f, 0f, 64f, 64f);
+        // The slot's blank picture, as the game's slots have one.
+        prefab.GetComponent<Image>().sprite = Sprite.Create(new Texture2D(64, 64), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f));
         InventoryElement element = m_elementPrefab.GetComponent<InventoryElement>();
         element.m_button = m_elementPrefab.GetComponent<Button>();
         element.m_tooltip = m_elementPrefab.GetComponent<UITooltip>();

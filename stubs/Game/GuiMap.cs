@@ -65,7 +65,15 @@ public class Minimap : MonoBehaviour
         m_mapImageSmall = GuiMake.Rect("map", m_smallRoot.transform, typeof(RawImage)).GetComponent<RawImage>();
         m_pinRootSmall = GuiMake.Rect("pin_root", m_mapImageSmall.transform);
         m_biomeNameSmall = GuiMake.Text("biome", m_smallRoot.transform, "");
+        // The large map covers the whole screen.
         m_largeRoot = GuiMake.Rect("large", transform, typeof(Image)).gameObject;
+        foreach (RectTransform full in new[] { transform as RectTransform, (RectTransform)m_largeRoot.transform })
+            if (full != null)
+            {
+                full.anchorMin = Vector2.zero;
+                full.anchorMax = Vector2.one;
+                full.offsetMin = full.offsetMax = Vector2.zero;
+            }
         m_mapImageLarge = GuiMake.Rect("map", m_largeRoot.transform, typeof(RawImage)).GetComponent<RawImage>();
         m_pinRootLarge = GuiMake.Rect("pin_root", m_mapImageLarge.transform);
         m_biomeNameLarge = GuiMake.Text("biome", m_largeRoot.transform, "");
@@ -88,7 +96,7 @@ public class Minimap : MonoBehaviour
         if (player == null) return;
         bool takeInput = !InventoryGui.IsVisible() && !Menu.IsVisible() && !TextInput.IsVisible() && !InTextInput();
         if (takeInput && ZInput.GetButtonDown("Map")) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
-        else if (m_mode == MapMode.Large && ZInput.GetKeyDown(KeyCode.Escape))
+        else if (m_mode == MapMode.Large && !InTextInput() && ZInput.GetKeyDown(KeyCode.Escape))
         {
             ZInput.ResetButtonStatus("Menu");
             SetMapMode(MapMode.Small);

@@ -204,7 +204,8 @@ public class Inventory
         return true;
     }
 
-    // Moves up to amount of item into cell x,y (merging into a matching stack); item's stack goes down by what moved.
+    // Moves up to amount of item into cell x,y: merged into a matching stack or placed as a copy; item's stack goes
+    // down by what moved (within this inventory a whole stack just changes cell).
     public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool fromMove)
     {
         amount = Math.Min(amount, item.m_stack);
@@ -260,7 +261,13 @@ public class Inventory
         item.m_pickedUp = pickedUp;
         item.m_worldLevel = (byte)Game.m_worldLevel;
         item.m_durability = item.GetMaxDurability();
-        bool ok = position.x >= 0 ? AddItem(item, item.m_stack, position.x, position.y, true) : AddItem(item);
+        bool ok;
+        if (position.x >= 0)
+        {
+            ok = AddItem(item, item.m_stack, position.x, position.y, false);
+            if (ok) item = GetItemAt(position.x, position.y);
+        }
+        else ok = AddItem(item);
         if (!ok && item.m_stack > 0)
         {
             if (!dropIfFullInv || Player.m_localPlayer == null) return null;
@@ -384,24 +391,35 @@ public class Inventory
         else fromInventory.Changed();
     }
 
+    // A whole stack moved onto an empty cell of another inventory goes over as the same item.
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {
+        if (fromInventory != this && amount >= item.m_stack && x >= 0 && y >= 0 && x < m_width && y < m_height && GetItemAt(x, y) == null)
+        {
+            fromInventory.m_inventory.Remove(item);
+            item.m_gridPos = new Vector2i(x, y);
+            m_inventory.Add(item);
+            fromInventory.Changed();
+            Changed();
+            return true;
+        }
         bool ok = AddItem(item, amount, x, y, true);
         if (fromInventory != this)
         {
-            if (item.m_stack <= 0) fromInventory.m_inventory.Remove(item);
+            if (item.m_stack <= 0 || m_inventory.Contains(item)) fromInventory.m_inventory.Remove(item);
             fromInventory.Changed();
         }
         return ok;
     }
 
+    // Everything goes over: into the same cell where that is free, else wherever it fits.
     public void MoveAll(Inventory fromInventory)
     {
+        List<ItemDrop.ItemData> rest = new List<ItemDrop.ItemData>();
         foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(fromInventory.m_inventory))
-        {
-            if (item.m_equipped) continue;
+            if (!MoveItemToThis(fromInventory, item, item.m_stack, item.m_gridPos.x, item.m_gridPos.y)) rest.Add(item);
+        foreach (ItemDrop.ItemData item in rest)
             if (AddItem(item) || item.m_stack <= 0) fromInventory.m_inventory.Remove(item);
-        }
         fromInventory.Changed();
         Changed();
     }
@@ -535,7 +553,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     {
         Inventory inv = user.GetInventory();
         if (inv == null) return false;
-        ItemData item = m_itemData.Clone();
+        // The drop's own item goes into the inventory, as the game's pickup does.
+        ItemData item = m_itemData;
         item.m_pickedUp = true;
         bool all = inv.AddItem(item);
         if (all || item.m_stack <= 0)

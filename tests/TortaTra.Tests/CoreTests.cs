@@ -284,10 +284,22 @@ namespace TortaTra.Tests
             return shown;
         }
 
+        // World Control is asked at the plug-in's start; Armory, Epic Loot and Captain's Skill Tree
+        // when the game wakes ObjectDB with the world.
+        private static void Rehook()
+        {
+            Again(typeof(WorldControlApi), "_checked");
+            Again(typeof(WorldControlApi), "_hasPortals");
+            WorldControlApi.Hook();
+            foreach (Type compat in new[] { typeof(ArmoryCompat), typeof(EpicLootCompat), typeof(CaptainSkillTreeCompat) }) Again(compat);
+            ObjectDB.instance.Awake();
+        }
+
         [Fact]
         public void CompatStandsDownWithoutTheOtherModsAndWorksWithThem()
         {
-            // Absent: nothing of the other mods is found, and each part stands down.
+            // Absent: each part looks again, as at the start, and stands down without a word.
+            Assert.Empty(Logged(Rehook));
             Assert.Null(AccessTools.TypeByName("EpicLoot.API"));
             Assert.Null(AccessTools.TypeByName("CaptainSkillTree.SkillTree.SkillTreeManager"));
             Assert.False(PortalNetwork.StoodDown);
@@ -304,28 +316,29 @@ namespace TortaTra.Tests
             GameObject forge = null;
             Container chest = null;
             ItemDrop.ItemData helmet = null;
-            Inventory equipment = null;
             try
             {
                 // World Control 2.8.0 runs its own portal network, so TortaTra's stands down.
                 installed.Add(Install("WorldControl.WorldControlPlugin"));
-                Again(typeof(WorldControlApi), "_checked");
-                WorldControlApi.Hook();
-                Assert.True(PortalNetwork.StoodDown);
-
-                // The game wakes ObjectDB with the world: Armory, Epic Loot and Captain's Skill Tree hook in then.
                 installed.Add(Install("Armory.ArmoryPlugin"));
-                Again(typeof(ArmoryCompat));
-                Again(typeof(EpicLootCompat));
-                Again(typeof(CaptainSkillTreeCompat));
-                ObjectDB.instance.Awake();
+                Rehook();
+                Assert.True(PortalNetwork.StoodDown);
 
                 // Captain's Skill Tree sees the helmet worn on the equipment page.
                 helmet = ObjectDB.instance.GetItemPrefab("HelmetLeather").GetComponent<ItemDrop>().m_itemData.Clone();
-                helmet.m_equipped = true;
-                equipment = ((Inventory[])AccessTools.Field(typeof(ExtraInventory), "_pages").GetValue(null))[ExtraInventory.EquipmentPage];
-                Assert.True(equipment.AddItem(helmet));
+                Assert.True(me.GetInventory().AddItem(helmet));
+                Assert.True(me.EquipItem(helmet));
+                Engine.Frame();
+                Assert.DoesNotContain(helmet, me.GetInventory().GetAllItems());
                 Assert.True((bool)AccessTools.Method("CaptainSkillTree.SkillTree.SkillTreeManager:IsItemEquipped").Invoke(null, new object[] { me, helmet.m_shared.m_name }));
+                // ... and upgrading it there finds it for the crafting bonus.
+                InventoryGui.instance.m_craftUpgradeItem = helmet;
+                const string crafting = "CaptainSkillTree.SkillTree.ProducerCrafting+Producer_InventoryGui_DoCrafting_Patch:";
+                AccessTools.Method(crafting + "Prefix").Invoke(null, new object[] { InventoryGui.instance, me });
+                var found = new object[] { me, false };
+                Assert.Same(helmet, AccessTools.Method(crafting + "FindLastCraftedItem").Invoke(null, found));
+                Assert.True((bool)found[1]);
+                InventoryGui.instance.m_craftUpgradeItem = null;
 
                 // Armory's forge keeps its storage on a child: quick stack fills it.
                 forge = Object.Instantiate(ZNetScene.instance.GetPrefab("Armory_TW"), new Vector3(2f, 0f, 0f), Quaternion.identity);
@@ -370,7 +383,7 @@ namespace TortaTra.Tests
                 }
                 foreach (ItemDrop.ItemData item in me.GetInventory().GetAllItems().ToList())
                     if (item.m_shared.m_name != "$item_hammer") me.GetInventory().RemoveItem(item);
-                if (helmet != null) equipment.RemoveItem(helmet);
+                if (helmet != null) { me.UnequipItem(helmet, false); ExtraInventory.Holding(me, helmet)?.RemoveItem(helmet); }
                 if (forge != null) ZNetScene.instance.Destroy(forge);
                 if (chest != null) ZNetScene.instance.Destroy(chest.gameObject);
                 Again(typeof(WorldControlApi), "_checked");

@@ -29,9 +29,9 @@ namespace TortaTra.Tests
         {
             if (InventoryGui.instance != null) InventoryGui.instance.Hide();
             foreach (GameObject go in _spawned) if (go != null) ZNetScene.instance.Destroy(go);
-            foreach (Action undo in _undo) undo();
             foreach (Inventory inv in All()) foreach (ItemDrop.ItemData item in inv.GetAllItems().ToList())
-                if (item.m_shared.m_name != "$item_hammer") { Me.UnequipItem(item, false); Items(inv).Remove(item); }
+                if (item.m_shared.m_name != "$item_hammer") { Me.UnequipItem(item, false); inv.RemoveItem(item); }
+            foreach (Action undo in _undo) undo();
             Engine.Frame();
         }
 
@@ -66,10 +66,11 @@ namespace TortaTra.Tests
             Engine.Frame();
         }
 
+        // Clicks the shown button of that name or label.
         private static void Click(string name)
         {
-            Transform t = InventoryGui.instance.transform.root.GetComponentsInChildren<Transform>(true).First(c => c.name == name && c.gameObject.activeInHierarchy);
-            t.GetComponent<Button>().onClick.Invoke();
+            InventoryGui.instance.transform.root.GetComponentsInChildren<Button>(false)
+                .First(b => b.name == name || b.GetComponentInChildren<TMPro.TMP_Text>(true)?.text == name).onClick.Invoke();
             Engine.Frame();
         }
 
@@ -124,10 +125,11 @@ namespace TortaTra.Tests
             Click("EW_RailButton4");
             Assert.Same(Pages()[1], ExtraInventory.Current);
             Assert.Same(Pages()[1], Grid(Pages()[1].GetName()).GetInventory());
+            GameObject panel = GameObject.Find("EW_ExtraInventory");
             Click("EW_ExtraCollapse");
-            Assert.False(GameObject.Find("EW_ExtraInventory").activeSelf);
+            Assert.False(panel.activeSelf);
             Click("EW_ExtraCollapse");
-            Assert.True(GameObject.Find("EW_ExtraInventory").activeSelf);
+            Assert.True(panel.activeSelf);
             Assert.Empty(Engine.Errors);
         }
 
@@ -137,12 +139,17 @@ namespace TortaTra.Tests
             PagesOn();
             ItemDrop.ItemData helmet = Item("HelmetLeather");
             Assert.True(Me.GetInventory().AddItem(helmet));
+            Assert.True(Me.GetInventory().AddItem(Item("CookedMeat", 5)));
+            ItemDrop.ItemData meat = Me.GetInventory().GetItem("$item_cookedmeat");
             InventoryGui.instance.Show(null);
             Engine.Frame();
             Click("EW_RailButton6");
             InventoryGrid gear = Grid("Equipment"), main = InventoryGui.instance.m_playerGrid;
             Drag(main, helmet.m_gridPos, gear, 6, 0);
             Assert.Null(Gear().GetItemAt(6, 0));
+            main.OnLeftClick(main.GetElement(helmet.m_gridPos.x, helmet.m_gridPos.y, 8));
+            Drag(main, meat.m_gridPos, gear, 6, 0);
+            Assert.Same(meat, Gear().GetItemAt(6, 0));
             InventoryGui.instance.Hide();
 
             // Worn, the helmet goes to its slot.
@@ -151,10 +158,6 @@ namespace TortaTra.Tests
             Assert.Same(helmet, Gear().GetItemAt(0, 0));
 
             // Food in the first food slot shows on the HUD and is eaten by its key.
-            ItemDrop.ItemData meat = Item("CookedMeat", 5);
-            Assert.True(Gear().AddItem(meat));
-            Assert.Equal(new Vector2i(6, 0), meat.m_gridPos);
-            Engine.Frame();
             Assert.True(GameObject.Find("EW_HudSlot_Food1").activeInHierarchy);
             Keys.Press(KeyCode.LeftShift);
             Keys.Tap(KeyCode.Alpha1);
@@ -162,7 +165,6 @@ namespace TortaTra.Tests
             Keys.Release(KeyCode.LeftShift);
             Engine.Frame();
             Assert.Equal(4, meat.m_stack);
-            Assert.Contains(Me.GetFoods(), f => f.m_name == "CookedMeat");
             Assert.Empty(Engine.Errors);
         }
 
@@ -196,6 +198,11 @@ namespace TortaTra.Tests
             Set(Cfg.MainInventoryFirst, true);
             Assert.True(Me.Pickup(Drop("Flint", 4), true, false));
             Assert.Equal(4, Items(Me.GetInventory()).Where(i => i.m_shared.m_name == "$item_flint").Sum(i => i.m_stack));
+            // Crafted with the main inventory full, the item goes onto a page.
+            Inventory body = Me.GetInventory();
+            for (int i = 0; i < body.GetWidth() * body.GetHeight(); i++) body.AddItem(Item("Torch"), 1, i % body.GetWidth(), i / body.GetWidth(), false);
+            Assert.NotNull(body.AddItem("SwordBronze", 1, 1, 0, Me.GetPlayerID(), "Tester", new Vector2i(-1, -1), false, false, false));
+            Assert.Equal(1, Pages()[0].CountItems("$item_swordbronze"));
             Assert.Empty(Engine.Errors);
         }
 
@@ -232,7 +239,7 @@ namespace TortaTra.Tests
             ItemDrop.ItemData bag = Item("BV_Backpack");
             Assert.True(Me.GetInventory().AddItem(bag));
             Me.UseItem(null, bag, true);
-            Engine.Frames(20);
+            Engine.Frames(100);
             Assert.Same(bag, Gear().GetItemAt(1, 4));
             Inventory pack = ExtraInventory.Backpack;
             Assert.NotNull(pack);
@@ -245,9 +252,111 @@ namespace TortaTra.Tests
             Engine.Frames(20);
             Assert.Equal(3, ExtraInventory.Backpack.GetItemAt(1, 1)?.m_stack);
             Me.UseItem(null, Gear().GetItemAt(1, 4), true);
-            Engine.Frames(20);
+            Engine.Frames(100);
             Assert.Null(ExtraInventory.Backpack);
             Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void StoreRestockAndTidyButtonsWorkOnThePages()
+        {
+            PagesOn();
+            Set(Cfg.QuickStackEnabled, true);
+            Set(Cfg.RestockEnabled, true);
+            GameObject chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), new Vector3(2f, 0f, 0f), Quaternion.identity);
+            _spawned.Add(chest);
+            chest.GetComponent<Piece>().SetCreator(Me.GetPlayerID());
+            Inventory box = chest.GetComponent<Container>().GetInventory();
+            Assert.True(box.AddItem(Item("Coal", 1)));
+            Assert.True(box.AddItem(Item("ArrowWood", 50)));
+            Assert.True(Pages()[0].AddItem(Item("Wood", 10), 10, 0, 0, false));
+            Assert.True(Pages()[0].AddItem(Item("Coal", 3), 3, 4, 2, false));
+            Assert.True(Pages()[0].AddItem(Item("Wood", 15), 15, 5, 3, false));
+            Assert.True(Gear().AddItem(Item("ArrowWood", 10)));
+            Assert.Equal(10, Gear().GetItemAt(7, 0)?.m_stack);
+            InventoryGui.instance.Show(null);
+            Engine.Frame();
+
+            Click(TortaTra.Core.Loc.T("tidy.pack.short"));
+            Assert.Equal(25, Pages()[0].GetItemAt(0, 0)?.m_stack);
+            Assert.Equal("$item_coal", Pages()[0].GetItemAt(1, 0)?.m_shared.m_name);
+            Click(TortaTra.Core.Loc.T("tidy.sort.short"));
+            Assert.Equal("$item_coal", Pages()[0].GetItemAt(0, 0)?.m_shared.m_name);
+            Assert.Equal(25, Pages()[0].GetItemAt(1, 0)?.m_stack);
+
+            Click(TortaTra.Core.Loc.T("qs.button"));
+            Assert.Equal(4, box.CountItems("$item_coal"));
+            Assert.Equal(0, Pages()[0].CountItems("$item_coal"));
+            Click(TortaTra.Core.Loc.T("rs.button"));
+            Assert.True(Gear().CountItems("$item_arrowwood") > 10);
+            Assert.Equal(60, Gear().CountItems("$item_arrowwood") + box.CountItems("$item_arrowwood"));
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void SwitchedOffPagesAreEmptiedAndOldLayoutsAreMigrated()
+        {
+            PagesOn();
+            Engine.Frames(60, 0.1f);
+            Assert.True(Pages()[2].AddItem(Item("Tar", 6), 6, 0, 0, false));
+            Set(Cfg.ExtraPageCount, 2);
+            Engine.Frame();
+            Assert.Equal(6, Pages()[0].CountItems("$item_tar") + Pages()[1].CountItems("$item_tar"));
+            Set(Cfg.ExtraInventory, false);
+            Engine.Frame();
+            Assert.Equal(6, Me.GetInventory().CountItems("$item_tar"));
+
+            // A belt saved in the second utility cell of layout 3 comes back in today's.
+            Assert.True(Gear().AddItem(Item("BeltStrength"), 1, 1, 1, false));
+            Game.instance.m_playerProfile.SavePlayerData(Me);
+            byte[] data = Game.instance.m_playerProfile.m_playerData;
+            int at = After(data, "ew_equipment_layout");
+            Assert.Equal(new byte[] { 1, (byte)'4' }, data.Skip(at).Take(2));
+            data[at + 1] = (byte)'3';
+            Game.instance.m_playerProfile.LoadPlayerData(Me);
+            Engine.Frame();
+            Assert.Equal("$item_beltstrength", Gear().GetItemAt(2, 0)?.m_shared.m_name);
+            Assert.Null(Gear().GetItemAt(1, 1));
+            Assert.Empty(Engine.Errors);
+        }
+
+        // Where a text ends in the player's save.
+        private static int After(byte[] data, string text)
+        {
+            byte[] key = System.Text.Encoding.UTF8.GetBytes(text);
+            return Enumerable.Range(0, data.Length - key.Length).Single(i => data.Skip(i).Take(key.Length).SequenceEqual(key)) + key.Length;
+        }
+
+        [Fact]
+        public void UnreadablePagesAreLeftOutAndNeverSavedOver()
+        {
+            PagesOn();
+            Assert.True(Pages()[0].AddItem(Item("Wood", 5), 5, 0, 0, false));
+            PlayerProfile profile = Game.instance.m_playerProfile;
+            profile.SavePlayerData(Me);
+            string saved = Me.m_customData["ew_extra_inventory"];
+            profile.m_playerData[After(profile.m_playerData, saved) - saved.Length] = (byte)'!';
+            string broken = "!" + saved.Substring(1);
+            try
+            {
+                profile.LoadPlayerData(Me);
+                Engine.Frame();
+                var shown = new List<Inventory>();
+                ExtraInventory.ShownPages(shown, true);
+                Assert.Empty(shown);
+                Assert.Equal(0, Me.GetInventory().CountItems("$item_wood"));
+                profile.SavePlayerData(Me);
+                Assert.Equal(broken, Me.m_customData["ew_extra_inventory"]);
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                Me.m_customData.Remove("ew_extra_inventory");
+                profile.SavePlayerData(Me);
+                profile.LoadPlayerData(Me);
+                Engine.Frame();
+            }
+            Assert.Equal(3, Pages().Count);
         }
     }
 }

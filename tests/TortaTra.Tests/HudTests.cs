@@ -23,7 +23,18 @@ namespace TortaTra.Tests
 
         private static Player P => Player.m_localPlayer;
 
-        private static void Click(Component control) => ((UnityEngine.EventSystems.IPointerClickHandler)control.GetComponent<Selectable>()).OnPointerClick(null);
+        // A click, and the frame after it, in which what the click replaced is gone.
+        private static void Click(Component control)
+        {
+            ((UnityEngine.EventSystems.IPointerClickHandler)control.GetComponent<Selectable>()).OnPointerClick(null);
+            Engine.Frame();
+        }
+
+        private static void Open()
+        {
+            TortaTraPanel.Toggle();
+            Engine.Frame();
+        }
 
         private static GameObject Panel => GUIManager.CustomGUIFront.transform.Cast<Transform>().Select(t => t.gameObject).Last(g => g.GetComponentInChildren<ScrollRect>(true) != null);
 
@@ -118,7 +129,7 @@ namespace TortaTra.Tests
                 Engine.Frame();
                 Assert.NotNull(Cursor.texture);
                 Assert.NotSame(gameFont, title.font);
-                TortaTraPanel.Toggle();
+                Open();
                 Click(PanelButton("cat.general"));
                 Assert.Equal("CaltabexUI Window", Panel.name);
                 Assert.Equal(Loc.T("btn.betrui"), Row("CaltabexUi").GetComponentInChildren<Button>().GetComponentInChildren<TMP_Text>().text);
@@ -150,7 +161,6 @@ namespace TortaTra.Tests
             rested.m_ttl = 300f;
             ItemDrop.ItemData meat = Content.Prefabs["CookedMeat"].GetComponent<ItemDrop>().m_itemData.Clone();
             ItemDrop.ItemData helmet = Content.Prefabs["HelmetLeather"].GetComponent<ItemDrop>().m_itemData.Clone();
-            helmet.m_shared.m_equipDuration = 1f;
             meat.m_shared.m_foodBurnTime = 1800f;
             Assert.True(P.GetInventory().AddItem(helmet));
             try
@@ -181,7 +191,7 @@ namespace TortaTra.Tests
                 P.UnequipItem(helmet, false);
                 P.GetInventory().RemoveItem(helmet);
                 P.m_hitPoints = P.GetMaxHealth();
-                helmet.m_shared.m_equipDuration = meat.m_shared.m_foodBurnTime = 0f;
+                meat.m_shared.m_foodBurnTime = 0f;
                 Cfg.CaltabexUi.Value = false;
                 Engine.Frame();
             }
@@ -336,6 +346,161 @@ namespace TortaTra.Tests
             {
                 Cfg.MinimapClock.Value = false;
                 Cfg.MinimapLogo.Value = true;
+                Engine.Frame();
+            }
+        }
+
+        [Fact]
+        public void TheFaceAndTheEquipmentFigureAreDressedFromThePlayersEquipment()
+        {
+            ItemDrop.ItemData helmet = Content.Prefabs["HelmetLeather"].GetComponent<ItemDrop>().m_itemData.Clone();
+            Assert.True(P.GetInventory().AddItem(helmet));
+            VisEquipment worn = P.GetComponent<VisEquipment>();
+            try
+            {
+                Cfg.CaltabexUi.Value = true;
+                P.EquipItem(helmet);
+                Engine.Frames(60);
+                Assert.NotEqual(0, worn.m_helmetItem);
+                Assert.Equal(worn.m_helmetItem, CharacterView.Copy.m_helmetItem);
+                RawImage face = Find("EW_CornerHud").GetComponentsInChildren<RawImage>().Single();
+                Assert.NotNull(face.texture);
+                Assert.Same(CharacterView.Face, face.texture);
+
+                P.UnequipItem(helmet, false);
+                Engine.Frames(60);
+                Assert.Equal(0, CharacterView.Copy.m_helmetItem);
+                P.EquipItem(helmet);
+                Cfg.ExtraInventory.Value = true;
+                InventoryGui.instance.Show(null);
+                Engine.Frame();
+                Click(Find("EW_EquipFace").transform.parent);
+                Engine.Frames(3);
+                Assert.NotNull(Find("BV_CharacterView").GetComponent<RawImage>().texture);
+                Assert.Equal(worn.m_helmetItem, CharacterView.Copy.m_helmetItem);
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                InventoryGui.instance.Hide();
+                P.UnequipItem(helmet, false);
+                Cfg.CaltabexUi.Value = Cfg.ExtraInventory.Value = false;
+                Engine.Frame();
+                Assert.True(P.GetInventory().RemoveItem(helmet));
+            }
+        }
+
+        private static ItemDrop.ItemData Item(string name) => Content.Prefabs[name].GetComponent<ItemDrop>().m_itemData.Clone();
+
+        [Fact]
+        public void PickedUpArmourIsWornAndTakingAllFromOwnGravePutsWornGearBackOn()
+        {
+            Cfg.AutoEquipArmor.Value = true;
+            ItemDrop.ItemData sword = Item("SwordBronze"), legs = Item("ArmorLeatherLegs");
+            TombStone grave = null;
+            try
+            {
+                ItemDrop.DropItem(Item("HelmetLeather"), 1, new Vector3(0.5f, 0f, 0f), Quaternion.identity);
+                Engine.Frames(100);
+                Assert.Equal("$item_helmetleather", P.m_helmetItem?.m_shared.m_name);
+
+                Assert.True(P.GetInventory().AddItem(sword));
+                Assert.True(P.GetInventory().AddItem(legs));
+                P.EquipItem(sword);
+                Player dead = P;
+                var hit = new HitData();
+                hit.m_damage.m_blunt = 1000f;
+                dead.Damage(hit);
+                Engine.Frame();
+                grave = Object.FindObjectsOfType<TombStone>(false).Single(t => t.m_container.GetInventory().ContainsItem(sword));
+                System.Console.WriteLine("GRAVE " + string.Join(",", grave.m_container.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + string.Join(";", i.m_customData.Keys))));
+                Engine.Frames(400, 0.05f);
+                Assert.NotSame(dead, P);
+                Assert.True(grave.Interact(P, false, false));
+                Engine.Frames(200);
+                System.Console.WriteLine("INV " + string.Join(",", P.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + i.m_equipped + string.Join(";", i.m_customData.Keys))) + " Q " + P.m_actionQueue.Count);
+                var carried = new System.Collections.Generic.List<ItemDrop.ItemData>(); ExtraInventory.CarriedItems(P, carried);
+                System.Console.WriteLine("CARRIED " + string.Join(",", carried.Select(i => i.m_shared.m_name + i.m_equipped)));
+                Assert.Same(sword, P.m_rightItem);
+                Assert.Equal("$item_helmetleather", P.m_helmetItem?.m_shared.m_name);
+                Assert.Same(legs, P.m_legItem);
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                Cfg.AutoEquipArmor.Value = false;
+                if (grave != null) Object.Destroy(grave.gameObject);
+                foreach (ItemDrop.ItemData item in P.GetInventory().GetAllItems().ToArray())
+                    if (item.m_shared.m_name != "$item_hammer") { P.UnequipItem(item, false); P.GetInventory().RemoveItem(item); }
+                Engine.Frame();
+            }
+        }
+
+        [Fact]
+        public void SearchFiltersAllCategoriesAndSharedRowsAreLockedForANonAdmin()
+        {
+            int pushes = SynchronizationManager.Instance.Pushes;
+            try
+            {
+                Open();
+                TMP_InputField search = Panel.GetComponentsInChildren<TMP_InputField>().First(f => f.transform.parent == Panel.transform);
+                search.text = Loc.T("DrawersFirst");
+                Engine.Frame();
+                Assert.Contains(Rows, r => r.GetComponentInChildren<TMP_Text>().text.StartsWith(Loc.T("DrawersFirst")));
+                Assert.DoesNotContain(Rows, r => r.GetComponentInChildren<TMP_Text>().text.StartsWith(Loc.T("ArmorSetBonus")));
+                search.text = "";
+                Click(PanelButton("cat.general"));
+                TortaTraPanel.SetVisible(false);
+
+                SynchronizationManager.Instance.PlayerIsAdmin = false;
+                Open();
+                Button shared = Row("ArmorSetBonus").GetComponentInChildren<Button>();
+                Assert.False(shared.interactable);
+                Click(shared);
+                Assert.False(Cfg.ArmorSetBonus.Value);
+                Click(Row("LoadingScreen").GetComponentInChildren<Button>());
+                Assert.False(Cfg.LoadingScreen.Value);
+                TortaTraPanel.SetVisible(false);
+                Assert.Equal(pushes, SynchronizationManager.Instance.Pushes);
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                SynchronizationManager.Instance.PlayerIsAdmin = true;
+                TortaTraPanel.SetVisible(false);
+                Cfg.LoadingScreen.Value = true;
+                Engine.Frame();
+            }
+        }
+
+        [Fact]
+        public void AMovedHudPartKeepsItsPositionInItsSetting()
+        {
+            Cfg.Compass.Value = true;
+            try
+            {
+                Engine.Frame();
+                Transform compass = Find("BV_Compass").transform;
+                float auto = compass.position.x;
+                Open();
+                Click(PanelButton("cat.map"));
+                Click(PanelButton("view.all"));
+                Row("CompassX").GetComponentInChildren<Slider>().value = 0f;
+                Assert.Equal(0f, Cfg.CompassX.Value);
+                Assert.True(Cfg.CompassMoved.Value);
+                TortaTraPanel.SetVisible(false);
+                Engine.Frame();
+                Assert.True(compass.position.x < auto);
+                Open();
+                Assert.Equal("0", Row("CompassX").GetComponentInChildren<TMP_InputField>().text);
+                Assert.Equal(0f, Cfg.CompassX.Value);
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                TortaTraPanel.SetVisible(false);
+                foreach (ConfigEntryBase entry in new ConfigEntryBase[] { Cfg.Compass, Cfg.CompassMoved, Cfg.CompassX, Cfg.SimpleView })
+                    entry.BoxedValue = entry.DefaultValue;
                 Engine.Frame();
             }
         }

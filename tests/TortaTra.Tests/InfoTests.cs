@@ -81,7 +81,7 @@ namespace TortaTra.Tests
         [Fact]
         public void TooltipComparesWithTheHeldSword()
         {
-            ItemDrop.ItemData bronze = Give("SwordBronze"), iron = Give("SwordIron");
+            ItemDrop.ItemData bronze = Give("SwordBronze"), iron = Give("SwordIron"), torch = Give("Torch");
             try
             {
                 RightClick(bronze);
@@ -91,9 +91,11 @@ namespace TortaTra.Tests
                 Assert.Contains("$item_weight: <color=#86E07A>-0.5</color>", text);
                 Assert.DoesNotContain("$item_blockarmor", text);
                 Assert.DoesNotContain("<color=#86E07A>", Tooltip(bronze));
+                // A torch is never set against a sword.
+                Assert.DoesNotContain("<color=#", Tooltip(torch));
                 Assert.Empty(Engine.Errors);
             }
-            finally { TakeAway(bronze, iron); }
+            finally { TakeAway(bronze, iron, torch); }
         }
 
         [Fact]
@@ -163,8 +165,10 @@ namespace TortaTra.Tests
         public void CombatTempoGainsOncePerLandedAttackAndSpeedsUpAttacks()
         {
             ItemDrop.ItemData sword = Give("SwordBronze");
-            GameObject deer = Object.Instantiate(Content.Prefabs["Deer"], new Vector3(0f, 0f, 1f), Quaternion.identity);
-            GameObject deer2 = Object.Instantiate(Content.Prefabs["Deer"], new Vector3(0.3f, 0f, 1f), Quaternion.identity);
+            Vector3 front = P.transform.position + P.transform.forward;
+            GameObject deer = Object.Instantiate(Content.Prefabs["Deer"], front, Quaternion.identity);
+            GameObject deer2 = Object.Instantiate(Content.Prefabs["Deer"], front + P.transform.right * 0.3f, Quaternion.identity);
+            P.m_stamina = P.GetMaxStamina();
             Skills.Skill tempo = P.GetSkills().GetSkill(AttackSpeed.Skill);
             Cfg.CaltabexSkills.Value = Cfg.CombatTempo.Value = true;
             try
@@ -181,10 +185,17 @@ namespace TortaTra.Tests
                 Engine.Frame();
                 Assert.Equal(1.25f, P.GetComponentInChildren<Animator>().speed);
                 Engine.Frames(60);
+
+                InventoryGui.instance.Show(null);
+                InventoryGui.instance.OnOpenSkills();
+                string name = Core.Loc.T("betrskills.prefix").Replace("{0}", Core.Loc.T("betrskills.tempo.name"));
+                GameObject row = InventoryGui.instance.m_skillsDialog.m_elements.Single(e => e.transform.Find("name").GetComponent<TMP_Text>().text == name);
+                Assert.Contains(Core.Loc.T("betrskills.tempo.bonus").Replace("{0}", "25"), row.GetComponent<UITooltip>().m_text);
                 Assert.Empty(Engine.Errors);
             }
             finally
             {
+                InventoryGui.instance.Hide();
                 Object.Destroy(deer);
                 Object.Destroy(deer2);
                 TakeAway(sword);
@@ -194,6 +205,7 @@ namespace TortaTra.Tests
                 Engine.Frame();
             }
         }
+
         [Fact]
         public void DeathWithATotemOffersTheGraveAndRisesThereForOneTotem()
         {
@@ -208,32 +220,40 @@ namespace TortaTra.Tests
             InventoryGui.instance.Hide();
 
             Player dead = P;
-            dead.transform.position = new Vector3(20f, 0f, 30f);
-            var hit = new HitData();
-            hit.m_damage.m_blunt = 1000f;
-            dead.Damage(hit);
-            Engine.Frame();
-            TombStone grave = Object.FindObjectsOfType<TombStone>(false).Single(t => t.GetOwner() == dead.GetPlayerID());
-            GameObject window = GameObject.Find("TortaTra_RiseWindow");
-            Assert.True(window.activeSelf);
-            Assert.Contains(window.GetComponentsInChildren<TMP_Text>(), t => t.text == Core.Loc.T("rise.note").Replace("{0}", "1"));
-            Engine.Frames(600, 0.05f);
-            Assert.Same(dead, P);
+            TombStone grave = null;
+            try
+            {
+                dead.transform.position = new Vector3(20f, 0f, 30f);
+                var hit = new HitData();
+                hit.m_damage.m_blunt = 1000f;
+                dead.Damage(hit);
+                Engine.Frame();
+                grave = Object.FindObjectsOfType<TombStone>(false).Single(t => t.GetOwner() == dead.GetPlayerID());
+                GameObject window = GameObject.Find("TortaTra_RiseWindow");
+                Assert.True(window.activeSelf);
+                Assert.Contains(window.GetComponentsInChildren<TMP_Text>(), t => t.text == Core.Loc.T("rise.note").Replace("{0}", "1"));
+                Engine.Frames(600, 0.05f);
+                Assert.Same(dead, P);
 
-            window.GetComponentsInChildren<UnityEngine.UI.Button>()[0].onClick.Invoke();
-            Assert.False(window.activeSelf);
-            Assert.Null(gear.GetInventory().GetItemAt(1, 3));
-            Engine.Frames(400, 0.05f);
-            Assert.NotSame(dead, P);
-            Assert.False(P.IsDead());
-            Assert.Equal(P.GetMaxHealth(), P.GetHealth());
-            Assert.Equal(grave.transform.position + Vector3.up * 0.5f, P.transform.position);
-            Assert.Empty(Engine.Errors);
-
-            // The player takes everything back from the grave and walks home.
-            Assert.True(grave.Interact(P, false, false));
-            P.transform.position = Vector3.zero;
-            Engine.Frame();
+                window.GetComponentsInChildren<UnityEngine.UI.Button>()[0].onClick.Invoke();
+                Assert.False(window.activeSelf);
+                Assert.Null(gear.GetInventory().GetItemAt(1, 3));
+                Engine.Frames(400, 0.05f);
+                Assert.NotSame(dead, P);
+                Assert.False(P.IsDead());
+                Assert.Equal(P.GetMaxHealth(), P.GetHealth());
+                Assert.Equal(grave.transform.position + Vector3.up * 0.5f, P.transform.position);
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                // Esc rises at the bed; then the player takes everything back from the grave and walks home.
+                if (DeathRespawn.IsVisible) Keys.Tap(KeyCode.Escape);
+                if (P == dead) Engine.Frames(400, 0.05f);
+                if (grave != null) grave.Interact(P, false, false);
+                P.transform.position = Vector3.zero;
+                Engine.Frame();
+            }
             Assert.NotNull(P.GetInventory().GetItemAt(0, 0));
         }
     }

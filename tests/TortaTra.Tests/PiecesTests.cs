@@ -53,9 +53,12 @@ namespace TortaTra.Tests
         {
             foreach (ItemDrop drop in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
                 if (prefabs.Contains(ItemDrop.PrefabName(drop.name))) Object.Destroy(drop.gameObject);
-            foreach (ItemDrop.ItemData item in Me.GetInventory().GetAllItems().ToArray())
-                if (prefabs.Contains(item.m_dropPrefab?.name)) Me.GetInventory().RemoveItem(item);
-            Engine.Frame();
+            var all = new System.Collections.Generic.List<Inventory> { Me.GetInventory() };
+            TortaTra.UI.ExtraInventory.ShownPages(all, true);
+            foreach (Inventory inventory in all)
+                foreach (ItemDrop.ItemData item in inventory.GetAllItems().ToArray())
+                    if (prefabs.Contains(item.m_dropPrefab?.name)) inventory.RemoveItem(item);
+            Engine.Frames(2, 0.3f);
         }
 
         [Fact]
@@ -187,6 +190,168 @@ namespace TortaTra.Tests
             Object.Destroy(trough);
             Engine.Frame();
             Assert.Empty(Engine.Errors);
+        }
+
+        // Picks the recipe in the open crafting panel and presses craft, as the player clicks them.
+        private static void Craft(string recipe)
+        {
+            InventoryGui gui = InventoryGui.instance;
+            gui.m_availableRecipes.First(r => r.Recipe.name == recipe).InterfaceElement.GetComponent<Button>().onClick.Invoke();
+            gui.m_craftButton.onClick.Invoke();
+            Engine.Frames(12, 0.2f);
+        }
+
+        [Fact]
+        public void TheBackpackIsMadeAndUpgradedAtTheWorkbenchAtEachLevelsCostKeepingWhatItHolds()
+        {
+            Recipe recipe = ObjectDB.instance.m_recipes.Single(r => r.m_item.name == "BV_Backpack");
+            Assert.Equal(5, recipe.m_item.m_itemData.m_shared.m_maxQuality);
+            Assert.Equal("LeatherScraps6 DeerHide6 BronzeNails5 FineWood5", string.Join(" ", recipe.m_resources.Select(r => r.m_resItem.name + r.GetAmount(5))));
+            string before = Cfg.BackpackCosts[1].Value;
+            Cfg.BackpackCosts[1].Value = "Wood:7";
+            GameObject bench = Build("piece_workbench", 2f);
+            bench.GetComponent<CraftingStation>().m_level = 2;
+            Me.m_knownRecipes.Add("$bv_backpack");
+            Carry("LeatherScraps", 2, 1);
+            Carry("DeerHide", 2, 2);
+            Carry("BronzeNails", 1, 3);
+            Carry("FineWood", 1, 4);
+            Carry("Wood", 9, 5);
+            try
+            {
+                Use();
+                Craft(recipe.name);
+                ItemDrop.ItemData bag = Me.GetInventory().GetAllItems().Single(i => i.m_dropPrefab?.name == "BV_Backpack");
+                Assert.Equal(1, bag.m_quality);
+                Assert.Equal(0, Carried("LeatherScraps") + Carried("DeerHide") + Carried("BronzeNails") + Carried("FineWood"));
+                Me.UseItem(null, bag, true);
+                Engine.Frames(6, 0.2f);
+                Assert.True(TortaTra.UI.ExtraInventory.Backpack.AddItem(ObjectDB.instance.GetItemPrefab("Coal").GetComponent<ItemDrop>().m_itemData.Clone(), 1, 1, 1, false));
+
+                InventoryGui.instance.m_tabUpgrade.onClick.Invoke();
+                Craft(recipe.name);
+                Assert.Equal(2, Carried("Wood"));
+                var pages = new System.Collections.Generic.List<Inventory>();
+                TortaTra.UI.ExtraInventory.ShownPages(pages, true);
+                ItemDrop.ItemData upgraded = pages.SelectMany(p => p.GetAllItems()).Single(i => i.m_dropPrefab?.name == "BV_Backpack");
+                Assert.Equal(2, upgraded.m_quality);
+                Me.UseItem(null, upgraded, true);
+                Engine.Frames(6, 0.2f);
+                Inventory pack = TortaTra.UI.ExtraInventory.Backpack;
+                Assert.Equal((Cfg.BackpackColumns[1].Value, Cfg.BackpackRows[1].Value), (pack.GetWidth(), pack.GetHeight()));
+                Assert.Equal("$item_coal", pack.GetItemAt(1, 1)?.m_shared.m_name);
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                InventoryGui.instance.Hide();
+                Cfg.BackpackCosts[1].Value = before;
+                Me.m_knownRecipes.Remove("$bv_backpack");
+                Object.Destroy(bench);
+                Clear("Wood", "BV_Backpack", "LeatherScraps", "DeerHide", "BronzeNails", "FineWood", "Coal");
+            }
+        }
+
+        // The player's model as the game's prefab has it: a body skinned to two bones.
+        private static VisEquipment Body()
+        {
+            var body = new GameObject("body");
+            body.transform.SetParent(Me.transform, false);
+            SkinnedMeshRenderer skin = body.AddComponent<SkinnedMeshRenderer>();
+            skin.sharedMesh = new Mesh { vertices = new[] { new Vector3(-0.3f, 0f, -0.2f), new Vector3(0.3f, 0f, -0.2f), new Vector3(0.3f, 1.8f, 0.2f), new Vector3(-0.3f, 1.8f, 0.2f) } };
+            skin.sharedMesh.bindposes = new[] { Matrix4x4.identity, Matrix4x4.identity };
+            skin.bones = new[] { new GameObject("Hips").transform, new GameObject("Spine").transform };
+            foreach (Transform bone in skin.bones) bone.SetParent(Me.transform, false);
+            skin.bones[1].localPosition = Vector3.up * 1.4f;
+            VisEquipment look = Me.gameObject.AddComponent<VisEquipment>();
+            look.m_bodyModel = skin;
+            return look;
+        }
+
+        [Fact]
+        public void AWornBackpackShowsOnTheBackWhileThatSettingIsOn()
+        {
+            VisEquipment look = Body();
+            ItemDrop.ItemData bag = ObjectDB.instance.GetItemPrefab("BV_Backpack").GetComponent<ItemDrop>().m_itemData.Clone();
+            Assert.True(Me.GetInventory().AddItem(bag));
+            try
+            {
+                Me.UseItem(null, bag, true);
+                Engine.Frames(6, 0.2f);
+                SkinnedMeshRenderer worn = Me.transform.Find("BV_Backpack")?.GetComponent<SkinnedMeshRenderer>();
+                Assert.NotNull(worn);
+                Assert.Same(look.m_bodyModel.bones, worn.bones);
+                Assert.Equal(worn.sharedMesh.vertexCount, worn.sharedMesh.boneWeights.Length);
+                Cfg.BackpackOnBack.Value = false;
+                Engine.Frames(2);
+                Assert.True(Me.transform.Find("BV_Backpack") == null);
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                Cfg.BackpackOnBack.Value = true;
+                Me.UseItem(null, bag, true);
+                Engine.Frames(6, 0.2f);
+                Object.Destroy(look);
+                foreach (Transform part in look.m_bodyModel.bones.Append(look.m_bodyModel.transform)) Object.Destroy(part.gameObject);
+                Clear("BV_Backpack");
+            }
+        }
+
+        [Fact]
+        public void StackAndWeightSettingsTuneEveryItemAndStacksOverTheSizeAreSplitOnLoad()
+        {
+            var items = ObjectDB.instance.m_items.Select(i => i.GetComponent<ItemDrop>().m_itemData.m_shared).ToList();
+            var before = items.Select(s => (s.m_maxStackSize, s.m_weight)).ToList();
+            ItemDrop.ItemData stone = Carry("Stone", 40, 3);
+            var saved = new ZPackage();
+            try
+            {
+                Cfg.StackFactor.Value = 3;
+                Cfg.ItemWeight.Value = 50;
+                for (int i = 0; i < items.Count; i++)
+                {
+                    Assert.Equal(before[i].m_maxStackSize > 1 ? before[i].m_maxStackSize * 3 : 1, items[i].m_maxStackSize);
+                    Assert.Equal(before[i].m_weight / 2f, items[i].m_weight, 3);
+                }
+                Assert.Equal(150, stone.m_shared.m_maxStackSize);
+                stone.m_stack = 140;
+                Me.GetInventory().Save(saved);
+            }
+            finally
+            {
+                Cfg.StackFactor.Value = 1;
+                Cfg.ItemWeight.Value = 100;
+            }
+            Assert.Equal(50, stone.m_shared.m_maxStackSize);
+            Me.GetInventory().Load(new ZPackage(saved.GetArray()));
+            Assert.Equal(new[] { 40, 50, 50 }, Me.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == "$item_stone").Select(i => i.m_stack).OrderBy(n => n));
+            Clear("Stone");
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void TurningABuildSwitchOffTakesItsPiecesOutOfTheBuildMenuAtOnce()
+        {
+            Me.m_buildPieces = Hammer;
+            Me.m_noPlacementCost = true;
+            var switches = new[] { Cfg.BuildDrawers, Cfg.BuildBeeBoxes, Cfg.BuildFeedingTrough };
+            string Menu() => string.Join(" ", Hammer.m_availablePieces.SelectMany(l => l).Select(p => p.name).Where(n => n.StartsWith("DV_") || n.StartsWith("BV_")).Distinct().OrderBy(n => n));
+            try
+            {
+                Me.UpdateAvailablePiecesList();
+                Assert.Equal(14, Menu().Split(' ').Length);
+                foreach (var entry in switches) entry.Value = false;
+                Assert.Equal("", Menu());
+                Cfg.BuildBeeBoxes.Value = true;
+                Assert.Equal("BV_BeeBox", Menu());
+            }
+            finally
+            {
+                foreach (var entry in switches) entry.Value = true;
+                Me.m_buildPieces = null;
+                Me.m_noPlacementCost = false;
+            }
         }
     }
 }
