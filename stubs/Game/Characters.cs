@@ -62,6 +62,9 @@ public class Character : MonoBehaviour, Hoverable
             m_poison -= d;
             SetHealth(GetHealth() - d);
         }
+        // The owner writes where the character is to its network object, as the game's transform sync does.
+        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner() && m_nview.GetZDO().GetPosition() != transform.position)
+            m_nview.GetZDO().SetPosition(transform.position);
     }
 
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;

@@ -664,6 +664,7 @@ public class Ship : MonoBehaviour
 
     public void OnEnable() => Instances.Add(this);
     public void OnDisable() => Instances.Remove(this);
+    public void FixedUpdate() => UpdateSailSize(Time.fixedDeltaTime);
     public void UpdateSailSize(float dt) { if (m_sailObject != null) m_sailObject.transform.localScale = new Vector3(1f, m_sailSize, 1f); }
 }
 

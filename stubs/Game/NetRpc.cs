@@ -155,6 +155,7 @@ public class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0L;
     public static bool m_forceDisableInit;
+    public static ZDO m_initZDO;
     public bool m_persistent;
     public bool m_distant;
     public bool m_syncInitialScale;
@@ -167,7 +168,9 @@ public class ZNetView : MonoBehaviour
         m_zdo = null;
         m_functions = new RpcHandlers();
         if (m_forceDisableInit || ZDOMan.instance == null) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, GetPrefabName().GetStableHashCode());
+        // An object loaded from the world takes the ZDO it was made for (ZNetScene.CreateObject).
+        m_zdo = m_initZDO ?? ZDOMan.instance.CreateNewZDO(transform.position, GetPrefabName().GetStableHashCode());
+        m_initZDO = null;
         m_zdo.Persistent = m_persistent;
         m_zdo.Distant = m_distant;
         m_zdo.SetRotation(transform.rotation);
@@ -342,6 +345,16 @@ public class ZNetScene : MonoBehaviour
     {
         ZDO zdo = ZDOMan.instance?.GetZDO(id);
         return zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) && view != null ? view.gameObject : null;
+    }
+
+    // Loads a stored object, as when the player comes back to its area: its prefab, taking the ZDO.
+    public GameObject CreateObject(ZDO zdo)
+    {
+        GameObject prefab = GetPrefab(zdo.GetPrefab());
+        if (prefab == null) return null;
+        ZNetView.m_initZDO = zdo;
+        try { return UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation()); }
+        finally { ZNetView.m_initZDO = null; }
     }
 
     public GameObject FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) && view != null ? view.gameObject : null;

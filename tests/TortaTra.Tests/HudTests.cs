@@ -413,14 +413,10 @@ namespace TortaTra.Tests
                 dead.Damage(hit);
                 Engine.Frame();
                 grave = Object.FindObjectsOfType<TombStone>(false).Single(t => t.m_container.GetInventory().ContainsItem(sword));
-                System.Console.WriteLine("GRAVE " + string.Join(",", grave.m_container.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + string.Join(";", i.m_customData.Keys))));
                 Engine.Frames(400, 0.05f);
                 Assert.NotSame(dead, P);
                 Assert.True(grave.Interact(P, false, false));
                 Engine.Frames(200);
-                System.Console.WriteLine("INV " + string.Join(",", P.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + i.m_equipped + string.Join(";", i.m_customData.Keys))) + " Q " + P.m_actionQueue.Count);
-                var carried = new System.Collections.Generic.List<ItemDrop.ItemData>(); ExtraInventory.CarriedItems(P, carried);
-                System.Console.WriteLine("CARRIED " + string.Join(",", carried.Select(i => i.m_shared.m_name + i.m_equipped)));
                 Assert.Same(sword, P.m_rightItem);
                 Assert.Equal("$item_helmetleather", P.m_helmetItem?.m_shared.m_name);
                 Assert.Same(legs, P.m_legItem);
