@@ -590,7 +590,7 @@ namespace TortaTra.UI
             }
 
             Inventory main = player.GetInventory();
-            if (main != null && main.ContainsItem(item))
+            if (main != null && Items(main).Contains(item))
             {
                 return main;
             }

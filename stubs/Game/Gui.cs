@@ -29,7 +29,7 @@ public class InventoryGui : MonoBehaviour
     public GameObject[] m_recipeRequirementList;
     public GameObject m_recipeElementPrefab, m_dragGo;
     public UIGroupHandler[] m_uiGroups = new UIGroupHandler[0];
-    public EffectList m_moveItemEffects = new EffectList(), m_craftItemEffects = new EffectList(), m_craftItemDoneEffects = new EffectList(), m_repairItemDoneEffects = new EffectList();
+    public EffectList m_groupSwitchEffects = new EffectList(), m_moveItemEffects = new EffectList(), m_craftItemEffects = new EffectList(), m_craftItemDoneEffects = new EffectList(), m_repairItemDoneEffects = new EffectList();
     public float m_autoCloseDistance = 4f, m_recipeListSpace = 30f, m_recipeListBaseSize = 300f, m_craftDuration = 2f, m_craftTimer = -1f;
     public int m_multiCraftAmount = 1, m_activeGroup = 1, m_selectedVariant, m_dragAmount = 1;
     public bool m_multiCrafting, m_visible;
@@ -187,6 +187,7 @@ public class InventoryGui : MonoBehaviour
         m_activeGroup = Mathf.Clamp(index, 0, m_uiGroups.Length - 1);
         for (int i = 0; i < m_uiGroups.Length; i++)
             if (m_uiGroups[i] != null) m_uiGroups[i].SetActive(i == m_activeGroup);
+        if (playSound) m_groupSwitchEffects.Create(transform.position, Quaternion.identity);
     }
 
     public void SetActiveGroup(UIGroupHandler group, bool playSound)

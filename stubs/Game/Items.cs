@@ -489,7 +489,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
         m_floating = GetComponent<Floating>();
         m_spawnTime = Time.time;
-        if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null) m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(PrefabName(gameObject.name));
+        // A spawned copy names its prefab, never itself (a copy's reference to its own prefab is made to point at the copy).
+        if ((m_itemData.m_dropPrefab == null || m_itemData.m_dropPrefab == gameObject) && ObjectDB.instance != null) m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(PrefabName(gameObject.name));
         // Only live, networked drops are listed (a prefab template has no valid view).
         if (m_nview == null || !m_nview.IsValid()) return;
         if (!s_instances.Contains(this)) s_instances.Add(this);

@@ -261,18 +261,11 @@ namespace TortaTra.Tests
 
         private static void Again(Type compat, string flag = "_tried") => AccessTools.Field(compat, flag).SetValue(null, false);
 
-        private static Button TabButton(string title)
-        {
-            var panel = (GameObject)AccessTools.Field(typeof(TortaTraPanel), "_panel").GetValue(null);
-            return panel.GetComponentsInChildren<TMP_Text>(true).Where(t => t.text == title)
-                .Select(t => t.GetComponentInParent<Button>(true)).FirstOrDefault(b => b != null);
-        }
+        private static IEnumerable<TMP_Text> PanelTexts() =>
+            ((GameObject)AccessTools.Field(typeof(TortaTraPanel), "_panel").GetValue(null)).GetComponentsInChildren<TMP_Text>(true);
 
-        private static bool PanelShows(string text)
-        {
-            var panel = (GameObject)AccessTools.Field(typeof(TortaTraPanel), "_panel").GetValue(null);
-            return panel.GetComponentsInChildren<TMP_Text>(true).Any(t => t.text == text);
-        }
+        private static Button TabButton(string title) =>
+            PanelTexts().Where(t => t.text == title).Select(t => t.GetComponentInParent<Button>(true)).FirstOrDefault(b => b != null);
 
         private static bool HealthShown()
         {
@@ -369,7 +362,7 @@ namespace TortaTra.Tests
                 foreach (var (_, title, setting) in tabs)
                 {
                     TabButton(Loc.T(title)).onClick.Invoke();
-                    Assert.True(PanelShows(setting));
+                    Assert.Contains(PanelTexts(), t => t.text == setting);
                 }
                 // CaltabexTame's own creature display covers the health bar.
                 Assert.False(HealthShown());

@@ -30,7 +30,6 @@ namespace TortaTra.Tests
         {
             Gui.Hide();
             Me.SetCraftingStation(null);
-            Me.m_knownRecipes.RemoveWhere(n => n.StartsWith("$item_") || n.StartsWith("$piece_"));
             foreach (GameObject go in _spawned.Where(go => go != null))
             {
                 go.GetComponent<ZNetView>().GetZDO()?.SetLocal();
@@ -83,10 +82,15 @@ namespace TortaTra.Tests
 
         private static void Click(Button button) => button.onClick.Invoke();
 
+        private void Know(string name)
+        {
+            if (Me.m_knownRecipes.Add(name)) _undo.Add(() => Me.m_knownRecipes.Remove(name));
+        }
+
         // Uses a station placed beside the player, who knows the given recipes.
         private CraftingStation AtStation(string prefab, params string[] known)
         {
-            foreach (string item in known) Me.m_knownRecipes.Add("$item_" + item.ToLowerInvariant());
+            foreach (string item in known) Know("$item_" + item.ToLowerInvariant());
             CraftingStation station = Place(prefab, new Vector3(0f, 0f, 2f)).GetComponent<CraftingStation>();
             station.Interact(Me, false, false);
             Engine.Frame();
@@ -163,7 +167,7 @@ namespace TortaTra.Tests
         }
 
         [Fact]
-        public void BatchCraftsTheChosenNumberWithMaterialsFromStorage()
+        public void BatchCraftsTheChosenNumberWithMaterialsFromStorageUntilTheyRunOut()
         {
             Container chest = Chest(3f, ("Wood", 30));
             Carry("Flint", 10, 0);
@@ -176,6 +180,10 @@ namespace TortaTra.Tests
             Engine.Frame();
             Assert.Equal("3", panel.GetComponentsInChildren<TMP_InputField>().Single().text);
             Assert.Equal(new[] { "30/24", "10/6" }, new[] { Row(0), Row(1) });
+            Click(Labeled("+"));
+            Click(Labeled("+"));
+            Engine.Frame();
+            Assert.Equal("40", Row(0).Split('/')[1]);
             Click(Gui.m_craftButton);
             Engine.Frames(400, 0.02f);
 
@@ -192,9 +200,10 @@ namespace TortaTra.Tests
             Container chest = Chest(3f, ("Wood", 30), ("Iron", 1));
             PieceTable hammer = Hammer;
             Piece box = hammer.m_pieces.Single(p => p.name == "BV_BeeBox").GetComponent<Piece>();
-            Me.m_knownRecipes.Add(box.m_name);
+            Know(box.m_name);
+            Piece.PieceCategory category = hammer.m_selectedCategory;
+            _undo.Add(() => (Me.m_buildPieces, hammer.m_selectedCategory) = (null, category));
             Me.m_buildPieces = hammer;
-            _undo.Add(() => Me.m_buildPieces = null);
             Me.UpdateAvailablePiecesList();
             hammer.m_selectedCategory = box.m_category;
             int at = hammer.m_availablePieces[(int)box.m_category].IndexOf(box);
@@ -232,7 +241,7 @@ namespace TortaTra.Tests
         [Fact]
         public void SalvageTabTakesACraftedItemApartForTheSetShare()
         {
-            Set(Cfg.SalvageReturn, 50);
+            Set(Cfg.SalvageReturn, 75);
             Carry("AxeFlint", 1, 3, 0);
             Carry("AxeFlint", 1, 2);
             AtStation("piece_workbench", "AxeFlint");
@@ -240,7 +249,7 @@ namespace TortaTra.Tests
             Click(Gui.m_tabUpgrade.transform.parent.Find("BV_SalvageTab").GetComponent<Button>());
             Assert.Single(Gui.m_availableRecipes);
             Choose("AxeFlint");
-            Assert.Equal(new[] { "+2", "+3" }, new[] { Row(0), Row(1) });
+            Assert.Equal(new[] { "+3", "+5" }, new[] { Row(0), Row(1) });
             Assert.True(Gui.m_craftButton.interactable);
             Click(Gui.m_craftButton);
             Engine.Frames(120, 0.02f);
@@ -248,8 +257,8 @@ namespace TortaTra.Tests
             Assert.Empty(Engine.Errors);
             Assert.Equal(1, Carried("AxeFlint"));
             Assert.NotNull(Me.GetInventory().GetItemAt(3, 0));
-            Assert.Equal(2, Carried("Wood"));
-            Assert.Equal(3, Carried("Flint"));
+            Assert.Equal(3, Carried("Wood"));
+            Assert.Equal(5, Carried("Flint"));
         }
     }
 }

@@ -153,7 +153,7 @@ namespace TortaTra.Tests
         }
 
         [Fact]
-        public void CornerHudAndStatusListShowThePlayersHealthFoodEffectsAndProgress()
+        public void CornerHudStatusListAndActionRingShowThePlayersStateInTheHudLook()
         {
             StatusEffect rested = ScriptableObject.CreateInstance<StatusEffect>();
             rested.name = "Rested";
@@ -163,6 +163,7 @@ namespace TortaTra.Tests
             ItemDrop.ItemData helmet = Content.Prefabs["HelmetLeather"].GetComponent<ItemDrop>().m_itemData.Clone();
             meat.m_shared.m_foodBurnTime = 1800f;
             Assert.True(P.GetInventory().AddItem(helmet));
+            TMP_FontAsset gameFont = Hud.instance.m_hoverName.font;
             try
             {
                 Cfg.CaltabexUi.Value = true;
@@ -181,6 +182,9 @@ namespace TortaTra.Tests
                 Assert.Contains("Rested", Texts(list));
                 Image ring = Find("CaltabexUI ActionRing").GetComponentsInChildren<Image>().First(i => i.type == Image.Type.Filled);
                 Assert.InRange(ring.fillAmount, 0.3f, 0.7f);
+                Assert.NotSame(gameFont, Hud.instance.m_hoverName.font);
+                Transform slot = Hud.instance.GetComponentInChildren<HotkeyBar>().transform.GetChild(0);
+                Assert.Equal(HudLook.SlotShade, slot.Find("bkg").GetComponent<Image>().color);
                 Assert.Empty(Engine.Errors);
             }
             finally
@@ -497,6 +501,30 @@ namespace TortaTra.Tests
                 TortaTraPanel.SetVisible(false);
                 foreach (ConfigEntryBase entry in new ConfigEntryBase[] { Cfg.Compass, Cfg.CompassMoved, Cfg.CompassX, Cfg.SimpleView })
                     entry.BoxedValue = entry.DefaultValue;
+                Engine.Frame();
+            }
+        }
+
+        [Fact]
+        public void SwitchingToTheOpenInventoryGroupAgainMakesNoSound()
+        {
+            InventoryGui gui = InventoryGui.instance;
+            gui.Show(null);
+            GameObject[] Sounds() => Engine.Objects.OfType<GameObject>().Where(g => g.name == "sfx_gui_select(Clone)").ToArray();
+            int before = Sounds().Length;
+            try
+            {
+                gui.SetActiveGroup(0, true);
+                Assert.Equal(before + 1, Sounds().Length);
+                gui.SetActiveGroup(0, true);
+                Assert.Equal(before + 1, Sounds().Length);
+                gui.SetActiveGroup(1, true);
+                Assert.Equal(before + 2, Sounds().Length);
+            }
+            finally
+            {
+                gui.Hide();
+                foreach (GameObject sound in Sounds()) Object.Destroy(sound);
                 Engine.Frame();
             }
         }

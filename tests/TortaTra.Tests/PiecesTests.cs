@@ -98,7 +98,9 @@ namespace TortaTra.Tests
             Use(KeyCode.LeftControl);
             Assert.Null(drawer.ItemName);
 
-            Carry("Stone", 40, 1);
+            Clear("Wood");
+            ItemDrop.ItemData stone = ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>().m_itemData.Clone();
+            Assert.True(Me.Pickup(ItemDrop.DropItem(stone, 40, Vector3.zero, Quaternion.identity).gameObject, true, false));
             Keys.Tap(KeyCode.Alpha2);
             Engine.Frame();
             Assert.Equal("Stone", drawer.ItemName);

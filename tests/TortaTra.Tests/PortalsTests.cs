@@ -2,13 +2,13 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
-using TortaTra.Compat;
-using TortaTra.Portals;
 using StandIn;
 using TMPro;
+using TortaTra.Compat;
 using TortaTra.Config;
 using TortaTra.Host;
 using TortaTra.Markers;
+using TortaTra.Portals;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -198,6 +198,38 @@ namespace TortaTra.Tests
                 Assert.Empty(Engine.Errors);
             }
             finally { Cfg.PortalsAllowAllItems.Value = false; P.GetInventory().RemoveItem(ore); Remove(a, b); }
+        }
+
+        [Fact]
+        public void ANoPortalsWorldBlocksTheDoorAndTheRuneAndARuneWithThePickerOffSaysSo()
+        {
+            GameObject a = Portal("NoA", new Vector3(80f, 0f, 0f)), b = Portal("NoB", new Vector3(80f, 0f, 100f));
+            ItemDrop.ItemData rune = ObjectDB.instance.GetItemPrefab("BV_TravelRune").GetComponent<ItemDrop>().m_itemData.Clone();
+            Assert.True(P.GetInventory().AddItem(rune));
+            ZoneSystem.instance.SetGlobalKey(GlobalKeys.NoPortals);
+            try
+            {
+                WalkTo(new Vector3(80f, 0f, 0f));
+                Assert.False(PortalNetwork.PickerOpen);
+                Assert.Contains("msg_blocked", MessageHud.instance.m_shown.Last().Value);
+                WalkTo(Vector3.zero);
+                P.UseItem(null, rune, true);
+                Assert.False(PortalNetwork.PickerOpen);
+                Assert.Contains("msg_blocked", MessageHud.instance.m_shown.Last().Value);
+                ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.NoPortals);
+                Cfg.PortalPicker.Value = false;
+                P.UseItem(null, rune, true);
+                Assert.False(PortalNetwork.PickerOpen);
+                Assert.Equal("The travel rune is switched off.", MessageHud.instance.m_shown.Last().Value);
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.NoPortals);
+                Cfg.PortalPicker.Value = true;
+                P.GetInventory().RemoveItem(rune);
+                Remove(a, b);
+            }
         }
 
         // World Control is read once per session: the check is made again as at a new start.
@@ -407,6 +439,32 @@ namespace TortaTra.Tests
                 Assert.Empty(Engine.Errors);
             }
             finally { ZNetScene.instance.Destroy(table); Clear(); }
+        }
+
+        [Fact]
+        public void AMarkerIsNotSetTwiceAndAnUnreadableListIsLeftAsItIs()
+        {
+            Mark("Well");
+            Mark("Well");
+            Assert.Equal(new[] { "Well" }, Names());
+            Assert.Equal("There is already a marker here.", MessageHud.instance.m_shown.Last().Value);
+            global::World home = ZNet.instance.m_world;
+            ZNet.instance.m_world = new global::World { m_uid = 77L };
+            P.m_customData["TortaTra.Markers.77"] = "not a list";
+            try
+            {
+                Mark("Ruin");
+                Assert.Empty(Names());
+                Assert.Equal("not a list", P.m_customData["TortaTra.Markers.77"]);
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                if (MarkerPrompt.IsVisible) MarkerPrompt.Cancel();
+                P.m_customData.Remove("TortaTra.Markers.77");
+                ZNet.instance.m_world = home;
+                Clear();
+            }
         }
     }
 }

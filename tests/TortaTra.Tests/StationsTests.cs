@@ -1,0 +1,216 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Configuration;
+using Jotunn.Managers;
+using StandIn;
+using TortaTra.Config;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace TortaTra.Tests
+{
+    // Stations: the refiller, the manual refill, the station choice window, lazy cooking and lazy
+    // harvest, and the production timer, each run as the player does with placed stations and chests.
+    [Collection("Game")]
+    public class StationsTests : IDisposable
+    {
+        private readonly List<GameObject> _spawned = new List<GameObject>();
+        private readonly List<Action> _undo = new List<Action>();
+
+        public StationsTests(GameFixture game) { }
+
+        private static Player Me => Player.m_localPlayer;
+
+        public void Dispose()
+        {
+            // Looking away first, so nothing being removed is hovered.
+            Me.transform.rotation = Quaternion.LookRotation(Vector3.up);
+            Engine.Frame();
+            foreach (GameObject go in _spawned.Where(go => go != null))
+                if (go.GetComponent<ZNetView>() != null) ZNetScene.instance.Destroy(go);
+                else UnityEngine.Object.Destroy(go);
+            foreach (Action undo in _undo) undo();
+            Me.transform.rotation = Quaternion.identity;
+            foreach (ItemDrop.ItemData item in Me.GetInventory().GetAllItems().ToList())
+                if (item.m_shared.m_name != "$item_hammer") Me.GetInventory().RemoveItem(item);
+            Engine.Frame();
+        }
+
+        private void Set<T>(ConfigEntry<T> entry, T value)
+        {
+            T old = entry.Value;
+            _undo.Add(() => entry.Value = old);
+            entry.Value = value;
+        }
+
+        private T Place<T>(string prefab, float x, float z, float y = 0f) where T : Component
+        {
+            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), new Vector3(x, y, z), Quaternion.identity);
+            go.GetComponent<Piece>()?.SetCreator(Me.GetPlayerID());
+            _spawned.Add(go);
+            return go.GetComponent<T>();
+        }
+
+        private Container Chest(float x, float z, params (string, int)[] items)
+        {
+            Container chest = Place<Container>("piece_chest_wood", x, z);
+            foreach ((string prefab, int amount) in items) chest.GetInventory().AddItem(Item(prefab, amount));
+            return chest;
+        }
+
+        private static ItemDrop.ItemData Item(string prefab, int amount)
+        {
+            ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_stack = amount;
+            return item;
+        }
+
+        private static int Count(Container chest, string prefab) => chest.GetInventory().CountItems("$item_" + prefab.ToLowerInvariant());
+
+        private static void NoErrors() => Assert.True(Engine.Errors.Count == 0, string.Join("\n", Engine.Errors));
+
+        private static ZDO Zdo(Component station) => station.GetComponent<ZNetView>().GetZDO();
+
+        // Looks at the part (its collider's centre) for a frame; with use, presses E, holding the
+        // alt key when asked. Returns what the HUD shows for what is looked at.
+        private static string Look(Component part, bool use = false, bool alt = false)
+        {
+            Vector3 eye = Me.transform.position + Vector3.up * 1.6f;
+            Me.transform.rotation = Quaternion.LookRotation(part.GetComponentInChildren<Collider>().bounds.center - eye);
+            if (alt) Keys.Press(KeyCode.LeftShift);
+            if (use) Keys.Tap(KeyCode.E);
+            Engine.Frame();
+            if (alt) Keys.Release(KeyCode.LeftShift);
+            Engine.Frame();
+            return Hud.instance.m_hoverName.text;
+        }
+
+        [Fact]
+        public void RefillerFeedsNearbyStationsOfTheKindsSwitchedOnKeepingReservesAndSkippingBlockedItems()
+        {
+            Set(Cfg.KeepInContainer, 2);
+            Set(Cfg.ReservedItems, "CopperOre");
+            Set(Cfg.BlockedStationItems, "TinOre");
+            Set(Cfg.StationKiln, false);
+            Set(Cfg.StationStandingTorch, false);
+            Container chest = Chest(8f, 0f, ("Coal", 40), ("CopperOre", 5), ("TinOre", 5), ("Wood", 30), ("Resin", 10));
+            Smelter smelter = Place<Smelter>("smelter", 8f, 4f);
+            Smelter kiln = Place<Smelter>("charcoal_kiln", 8f, -4f);
+            Fireplace pit = Place<Fireplace>("fire_pit", 12f, 0f);
+            Fireplace torch = Place<Fireplace>("piece_groundtorch_wood", 4f, 4f);
+
+            Engine.Frames(130, 0.1f);
+
+            NoErrors();
+            Assert.Equal(20f, Zdo(smelter).GetFloat(ZDOVars.s_fuel));
+            Assert.Equal(3, Zdo(smelter).GetInt(ZDOVars.s_queued));
+            Assert.Equal("CopperOre", Zdo(smelter).GetString("item2"));
+            Assert.Equal(0, Zdo(kiln).GetInt(ZDOVars.s_queued));
+            Assert.InRange(Zdo(pit).GetFloat(ZDOVars.s_fuel), 9f, 10f);
+            Assert.InRange(Zdo(torch).GetFloat(ZDOVars.s_fuel), 1.9f, 2f);
+            Assert.Equal(new[] { 20, 2, 5, 21, 10 }, new[] { "Coal", "CopperOre", "TinOre", "Wood", "Resin" }.Select(p => Count(chest, p)));
+        }
+
+        [Fact]
+        public void UsingAStationWithNothingFittingInHandPullsOneItemFromNearbyStorage()
+        {
+            Set(Cfg.RefillEnabled, false);
+            Container chest = Chest(3f, 3f, ("Coal", 5), ("CopperOre", 5));
+            Smelter smelter = Place<Smelter>("smelter", 0f, 3f);
+
+            string h = Look(smelter.m_addWoodSwitch, use: true);
+            System.Console.WriteLine("DBG comps=" + string.Join(",", smelter.GetComponents<Component>().Select(c => c.GetType().Name)) + " pos=" + Me.transform.position + " owner=" + Me.GetComponent<ZNetView>().GetZDO().GetOwner() + " uid=" + ZNet.GetUID() + " manual=" + Cfg.ManualRefill.Value + " mod=" + Cfg.ModEnabled.Value + " active=" + TortaTra.Plugin.Active);
+            System.Console.WriteLine("DBG hover=" + h + " hovering=" + Me.m_hovering + " msgs=" + string.Join("|", MessageHud.instance.m_shown.Select(m => m.Value)));
+            Look(smelter.m_addOreSwitch, use: true);
+            Assert.True(Me.GetInventory().AddItem(Item("Coal", 1)));
+            Look(smelter.m_addWoodSwitch, use: true);
+
+            NoErrors();
+            Assert.Equal(2f, Zdo(smelter).GetFloat(ZDOVars.s_fuel));
+            Assert.Equal("CopperOre", Zdo(smelter).GetString("item0"));
+            Assert.Equal(1, Zdo(smelter).GetInt(ZDOVars.s_queued));
+            Assert.Equal(4, Count(chest, "Coal"));
+            Assert.Equal(4, Count(chest, "CopperOre"));
+            Assert.Equal(0, Me.GetInventory().CountItems("$item_coal"));
+        }
+
+        [Fact]
+        public void AltUseChoosesTheMaterialsAStationIsRefilledWithAndTheStationKeepsTheChoice()
+        {
+            Set(Cfg.RefillMaterial, false);
+            Container chest = Chest(3f, 3f, ("CopperOre", 5), ("TinOre", 5));
+            Smelter smelter = Place<Smelter>("smelter", 0f, 3f);
+
+            Look(smelter.m_addOreSwitch, use: true, alt: true);
+            Transform window = GUIManager.CustomGUIFront.transform.Find("TortaTra_StationChoice");
+            Assert.True(window.gameObject.activeSelf);
+            window.GetComponentsInChildren<Transform>().First(t => t.name == "Row1").GetComponentInChildren<Button>().onClick.Invoke();
+            Keys.Tap(KeyCode.Escape);
+            Engine.Frame();
+            Assert.False(window.gameObject.activeSelf);
+            Cfg.RefillMaterial.Value = true;
+            Engine.Frames(30, 0.1f);
+            string hover = Look(smelter.m_addOreSwitch);
+
+            NoErrors();
+            Assert.Equal("TinOre", Zdo(smelter).GetString("TortaTra_refill_skip"));
+            Assert.Equal(5, Zdo(smelter).GetInt(ZDOVars.s_queued));
+            Assert.Equal(0, Count(chest, "CopperOre"));
+            Assert.Equal(5, Count(chest, "TinOre"));
+            Assert.Contains("Only: [item_copperore]", hover);
+        }
+
+        [Fact]
+        public void LazyCookingAndHarvestBringFinishedFoodMeadAndHoneyIntoNearbyStorage()
+        {
+            Set(Cfg.LazyCooking, true);
+            Set(Cfg.CollectEnabled, true);
+            Container chest = Chest(0f, 3f, ("CookedMeat", 1), ("MeadTasty", 1), ("Honey", 1));
+            Place<Fireplace>("fire_pit", 3f, 0f, -1f);
+            CookingStation cooking = Place<CookingStation>("piece_cookingstation", 3f, 0f);
+            Fermenter fermenter = Place<Fermenter>("fermenter", -3f, 0f);
+            var roof = new GameObject("roof");
+            roof.AddComponent<BoxCollider>().size = new Vector3(3f, 0.2f, 3f);
+            roof.transform.position = new Vector3(-3f, 3f, 0f);
+            _spawned.Add(roof);
+            Beehive hive = Place<Beehive>("piece_beehive", 0f, -3f);
+            hive.m_secPerUnit = 2f;
+            Me.GetInventory().AddItem(Item("RawMeat", 1));
+            Me.GetInventory().AddItem(Item("MeadBaseTasty", 1));
+
+            Look(cooking, use: true);
+            Look(fermenter, use: true);
+            Engine.Frames(130, 0.1f);
+            hive.m_secPerUnit = 1e6f;
+            Assert.Equal(4, Zdo(hive).GetInt(ZDOVars.s_level));
+            ZNet.instance.m_netTime += 2401.0;
+            Set(Cfg.LazyHarvest, true);
+            Engine.Frames(60, 0.1f);
+
+            NoErrors();
+            Assert.Equal("", Zdo(cooking).GetString("slot0"));
+            Assert.Equal(0, Zdo(fermenter).GetInt(ZDOVars.s_content));
+            Assert.Equal(0, Zdo(hive).GetInt(ZDOVars.s_level));
+            Assert.Equal(new[] { 2, 7, 5 }, new[] { "CookedMeat", "MeadTasty", "Honey" }.Select(p => Count(chest, p)));
+        }
+
+        [Fact]
+        public void BeeBoxHoverShowsTheTimeToTheNextHoneyAsTheTimerSettingsSay()
+        {
+            Container box = Place<Container>("BV_BeeBox", 0f, 3f, 1f);
+            box.GetInventory().AddItem(Item("QueenBee", 1));
+            Assert.Contains("<color=#FFD479>[item_honey] in 20:00</color>", Look(box));
+
+            Set(Cfg.TimerBeehives, false);
+            Engine.Frames(10, 0.1f);
+            Assert.DoesNotContain("<color=#FFD479>", Look(box));
+            Cfg.TimerBeehives.Value = true;
+            Set(Cfg.TimersEnabled, false);
+            Engine.Frames(10, 0.1f);
+            Assert.DoesNotContain("<color=#FFD479>", Look(box));
+            NoErrors();
+        }
+    }
+}
