@@ -48,6 +48,7 @@ namespace TortaTra.Refill
         private static int _cursor;
         private static readonly Color Chosen = new Color(1f, 1f, 1f, 0.12f);
         private static int _look = -1;
+        private static int _closedFrame = -1;
 
         // Fixed per ZDO so the world keeps it.
         private static readonly int SkipKey = "TortaTra_refill_skip".GetStableHashCode();
@@ -643,6 +644,8 @@ namespace TortaTra.Refill
 
         private static void Close()
         {
+            // The frame is kept so the Escape that closed the window does not also open the menu.
+            if (IsVisible) _closedFrame = Time.frameCount;
             if (_panel != null) _panel.SetActive(false);
             _station = null;
             // The limit row references are dropped so Refresh does not touch widgets from the last
@@ -833,10 +836,10 @@ namespace TortaTra.Refill
         private static class EscapePatch
         {
             /// <summary>
-            /// While the window is visible, the game menu's Update is skipped on the frame Escape
-            /// is pressed, and Tick closes the window instead.
+            /// While the window is visible, or on the frame Tick closed it, the game menu's Update
+            /// is skipped when Escape is pressed.
             /// </summary>
-            private static bool Prefix() => !IsVisible || !Input.GetKeyDown(KeyCode.Escape);
+            private static bool Prefix() => (!IsVisible && _closedFrame != Time.frameCount) || !Input.GetKeyDown(KeyCode.Escape);
         }
     }
 }

@@ -101,6 +101,8 @@ namespace TortaTra.Tests
             Clear("Wood");
             ItemDrop.ItemData stone = ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>().m_itemData.Clone();
             Assert.True(Me.Pickup(ItemDrop.DropItem(stone, 40, Vector3.zero, Quaternion.identity).gameObject, true, false));
+            Inventory mine = Me.GetInventory();
+            Assert.True(mine.MoveItemToThis(mine, mine.GetAllItems().Single(i => i.m_shared.m_name == "$item_stone"), 40, 1, 0));
             Keys.Tap(KeyCode.Alpha2);
             Engine.Frame();
             Assert.Equal("Stone", drawer.ItemName);

@@ -120,9 +120,7 @@ namespace TortaTra.Tests
             Container chest = Chest(3f, 3f, ("Coal", 5), ("CopperOre", 5));
             Smelter smelter = Place<Smelter>("smelter", 0f, 3f);
 
-            string h = Look(smelter.m_addWoodSwitch, use: true);
-            System.Console.WriteLine("DBG comps=" + string.Join(",", smelter.GetComponents<Component>().Select(c => c.GetType().Name)) + " pos=" + Me.transform.position + " owner=" + Me.GetComponent<ZNetView>().GetZDO().GetOwner() + " uid=" + ZNet.GetUID() + " manual=" + Cfg.ManualRefill.Value + " mod=" + Cfg.ModEnabled.Value + " active=" + TortaTra.Plugin.Active);
-            System.Console.WriteLine("DBG hover=" + h + " hovering=" + Me.m_hovering + " msgs=" + string.Join("|", MessageHud.instance.m_shown.Select(m => m.Value)));
+            Look(smelter.m_addWoodSwitch, use: true);
             Look(smelter.m_addOreSwitch, use: true);
             Assert.True(Me.GetInventory().AddItem(Item("Coal", 1)));
             Look(smelter.m_addWoodSwitch, use: true);
@@ -150,6 +148,7 @@ namespace TortaTra.Tests
             Keys.Tap(KeyCode.Escape);
             Engine.Frame();
             Assert.False(window.gameObject.activeSelf);
+            Assert.False(Menu.IsVisible());
             Cfg.RefillMaterial.Value = true;
             Engine.Frames(30, 0.1f);
             string hover = Look(smelter.m_addOreSwitch);
