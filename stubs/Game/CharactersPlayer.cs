@@ -331,7 +331,8 @@ public class Player : Humanoid
         foreach (Collider c in Physics.OverlapSphere(transform.position + Vector3.up, m_autoPickupRange))
         {
             ItemDrop drop = c != null ? c.GetComponentInParent<ItemDrop>() : null;
-            if (drop == null || !drop.CanPickup() || !m_inventory.CanAddItem(drop.m_itemData)) continue;
+            // A drop already taken (its network object gone, itself not yet) is not taken twice.
+            if (drop == null || (drop.m_nview != null && !drop.m_nview.IsValid()) || !drop.CanPickup() || !m_inventory.CanAddItem(drop.m_itemData)) continue;
             if (drop.m_itemData.GetWeight() + m_inventory.GetTotalWeight() > GetMaxCarryWeight()) continue;
             Pickup(drop.gameObject, true, true);
         }

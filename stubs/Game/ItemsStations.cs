@@ -438,7 +438,11 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
         if (m_nview == null || m_nview.GetZDO() == null) return;
         m_nview.Register<int, bool>("RPC_AddItem", RPC_AddItem);
         m_nview.Register("RPC_Tap", RPC_Tap);
+        InvokeRepeating(nameof(SlowUpdate), 2f, 2f);
     }
+
+    // Every two seconds the barrel looks again whether it has a roof.
+    public void SlowUpdate() => UpdateCover(2f);
 
     public ZDO Zdo => m_nview.GetZDO();
 

@@ -58,6 +58,7 @@ namespace TortaTra.Tests
         public void SettingsWindowOpensWithItsKeyAndItsControlsChangeTheSettings()
         {
             int pushes = SynchronizationManager.Instance.Pushes;
+            if (Menu.IsVisible()) Menu.instance.Hide();
             try
             {
                 Keys.Tap(KeyCode.F11);

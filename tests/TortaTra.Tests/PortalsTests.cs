@@ -300,6 +300,7 @@ namespace TortaTra.Tests
             {
                 Keys.Tap(KeyCode.B);
                 Engine.Frame();
+                System.Console.WriteLine("DBG active=" + Plugin.Active + " qs=" + TortaTra.Storage.QuickStack.KeysAllowed() + " sel=" + UnityEngine.EventSystems.EventSystem.current?.currentSelectedGameObject + " chat=" + Chat.instance?.HasFocus() + " ti=" + TextInput.IsVisible() + " menu=" + Menu.IsVisible() + " map=" + Minimap.IsOpen() + " panel=" + TortaTra.UI.TortaTraPanel.IsVisible + " inv=" + InventoryGui.IsVisible() + " rules=" + TortaTra.Storage.ChestRulesWindow.IsVisible + " en=" + MarkerKeys.Enabled + " key=" + Cfg.MarkerKey.Value + " dead=" + P.IsDead() + " tel=" + P.IsTeleporting());
                 Assert.True(MarkerPrompt.IsVisible);
                 Erase();
                 Transform prompt = GameObject.Find("TortaTra_MarkerPrompt").transform;

@@ -53,6 +53,24 @@ namespace TortaTra.Tests
             return go.GetComponent<T>();
         }
 
+        private void Roof(float x, float z)
+        {
+            var roof = new GameObject("roof");
+            roof.AddComponent<BoxCollider>().size = new Vector3(3f, 0.2f, 3f);
+            roof.transform.position = new Vector3(x, 3f, z);
+            _spawned.Add(roof);
+        }
+
+        private static void Click(string name) =>
+            GUIManager.CustomGUIFront.transform.Find("TortaTra_StationChoice").GetComponentsInChildren<Transform>()
+                .First(t => t.name == name).GetComponentInChildren<Button>().onClick.Invoke();
+
+        private static void Escape()
+        {
+            Keys.Tap(KeyCode.Escape);
+            Engine.Frame();
+        }
+
         private Container Chest(float x, float z, params (string, int)[] items)
         {
             Container chest = Place<Container>("piece_chest_wood", x, z);
@@ -144,9 +162,8 @@ namespace TortaTra.Tests
             Look(smelter.m_addOreSwitch, use: true, alt: true);
             Transform window = GUIManager.CustomGUIFront.transform.Find("TortaTra_StationChoice");
             Assert.True(window.gameObject.activeSelf);
-            window.GetComponentsInChildren<Transform>().First(t => t.name == "Row1").GetComponentInChildren<Button>().onClick.Invoke();
-            Keys.Tap(KeyCode.Escape);
-            Engine.Frame();
+            Click("Row1");
+            Escape();
             Assert.False(window.gameObject.activeSelf);
             Assert.False(Menu.IsVisible());
             Cfg.RefillMaterial.Value = true;
@@ -162,6 +179,53 @@ namespace TortaTra.Tests
         }
 
         [Fact]
+        public void PausedStationsTakeNothingAndAStationStopsAtTheStockChosenForAProduct()
+        {
+            Set(Cfg.RefillMaterial, false);
+            Container chest = Chest(0f, 6f, ("CopperOre", 5), ("TinOre", 5), ("Copper", 10));
+            Smelter paused = Place<Smelter>("smelter", -3f, 3f);
+            Smelter limited = Place<Smelter>("smelter", 3f, 3f);
+
+            Look(paused.m_addOreSwitch, use: true, alt: true);
+            Click("Pause");
+            Escape();
+            Look(limited.m_addOreSwitch, use: true, alt: true);
+            Click("Until");
+            Escape();
+            Cfg.RefillMaterial.Value = true;
+            Engine.Frames(30, 0.1f);
+
+            NoErrors();
+            Assert.Equal(0, Zdo(paused).GetInt(ZDOVars.s_queued));
+            Assert.Equal(10, Zdo(limited).GetInt("TortaTra_refill_until"));
+            Assert.Equal(5, Zdo(limited).GetInt(ZDOVars.s_queued));
+            Assert.Equal("TinOre", Zdo(limited).GetString("item4"));
+            Assert.Equal(5, Count(chest, "CopperOre"));
+        }
+
+        [Fact]
+        public void RefillerFeedsFermentersOnlyUnderARoofAndCookingStationsOnlyOverAFire()
+        {
+            Set(Cfg.StationCookingStation, true);
+            Container chest = Chest(0f, 6f, ("MeadBaseTasty", 5), ("RawMeat", 5));
+            Fermenter roofed = Place<Fermenter>("fermenter", -3f, 6f);
+            Roof(-3f, 6f);
+            Fermenter open = Place<Fermenter>("fermenter", 3f, 6f);
+            Place<Fireplace>("fire_pit", -3f, 9f, -1f);
+            CookingStation fired = Place<CookingStation>("piece_cookingstation", -3f, 9f);
+            CookingStation cold = Place<CookingStation>("piece_cookingstation", 3f, 9f);
+
+            Engine.Frames(50, 0.1f);
+
+            NoErrors();
+            Assert.Equal("MeadBaseTasty".GetStableHashCode(), Zdo(roofed).GetInt(ZDOVars.s_content));
+            Assert.Equal(0, Zdo(open).GetInt(ZDOVars.s_content));
+            Assert.Equal("RawMeat", Zdo(fired).GetString("slot0"));
+            Assert.Equal("", Zdo(cold).GetString("slot0"));
+            Assert.Equal(4, Count(chest, "MeadBaseTasty"));
+        }
+
+        [Fact]
         public void LazyCookingAndHarvestBringFinishedFoodMeadAndHoneyIntoNearbyStorage()
         {
             Set(Cfg.LazyCooking, true);
@@ -170,10 +234,7 @@ namespace TortaTra.Tests
             Place<Fireplace>("fire_pit", 3f, 0f, -1f);
             CookingStation cooking = Place<CookingStation>("piece_cookingstation", 3f, 0f);
             Fermenter fermenter = Place<Fermenter>("fermenter", -3f, 0f);
-            var roof = new GameObject("roof");
-            roof.AddComponent<BoxCollider>().size = new Vector3(3f, 0.2f, 3f);
-            roof.transform.position = new Vector3(-3f, 3f, 0f);
-            _spawned.Add(roof);
+            Roof(-3f, 0f);
             Beehive hive = Place<Beehive>("piece_beehive", 0f, -3f);
             hive.m_secPerUnit = 2f;
             Me.GetInventory().AddItem(Item("RawMeat", 1));
