@@ -61,6 +61,9 @@ namespace TortaTra.Tests
             if (Menu.IsVisible()) Menu.instance.Hide();
             try
             {
+                // Built when the game's GUI came up, and hidden.
+                Assert.NotNull(Panel);
+                Assert.False(TortaTraPanel.IsVisible);
                 Keys.Tap(KeyCode.F11);
                 Engine.Frame();
                 Assert.True(TortaTraPanel.IsVisible);
@@ -162,6 +165,7 @@ namespace TortaTra.Tests
             rested.m_ttl = 300f;
             ItemDrop.ItemData meat = Content.Prefabs["CookedMeat"].GetComponent<ItemDrop>().m_itemData.Clone();
             ItemDrop.ItemData helmet = Content.Prefabs["HelmetLeather"].GetComponent<ItemDrop>().m_itemData.Clone();
+            float burn = meat.m_shared.m_foodBurnTime;
             meat.m_shared.m_foodBurnTime = 1800f;
             Assert.True(P.GetInventory().AddItem(helmet));
             TMP_FontAsset gameFont = Hud.instance.m_hoverName.font;
@@ -196,7 +200,7 @@ namespace TortaTra.Tests
                 P.UnequipItem(helmet, false);
                 P.GetInventory().RemoveItem(helmet);
                 P.m_hitPoints = P.GetMaxHealth();
-                meat.m_shared.m_foodBurnTime = 0f;
+                meat.m_shared.m_foodBurnTime = burn;
                 Cfg.CaltabexUi.Value = false;
                 Engine.Frame();
             }
@@ -316,7 +320,14 @@ namespace TortaTra.Tests
                 Engine.Frame();
                 Assert.Contains("EIKTHYR  300 m", Texts(compass));
 
+                // The pin leaves the map once the player has stood at it and the own grave is gone.
+                var stone = new GameObject("Player_tombstone", typeof(ZNetView), typeof(Container), typeof(TombStone));
+                stone.transform.position = grave.m_pos;
+                stone.GetComponent<TombStone>().Setup("Tester", Game.instance.GetPlayerProfile().GetPlayerID());
                 Engine.Frames(200);
+                Assert.Contains(grave, Minimap.instance.m_pins);
+                Object.Destroy(stone);
+                Engine.Frames(30);
                 Assert.DoesNotContain(grave, Minimap.instance.m_pins);
                 Assert.Contains(boss, Minimap.instance.m_pins);
                 Assert.Empty(Engine.Errors);

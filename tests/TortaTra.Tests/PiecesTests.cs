@@ -357,5 +357,41 @@ namespace TortaTra.Tests
                 Me.m_noPlacementCost = false;
             }
         }
+
+        [Fact]
+        public void FourQueensInAStandingSquareMakeAFifthMoreHoneyUpToTheCapAndNoneInTheCold()
+        {
+            var boxes = new[] { Vector3.zero, Vector3.right, Vector3.up, Vector3.up + Vector3.right }.Select(at =>
+            {
+                GameObject box = Object.Instantiate(ZNetScene.instance.GetPrefab("BV_BeeBox"), new Vector3(-10f, 0f, 10f) + at, Quaternion.identity);
+                Engine.Frame();
+                ItemDrop.ItemData queen = ObjectDB.instance.GetItemPrefab("QueenBee").GetComponent<ItemDrop>().m_itemData.Clone();
+                Assert.True(box.GetComponent<Container>().GetInventory().AddItem(queen));
+                return box;
+            }).ToList();
+            ZDO hive = boxes[0].GetComponent<ZNetView>().GetZDO();
+            int HoneyAfter(double seconds)
+            {
+                Engine.Frames(16, 1f);
+                ZNet.instance.m_netTime += seconds;
+                Engine.Frames(10, 1f);
+                return hive.GetInt("bv_bee_honey", 0);
+            }
+            try
+            {
+                Assert.Equal(15, HoneyAfter(3600.0));
+                Assert.Equal(20, HoneyAfter(3600.0));
+                hive.Set("bv_bee_honey", 0);
+                EnvMan.instance.m_cold = true;
+                Assert.Equal(0, HoneyAfter(3600.0));
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                EnvMan.instance.m_cold = false;
+                foreach (GameObject box in boxes) Object.Destroy(box);
+                Engine.Frame();
+            }
+        }
     }
 }
