@@ -260,7 +260,6 @@ namespace TortaTra.Tests
         }
 
         // --- Markers
-        private static string PathOf(Transform t) => t == null ? "" : PathOf(t.parent) + "/" + t.name;
         private static string[] Names() => MarkerStore.All.Select(m => m.Name).ToArray();
 
         // The marker key with nothing named under the crosshair asks for a name: the offered one is
@@ -301,7 +300,6 @@ namespace TortaTra.Tests
             {
                 Keys.Tap(KeyCode.B);
                 Engine.Frame();
-                System.Console.WriteLine("DBG active=" + Plugin.Active + " qs=" + TortaTra.Storage.QuickStack.KeysAllowed() +  " sel=" + PathOf(UnityEngine.EventSystems.EventSystem.current?.currentSelectedGameObject?.transform) + " act=" + UnityEngine.EventSystems.EventSystem.current?.currentSelectedGameObject?.activeInHierarchy + " chat=" + Chat.instance?.HasFocus() + " ti=" + TextInput.IsVisible() + " menu=" + Menu.IsVisible() + " map=" + Minimap.IsOpen() + " panel=" + TortaTra.UI.TortaTraPanel.IsVisible + " inv=" + InventoryGui.IsVisible() + " rules=" + TortaTra.Storage.ChestRulesWindow.IsVisible + " en=" + MarkerKeys.Enabled + " key=" + Cfg.MarkerKey.Value + " dead=" + P.IsDead() + " tel=" + P.IsTeleporting());
                 Assert.True(MarkerPrompt.IsVisible);
                 Erase();
                 Transform prompt = GameObject.Find("TortaTra_MarkerPrompt").transform;
