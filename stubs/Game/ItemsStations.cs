@@ -341,7 +341,7 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
         int slot = GetFreeSlot();
         if (slot < 0) return;
         Zdo.Set("slot" + slot, itemName);
-        Zdo.Set("slottime" + slot, 0f);
+        Zdo.Set("slot" + slot, 0f);
         Zdo.Set("slotstatus" + slot, (int)Status.NotDone);
         Zdo.Set(ZDOVars.s_cheatedQueued + slot, cheated);
         m_addEffect.Create(m_slots[slot].position, Quaternion.identity);
@@ -362,7 +362,7 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
             GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(item) : null;
             if (prefab != null) StationUtil.Spawn(prefab.GetComponent<ItemDrop>(), 1, m_spawnPoint, m_slots[i]);
             Zdo.Set("slot" + i, "");
-            Zdo.Set("slottime" + i, 0f);
+            Zdo.Set("slot" + i, 0f);
             Zdo.Set("slotstatus" + i, 0);
             m_nview.InvokeRPC(ZNetView.Everybody, "RPC_SetSlotVisual", i, "");
             m_pickEffector.Create(m_slots[i].position, Quaternion.identity);
@@ -373,7 +373,7 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
     public void RPC_SetSlotVisual(long sender, int slot, string item) { }
 
     // One second of cooking: raw items turn done after their cook time, done items burn after twice that.
-    // The cook time is kept under "slottime"+i, apart from the slot's item name under "slot"+i.
+    // "slot"+i holds the slot's item name and, as a float, its cook time, which counts on once done.
     public void UpdateCooking()
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
@@ -384,18 +384,17 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
         {
             string item = GetSlot(i);
             if (item == "" || Zdo.GetInt("slotstatus" + i, 0) == (int)Status.Burnt) continue;
-            float time = Zdo.GetFloat("slottime" + i, 0f) + 1f;
-            Zdo.Set("slottime" + i, time);
+            float time = Zdo.GetFloat("slot" + i, 0f) + 1f;
+            Zdo.Set("slot" + i, time);
             ItemConversion c = GetItemConversion(item);
             if (c != null && time >= c.m_cookTime)
             {
                 Zdo.Set("slot" + i, c.m_to.gameObject.name);
-                Zdo.Set("slottime" + i, 0f);
                 Zdo.Set("slotstatus" + i, (int)Status.Done);
                 m_doneEffect.Create(m_slots[i].position, Quaternion.identity);
                 continue;
             }
-            if (c == null && m_canOvercookItems && m_overCookedItem != null && Zdo.GetInt("slotstatus" + i, 0) == (int)Status.Done && time >= CookTimeOf(item))
+            if (c == null && m_canOvercookItems && m_overCookedItem != null && Zdo.GetInt("slotstatus" + i, 0) == (int)Status.Done && time >= 2f * CookTimeOf(item))
             {
                 Zdo.Set("slot" + i, m_overCookedItem.gameObject.name);
                 Zdo.Set("slotstatus" + i, (int)Status.Burnt);

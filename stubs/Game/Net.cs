@@ -99,14 +99,15 @@ public class ZDO
     public Vector3 m_position;
     public Quaternion m_rotation = Quaternion.identity;
     public ZDOConnection m_connection;
-    private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
+    // One store per value type, as a key may hold a string and a float at once.
+    private readonly Dictionary<(int, Type), object> m_values = new Dictionary<(int, Type), object>();
 
-    private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object v) && v is T t ? t : defaultValue;
+    private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue((hash, typeof(T)), out object v) && v is T t ? t : defaultValue;
 
-    private void Put(int hash, object value)
+    private void Put<T>(int hash, T value)
     {
-        if (m_values.TryGetValue(hash, out object old) && Equals(old, value)) return;
-        m_values[hash] = value;
+        if (m_values.TryGetValue((hash, typeof(T)), out object old) && Equals(old, value)) return;
+        m_values[(hash, typeof(T))] = value;
         DataRevision++;
     }
 
@@ -147,7 +148,7 @@ public class ZDO
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(hash, defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
     public ZDOID GetZDOID(int hash) => Get(hash, ZDOID.None);
-    public bool RemoveInt(int hash) => m_values.Remove(hash);
+    public bool RemoveInt(int hash) => m_values.Remove((hash, typeof(int)));
 
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) { m_position = pos; DataRevision++; }
