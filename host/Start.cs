@@ -66,9 +66,10 @@ namespace TortaTra.Host
             Start.Launch(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx"));
             Engine.Frames(frames);
             Start.Stop();
+            int left = HarmonyLib.Harmony.GetAllPatchedMethods().Count(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Contains(TortaTra.Plugin.Guid));
             foreach (Exception error in Engine.Errors) System.Console.WriteLine("Exception in a frame: " + error);
-            System.Console.WriteLine($"{frames} frames run, {Engine.Errors.Count} exception(s).");
-            return Engine.Errors.Count == 0 ? 0 : 1;
+            System.Console.WriteLine($"{frames} frames run, {Engine.Errors.Count} exception(s), {left} patch(es) left after unloading.");
+            return Engine.Errors.Count == 0 && left == 0 ? 0 : 1;
         }
     }
 }
