@@ -39,9 +39,6 @@ namespace TortaTra.Tests
             return lines;
         }
 
-        private static GameObject Chest(Vector3 at) =>
-            Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), at, Quaternion.identity);
-
         private static int ChestsNear(Vector3 at)
         {
             var found = new List<Container>();
@@ -194,7 +191,7 @@ namespace TortaTra.Tests
         public void NewSceneAndLogoutForgetTheWorldsContainers()
         {
             Vector3 at = new Vector3(40f, 0f, 40f);
-            GameObject chest = Chest(at);
+            GameObject chest = Spawn("piece_chest_wood", at);
             GameObject scene = null;
             ZNetScene current = ZNetScene.instance;
             try
@@ -206,7 +203,7 @@ namespace TortaTra.Tests
                 Assert.Equal(0, ChestsNear(at));
 
                 Object.Destroy(chest);
-                chest = Chest(at);
+                chest = Spawn("piece_chest_wood", at);
                 Assert.Equal(1, ChestsNear(at));
                 Game.instance.Logout();
                 Assert.Equal(0, ChestsNear(at));
@@ -269,7 +266,7 @@ namespace TortaTra.Tests
 
         private static bool HealthShown()
         {
-            GameObject neck = Object.Instantiate(ZNetScene.instance.GetPrefab("Neck"), new Vector3(3f, 0f, 0f), Quaternion.identity);
+            GameObject neck = Spawn("Neck", new Vector3(3f, 0f, 0f));
             Engine.Frames(2);
             bool shown = EnemyHud.instance.m_huds[neck.GetComponent<Character>()].m_healthText.gameObject.activeSelf;
             ZNetScene.instance.Destroy(neck);
@@ -318,8 +315,7 @@ namespace TortaTra.Tests
                 Assert.True(PortalNetwork.StoodDown);
 
                 // Captain's Skill Tree sees the helmet worn on the equipment page.
-                helmet = ObjectDB.instance.GetItemPrefab("HelmetLeather").GetComponent<ItemDrop>().m_itemData.Clone();
-                Assert.True(me.GetInventory().AddItem(helmet));
+                helmet = Give("HelmetLeather");
                 Assert.True(me.EquipItem(helmet));
                 Engine.Frame();
                 Assert.DoesNotContain(helmet, me.GetInventory().GetAllItems());
@@ -334,20 +330,19 @@ namespace TortaTra.Tests
                 InventoryGui.instance.m_craftUpgradeItem = null;
 
                 // Armory's forge keeps its storage on a child: quick stack fills it.
-                forge = Object.Instantiate(ZNetScene.instance.GetPrefab("Armory_TW"), new Vector3(2f, 0f, 0f), Quaternion.identity);
+                forge = Spawn("Armory_TW", new Vector3(2f, 0f, 0f));
                 forge.GetComponent<Piece>().SetCreator(me.GetPlayerID());
                 Container storage = forge.GetComponentInChildren<Container>();
-                storage.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.Clone());
-                ItemDrop.ItemData wood = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.Clone();
-                wood.m_stack = 10;
+                storage.GetInventory().AddItem(Item("Wood"));
+                ItemDrop.ItemData wood = Item("Wood", 10);
                 Assert.True(me.GetInventory().AddItem(wood, 10, 0, 1, false));
                 Keys.Tap(KeyCode.K);
                 Engine.Frame();
                 Assert.Equal(11, storage.GetInventory().CountItems(wood.m_shared.m_name));
 
                 // Epic Loot's enchanting table lists what a nearby chest holds, and its magic check reaches salvage.
-                chest = Chest(new Vector3(-2f, 0f, 0f)).GetComponent<Container>();
-                ItemDrop.ItemData stone = ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>().m_itemData.Clone();
+                chest = Spawn("piece_chest_wood", new Vector3(-2f, 0f, 0f)).GetComponent<Container>();
+                ItemDrop.ItemData stone = Item("Stone");
                 chest.GetInventory().AddItem(stone);
                 var sacrifice = (List<ItemDrop.ItemData>)AccessTools.Method("EpicLoot.CraftingV2.EnchantingUIController:GetSacrificeItems").Invoke(null, null);
                 Assert.Contains(chest.GetInventory().GetAllItems()[0], sacrifice);
@@ -374,8 +369,7 @@ namespace TortaTra.Tests
                     Chainloader.PluginInfos.Remove(plugin.Info.Metadata.GUID);
                     Object.Destroy(plugin.gameObject);
                 }
-                foreach (ItemDrop.ItemData item in me.GetInventory().GetAllItems().ToList())
-                    if (item.m_shared.m_name != "$item_hammer") me.GetInventory().RemoveItem(item);
+                Empty(me.GetInventory());
                 if (helmet != null) { me.UnequipItem(helmet, false); ExtraInventory.Holding(me, helmet)?.RemoveItem(helmet); }
                 if (forge != null) ZNetScene.instance.Destroy(forge);
                 if (chest != null) ZNetScene.instance.Destroy(chest.gameObject);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using StandIn;
 using TMPro;
 using TortaTra.Config;
@@ -16,71 +15,19 @@ namespace TortaTra.Tests
     [Collection("Game")]
     public class CraftingTests : IDisposable
     {
-        private readonly GameFixture _game;
         private readonly List<GameObject> _spawned = new List<GameObject>();
         private readonly List<Action> _undo = new List<Action>();
 
-        public CraftingTests(GameFixture game) => _game = game;
+        public CraftingTests(GameFixture game) { }
 
-        private static Player Me => Player.m_localPlayer;
         private static InventoryGui Gui => InventoryGui.instance;
-        private static PieceTable Hammer => ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
 
         public void Dispose()
         {
             Gui.Hide();
             Me.SetCraftingStation(null);
-            foreach (GameObject go in _spawned.Where(go => go != null))
-            {
-                go.GetComponent<ZNetView>().GetZDO()?.SetLocal();
-                ZNetScene.instance.Destroy(go);
-            }
-            foreach (Action undo in _undo) undo();
-            foreach (ItemDrop.ItemData item in Me.GetInventory().GetAllItems().ToList())
-                if (item.m_shared.m_name != "$item_hammer") Me.GetInventory().RemoveItem(item);
-            Engine.Frame();
+            CleanUp(_spawned, _undo, takeOver: true);
         }
-
-        private void Set<T>(ConfigEntry<T> entry, T value)
-        {
-            T old = entry.Value;
-            _undo.Add(() => entry.Value = old);
-            entry.Value = value;
-        }
-
-        private GameObject Place(string prefab, Vector3 at)
-        {
-            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
-            go.GetComponent<Piece>().SetCreator(Me.GetPlayerID());
-            _spawned.Add(go);
-            return go;
-        }
-
-        private Container Chest(float x, params (string, int)[] items)
-        {
-            Container chest = Place("piece_chest_wood", new Vector3(x, 0f, 0f)).GetComponent<Container>();
-            foreach ((string prefab, int amount) in items) chest.GetInventory().AddItem(Item(prefab, amount));
-            return chest;
-        }
-
-        private static ItemDrop.ItemData Item(string prefab, int amount)
-        {
-            ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_stack = amount;
-            return item;
-        }
-
-        private static ItemDrop.ItemData Carry(string prefab, int amount, int x, int y = 1)
-        {
-            Assert.True(Me.GetInventory().AddItem(Item(prefab, amount), amount, x, y, false));
-            return Me.GetInventory().GetItemAt(x, y);
-        }
-
-        private static int Count(Container chest, string prefab) => Count(chest.GetInventory(), prefab);
-        private static int Count(Inventory inv, string prefab) => inv.CountItems("$item_" + prefab.ToLowerInvariant());
-        private static int Carried(string prefab) => Count(Me.GetInventory(), prefab);
-
-        private static void Click(Button button) => button.onClick.Invoke();
 
         private void Know(string name)
         {
@@ -91,7 +38,7 @@ namespace TortaTra.Tests
         private CraftingStation AtStation(string prefab, params string[] known)
         {
             foreach (string item in known) Know("$item_" + item.ToLowerInvariant());
-            CraftingStation station = Place(prefab, new Vector3(0f, 0f, 2f)).GetComponent<CraftingStation>();
+            CraftingStation station = Place(_spawned, prefab, new Vector3(0f, 0f, 2f)).GetComponent<CraftingStation>();
             station.Interact(Me, false, false);
             Engine.Frame();
             return station;
@@ -110,20 +57,20 @@ namespace TortaTra.Tests
         [Fact]
         public void CraftingCountsAndSpendsStorageAndGroundWithinCraftRange()
         {
-            Set(Cfg.UseGroundItems, true);
-            Set(Cfg.CraftRange, 10f);
-            Container near = Chest(3f, ("Flint", 4));
-            Container far = Chest(15f, ("Flint", 10));
+            Set(_undo, Cfg.UseGroundItems, true);
+            Set(_undo, Cfg.CraftRange, 10f);
+            Container near = Chest(_spawned, 3f, 0f, ("Flint", 4));
+            Container far = Chest(_spawned, 15f, 0f, ("Flint", 10));
             ItemDrop wood = ItemDrop.DropItem(Item("Wood", 3), 3, new Vector3(3f, 0f, -3f), Quaternion.identity);
             _spawned.Add(wood.gameObject);
             Engine.Frames(30, 0.02f);
-            Carry("Wood", 1, 0);
-            Carry("Flint", 2, 1);
+            Carry("Wood", 1, 0, 1);
+            Carry("Flint", 2, 1, 1);
             AtStation("piece_workbench", "AxeFlint");
             Choose("AxeFlint");
             Assert.Equal(new[] { "4/4", "6/6" }, new[] { Row(0), Row(1) });
 
-            Set(Cfg.CraftFromContainers, false);
+            Set(_undo, Cfg.CraftFromContainers, false);
             Engine.Frame();
             Assert.False(Gui.m_craftButton.interactable);
             Cfg.CraftFromContainers.Value = true;
@@ -169,8 +116,8 @@ namespace TortaTra.Tests
         [Fact]
         public void BatchCraftsTheChosenNumberWithMaterialsFromStorageUntilTheyRunOut()
         {
-            Container chest = Chest(3f, ("Wood", 30));
-            Carry("Flint", 10, 0);
+            Container chest = Chest(_spawned, 3f, 0f, ("Wood", 30));
+            Carry("Flint", 10, 0, 1);
             AtStation("piece_workbench", "ArrowFlint");
             Choose("ArrowFlint");
             Transform panel = Gui.m_crafting.Find("Bkg");
@@ -197,7 +144,7 @@ namespace TortaTra.Tests
         [Fact]
         public void FetchKeyBringsTheChosenPiecesMaterialsFromNearbyStorage()
         {
-            Container chest = Chest(3f, ("Wood", 30), ("Iron", 1));
+            Container chest = Chest(_spawned, 3f, 0f, ("Wood", 30), ("Iron", 1));
             PieceTable hammer = Hammer;
             Piece box = hammer.m_pieces.Single(p => p.name == "BV_BeeBox").GetComponent<Piece>();
             Know(box.m_name);
@@ -224,14 +171,14 @@ namespace TortaTra.Tests
         [Fact]
         public void UsingAStationRepairsItsItemsAndWithRepairAnywhereAllItems()
         {
-            ItemDrop.ItemData axe = Carry("AxeFlint", 1, 0);
-            ItemDrop.ItemData knife = Carry("KnifeCopper", 1, 1);
+            ItemDrop.ItemData axe = Carry("AxeFlint", 1, 0, 1);
+            ItemDrop.ItemData knife = Carry("KnifeCopper", 1, 1, 1);
             axe.m_durability = knife.m_durability = 10f;
 
             CraftingStation bench = AtStation("piece_workbench");
             Assert.Equal(100f, axe.m_durability);
             Assert.Equal(10f, knife.m_durability);
-            Set(Cfg.RepairAnywhere, true);
+            Set(_undo, Cfg.RepairAnywhere, true);
             bench.Interact(Me, false, false);
 
             Assert.Empty(Engine.Errors);
@@ -241,9 +188,9 @@ namespace TortaTra.Tests
         [Fact]
         public void SalvageTabTakesACraftedItemApartForTheSetShare()
         {
-            Set(Cfg.SalvageReturn, 75);
+            Set(_undo, Cfg.SalvageReturn, 75);
             Carry("AxeFlint", 1, 3, 0);
-            Carry("AxeFlint", 1, 2);
+            Carry("AxeFlint", 1, 2, 1);
             AtStation("piece_workbench", "AxeFlint");
 
             Click(Gui.m_tabUpgrade.transform.parent.Find("BV_SalvageTab").GetComponent<Button>());

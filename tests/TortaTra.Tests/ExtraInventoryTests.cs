@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using StandIn;
 using TortaTra.Config;
 using TortaTra.UI;
@@ -17,20 +16,16 @@ namespace TortaTra.Tests
     [Collection("Game")]
     public class ExtraInventoryTests : IDisposable
     {
-        private readonly GameFixture _game;
         private readonly List<GameObject> _spawned = new List<GameObject>();
         private readonly List<Action> _undo = new List<Action>();
 
-        public ExtraInventoryTests(GameFixture game) => _game = game;
-
-        private static Player Me => Player.m_localPlayer;
+        public ExtraInventoryTests(GameFixture game) { }
 
         public void Dispose()
         {
             if (InventoryGui.instance != null) InventoryGui.instance.Hide();
-            foreach (GameObject go in _spawned) if (go != null) ZNetScene.instance.Destroy(go);
-            foreach (Inventory inv in All()) foreach (ItemDrop.ItemData item in inv.GetAllItems().ToList())
-                if (item.m_shared.m_name != "$item_hammer") { Me.UnequipItem(item, false); inv.RemoveItem(item); }
+            DestroyAll(_spawned);
+            foreach (Inventory inv in All()) Empty(inv, unequip: true);
             foreach (Action undo in _undo) undo();
             Engine.Frame();
         }
@@ -43,20 +38,6 @@ namespace TortaTra.Tests
             ExtraInventory.ShownPages(all, true);
             if (ExtraInventory.Backpack != null) all.Add(ExtraInventory.Backpack);
             return all;
-        }
-
-        private void Set<T>(ConfigEntry<T> entry, T value)
-        {
-            T old = entry.Value;
-            _undo.Add(() => entry.Value = old);
-            entry.Value = value;
-        }
-
-        private static ItemDrop.ItemData Item(string prefab, int amount = 1)
-        {
-            ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_stack = amount;
-            return item;
         }
 
         private static void SaveAndLoad()
@@ -103,8 +84,8 @@ namespace TortaTra.Tests
 
         private void PagesOn(int count = 3)
         {
-            Set(Cfg.ExtraInventory, true);
-            Set(Cfg.ExtraPageCount, count);
+            Set(_undo, Cfg.ExtraInventory, true);
+            Set(_undo, Cfg.ExtraPageCount, count);
             Engine.Frame();
         }
 
@@ -112,7 +93,7 @@ namespace TortaTra.Tests
         public void ExtraPagesAreSavedWithThePlayerAndTheRailTurnsAndFoldsThem()
         {
             PagesOn();
-            Set(Cfg.FoldButton, true);
+            Set(_undo, Cfg.FoldButton, true);
             List<Inventory> pages = Pages();
             Assert.Equal(3, pages.Count);
             Assert.All(pages, p => Assert.Equal((8, 5), (p.GetWidth(), p.GetHeight())));
@@ -137,9 +118,8 @@ namespace TortaTra.Tests
         public void EquipmentPageTakesOnlyItsKindsAndTheHudAndSlotKeysUseIt()
         {
             PagesOn();
-            ItemDrop.ItemData helmet = Item("HelmetLeather");
-            Assert.True(Me.GetInventory().AddItem(helmet));
-            Assert.True(Me.GetInventory().AddItem(Item("CookedMeat", 5)));
+            ItemDrop.ItemData helmet = Give("HelmetLeather");
+            Give("CookedMeat", 5);
             ItemDrop.ItemData meat = Me.GetInventory().GetItem("$item_cookedmeat");
             InventoryGui.instance.Show(null);
             Engine.Frame();
@@ -172,9 +152,9 @@ namespace TortaTra.Tests
         public void PagesCountAsCarriedForCostsCountsRemovalsAndWeight()
         {
             PagesOn();
-            Set(Cfg.ExtraInventoryWeight, 50);
+            Set(_undo, Cfg.ExtraInventoryWeight, 50);
             float empty = Me.GetInventory().GetTotalWeight();
-            Assert.True(Me.GetInventory().AddItem(Item("Wood", 3)));
+            Give("Wood", 3);
             Assert.True(Pages()[2].AddItem(Item("Wood", 40), 40, 5, 4, false));
             Engine.Frame();
             Assert.Equal(43, Me.GetInventory().CountItems("$item_wood"));
@@ -182,7 +162,7 @@ namespace TortaTra.Tests
             var wood = new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 10 };
             Me.ConsumeResources(new[] { wood }, 1);
             Assert.Equal(33, Me.GetInventory().CountItems("$item_wood"));
-            Set(Cfg.ExtraInventoryWeight, 0);
+            Set(_undo, Cfg.ExtraInventoryWeight, 0);
             Assert.Equal(empty + Me.GetInventory().CountItems("$item_wood") - Pages()[2].CountItems("$item_wood"), Me.GetInventory().GetTotalWeight(), 3);
             Assert.Empty(Engine.Errors);
         }
@@ -191,11 +171,11 @@ namespace TortaTra.Tests
         public void PickedUpItemsGoToThePagesOrTheMainInventoryAsSet()
         {
             PagesOn();
-            Set(Cfg.MainInventoryFirst, false);
+            Set(_undo, Cfg.MainInventoryFirst, false);
             Assert.True(Me.Pickup(Drop("Stone", 9), true, false));
             Assert.Equal(9, Pages()[0].CountItems("$item_stone"));
             Assert.Equal(0, Items(Me.GetInventory()).Count(i => i.m_shared.m_name == "$item_stone"));
-            Set(Cfg.MainInventoryFirst, true);
+            Set(_undo, Cfg.MainInventoryFirst, true);
             Assert.True(Me.Pickup(Drop("Flint", 4), true, false));
             Assert.Equal(4, Items(Me.GetInventory()).Where(i => i.m_shared.m_name == "$item_flint").Sum(i => i.m_stack));
             // Crafted with the main inventory full, the item goes onto a page.
@@ -211,12 +191,8 @@ namespace TortaTra.Tests
         {
             PagesOn();
             Assert.True(Pages()[1].AddItem(Item("Coal", 12), 12, 4, 3, false));
-            Assert.True(Me.GetInventory().AddItem(Item("Resin", 5)));
-            Player dead = Me;
-            var hit = new HitData();
-            hit.m_damage.m_blunt = 1000f;
-            dead.Damage(hit);
-            Engine.Frame();
+            Give("Resin", 5);
+            Player dead = Die();
             Assert.Equal(0, Pages()[1].CountItems("$item_coal"));
             TombStone grave = UnityEngine.Object.FindObjectsOfType<TombStone>(false).Single(t => t.GetOwner() == dead.GetPlayerID() && t.m_container.GetInventory().CountItems("$item_coal") == 12);
             _spawned.Add(grave.gameObject);
@@ -232,12 +208,11 @@ namespace TortaTra.Tests
         [Fact]
         public void AWornBackpackOpensItsOwnPageAndKeepsItsContentsInTheItem()
         {
-            Set(Cfg.ExtraInventory, false);
-            Set(Cfg.Backpack, true);
-            Set(Cfg.EquipmentPage, true);
+            Set(_undo, Cfg.ExtraInventory, false);
+            Set(_undo, Cfg.Backpack, true);
+            Set(_undo, Cfg.EquipmentPage, true);
             Engine.Frame();
-            ItemDrop.ItemData bag = Item("BV_Backpack");
-            Assert.True(Me.GetInventory().AddItem(bag));
+            ItemDrop.ItemData bag = Give("BV_Backpack");
             Me.UseItem(null, bag, true);
             Engine.Frames(100);
             Assert.Same(bag, Gear().GetItemAt(1, 4));
@@ -261,12 +236,9 @@ namespace TortaTra.Tests
         public void StoreRestockAndTidyButtonsWorkOnThePages()
         {
             PagesOn();
-            Set(Cfg.QuickStackEnabled, true);
-            Set(Cfg.RestockEnabled, true);
-            GameObject chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), new Vector3(2f, 0f, 0f), Quaternion.identity);
-            _spawned.Add(chest);
-            chest.GetComponent<Piece>().SetCreator(Me.GetPlayerID());
-            Inventory box = chest.GetComponent<Container>().GetInventory();
+            Set(_undo, Cfg.QuickStackEnabled, true);
+            Set(_undo, Cfg.RestockEnabled, true);
+            Inventory box = Chest(_spawned, 2f, 0f).GetInventory();
             Assert.True(box.AddItem(Item("Coal", 1)));
             Assert.True(box.AddItem(Item("ArrowWood", 50)));
             Assert.True(Pages()[0].AddItem(Item("Wood", 10), 10, 0, 0, false));
@@ -299,10 +271,10 @@ namespace TortaTra.Tests
             PagesOn();
             Engine.Frames(60, 0.1f);
             Assert.True(Pages()[2].AddItem(Item("Tar", 6), 6, 0, 0, false));
-            Set(Cfg.ExtraPageCount, 2);
+            Set(_undo, Cfg.ExtraPageCount, 2);
             Engine.Frame();
             Assert.Equal(6, Pages()[0].CountItems("$item_tar") + Pages()[1].CountItems("$item_tar"));
-            Set(Cfg.ExtraInventory, false);
+            Set(_undo, Cfg.ExtraInventory, false);
             Engine.Frame();
             Assert.Equal(6, Me.GetInventory().CountItems("$item_tar"));
 

@@ -5,7 +5,6 @@ using StandIn;
 using TMPro;
 using TortaTra.Config;
 using TortaTra.Core;
-using TortaTra.Host;
 using TortaTra.Markers;
 using TortaTra.UI;
 using UnityEngine;
@@ -17,11 +16,7 @@ namespace TortaTra.Tests
     [Collection("Game")]
     public class HudTests
     {
-        private readonly GameFixture _game;
-
-        public HudTests(GameFixture game) => _game = game;
-
-        private static Player P => Player.m_localPlayer;
+        public HudTests(GameFixture game) { }
 
         // A click, and the frame after it, in which what the click replaced is gone.
         private static void Click(Component control)
@@ -163,19 +158,18 @@ namespace TortaTra.Tests
             rested.name = "Rested";
             rested.m_icon = Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), Vector2.zero);
             rested.m_ttl = 300f;
-            ItemDrop.ItemData meat = Content.Prefabs["CookedMeat"].GetComponent<ItemDrop>().m_itemData.Clone();
-            ItemDrop.ItemData helmet = Content.Prefabs["HelmetLeather"].GetComponent<ItemDrop>().m_itemData.Clone();
+            ItemDrop.ItemData meat = Item("CookedMeat");
+            ItemDrop.ItemData helmet = Give("HelmetLeather");
             float burn = meat.m_shared.m_foodBurnTime;
             meat.m_shared.m_foodBurnTime = 1800f;
-            Assert.True(P.GetInventory().AddItem(helmet));
             TMP_FontAsset gameFont = Hud.instance.m_hoverName.font;
             try
             {
                 Cfg.CaltabexUi.Value = true;
-                P.m_hitPoints = 17f;
-                P.EatFood(meat);
-                P.GetSEMan().AddStatusEffect(rested);
-                P.QueueEquipAction(helmet);
+                Me.m_hitPoints = 17f;
+                Me.EatFood(meat);
+                Me.GetSEMan().AddStatusEffect(rested);
+                Me.QueueEquipAction(helmet);
                 Engine.Frames(25);
 
                 GameObject corner = Find("EW_CornerHud");
@@ -194,12 +188,12 @@ namespace TortaTra.Tests
             }
             finally
             {
-                P.m_foods.Clear();
-                P.GetSEMan().RemoveStatusEffect(rested.NameHash(), true);
-                P.RemoveEquipAction(helmet);
-                P.UnequipItem(helmet, false);
-                P.GetInventory().RemoveItem(helmet);
-                P.m_hitPoints = P.GetMaxHealth();
+                Me.m_foods.Clear();
+                Me.GetSEMan().RemoveStatusEffect(rested.NameHash(), true);
+                Me.RemoveEquipAction(helmet);
+                Me.UnequipItem(helmet, false);
+                Me.GetInventory().RemoveItem(helmet);
+                Me.m_hitPoints = Me.GetMaxHealth();
                 meat.m_shared.m_foodBurnTime = burn;
                 Cfg.CaltabexUi.Value = false;
                 Engine.Frame();
@@ -209,9 +203,7 @@ namespace TortaTra.Tests
         [Fact]
         public void InventoryGetsItsSideColumnAndRepairWindowAndTheBinDestroysWhatIsDroppedOnIt()
         {
-            ItemDrop.ItemData wood = Content.Prefabs["Wood"].GetComponent<ItemDrop>().m_itemData.Clone();
-            wood.m_stack = 20;
-            Assert.True(P.GetInventory().AddItem(wood));
+            ItemDrop.ItemData wood = Give("Wood", 20);
             try
             {
                 Cfg.CaltabexUi.Value = true;
@@ -226,15 +218,15 @@ namespace TortaTra.Tests
                 Assert.Equal(flap.sizeDelta.x, flap.sizeDelta.y);
 
                 InventoryGrid grid = gui.m_playerGrid;
-                grid.OnLeftClick(grid.GetElement(wood.m_gridPos.x, wood.m_gridPos.y, P.GetInventory().GetWidth()));
+                grid.OnLeftClick(grid.GetElement(wood.m_gridPos.x, wood.m_gridPos.y, Me.GetInventory().GetWidth()));
                 Click(Find("EW_TrashTarget").GetComponent<Button>());
-                Assert.False(P.GetInventory().ContainsItem(wood));
+                Assert.False(Me.GetInventory().ContainsItem(wood));
                 Assert.Empty(Engine.Errors);
             }
             finally
             {
                 InventoryGui.instance.Hide();
-                P.GetInventory().RemoveItem(wood);
+                Me.GetInventory().RemoveItem(wood);
                 Cfg.CaltabexUi.Value = false;
                 Engine.Frame();
             }
@@ -245,18 +237,18 @@ namespace TortaTra.Tests
         {
             try
             {
-                P.m_teleporting = true;
+                Me.m_teleporting = true;
                 Engine.Frames(3);
                 GameObject overlay = Find("EW_LoadingScreen");
                 Assert.NotNull(overlay);
                 Assert.Contains(BuildInfo.Display, Texts(overlay));
                 Assert.False(Hud.instance.m_loadingTip.enabled);
-                P.m_teleporting = false;
+                Me.m_teleporting = false;
                 Engine.Frames(3);
                 Assert.Null(Find("EW_LoadingScreen"));
                 Assert.Empty(Engine.Errors);
             }
-            finally { P.m_teleporting = false; }
+            finally { Me.m_teleporting = false; }
         }
 
         [Fact]
@@ -369,13 +361,12 @@ namespace TortaTra.Tests
         [Fact]
         public void TheFaceAndTheEquipmentFigureAreDressedFromThePlayersEquipment()
         {
-            ItemDrop.ItemData helmet = Content.Prefabs["HelmetLeather"].GetComponent<ItemDrop>().m_itemData.Clone();
-            Assert.True(P.GetInventory().AddItem(helmet));
-            VisEquipment worn = P.GetComponent<VisEquipment>();
+            ItemDrop.ItemData helmet = Give("HelmetLeather");
+            VisEquipment worn = Me.GetComponent<VisEquipment>();
             try
             {
                 Cfg.CaltabexUi.Value = true;
-                P.EquipItem(helmet);
+                Me.EquipItem(helmet);
                 Engine.Frames(60);
                 Assert.NotEqual(0, worn.m_helmetItem);
                 Assert.Equal(worn.m_helmetItem, CharacterView.Copy.m_helmetItem);
@@ -383,10 +374,10 @@ namespace TortaTra.Tests
                 Assert.NotNull(face.texture);
                 Assert.Same(CharacterView.Face, face.texture);
 
-                P.UnequipItem(helmet, false);
+                Me.UnequipItem(helmet, false);
                 Engine.Frames(60);
                 Assert.Equal(0, CharacterView.Copy.m_helmetItem);
-                P.EquipItem(helmet);
+                Me.EquipItem(helmet);
                 Cfg.ExtraInventory.Value = true;
                 InventoryGui.instance.Show(null);
                 Engine.Frame();
@@ -399,14 +390,12 @@ namespace TortaTra.Tests
             finally
             {
                 InventoryGui.instance.Hide();
-                P.UnequipItem(helmet, false);
+                Me.UnequipItem(helmet, false);
                 Cfg.CaltabexUi.Value = Cfg.ExtraInventory.Value = false;
                 Engine.Frame();
-                Assert.True(P.GetInventory().RemoveItem(helmet));
+                Assert.True(Me.GetInventory().RemoveItem(helmet));
             }
         }
-
-        private static ItemDrop.ItemData Item(string name) => Content.Prefabs[name].GetComponent<ItemDrop>().m_itemData.Clone();
 
         [Fact]
         public void PickedUpArmourIsWornAndTakingAllFromOwnGravePutsWornGearBackOn()
@@ -418,32 +407,27 @@ namespace TortaTra.Tests
             {
                 ItemDrop.DropItem(Item("HelmetLeather"), 1, new Vector3(0.5f, 0f, 0f), Quaternion.identity);
                 Engine.Frames(100);
-                Assert.Equal("$item_helmetleather", P.m_helmetItem?.m_shared.m_name);
+                Assert.Equal("$item_helmetleather", Me.m_helmetItem?.m_shared.m_name);
 
-                Assert.True(P.GetInventory().AddItem(sword));
-                Assert.True(P.GetInventory().AddItem(legs));
-                P.EquipItem(sword);
-                Player dead = P;
-                var hit = new HitData();
-                hit.m_damage.m_blunt = 1000f;
-                dead.Damage(hit);
-                Engine.Frame();
+                Assert.True(Me.GetInventory().AddItem(sword));
+                Assert.True(Me.GetInventory().AddItem(legs));
+                Me.EquipItem(sword);
+                Player dead = Die();
                 grave = Object.FindObjectsOfType<TombStone>(false).Single(t => t.m_container.GetInventory().ContainsItem(sword));
                 Engine.Frames(400, 0.05f);
-                Assert.NotSame(dead, P);
-                Assert.True(grave.Interact(P, false, false));
+                Assert.NotSame(dead, Me);
+                Assert.True(grave.Interact(Me, false, false));
                 Engine.Frames(200);
-                Assert.Same(sword, P.m_rightItem);
-                Assert.Equal("$item_helmetleather", P.m_helmetItem?.m_shared.m_name);
-                Assert.Same(legs, P.m_legItem);
+                Assert.Same(sword, Me.m_rightItem);
+                Assert.Equal("$item_helmetleather", Me.m_helmetItem?.m_shared.m_name);
+                Assert.Same(legs, Me.m_legItem);
                 Assert.Empty(Engine.Errors);
             }
             finally
             {
                 Cfg.AutoEquipArmor.Value = false;
                 if (grave != null) Object.Destroy(grave.gameObject);
-                foreach (ItemDrop.ItemData item in P.GetInventory().GetAllItems().ToArray())
-                    if (item.m_shared.m_name != "$item_hammer") { P.UnequipItem(item, false); P.GetInventory().RemoveItem(item); }
+                Empty(Me.GetInventory(), unequip: true);
                 Engine.Frame();
             }
         }

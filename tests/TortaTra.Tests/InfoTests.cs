@@ -12,25 +12,14 @@ namespace TortaTra.Tests
     [Collection("Game")]
     public class InfoTests
     {
-        private readonly GameFixture _game;
-
-        public InfoTests(GameFixture game) => _game = game;
-
-        private static Player P => Player.m_localPlayer;
-
-        private static ItemDrop.ItemData Give(string name)
-        {
-            ItemDrop.ItemData item = Content.Prefabs[name].GetComponent<ItemDrop>().m_itemData.Clone();
-            Assert.True(P.GetInventory().AddItem(item));
-            return item;
-        }
+        public InfoTests(GameFixture game) { }
 
         // The inventory's right click uses (equips) the item; equipping takes its time.
         private static void RightClick(ItemDrop.ItemData item)
         {
             InventoryGui.instance.Show(null);
             InventoryGrid grid = InventoryGui.instance.m_playerGrid;
-            grid.OnRightClick(grid.GetElement(item.m_gridPos.x, item.m_gridPos.y, P.GetInventory().GetWidth()));
+            grid.OnRightClick(grid.GetElement(item.m_gridPos.x, item.m_gridPos.y, Me.GetInventory().GetWidth()));
             InventoryGui.instance.Hide();
             Engine.Frames(100);
         }
@@ -40,42 +29,33 @@ namespace TortaTra.Tests
             InventoryGui.instance.Show(null);
             Engine.Frame();
             InventoryGrid grid = InventoryGui.instance.m_playerGrid;
-            string text = grid.GetElement(item.m_gridPos.x, item.m_gridPos.y, P.GetInventory().GetWidth()).m_tooltip.m_text;
+            string text = grid.GetElement(item.m_gridPos.x, item.m_gridPos.y, Me.GetInventory().GetWidth()).m_tooltip.m_text;
             InventoryGui.instance.Hide();
             return text;
-        }
-
-        private static void TakeAway(params ItemDrop.ItemData[] items)
-        {
-            foreach (ItemDrop.ItemData item in items)
-            {
-                P.UnequipItem(item, false);
-                P.GetInventory().RemoveItem(item);
-            }
         }
 
         [Fact]
         public void SkillProgressTellsLevelAndPercentAtMostOnceInThreeSeconds()
         {
-            Skills.Skill run = P.GetSkills().GetSkill(Skills.SkillType.Run);
+            Skills.Skill run = Me.GetSkills().GetSkill(Skills.SkillType.Run);
             run.m_level = 10f;
             var shown = MessageHud.instance.m_shown;
             int before = shown.Count;
             try
             {
-                P.RaiseSkill(Skills.SkillType.Run);
+                Me.RaiseSkill(Skills.SkillType.Run);
                 int percent = Mathf.FloorToInt(run.GetLevelPercentage() * 100f);
                 Assert.True(percent > 0);
                 Assert.EndsWith(" 10 · " + percent + " %", shown.Last().Value);
-                P.RaiseSkill(Skills.SkillType.Run);
+                Me.RaiseSkill(Skills.SkillType.Run);
                 Assert.Equal(before + 1, shown.Count);
                 Engine.Frames(151, 0.02f);
-                P.RaiseSkill(Skills.SkillType.Run);
+                Me.RaiseSkill(Skills.SkillType.Run);
                 Assert.Equal(before + 2, shown.Count);
                 Assert.EndsWith(" 10 · " + Mathf.FloorToInt(run.GetLevelPercentage() * 100f) + " %", shown.Last().Value);
                 Assert.Empty(Engine.Errors);
             }
-            finally { P.GetSkills().m_skillData.Remove(Skills.SkillType.Run); }
+            finally { Me.GetSkills().m_skillData.Remove(Skills.SkillType.Run); }
         }
 
         [Fact]
@@ -85,7 +65,7 @@ namespace TortaTra.Tests
             try
             {
                 RightClick(bronze);
-                Assert.Same(bronze, P.m_rightItem);
+                Assert.Same(bronze, Me.m_rightItem);
                 string text = Tooltip(iron);
                 Assert.Contains("<color=#86E07A>+20</color>", text);
                 Assert.Contains("$item_weight: <color=#86E07A>-0.5</color>", text);
@@ -101,15 +81,15 @@ namespace TortaTra.Tests
         [Fact]
         public void WornSetPiecesAddHealthAndStaminaAndTheTooltipShowsThem()
         {
-            float health = P.GetMaxHealth(), stamina = P.GetMaxStamina();
+            float health = Me.GetMaxHealth(), stamina = Me.GetMaxStamina();
             Cfg.ArmorSetBonus.Value = true;
             ItemDrop.ItemData helmet = Give("HelmetLeather"), chest = Give("ArmorLeatherChest");
             try
             {
                 RightClick(helmet);
-                Assert.Same(helmet, P.m_helmetItem);
-                Assert.Equal(health + 2f, P.GetMaxHealth());
-                Assert.Equal(stamina + 2f, P.GetMaxStamina());
+                Assert.Same(helmet, Me.m_helmetItem);
+                Assert.Equal(health + 2f, Me.GetMaxHealth());
+                Assert.Equal(stamina + 2f, Me.GetMaxStamina());
                 string text = Tooltip(chest);
                 Assert.Contains("$item_food_health: <color=orange>2</color>", text);
                 Assert.Contains("<color=orange>1/3</color>", text);
@@ -118,28 +98,28 @@ namespace TortaTra.Tests
                 Assert.Empty(Engine.Errors);
             }
             finally { TakeAway(helmet, chest); Cfg.ArmorSetBonus.Value = false; Engine.Frame(); }
-            Assert.Equal(health, P.GetMaxHealth());
+            Assert.Equal(health, Me.GetMaxHealth());
         }
 
         [Fact]
         public void ImprovedSkillsLearnFasterAndGiveHealthRegenAndDialogTexts()
         {
-            Skills skills = P.GetSkills();
-            float health = P.GetMaxHealth();
+            Skills skills = Me.GetSkills();
+            float health = Me.GetMaxHealth();
             Cfg.CaltabexSkills.Value = true;
             skills.GetSkill(Skills.SkillType.Blocking).m_level = 60f;
             Skills.Skill dodge = skills.GetSkill(Skills.SkillType.Dodge);
             dodge.m_level = 10f;
             try
             {
-                P.RaiseSkill(Skills.SkillType.Dodge);
+                Me.RaiseSkill(Skills.SkillType.Dodge);
                 Assert.Equal(1.5f, dodge.m_accumulator);
                 Engine.Frame();
-                Assert.Equal(health + 30f, P.GetMaxHealth());
-                P.m_hitPoints = 10f;
-                P.m_healthRegenTimer = 0f;
+                Assert.Equal(health + 30f, Me.GetMaxHealth());
+                Me.m_hitPoints = 10f;
+                Me.m_healthRegenTimer = 0f;
                 Engine.Frames(501, 0.02f);
-                Assert.Equal(13.4f, P.GetHealth(), 3);
+                Assert.Equal(13.4f, Me.GetHealth(), 3);
 
                 InventoryGui.instance.Show(null);
                 InventoryGui.instance.OnOpenSkills();
@@ -157,7 +137,7 @@ namespace TortaTra.Tests
                 skills.m_skillData.Remove(Skills.SkillType.Blocking);
                 skills.m_skillData.Remove(Skills.SkillType.Dodge);
                 Engine.Frame();
-                P.m_hitPoints = P.GetMaxHealth();
+                Me.m_hitPoints = Me.GetMaxHealth();
             }
         }
 
@@ -165,11 +145,11 @@ namespace TortaTra.Tests
         public void CombatTempoGainsOncePerLandedAttackAndSpeedsUpAttacks()
         {
             ItemDrop.ItemData sword = Give("SwordBronze");
-            Vector3 front = P.transform.position + P.transform.forward;
+            Vector3 front = Me.transform.position + Me.transform.forward;
             GameObject deer = Object.Instantiate(Content.Prefabs["Deer"], front, Quaternion.identity);
-            GameObject deer2 = Object.Instantiate(Content.Prefabs["Deer"], front + P.transform.right * 0.3f, Quaternion.identity);
-            P.m_stamina = P.GetMaxStamina();
-            Skills.Skill tempo = P.GetSkills().GetSkill(AttackSpeed.Skill);
+            GameObject deer2 = Object.Instantiate(Content.Prefabs["Deer"], front + Me.transform.right * 0.3f, Quaternion.identity);
+            Me.m_stamina = Me.GetMaxStamina();
+            Skills.Skill tempo = Me.GetSkills().GetSkill(AttackSpeed.Skill);
             Cfg.CaltabexSkills.Value = Cfg.CombatTempo.Value = true;
             try
             {
@@ -183,7 +163,7 @@ namespace TortaTra.Tests
                 tempo.m_level = 50f;
                 Keys.Tap(KeyCode.Mouse0);
                 Engine.Frame();
-                Assert.Equal(1.25f, P.GetComponentInChildren<Animator>().speed);
+                Assert.Equal(1.25f, Me.GetComponentInChildren<Animator>().speed);
                 Engine.Frames(60);
 
                 InventoryGui.instance.Show(null);
@@ -200,8 +180,8 @@ namespace TortaTra.Tests
                 Object.Destroy(deer2);
                 TakeAway(sword);
                 Cfg.CaltabexSkills.Value = Cfg.CombatTempo.Value = false;
-                P.GetSkills().m_skillData.Remove(AttackSpeed.Skill);
-                P.GetComponentInChildren<Animator>().speed = 1f;
+                Me.GetSkills().m_skillData.Remove(AttackSpeed.Skill);
+                Me.GetComponentInChildren<Animator>().speed = 1f;
                 Engine.Frame();
             }
         }
@@ -214,47 +194,44 @@ namespace TortaTra.Tests
             Engine.Frame();
             InventoryGrid main = InventoryGui.instance.m_playerGrid;
             InventoryGrid gear = Object.FindObjectsOfType<InventoryGrid>(false).Single(g => g.GetInventory()?.GetName() == "Equipment");
-            main.OnLeftClick(main.GetElement(totem.m_gridPos.x, totem.m_gridPos.y, P.GetInventory().GetWidth()));
+            main.OnLeftClick(main.GetElement(totem.m_gridPos.x, totem.m_gridPos.y, Me.GetInventory().GetWidth()));
             gear.OnLeftClick(gear.GetElement(1, 3, 8));
             Assert.Equal("GoblinTotem", gear.GetInventory().GetItemAt(1, 3)?.m_dropPrefab.name);
             InventoryGui.instance.Hide();
 
-            Player dead = P;
+            Player dead = Me;
             TombStone grave = null;
             try
             {
                 dead.transform.position = new Vector3(20f, 0f, 30f);
-                var hit = new HitData();
-                hit.m_damage.m_blunt = 1000f;
-                dead.Damage(hit);
-                Engine.Frame();
+                Die();
                 grave = Object.FindObjectsOfType<TombStone>(false).Single(t => t.GetOwner() == dead.GetPlayerID());
                 GameObject window = GameObject.Find("TortaTra_RiseWindow");
                 Assert.True(window.activeSelf);
                 Assert.Contains(window.GetComponentsInChildren<TMP_Text>(), t => t.text == Core.Loc.T("rise.note").Replace("{0}", "1"));
                 Engine.Frames(600, 0.05f);
-                Assert.Same(dead, P);
+                Assert.Same(dead, Me);
 
                 window.GetComponentsInChildren<UnityEngine.UI.Button>()[0].onClick.Invoke();
                 Assert.False(window.activeSelf);
                 Assert.Null(gear.GetInventory().GetItemAt(1, 3));
                 Engine.Frames(400, 0.05f);
-                Assert.NotSame(dead, P);
-                Assert.False(P.IsDead());
-                Assert.Equal(P.GetMaxHealth(), P.GetHealth());
-                Assert.Equal(grave.transform.position + Vector3.up * 0.5f, P.transform.position);
+                Assert.NotSame(dead, Me);
+                Assert.False(Me.IsDead());
+                Assert.Equal(Me.GetMaxHealth(), Me.GetHealth());
+                Assert.Equal(grave.transform.position + Vector3.up * 0.5f, Me.transform.position);
                 Assert.Empty(Engine.Errors);
             }
             finally
             {
                 // Esc rises at the bed; then the player takes everything back from the grave and walks home.
                 if (DeathRespawn.IsVisible) Keys.Tap(KeyCode.Escape);
-                if (P == dead) Engine.Frames(400, 0.05f);
-                if (grave != null) grave.Interact(P, false, false);
-                P.transform.position = Vector3.zero;
+                if (Me == dead) Engine.Frames(400, 0.05f);
+                if (grave != null) grave.Interact(Me, false, false);
+                Me.transform.position = Vector3.zero;
                 Engine.Frame();
             }
-            Assert.NotNull(P.GetInventory().GetItemAt(0, 0));
+            Assert.NotNull(Me.GetInventory().GetItemAt(0, 0));
         }
     }
 }

@@ -11,31 +11,15 @@ namespace TortaTra.Tests
     [Collection("Game")]
     public class PiecesTests
     {
-        private readonly GameFixture _game;
-
-        public PiecesTests(GameFixture game) => _game = game;
-
-        private static Player Me => Player.m_localPlayer;
-
-        private static PieceTable Hammer => ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+        public PiecesTests(GameFixture game) { }
 
         // A piece built from its prefab straight ahead of the player, at eye height so it is looked at.
         private static GameObject Build(string prefab, float distance)
         {
-            GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), new Vector3(0f, 0f, distance), Quaternion.identity);
+            GameObject go = Spawn(prefab, new Vector3(0f, 0f, distance));
             go.transform.position += Vector3.up * (1.6f - go.GetComponentInChildren<Collider>().bounds.center.y);
             return go;
         }
-
-        private static ItemDrop.ItemData Carry(string prefab, int amount, int x)
-        {
-            ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_stack = amount;
-            Assert.True(Me.GetInventory().AddItem(item, amount, x, 0, false));
-            return Me.GetInventory().GetItemAt(x, 0);
-        }
-
-        private static int Carried(string prefab) => Me.GetInventory().CountItems("$item_" + prefab.ToLowerInvariant());
 
         private static void Use(params KeyCode[] held)
         {
@@ -73,8 +57,8 @@ namespace TortaTra.Tests
                 Assert.NotNull(ZNetScene.instance.GetPrefab(old).GetComponent<Drawer>());
 
             Drawer drawer = Build("DV_Drawer_Wood", 3.5f).GetComponent<Drawer>();
-            Carry("Wood", 30, 1);
-            Carry("Wood", 20, 2);
+            Carry("Wood", 30, 1, 0);
+            Carry("Wood", 20, 2, 0);
             Keys.Tap(KeyCode.Alpha2);
             Engine.Frame();
             Assert.Equal("Wood", drawer.ItemName);
@@ -99,8 +83,7 @@ namespace TortaTra.Tests
             Assert.Null(drawer.ItemName);
 
             Clear("Wood");
-            ItemDrop.ItemData stone = ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>().m_itemData.Clone();
-            Assert.True(Me.Pickup(ItemDrop.DropItem(stone, 40, Vector3.zero, Quaternion.identity).gameObject, true, false));
+            Assert.True(Me.Pickup(ItemDrop.DropItem(Item("Stone"), 40, Vector3.zero, Quaternion.identity).gameObject, true, false));
             Inventory mine = Me.GetInventory();
             Assert.True(mine.MoveItemToThis(mine, mine.GetAllItems().Single(i => i.m_shared.m_name == "$item_stone"), 40, 1, 0));
             Keys.Tap(KeyCode.Alpha2);
@@ -118,11 +101,11 @@ namespace TortaTra.Tests
         public void ADrawerWithItemsCannotBeRemovedAndSuppliesWhatIsBuilt()
         {
             Drawer drawer = Build("DV_Drawer_Wood", 3.5f).GetComponent<Drawer>();
-            Carry("Wood", 30, 1);
+            Carry("Wood", 30, 1, 0);
             Keys.Tap(KeyCode.Alpha2);
             Engine.Frames(2);
             Piece piece = Hammer.m_pieces.Single(p => p.name == "DV_Drawer_Stone").GetComponent<Piece>();
-            Carry("Stone", 10, 1);
+            Carry("Stone", 10, 1, 0);
             Assert.True(Me.HaveRequirements(piece, Player.RequirementMode.CanBuild));
             Me.ConsumeResources(piece.m_resources, 0);
             Assert.Equal(26, drawer.Count);
@@ -149,8 +132,7 @@ namespace TortaTra.Tests
             Container other = Build("BV_BeeBox", 3f).GetComponent<Container>();
             other.transform.position += Vector3.right;
             Engine.Frame();
-            ItemDrop.ItemData queens = ObjectDB.instance.GetItemPrefab("QueenBee").GetComponent<ItemDrop>().m_itemData.Clone();
-            queens.m_stack = 3;
+            ItemDrop.ItemData queens = Item("QueenBee", 3);
             leader.GetInventory().AddItem(queens);
             other.GetInventory().AddItem(queens);
             Assert.Equal(1, queens.m_stack);
@@ -176,16 +158,13 @@ namespace TortaTra.Tests
         {
             Piece piece = Hammer.m_pieces.Single(p => p.name == "BV_FeedingTrough").GetComponent<Piece>();
             Assert.Equal("FineWood5 BronzeNails10", string.Join(" ", piece.m_resources.Select(r => r.m_resItem.name + r.m_amount)));
-            GameObject trough = Object.Instantiate(ZNetScene.instance.GetPrefab("BV_FeedingTrough"), new Vector3(0f, 0f, -6f), Quaternion.identity);
+            GameObject trough = Spawn("BV_FeedingTrough", new Vector3(0f, 0f, -6f));
             Engine.Frame();
             Inventory food = trough.GetComponent<Container>().GetInventory();
-            ItemDrop.ItemData wood = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.Clone();
-            Assert.False(food.AddItem(wood));
-            ItemDrop.ItemData berries = ObjectDB.instance.GetItemPrefab("Raspberry").GetComponent<ItemDrop>().m_itemData.Clone();
-            berries.m_stack = 5;
-            Assert.True(food.AddItem(berries));
+            Assert.False(food.AddItem(Item("Wood")));
+            Assert.True(food.AddItem(Item("Raspberry", 5)));
 
-            GameObject boar = Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), new Vector3(9f, 0f, -6f), Quaternion.identity);
+            GameObject boar = Spawn("Boar", new Vector3(9f, 0f, -6f));
             Engine.Frames(60, 0.5f);
             Assert.Equal(4, food.CountItems("$item_raspberry"));
             Assert.InRange(boar.transform.position.x, 3f, 4f);
@@ -216,11 +195,11 @@ namespace TortaTra.Tests
             GameObject bench = Build("piece_workbench", 2f);
             bench.GetComponent<CraftingStation>().m_level = 2;
             Me.m_knownRecipes.Add("$bv_backpack");
-            Carry("LeatherScraps", 2, 1);
-            Carry("DeerHide", 2, 2);
-            Carry("BronzeNails", 1, 3);
-            Carry("FineWood", 1, 4);
-            Carry("Wood", 9, 5);
+            Carry("LeatherScraps", 2, 1, 0);
+            Carry("DeerHide", 2, 2, 0);
+            Carry("BronzeNails", 1, 3, 0);
+            Carry("FineWood", 1, 4, 0);
+            Carry("Wood", 9, 5, 0);
             try
             {
                 Use();
@@ -230,7 +209,7 @@ namespace TortaTra.Tests
                 Assert.Equal(0, Carried("LeatherScraps") + Carried("DeerHide") + Carried("BronzeNails") + Carried("FineWood"));
                 Me.UseItem(null, bag, true);
                 Engine.Frames(6, 0.2f);
-                Assert.True(TortaTra.UI.ExtraInventory.Backpack.AddItem(ObjectDB.instance.GetItemPrefab("Coal").GetComponent<ItemDrop>().m_itemData.Clone(), 1, 1, 1, false));
+                Assert.True(TortaTra.UI.ExtraInventory.Backpack.AddItem(Item("Coal"), 1, 1, 1, false));
 
                 InventoryGui.instance.m_tabUpgrade.onClick.Invoke();
                 Craft(recipe.name);
@@ -276,8 +255,7 @@ namespace TortaTra.Tests
         public void AWornBackpackShowsOnTheBackWhileThatSettingIsOn()
         {
             VisEquipment look = Body();
-            ItemDrop.ItemData bag = ObjectDB.instance.GetItemPrefab("BV_Backpack").GetComponent<ItemDrop>().m_itemData.Clone();
-            Assert.True(Me.GetInventory().AddItem(bag));
+            ItemDrop.ItemData bag = Give("BV_Backpack");
             try
             {
                 Me.UseItem(null, bag, true);
@@ -307,7 +285,7 @@ namespace TortaTra.Tests
         {
             var items = ObjectDB.instance.m_items.Select(i => i.GetComponent<ItemDrop>().m_itemData.m_shared).ToList();
             var before = items.Select(s => (s.m_maxStackSize, s.m_weight)).ToList();
-            ItemDrop.ItemData stone = Carry("Stone", 40, 3);
+            ItemDrop.ItemData stone = Carry("Stone", 40, 3, 0);
             var saved = new ZPackage();
             try
             {
@@ -363,10 +341,9 @@ namespace TortaTra.Tests
         {
             var boxes = new[] { Vector3.zero, Vector3.right, Vector3.up, Vector3.up + Vector3.right }.Select(at =>
             {
-                GameObject box = Object.Instantiate(ZNetScene.instance.GetPrefab("BV_BeeBox"), new Vector3(-10f, 0f, 10f) + at, Quaternion.identity);
+                GameObject box = Spawn("BV_BeeBox", new Vector3(-10f, 0f, 10f) + at);
                 Engine.Frame();
-                ItemDrop.ItemData queen = ObjectDB.instance.GetItemPrefab("QueenBee").GetComponent<ItemDrop>().m_itemData.Clone();
-                Assert.True(box.GetComponent<Container>().GetInventory().AddItem(queen));
+                Assert.True(box.GetComponent<Container>().GetInventory().AddItem(Item("QueenBee")));
                 return box;
             }).ToList();
             ZDO hive = boxes[0].GetComponent<ZNetView>().GetZDO();

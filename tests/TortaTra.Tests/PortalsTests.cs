@@ -6,7 +6,6 @@ using StandIn;
 using TMPro;
 using TortaTra.Compat;
 using TortaTra.Config;
-using TortaTra.Host;
 using TortaTra.Markers;
 using TortaTra.Portals;
 using UnityEngine;
@@ -18,11 +17,7 @@ namespace TortaTra.Tests
     [Collection("Game")]
     public class PortalsTests
     {
-        private readonly GameFixture _game;
-
-        public PortalsTests(GameFixture game) => _game = game;
-
-        private static Player P => Player.m_localPlayer;
+        public PortalsTests(GameFixture game) { }
 
         private static GameObject Portal(string tag, Vector3 at, float yaw = 0f)
         {
@@ -33,16 +28,15 @@ namespace TortaTra.Tests
 
         private static void Remove(params GameObject[] objects)
         {
-            foreach (GameObject go in objects) if (go != null) ZNetScene.instance.Destroy(go);
-            P.transform.position = Vector3.zero;
-            P.transform.rotation = Quaternion.identity;
-            Engine.Frames(2);
+            DestroyAll(objects);
+            Me.transform.rotation = Quaternion.identity;
+            Home();
         }
 
         // The player walks to a spot; the physics step finds the door they walked into.
         private static void WalkTo(Vector3 at)
         {
-            P.transform.position = at;
+            Me.transform.position = at;
             Engine.Frames(2);
         }
 
@@ -83,7 +77,7 @@ namespace TortaTra.Tests
                 Assert.Equal(new[] { "1000,0,0", "-500,0,200" }, order.Where(k => k != "0,0,50"));
 
                 Choose("Mine");
-                Assert.True(Vector3.Distance(new Vector3(101f, 1f, 0f), P.transform.position) < 0.01f);
+                Assert.True(Vector3.Distance(new Vector3(101f, 1f, 0f), Me.transform.position) < 0.01f);
                 Assert.Equal(Minimap.MapMode.Small, Minimap.instance.m_mode);
                 Assert.Empty(Engine.Errors);
             }
@@ -123,38 +117,36 @@ namespace TortaTra.Tests
             Assert.Equal("$piece_artisanstation", recipe.m_craftingStation.m_name);
             Assert.Equal(new[] { "FreezeGland:1", "RoundLog:10" }, recipe.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
             GameObject far = Portal("Far", new Vector3(0f, 0f, -400f), 180f);
-            ItemDrop.ItemData runes = rune.GetComponent<ItemDrop>().m_itemData.Clone();
-            runes.m_stack = 2;
-            Assert.True(P.GetInventory().AddItem(runes));
+            ItemDrop.ItemData runes = Give("BV_TravelRune", 2);
             try
             {
                 InventoryGui.instance.Show(null);
                 InventoryGrid grid = InventoryGui.instance.m_playerGrid;
-                grid.OnRightClick(grid.GetElement(runes.m_gridPos.x, runes.m_gridPos.y, P.GetInventory().GetWidth()));
+                grid.OnRightClick(grid.GetElement(runes.m_gridPos.x, runes.m_gridPos.y, Me.GetInventory().GetWidth()));
                 Engine.Frame();
                 Assert.False(InventoryGui.IsVisible());
                 Choose("Far");
                 Engine.Frames(100);
-                Assert.True(Vector3.Distance(new Vector3(0f, 1f, -401f), P.transform.position) < 0.01f);
+                Assert.True(Vector3.Distance(new Vector3(0f, 1f, -401f), Me.transform.position) < 0.01f);
                 Assert.Equal(1, runes.m_stack);
                 Assert.Empty(Engine.Errors);
             }
-            finally { P.GetInventory().RemoveItem(runes); Remove(far); }
+            finally { Me.GetInventory().RemoveItem(runes); Remove(far); }
         }
 
         [Fact]
         public void AFollowingTameComesAlongThroughThePortal()
         {
             GameObject a = Portal("A", new Vector3(20f, 0f, 0f)), b = Portal("B", new Vector3(20f, 0f, 200f));
-            GameObject boar = Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), new Vector3(17f, 0f, -4f), Quaternion.identity);
+            GameObject boar = Spawn("Boar", new Vector3(17f, 0f, -4f));
             boar.GetComponent<Character>().SetTamed(true);
-            boar.GetComponent<MonsterAI>().SetFollowTarget(P.gameObject);
+            boar.GetComponent<MonsterAI>().SetFollowTarget(Me.gameObject);
             try
             {
                 WalkTo(new Vector3(20f, 0f, 0f));
                 Choose("B");
-                Assert.True(Vector3.Distance(new Vector3(20f, 1f, 201f), P.transform.position) < 0.01f);
-                Assert.True(Vector3.Distance(boar.transform.position, P.transform.position) < 5f);
+                Assert.True(Vector3.Distance(new Vector3(20f, 1f, 201f), Me.transform.position) < 0.01f);
+                Assert.True(Vector3.Distance(boar.transform.position, Me.transform.position) < 5f);
                 Assert.Empty(Engine.Errors);
             }
             finally { Remove(a, b, boar); }
@@ -183,8 +175,7 @@ namespace TortaTra.Tests
         public void OreGoesThroughAPortalOnlyWithTheSettingOn()
         {
             GameObject a = Portal("OreA", new Vector3(40f, 0f, 0f)), b = Portal("OreB", new Vector3(40f, 0f, 100f));
-            ItemDrop.ItemData ore = Content.Prefabs["CopperOre"].GetComponent<ItemDrop>().m_itemData.Clone();
-            Assert.True(P.GetInventory().AddItem(ore));
+            ItemDrop.ItemData ore = Give("CopperOre");
             try
             {
                 WalkTo(new Vector3(40f, 0f, 0f));
@@ -194,18 +185,17 @@ namespace TortaTra.Tests
                 Cfg.PortalsAllowAllItems.Value = true;
                 WalkTo(new Vector3(40f, 0f, 0f));
                 Choose("OreB");
-                Assert.True(Vector3.Distance(new Vector3(40f, 1f, 101f), P.transform.position) < 0.01f);
+                Assert.True(Vector3.Distance(new Vector3(40f, 1f, 101f), Me.transform.position) < 0.01f);
                 Assert.Empty(Engine.Errors);
             }
-            finally { Cfg.PortalsAllowAllItems.Value = false; P.GetInventory().RemoveItem(ore); Remove(a, b); }
+            finally { Cfg.PortalsAllowAllItems.Value = false; Me.GetInventory().RemoveItem(ore); Remove(a, b); }
         }
 
         [Fact]
         public void ANoPortalsWorldBlocksTheDoorAndTheRuneAndARuneWithThePickerOffSaysSo()
         {
             GameObject a = Portal("NoA", new Vector3(80f, 0f, 0f)), b = Portal("NoB", new Vector3(80f, 0f, 100f));
-            ItemDrop.ItemData rune = ObjectDB.instance.GetItemPrefab("BV_TravelRune").GetComponent<ItemDrop>().m_itemData.Clone();
-            Assert.True(P.GetInventory().AddItem(rune));
+            ItemDrop.ItemData rune = Give("BV_TravelRune");
             ZoneSystem.instance.SetGlobalKey(GlobalKeys.NoPortals);
             try
             {
@@ -213,12 +203,12 @@ namespace TortaTra.Tests
                 Assert.False(PortalNetwork.PickerOpen);
                 Assert.Contains("msg_blocked", MessageHud.instance.m_shown.Last().Value);
                 WalkTo(Vector3.zero);
-                P.UseItem(null, rune, true);
+                Me.UseItem(null, rune, true);
                 Assert.False(PortalNetwork.PickerOpen);
                 Assert.Contains("msg_blocked", MessageHud.instance.m_shown.Last().Value);
                 ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.NoPortals);
                 Cfg.PortalPicker.Value = false;
-                P.UseItem(null, rune, true);
+                Me.UseItem(null, rune, true);
                 Assert.False(PortalNetwork.PickerOpen);
                 Assert.Equal("The travel rune is switched off.", MessageHud.instance.m_shown.Last().Value);
                 Assert.Empty(Engine.Errors);
@@ -227,7 +217,7 @@ namespace TortaTra.Tests
             {
                 ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.NoPortals);
                 Cfg.PortalPicker.Value = true;
-                P.GetInventory().RemoveItem(rune);
+                Me.GetInventory().RemoveItem(rune);
                 Remove(a, b);
             }
         }
@@ -252,7 +242,7 @@ namespace TortaTra.Tests
                 Assert.False(PortalNetwork.PickerOpen);
                 Assert.Equal(Minimap.MapMode.Small, Minimap.instance.m_mode);
                 Engine.Frames(150);
-                Assert.True(Vector3.Distance(new Vector3(60f, 1f, 101f), P.transform.position) < 0.01f);
+                Assert.True(Vector3.Distance(new Vector3(60f, 1f, 101f), Me.transform.position) < 0.01f);
                 Assert.Empty(Engine.Errors);
             }
             finally { Chainloader.PluginInfos.Remove(guid); Recheck(); Remove(a, b); }
@@ -288,8 +278,7 @@ namespace TortaTra.Tests
         {
             if (Minimap.instance.m_mode == Minimap.MapMode.Large) Minimap.instance.SetMapMode(Minimap.MapMode.Small);
             foreach (string group in MarkerStore.GroupNames()) MarkerStore.RemoveGroup(group);
-            P.transform.position = Vector3.zero;
-            Engine.Frames(2);
+            Home();
         }
 
         [Fact]
@@ -311,16 +300,16 @@ namespace TortaTra.Tests
                 Engine.Frame();
                 Assert.False(MarkerPrompt.IsVisible);
 
-                portal = Object.Instantiate(ZNetScene.instance.GetPrefab("portal_wood"), new Vector3(0f, 1.2f, 3f), Quaternion.identity);
+                portal = Spawn("portal_wood", new Vector3(0f, 1.2f, 3f));
                 Engine.Frame();
                 Keys.Tap(KeyCode.B);
                 Engine.Frame();
                 Assert.Equal(new[] { "Iron", "Portal" }, Names());
-                Assert.True(P.m_customData.ContainsKey("TortaTra.Markers." + ZNet.instance.GetWorldUID()));
+                Assert.True(Me.m_customData.ContainsKey("TortaTra.Markers." + ZNet.instance.GetWorldUID()));
 
                 // The character is saved, leaves the world and comes back.
-                Game.instance.GetPlayerProfile().SavePlayerData(P);
-                Object.DestroyImmediate(P.gameObject);
+                Game.instance.GetPlayerProfile().SavePlayerData(Me);
+                Object.DestroyImmediate(Me.gameObject);
                 Game.instance.SpawnPlayer(Vector3.zero);
                 Engine.Frames(3);
                 Assert.Equal(new[] { "Iron", "Portal" }, Names());
@@ -372,11 +361,11 @@ namespace TortaTra.Tests
         public void TheMarkerListSearchesSortsRenamesAndDeletesGroups()
         {
             Mark("Iron");
-            P.transform.position = new Vector3(30f, 0f, 0f);
+            Me.transform.position = new Vector3(30f, 0f, 0f);
             Mark("Iron");
-            P.transform.position = new Vector3(10f, 0f, 0f);
+            Me.transform.position = new Vector3(10f, 0f, 0f);
             Mark("Copper");
-            P.transform.position = Vector3.zero;
+            Me.transform.position = Vector3.zero;
             try
             {
                 Keys.Tap(KeyCode.M);
@@ -423,7 +412,7 @@ namespace TortaTra.Tests
         public void MarkersAreSharedAtTheCartographyTable()
         {
             Mark("Camp");
-            GameObject table = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_cartographytable"), new Vector3(0f, 1.2f, 2f), Quaternion.identity);
+            GameObject table = Spawn("piece_cartographytable", new Vector3(0f, 1.2f, 2f));
             try
             {
                 Engine.Frame();
@@ -450,18 +439,18 @@ namespace TortaTra.Tests
             Assert.Equal("There is already a marker here.", MessageHud.instance.m_shown.Last().Value);
             global::World home = ZNet.instance.m_world;
             ZNet.instance.m_world = new global::World { m_uid = 77L };
-            P.m_customData["TortaTra.Markers.77"] = "not a list";
+            Me.m_customData["TortaTra.Markers.77"] = "not a list";
             try
             {
                 Mark("Ruin");
                 Assert.Empty(Names());
-                Assert.Equal("not a list", P.m_customData["TortaTra.Markers.77"]);
+                Assert.Equal("not a list", Me.m_customData["TortaTra.Markers.77"]);
                 Assert.Empty(Engine.Errors);
             }
             finally
             {
                 if (MarkerPrompt.IsVisible) MarkerPrompt.Cancel();
-                P.m_customData.Remove("TortaTra.Markers.77");
+                Me.m_customData.Remove("TortaTra.Markers.77");
                 ZNet.instance.m_world = home;
                 Clear();
             }

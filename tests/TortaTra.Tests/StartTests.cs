@@ -8,9 +8,7 @@ namespace TortaTra.Tests
     [Collection("Game")]
     public class StartTests
     {
-        private readonly GameFixture _game;
-
-        public StartTests(GameFixture game) => _game = game;
+        public StartTests(GameFixture game) { }
 
         [Fact]
         public void StartAppliesEveryPatchAndWritesTheConfigFile()

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using Jotunn.Managers;
 using StandIn;
 using TortaTra.Config;
@@ -21,99 +20,30 @@ namespace TortaTra.Tests
 
         public StationsTests(GameFixture game) { }
 
-        private static Player Me => Player.m_localPlayer;
-
         public void Dispose()
         {
-            // Looking away first, so nothing being removed is hovered.
-            Me.transform.rotation = Quaternion.LookRotation(Vector3.up);
-            Engine.Frame();
-            foreach (GameObject go in _spawned.Where(go => go != null))
-                if (go.GetComponent<ZNetView>() != null) ZNetScene.instance.Destroy(go);
-                else UnityEngine.Object.Destroy(go);
-            foreach (Action undo in _undo) undo();
-            Me.transform.rotation = Quaternion.identity;
-            foreach (ItemDrop.ItemData item in Me.GetInventory().GetAllItems().ToList())
-                if (item.m_shared.m_name != "$item_hammer") Me.GetInventory().RemoveItem(item);
-            Engine.Frame();
+            LookAway();
+            CleanUp(_spawned, _undo);
         }
 
-        private void Set<T>(ConfigEntry<T> entry, T value)
-        {
-            T old = entry.Value;
-            _undo.Add(() => entry.Value = old);
-            entry.Value = value;
-        }
-
-        private T Place<T>(string prefab, float x, float z, float y = 0f) where T : Component
-        {
-            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), new Vector3(x, y, z), Quaternion.identity);
-            go.GetComponent<Piece>()?.SetCreator(Me.GetPlayerID());
-            _spawned.Add(go);
-            return go.GetComponent<T>();
-        }
-
-        private void Roof(float x, float z)
-        {
-            var roof = new GameObject("roof");
-            roof.AddComponent<BoxCollider>().size = new Vector3(3f, 0.2f, 3f);
-            roof.transform.position = new Vector3(x, 3f, z);
-            _spawned.Add(roof);
-        }
+        private T Place<T>(string prefab, float x, float z, float y = 0f) where T : Component =>
+            Play.Place(_spawned, prefab, new Vector3(x, y, z)).GetComponent<T>();
 
         private static void Click(string name) =>
             GUIManager.CustomGUIFront.transform.Find("TortaTra_StationChoice").GetComponentsInChildren<Transform>()
                 .First(t => t.name == name).GetComponentInChildren<Button>().onClick.Invoke();
 
-        private static void Escape()
-        {
-            Keys.Tap(KeyCode.Escape);
-            Engine.Frame();
-        }
-
-        private Container Chest(float x, float z, params (string, int)[] items)
-        {
-            Container chest = Place<Container>("piece_chest_wood", x, z);
-            foreach ((string prefab, int amount) in items) chest.GetInventory().AddItem(Item(prefab, amount));
-            return chest;
-        }
-
-        private static ItemDrop.ItemData Item(string prefab, int amount)
-        {
-            ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_stack = amount;
-            return item;
-        }
-
-        private static int Count(Container chest, string prefab) => chest.GetInventory().CountItems("$item_" + prefab.ToLowerInvariant());
-
-        private static void NoErrors() => Assert.True(Engine.Errors.Count == 0, string.Join("\n", Engine.Errors));
-
         private static ZDO Zdo(Component station) => station.GetComponent<ZNetView>().GetZDO();
-
-        // Looks at the part (its collider's centre) for a frame; with use, presses E, holding the
-        // alt key when asked. Returns what the HUD shows for what is looked at.
-        private static string Look(Component part, bool use = false, bool alt = false)
-        {
-            Vector3 eye = Me.transform.position + Vector3.up * 1.6f;
-            Me.transform.rotation = Quaternion.LookRotation(part.GetComponentInChildren<Collider>().bounds.center - eye);
-            if (alt) Keys.Press(KeyCode.LeftShift);
-            if (use) Keys.Tap(KeyCode.E);
-            Engine.Frame();
-            if (alt) Keys.Release(KeyCode.LeftShift);
-            Engine.Frame();
-            return Hud.instance.m_hoverName.text;
-        }
 
         [Fact]
         public void RefillerFeedsNearbyStationsOfTheKindsSwitchedOnKeepingReservesAndSkippingBlockedItems()
         {
-            Set(Cfg.KeepInContainer, 2);
-            Set(Cfg.ReservedItems, "CopperOre");
-            Set(Cfg.BlockedStationItems, "TinOre");
-            Set(Cfg.StationKiln, false);
-            Set(Cfg.StationStandingTorch, false);
-            Container chest = Chest(8f, 0f, ("Coal", 40), ("CopperOre", 5), ("TinOre", 5), ("Wood", 30), ("Resin", 10));
+            Set(_undo, Cfg.KeepInContainer, 2);
+            Set(_undo, Cfg.ReservedItems, "CopperOre");
+            Set(_undo, Cfg.BlockedStationItems, "TinOre");
+            Set(_undo, Cfg.StationKiln, false);
+            Set(_undo, Cfg.StationStandingTorch, false);
+            Container chest = Chest(_spawned, 8f, 0f, ("Coal", 40), ("CopperOre", 5), ("TinOre", 5), ("Wood", 30), ("Resin", 10));
             Smelter smelter = Place<Smelter>("smelter", 8f, 4f);
             Smelter kiln = Place<Smelter>("charcoal_kiln", 8f, -4f);
             Fireplace pit = Place<Fireplace>("fire_pit", 12f, 0f);
@@ -134,8 +64,8 @@ namespace TortaTra.Tests
         [Fact]
         public void UsingAStationWithNothingFittingInHandPullsOneItemFromNearbyStorage()
         {
-            Set(Cfg.RefillEnabled, false);
-            Container chest = Chest(3f, 3f, ("Coal", 5), ("CopperOre", 5));
+            Set(_undo, Cfg.RefillEnabled, false);
+            Container chest = Chest(_spawned, 3f, 3f, ("Coal", 5), ("CopperOre", 5));
             Smelter smelter = Place<Smelter>("smelter", 0f, 3f);
 
             Look(smelter.m_addWoodSwitch, use: true);
@@ -155,15 +85,15 @@ namespace TortaTra.Tests
         [Fact]
         public void AltUseChoosesTheMaterialsAStationIsRefilledWithAndTheStationKeepsTheChoice()
         {
-            Set(Cfg.RefillMaterial, false);
-            Container chest = Chest(3f, 3f, ("CopperOre", 5), ("TinOre", 5));
+            Set(_undo, Cfg.RefillMaterial, false);
+            Container chest = Chest(_spawned, 3f, 3f, ("CopperOre", 5), ("TinOre", 5));
             Smelter smelter = Place<Smelter>("smelter", 0f, 3f);
 
             Look(smelter.m_addOreSwitch, use: true, alt: true);
             Transform window = GUIManager.CustomGUIFront.transform.Find("TortaTra_StationChoice");
             Assert.True(window.gameObject.activeSelf);
             Click("Row1");
-            Escape();
+            Press(KeyCode.Escape);
             Assert.False(window.gameObject.activeSelf);
             Assert.False(Menu.IsVisible());
             Cfg.RefillMaterial.Value = true;
@@ -181,17 +111,17 @@ namespace TortaTra.Tests
         [Fact]
         public void PausedStationsTakeNothingAndAStationStopsAtTheStockChosenForAProduct()
         {
-            Set(Cfg.RefillMaterial, false);
-            Container chest = Chest(0f, 6f, ("CopperOre", 5), ("TinOre", 5), ("Copper", 10));
+            Set(_undo, Cfg.RefillMaterial, false);
+            Container chest = Chest(_spawned, 0f, 6f, ("CopperOre", 5), ("TinOre", 5), ("Copper", 10));
             Smelter paused = Place<Smelter>("smelter", -3f, 3f);
             Smelter limited = Place<Smelter>("smelter", 3f, 3f);
 
             Look(paused.m_addOreSwitch, use: true, alt: true);
             Click("Pause");
-            Escape();
+            Press(KeyCode.Escape);
             Look(limited.m_addOreSwitch, use: true, alt: true);
             Click("Until");
-            Escape();
+            Press(KeyCode.Escape);
             Cfg.RefillMaterial.Value = true;
             Engine.Frames(30, 0.1f);
 
@@ -206,10 +136,10 @@ namespace TortaTra.Tests
         [Fact]
         public void RefillerFeedsFermentersOnlyUnderARoofAndCookingStationsOnlyOverAFire()
         {
-            Set(Cfg.StationCookingStation, true);
-            Container chest = Chest(0f, 6f, ("MeadBaseTasty", 5), ("RawMeat", 5));
+            Set(_undo, Cfg.StationCookingStation, true);
+            Container chest = Chest(_spawned, 0f, 6f, ("MeadBaseTasty", 5), ("RawMeat", 5));
             Fermenter roofed = Place<Fermenter>("fermenter", -3f, 6f);
-            Roof(-3f, 6f);
+            Roof(_spawned, -3f, 6f);
             Fermenter open = Place<Fermenter>("fermenter", 3f, 6f);
             Place<Fireplace>("fire_pit", -3f, 9f, -1f);
             CookingStation fired = Place<CookingStation>("piece_cookingstation", -3f, 9f);
@@ -228,13 +158,13 @@ namespace TortaTra.Tests
         [Fact]
         public void LazyCookingAndHarvestBringFinishedFoodMeadAndHoneyIntoNearbyStorage()
         {
-            Set(Cfg.LazyCooking, true);
-            Set(Cfg.CollectEnabled, true);
-            Container chest = Chest(0f, 3f, ("CookedMeat", 1), ("MeadTasty", 1), ("Honey", 1));
+            Set(_undo, Cfg.LazyCooking, true);
+            Set(_undo, Cfg.CollectEnabled, true);
+            Container chest = Chest(_spawned, 0f, 3f, ("CookedMeat", 1), ("MeadTasty", 1), ("Honey", 1));
             Place<Fireplace>("fire_pit", 3f, 0f, -1f);
             CookingStation cooking = Place<CookingStation>("piece_cookingstation", 3f, 0f);
             Fermenter fermenter = Place<Fermenter>("fermenter", -3f, 0f);
-            Roof(-3f, 0f);
+            Roof(_spawned, -3f, 0f);
             Beehive hive = Place<Beehive>("piece_beehive", 0f, -3f);
             hive.m_secPerUnit = 2f;
             Me.GetInventory().AddItem(Item("RawMeat", 1));
@@ -246,7 +176,7 @@ namespace TortaTra.Tests
             hive.m_secPerUnit = 1e6f;
             Assert.Equal(4, Zdo(hive).GetInt(ZDOVars.s_level));
             ZNet.instance.m_netTime += 2401.0;
-            Set(Cfg.LazyHarvest, true);
+            Set(_undo, Cfg.LazyHarvest, true);
             Engine.Frames(60, 0.1f);
 
             NoErrors();
@@ -263,11 +193,11 @@ namespace TortaTra.Tests
             box.GetInventory().AddItem(Item("QueenBee", 1));
             Assert.Contains("<color=#FFD479>[item_honey] in 20:00</color>", Look(box));
 
-            Set(Cfg.TimerBeehives, false);
+            Set(_undo, Cfg.TimerBeehives, false);
             Engine.Frames(10, 0.1f);
             Assert.DoesNotContain("<color=#FFD479>", Look(box));
             Cfg.TimerBeehives.Value = true;
-            Set(Cfg.TimersEnabled, false);
+            Set(_undo, Cfg.TimersEnabled, false);
             Engine.Frames(10, 0.1f);
             Assert.DoesNotContain("<color=#FFD479>", Look(box));
             NoErrors();

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using Jotunn.Managers;
 using StandIn;
 using TortaTra.Config;
@@ -16,86 +15,29 @@ namespace TortaTra.Tests
     [Collection("Game")]
     public class StorageTests : IDisposable
     {
-        private readonly GameFixture _game;
         private readonly List<GameObject> _spawned = new List<GameObject>();
         private readonly List<Action> _undo = new List<Action>();
 
-        public StorageTests(GameFixture game) => _game = game;
-
-        private static Player Me => Player.m_localPlayer;
+        public StorageTests(GameFixture game) { }
 
         public void Dispose()
         {
             if (InventoryGui.instance != null) InventoryGui.instance.Hide();
-            foreach (GameObject go in _spawned.Where(go => go != null))
-            {
-                go.GetComponent<ZNetView>().GetZDO()?.SetLocal();
-                ZNetScene.instance.Destroy(go);
-            }
-            foreach (Action undo in _undo) undo();
-            foreach (ItemDrop.ItemData item in Me.GetInventory().GetAllItems().ToList())
-                if (item.m_shared.m_name != "$item_hammer") Me.GetInventory().RemoveItem(item);
-            Engine.Frame();
+            CleanUp(_spawned, _undo, takeOver: true);
         }
-
-        private void Set<T>(ConfigEntry<T> entry, T value)
-        {
-            T old = entry.Value;
-            _undo.Add(() => entry.Value = old);
-            entry.Value = value;
-        }
-
-        private GameObject Place(string prefab, Vector3 at, long creator = 0L)
-        {
-            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
-            go.GetComponent<Piece>().SetCreator(creator != 0L ? creator : Me.GetPlayerID());
-            _spawned.Add(go);
-            return go;
-        }
-
-        private Container Chest(float x, params (string, int)[] items)
-        {
-            Container chest = Place("piece_chest_wood", new Vector3(x, 0f, 0f)).GetComponent<Container>();
-            foreach ((string prefab, int amount) in items) chest.GetInventory().AddItem(Item(prefab, amount));
-            return chest;
-        }
-
-        private static ItemDrop.ItemData Item(string prefab, int amount)
-        {
-            ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_stack = amount;
-            return item;
-        }
-
-        private static ItemDrop.ItemData Carry(string prefab, int amount, int x, int y)
-        {
-            Assert.True(Me.GetInventory().AddItem(Item(prefab, amount), amount, x, y, false));
-            return Me.GetInventory().GetItemAt(x, y);
-        }
-
-        private static int Count(Container chest, string prefab) => Count(chest.GetInventory(), prefab);
-        private static int Count(Inventory inv, string prefab) => inv.CountItems("$item_" + prefab.ToLowerInvariant());
-
-        private static void Press(KeyCode key)
-        {
-            Keys.Tap(key);
-            Engine.Frame();
-        }
-
-        private static void Click(Button button) => button.onClick.Invoke();
 
         [Fact]
         public void QuickStackKeyStoresCarriedItemsOnlyInNearbyChestsTheyMayUse()
         {
-            Container near = Chest(2f, ("Wood", 1));
-            Container inUse = Chest(3f, ("Stone", 1));
+            Container near = Chest(_spawned, 2f, 0f, ("Wood", 1));
+            Container inUse = Chest(_spawned, 3f, 0f, ("Stone", 1));
             ZDO other = inUse.m_nview.GetZDO();
             other.SetOwner(424242L);
             other.Set(ZDOVars.s_inUse, 1);
-            Container far = Chest(20f, ("Coal", 1));
-            Container warded = Chest(-3f, ("Resin", 1));
+            Container far = Chest(_spawned, 20f, 0f, ("Coal", 1));
+            Container warded = Chest(_spawned, -3f, 0f, ("Resin", 1));
             warded.m_checkGuardStone = true;
-            Place("guard_stone", new Vector3(-4f, 0f, 0f), 777L).GetComponent<PrivateArea>().SetEnabled(true);
+            Place(_spawned, "guard_stone", new Vector3(-4f, 0f, 0f), 777L).GetComponent<PrivateArea>().SetEnabled(true);
             Carry("Wood", 10, 0, 1);
             Carry("Stone", 5, 1, 1);
             Carry("Coal", 5, 2, 1);
@@ -116,7 +58,7 @@ namespace TortaTra.Tests
         [Fact]
         public void RestockKeyTopsUpPartialStacksFromNearbyChests()
         {
-            Container chest = Chest(2f, ("ArrowWood", 80), ("CookedMeat", 5), ("Wood", 30));
+            Container chest = Chest(_spawned, 2f, 0f, ("ArrowWood", 80), ("CookedMeat", 5), ("Wood", 30));
             ItemDrop.ItemData arrows = Carry("ArrowWood", 37, 0, 1);
             ItemDrop.ItemData meat = Carry("CookedMeat", 18, 1, 1);
             Carry("Wood", 10, 2, 1);
@@ -134,10 +76,10 @@ namespace TortaTra.Tests
         [Fact]
         public void ChestRulesWindowEditsRulesThatQuickStackAndTheCollectorFollow()
         {
-            Set(Cfg.ChestCategories, true);
-            Set(Cfg.CollectEnabled, true);
-            Container plain = Chest(2f, ("Wood", 1), ("Stone", 1));
-            Container ruled = Chest(3f);
+            Set(_undo, Cfg.ChestCategories, true);
+            Set(_undo, Cfg.CollectEnabled, true);
+            Container plain = Chest(_spawned, 2f, 0f, ("Wood", 1), ("Stone", 1));
+            Container ruled = Chest(_spawned, 3f, 0f);
 
             ruled.Interact(Me, false, true);
             Engine.Frame();
@@ -163,10 +105,10 @@ namespace TortaTra.Tests
         [Fact]
         public void RuledChestsRankByPriorityTakeNoExcludedItemsAndAloneTakeUnstackables()
         {
-            Set(Cfg.ChestCategories, true);
-            Container all = Chest(2f);
-            Container first = Chest(4f);
-            Container swords = Chest(3f, ("SwordBronze", 1));
+            Set(_undo, Cfg.ChestCategories, true);
+            Container all = Chest(_spawned, 2f, 0f);
+            Container first = Chest(_spawned, 4f, 0f);
+            Container swords = Chest(_spawned, 3f, 0f, ("SwordBronze", 1));
             var everything = new TortaTra.Storage.ChestRules.Rules();
             everything.Links.Add("*");
             everything.Include.Add("Wood");
@@ -191,8 +133,8 @@ namespace TortaTra.Tests
         [Fact]
         public void ChestSortButtonSortsTheOpenChestByName()
         {
-            Set(Cfg.ChestSortButton, true);
-            Container chest = Chest(2f, ("Wood", 3), ("Stone", 2), ("Coal", 1));
+            Set(_undo, Cfg.ChestSortButton, true);
+            Container chest = Chest(_spawned, 2f, 0f, ("Wood", 3), ("Stone", 2), ("Coal", 1));
             InventoryGui.instance.Show(chest);
             Engine.Frame();
 
@@ -207,7 +149,7 @@ namespace TortaTra.Tests
         [Fact]
         public void FavouriteStaysWithThePlayerOnQuickStackAndStackAll()
         {
-            Container chest = Chest(2f, ("Wood", 1), ("Stone", 1));
+            Container chest = Chest(_spawned, 2f, 0f, ("Wood", 1), ("Stone", 1));
             ItemDrop.ItemData wood = Carry("Wood", 10, 0, 1);
             Carry("Stone", 5, 1, 1);
             InventoryGui.instance.Show(null);
@@ -233,8 +175,8 @@ namespace TortaTra.Tests
         [Fact]
         public void CollectorStoresLooseDropsInChestsThatHoldThem()
         {
-            Set(Cfg.CollectEnabled, true);
-            Container chest = Chest(20f, ("Wood", 1));
+            Set(_undo, Cfg.CollectEnabled, true);
+            Container chest = Chest(_spawned, 20f, 0f, ("Wood", 1));
             ItemDrop wood = ItemDrop.DropItem(Item("Wood", 6), 6, new Vector3(15f, 0f, 0f), Quaternion.identity);
             ItemDrop stone = ItemDrop.DropItem(Item("Stone", 3), 3, new Vector3(16f, 0f, 0f), Quaternion.identity);
             _spawned.Add(wood.gameObject);

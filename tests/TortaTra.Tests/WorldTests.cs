@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using StandIn;
 using TortaTra.Config;
 using UnityEngine;
@@ -12,27 +11,14 @@ namespace TortaTra.Tests
     [Collection("Game")]
     public class WorldTests : IDisposable
     {
-        private readonly GameFixture _game;
         private readonly List<Action> _undo = new List<Action>();
 
-        public WorldTests(GameFixture game) => _game = game;
+        public WorldTests(GameFixture game) { }
 
-        private static Player Me => Player.m_localPlayer;
-
-        private void Set<T>(ConfigEntry<T> entry, T value)
-        {
-            T old = entry.Value;
-            _undo.Add(() => entry.Value = old);
-            entry.Value = value;
-        }
-
-        private static GameObject Spawn(string prefab, Vector3 at) => UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
-
+        // Gives the stack; returns the player's first stack of the item, which it may have joined.
         private static ItemDrop.ItemData Carry(string prefab, int amount)
         {
-            ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_stack = amount;
-            Assert.True(Me.GetInventory().AddItem(item));
+            Give(prefab, amount);
             return Me.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == prefab);
         }
 
@@ -62,21 +48,15 @@ namespace TortaTra.Tests
             foreach (Action undo in _undo) undo();
             foreach (ItemDrop drop in Lying("Resin").Concat(Lying("Stone"))) ZNetScene.instance.Destroy(drop.gameObject);
             foreach (Ragdoll body in UnityEngine.Object.FindObjectsByType<Ragdoll>(FindObjectsSortMode.None)) ZNetScene.instance.Destroy(body.gameObject);
-            foreach (ItemDrop.ItemData item in Me.GetInventory().GetAllItems().ToList())
-                if (item.m_dropPrefab.name is "Resin" or "Stone" or "Flint" or "HelmetLeather")
-                {
-                    Me.UnequipItem(item, false);
-                    Me.GetInventory().RemoveItem(item);
-                }
-            Me.transform.position = Vector3.zero;
-            Engine.Frames(2);
+            TakeAway(Me.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name is "Resin" or "Stone" or "Flint" or "HelmetLeather").ToArray());
+            Home();
         }
 
         [Fact]
         public void DroppedItemsFloatWithWoodsSettingsExceptTheListedOnes()
         {
-            Set(Cfg.FloatingItems, true);
-            Set(Cfg.FloatingExceptions, "Flint, stone");
+            Set(_undo, Cfg.FloatingItems, true);
+            Set(_undo, Cfg.FloatingExceptions, "Flint, stone");
             InventoryGui.instance.Show(null);
             foreach (ItemDrop.ItemData item in new[] { Carry("Resin", 5), Carry("Stone", 5) })
                 InventoryGui.instance.OnSelectedItem(InventoryGui.instance.m_playerGrid, item, item.m_gridPos, InventoryGrid.Modifier.Drop);
@@ -93,7 +73,7 @@ namespace TortaTra.Tests
         [Fact]
         public void AKilledCreaturesLootFallsAtOnce()
         {
-            Set(Cfg.InstantLoot, true);
+            Set(_undo, Cfg.InstantLoot, true);
             GameObject creature = Spawn("Greydwarf", new Vector3(0f, 0f, 6f));
             Engine.Frame();
             Kill(creature.GetComponent<Character>());
@@ -111,9 +91,9 @@ namespace TortaTra.Tests
         [Fact]
         public void AnEmptiedWorldChestAndACampsCreatureComeBackAfterTheDays()
         {
-            Set(Cfg.RegrowChests, true);
-            Set(Cfg.RegrowCamps, true);
-            Set(Cfg.RegrowDays, 1);
+            Set(_undo, Cfg.RegrowChests, true);
+            Set(_undo, Cfg.RegrowCamps, true);
+            Set(_undo, Cfg.RegrowDays, 1);
             GameObject chest = Spawn("TreasureChest_meadows", new Vector3(2f, 0f, 2f));
             GameObject spawner = Spawn("Spawner_Greydwarf", new Vector3(-10f, 0f, 10f));
             try
@@ -152,7 +132,7 @@ namespace TortaTra.Tests
         [Fact]
         public void MistOpacityFadesTheMist()
         {
-            Set(Cfg.MistOpacity, 40);
+            Set(_undo, Cfg.MistOpacity, 40);
             GameObject mist = Spawn("Mistlands_Mist", Vector3.zero);
             try
             {
@@ -168,7 +148,7 @@ namespace TortaTra.Tests
         [Fact]
         public void AHiddenHelmetIsWornButNotShown()
         {
-            Set(Cfg.ShowHelmet, false);
+            Set(_undo, Cfg.ShowHelmet, false);
             ItemDrop.ItemData helmet = Carry("HelmetLeather", 1);
             InventoryGui.instance.Show(null);
             InventoryGui.instance.OnRightClickItem(InventoryGui.instance.m_playerGrid, helmet, helmet.m_gridPos);
@@ -188,7 +168,7 @@ namespace TortaTra.Tests
         [Fact]
         public void SailOpacityMakesSailsSeeThroughAndBack()
         {
-            Set(Cfg.SailOpacity, 30);
+            Set(_undo, Cfg.SailOpacity, 30);
             GameObject ship = Spawn("Karve", new Vector3(20f, 0f, 20f));
             try
             {
