@@ -82,7 +82,6 @@ namespace BepInEx
         public static string BepInExRootPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
         public static string CachePath => Path.Combine(BepInExRootPath, "cache");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
     }
 }
 
@@ -104,12 +103,9 @@ namespace BepInEx.Logging
             Logger.Write(level, SourceName, data);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 
     // Every source writes here: to the console with a level prefix, and to the listeners.

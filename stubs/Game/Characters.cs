@@ -83,12 +83,9 @@ public class Character : MonoBehaviour, Hoverable
     public virtual bool CanMove() => !IsDead() && !InMinorAction();
     public virtual bool IsTeleporting() => false;
     public virtual float GetBodyArmor() => 0f;
-    public Faction GetFaction() => m_faction;
     public int GetLevel() => m_level;
-    public void SetLevel(int level) => m_level = Mathf.Max(1, level);
     public string GetHoverName() => Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
     public virtual string GetHoverText() => GetHoverName();
-    public Vector3 GetCenterPoint() => transform.position + Vector3.up;
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool insertFront = false) { }
 
     public float GetHealth() => m_hitPoints;
@@ -372,32 +369,20 @@ public class Humanoid : Character
 
 public class HitData
 {
-    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural }
-
     public struct DamageTypes
     {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+        public float m_damage, m_blunt, m_slash, m_pierce, m_fire, m_frost, m_lightning, m_poison, m_spirit;
 
         public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
         public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
         public float GetTotalDamage() => m_damage + GetTotalPhysicalDamage() + GetTotalElementalDamage() + m_poison + m_spirit;
-
-        public void Modify(float multiplier)
-        {
-            m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier; m_chop *= multiplier; m_pickaxe *= multiplier;
-            m_fire *= multiplier; m_frost *= multiplier; m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier;
-        }
     }
 
     public DamageTypes m_damage;
     public Vector3 m_point;
     public Vector3 m_dir;
-    public float m_pushForce;
     public short m_toolTier;
-    public bool m_dodgeable, m_blockable, m_ranged;
     public Skills.SkillType m_skill;
-    public float m_skillRaiseAmount = 1f;
-    public HitType m_hitType;
     public ZDOID m_attacker;
     public Character m_attackerCharacter;
 
@@ -513,9 +498,6 @@ public class StatusEffect : ScriptableObject
     public bool IsDone() => m_ttl > 0f && m_time > m_ttl;
     public void ResetTime() => m_time = 0f;
     public float GetDuration() => m_time;
-    public float GetRemaningTime() => m_ttl - m_time;
-    public virtual string GetTooltipString() => m_tooltip;
-    public virtual string GetIconText() => m_ttl > 0f ? Mathf.CeilToInt(GetRemaningTime()) + "s" : "";
 }
 
 // An attack of a humanoid: started, then hits in front (melee), around (area) or by projectile.

@@ -292,8 +292,6 @@ public class Player : Humanoid
 
     public bool HaveStamina(float amount = 0f) => m_stamina > amount;
     public void UseStamina(float v) => m_stamina = Mathf.Max(0f, m_stamina - v);
-    public bool HaveEitr(float amount = 0f) => m_eitr > amount;
-    public void UseEitr(float v) => m_eitr = Mathf.Max(0f, m_eitr - v);
 
     public float GetMaxCarryWeight() => m_maxCarryWeight;
     public bool IsEncumbered() => m_inventory.GetTotalWeight() > GetMaxCarryWeight();
@@ -704,7 +702,6 @@ public class TombStone : MonoBehaviour, Hoverable, Interactable
     }
 
     public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_owner, m_owner) : m_owner;
-    public string GetOwnerName() => m_ownerName;
     public string GetHoverName() => m_ownerName;
     public string GetHoverText() => m_ownerName + (IsOwner() ? "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open" : "");
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;

@@ -120,7 +120,6 @@ public class BaseAI : MonoBehaviour
     public Character m_character;
     public ZNetView m_nview;
     public ZSyncAnimation m_animator;
-    public float m_turnSpeed = 300f;
 
     public virtual void Awake()
     {

@@ -718,13 +718,6 @@ public class InventoryGrid : MonoBehaviour
         return x >= 0 && x < width && index >= 0 && index < m_elements.Count ? m_elements[index] : null;
     }
 
-    public InventoryElement GetHoveredElement()
-    {
-        foreach (InventoryElement element in m_elements)
-            if (RectTransformUtility.RectangleContainsScreenPoint((RectTransform)element.transform, ZInput.pointerPosition)) return element;
-        return null;
-    }
-
     public Modifier CurrentModifier()
     {
         if (ZInput.GetKey(KeyCode.LeftShift) || ZInput.GetKey(KeyCode.RightShift)) return Modifier.Split;

@@ -118,16 +118,6 @@ public class Hud : MonoBehaviour
         if (!player.InPlaceMode()) m_pieceSelectionWindow.SetActive(false);
     }
 
-    public void TogglePieceSelection()
-    {
-        Player player = Player.m_localPlayer;
-        bool show = !m_pieceSelectionWindow.activeSelf && player != null && player.InPlaceMode();
-        m_pieceSelectionWindow.SetActive(show);
-        if (!show) return;
-        m_buildUi.m_pieceTable = player.m_buildPieces;
-        m_buildUi.OpenBuildMenu();
-    }
-
     public void UpdateBlackScreen(Player player, float dt)
     {
         bool black = player == null || player.IsDead() || player.IsTeleporting();

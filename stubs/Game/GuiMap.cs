@@ -34,10 +34,9 @@ public class Minimap : MonoBehaviour
         public PinType m_type;
         public Sprite m_icon;
         public Vector3 m_pos;
-        public bool m_save, m_checked, m_shouldDelete, m_doubleSize, m_animate;
+        public bool m_save, m_checked;
         public long m_ownerID;
         public Splatform.PlatformUserID m_author;
-        public float m_worldSize;
         public RectTransform m_uiElement;
         public Image m_iconElement;
         public PinNameData m_NamePinData;
@@ -451,7 +450,6 @@ public class UIGroupHandler : MonoBehaviour
 public class UITooltip : MonoBehaviour
 {
     public string m_topic = "", m_text = "";
-    public RectTransform m_anchor;
 
     public void Set(string topic, string text)
     {
@@ -471,20 +469,17 @@ public class Localize : MonoBehaviour
 
 public class UIGamePad : MonoBehaviour
 {
-    public string m_zinputKey;
     public GameObject m_hint;
 }
 
 public class UIInputHint : MonoBehaviour
 {
-    public GameObject m_mouseKeyboardHint, m_gamepadHint;
+    public GameObject m_mouseKeyboardHint;
 }
 
 public class UIDragHandler : MonoBehaviour
 {
     public Action<UIDragHandler> m_onReleasedOn;
-
-    public void OnDrop(PointerEventData eventData) { m_onReleasedOn?.Invoke(this); }
 }
 
 public class SkillsDialog : MonoBehaviour

@@ -399,8 +399,6 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public static List<CraftingStation> m_allStations = new List<CraftingStation>();
     public string m_name = "";
     public Sprite m_icon;
-    public float m_discoverRange = 4f;
-    public float m_rangeBuild = 10f;
     public bool m_hasCraftTab = true;
     public EffectList m_craftItemEffects = new EffectList();
     public EffectList m_craftItemDoneEffects = new EffectList();
@@ -432,13 +430,6 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public string GetHoverText() => Localization.instance != null ? Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use") : m_name;
     public bool CheckUsable(Player player, bool showMessage = true) => true;
     public int GetLevel(bool checkExtensions = true) => m_level;
-
-    public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
-    {
-        foreach (CraftingStation s in m_allStations)
-            if (s.m_name == name && Vector3.Distance(s.transform.position, point) <= s.m_rangeBuild) return s;
-        return null;
-    }
 }
 
 public class WearNTear : MonoBehaviour
@@ -560,16 +551,6 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
         int n = m_nview.GetZDO().GetInt("permitted", 0);
         for (int i = 0; i < n; i++) list.Add(new KeyValuePair<long, string>(m_nview.GetZDO().GetLong("pu_id" + i, 0L), m_nview.GetZDO().GetString("pu_name" + i, "")));
         return list;
-    }
-
-    public void AddPermitted(long playerID, string playerName)
-    {
-        if (IsPermitted(playerID) || m_nview == null || !m_nview.IsValid()) return;
-        ZDO zdo = m_nview.GetZDO();
-        int n = zdo.GetInt("permitted", 0);
-        zdo.Set("pu_id" + n, playerID);
-        zdo.Set("pu_name" + n, playerName ?? "");
-        zdo.Set("permitted", n + 1);
     }
 
     public bool IsPermitted(long playerID)

@@ -148,14 +148,12 @@ public class ZDO
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(hash, defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
     public ZDOID GetZDOID(int hash) => Get(hash, ZDOID.None);
-    public bool RemoveInt(int hash) => m_values.Remove((hash, typeof(int)));
 
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) { m_position = pos; DataRevision++; }
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rot) { m_rotation = rot; DataRevision++; }
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) => m_prefab = prefab;
 
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) { m_owner = uid; DataRevision++; }
@@ -217,6 +215,4 @@ public class ZDOMan
             if (hashes.Contains(zdo.m_prefab)) list.Add(zdo);
         return list;
     }
-
-    public int NrOfObjects() => m_objectsByID.Count;
 }

@@ -15,7 +15,6 @@ public class World
 {
     public string m_name = "World";
     public long m_uid = 1337L;
-    public string m_seedName = "";
 }
 
 public class ZNetPeer
@@ -71,16 +70,11 @@ public class ZNet : MonoBehaviour
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => false;
     public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
-    public bool LocalPlayerIsAdminOrHost() => IsServer() || m_adminList.Contains(GetUID().ToString());
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetServerPeer() => IsServer() ? null : m_peers.Find(p => p.m_server);
-    public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
     public World GetWorld() => m_world;
     public long GetWorldUID() => m_world != null ? m_world.m_uid : 0L;
     public void SetReferencePosition(Vector3 pos) => m_referencePosition = pos;
-    public Vector3 GetReferencePosition() => m_referencePosition;
-    public void SetCharacterID(ZDOID id) => m_characterID = id;
-    public ZDOID LocalPlayerCharacterID => m_characterID;
     public double GetTimeSeconds() => m_netTime;
     public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
 }
@@ -158,7 +152,6 @@ public class ZNetView : MonoBehaviour
     public static ZDO m_initZDO;
     public bool m_persistent;
     public bool m_distant;
-    public bool m_syncInitialScale;
     public ZDO m_zdo;
     public RpcHandlers m_functions = new RpcHandlers();
 
@@ -189,7 +182,6 @@ public class ZNetView : MonoBehaviour
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
     public bool HasOwner() => IsValid() && m_zdo.HasOwner();
     public void ClaimOwnership() { if (IsValid() && !IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
-    public void SetPersistent(bool persistent) { m_persistent = persistent; if (m_zdo != null) m_zdo.Persistent = persistent; }
     public void Destroy() => ZNetScene.instance.Destroy(gameObject);
 
     public void Register(string name, Action<long> f) => m_functions.Add(name, f);
@@ -276,7 +268,6 @@ public class ZPackage
         return (first & 0x80) == 0 ? first : (first & 0x7F) | (m_reader.ReadByte() << 7);
     }
 
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
     public byte[] ReadByteArray(int num)
     {
@@ -288,12 +279,9 @@ public class ZPackage
     public sbyte ReadSByte() => m_reader.ReadSByte();
     public char ReadChar() => m_reader.ReadChar();
     public bool ReadBool() => m_reader.ReadBoolean();
-    public short ReadShort() => m_reader.ReadInt16();
     public ushort ReadUShort() => m_reader.ReadUInt16();
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
-    public ulong ReadULong() => m_reader.ReadUInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public double ReadDouble() => m_reader.ReadDouble();
     public string ReadString() => m_reader.ReadString();
@@ -335,9 +323,7 @@ public class ZNetScene : MonoBehaviour
         return null;
     }
 
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
     public bool IsAreaReady(Vector3 point) => true;
-    public bool HaveInstance(ZDO zdo) => zdo != null && m_instances.ContainsKey(zdo);
     public void AddInstance(ZDO zdo, ZNetView nview) => m_instances[zdo] = nview;
     public void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
 

@@ -163,8 +163,6 @@ public class ZoneSystem : MonoBehaviour
         m_globalKeysValues.Remove(key);
     }
 
-    public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
-
     // A flat ground at m_groundHeight.
     public bool GetGroundHeight(Vector3 p, out float height)
     {
@@ -195,8 +193,6 @@ public class EnvMan : MonoBehaviour
     public float GetDayFraction() => (float)(Seconds % m_dayLengthSec / m_dayLengthSec);
     public int GetDay() => GetDay(Seconds);
     public int GetDay(double time) => (int)(time / m_dayLengthSec);
-    public bool IsDaylight() { float f = GetDayFraction(); return f > 0.25f && f < 0.75f; }
-    public bool IsNight() => !IsDaylight();
     public static bool IsCold() => instance != null && (instance.m_cold || instance.m_freezing);
     public static bool IsFreezing() => instance != null && instance.m_freezing;
 }
@@ -213,7 +209,6 @@ public class RandomEvent
 public class RandEventSystem : MonoBehaviour
 {
     public static RandEventSystem instance;
-    public RandomEvent m_activeEvent;
     public RandomEvent m_forcedEvent;
 
     public void Awake() { instance = this; }
@@ -223,9 +218,7 @@ public class RandEventSystem : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    public RandomEvent GetActiveEvent() => m_activeEvent;
     public RandomEvent GetBossEvent() => m_forcedEvent;
-    public void SetActiveEvent(RandomEvent ev) => m_activeEvent = ev;
 }
 
 public class AudioMan : MonoBehaviour
@@ -241,17 +234,13 @@ public class AudioMan : MonoBehaviour
     }
 }
 
-// A sound effect component: its clips and whether it played.
+// A sound effect component: whether it played.
 public class ZSFX : MonoBehaviour
 {
-    public AudioClip[] m_audioClips = new AudioClip[0];
-    public float m_minVolume = 1f;
-    public float m_maxVolume = 1f;
     public bool m_playOnAwake = true;
     public int m_played;
 
     public void Play() => m_played++;
-    public bool IsPlaying() => m_played > 0;
 }
 
 // Remembered answers of Localization.Localize, until evicted.

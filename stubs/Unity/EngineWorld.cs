@@ -141,18 +141,14 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public Vector3 velocity, angularVelocity;
+        public Vector3 velocity;
         public Vector3 linearVelocity { get => velocity; set => velocity = value; }
-        public float mass = 1f, drag, angularDrag = 0.05f;
-        public bool isKinematic, useGravity = true;
+        public float drag;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
     }
 
-    public class Joint : Component
-    {
-        public Rigidbody connectedBody;
-    }
+    public class Joint : Component { }
 
     public static class Physics
     {

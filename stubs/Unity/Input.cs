@@ -71,8 +71,6 @@ namespace StandIn
         public static bool IsHeld(GamepadButton b) => s_padHeld.Contains(b);
         public static bool IsDown(GamepadButton b) => s_padDown.Contains(b);
         public static bool IsUp(GamepadButton b) => s_padUp.Contains(b);
-        public static bool AnyHeld => s_held.Count > 0 || s_padHeld.Count > 0;
-        public static bool AnyDown => s_down.Count > 0 || s_padDown.Count > 0;
 
         public static void EndFrame()
         {
@@ -127,10 +125,6 @@ namespace UnityEngine
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static Vector3 mousePosition => StandIn.Keys.MousePosition;
-        public static Vector2 mouseScrollDelta => StandIn.Keys.ScrollDelta;
-        public static bool anyKey => StandIn.Keys.AnyHeld;
-        public static bool anyKeyDown => StandIn.Keys.AnyDown;
         public static string inputString => StandIn.Keys.Typed;
     }
 

@@ -32,7 +32,7 @@ namespace TMPro
     [Serializable]
     public struct TMP_FontWeightPair
     {
-        public TMP_FontAsset regularTypeface, italicTypeface;
+        public TMP_FontAsset regularTypeface;
     }
 
     public class TMP_FontAsset : ScriptableObject
@@ -135,8 +135,6 @@ namespace TMPro
         {
             if (m_fontAsset == null) font = TMP_Settings.defaultFontAsset;
         }
-
-        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
 
         /// <summary>The text as shown: rich text tags removed, capitals applied.</summary>
         string Shown(string value)

@@ -83,9 +83,6 @@ namespace UnityEngine.EventSystems
             m_selected = selected;
             if (selected != null) foreach (var h in selected.GetComponents<ISelectHandler>()) h.OnSelect(data);
         }
-
-        /// <summary>Whether the pointer is over an active raycast-target graphic.</summary>
-        public bool IsPointerOverGameObject() => UI.Graphic.At(StandIn.Keys.MousePosition) != null;
     }
 }
 
@@ -193,7 +190,6 @@ namespace UnityEngine.UI
     [Serializable]
     public struct SpriteState
     {
-        public Sprite highlightedSprite, pressedSprite, selectedSprite, disabledSprite;
     }
 
     [Serializable]
@@ -511,10 +507,7 @@ namespace UnityEngine.UI
         readonly List<UIVertex> m_verts = new();
         readonly List<int> m_indices = new();
         public int currentVertCount => m_verts.Count;
-        public int currentIndexCount => m_indices.Count;
         public void Clear() { m_verts.Clear(); m_indices.Clear(); }
-        public void AddVert(UIVertex v) => m_verts.Add(v);
-        public void AddTriangle(int a, int b, int c) { m_indices.Add(a); m_indices.Add(b); m_indices.Add(c); }
 
         public void GetUIVertexStream(List<UIVertex> stream)
         {

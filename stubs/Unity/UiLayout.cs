@@ -219,7 +219,6 @@ namespace UnityEngine.UI
         public static float GetPreferredSize(RectTransform rect, int axis) => Mathf.Max(Get(rect, axis, 0), Get(rect, axis, 1));
         public static float GetFlexibleSize(RectTransform rect, int axis) => Get(rect, axis, 2);
         public static float GetPreferredWidth(RectTransform rect) => GetPreferredSize(rect, 0);
-        public static float GetPreferredHeight(RectTransform rect) => GetPreferredSize(rect, 1);
     }
 
     public static class LayoutRebuilder

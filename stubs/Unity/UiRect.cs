@@ -225,7 +225,6 @@ namespace UnityEngine
     public struct UIVertex
     {
         public Vector3 position;
-        public Vector4 uv0;
         public Color32 color;
     }
 }
