@@ -416,16 +416,8 @@ namespace TMPro
             toggle.targetGraphic = itemBackground.GetComponent<Image>();
             toggle.graphic = check.GetComponent<Image>();
             toggle.isOn = true;
-            var scrollbar = DefaultControls.CreateScrollbar(new DefaultControls.Resources { background = resources.background, knob = resources.knob });
-            scrollbar.name = "Scrollbar";
-            scrollbar.transform.SetParent(template.transform, false);
-            var bar = scrollbar.GetComponent<Scrollbar>();
-            bar.direction = Scrollbar.Direction.BottomToTop;
-            var barRect = (RectTransform)scrollbar.transform;
-            barRect.anchorMin = Vector2.right;
-            barRect.anchorMax = Vector2.one;
-            barRect.pivot = Vector2.one;
-            barRect.sizeDelta = new Vector2(20f, 0f);
+            var bar = DefaultControls.VerticalScrollbar("Scrollbar", template.transform,
+                new DefaultControls.Resources { background = resources.background, knob = resources.knob });
             var scroll = template.GetComponent<ScrollRect>();
             scroll.content = contentRect;
             scroll.viewport = viewportRect;

@@ -56,6 +56,23 @@ namespace UnityEngine.UI
             return root;
         }
 
+        // A bottom-to-top scrollbar along the parent's right edge, as the scroll view and the
+        // dropdown's list have.
+        internal static Scrollbar VerticalScrollbar(string name, Transform parent, Resources resources)
+        {
+            var vertical = CreateScrollbar(resources);
+            vertical.name = name;
+            vertical.transform.SetParent(parent, false);
+            var bar = vertical.GetComponent<Scrollbar>();
+            bar.direction = Scrollbar.Direction.BottomToTop;
+            var rect = (RectTransform)vertical.transform;
+            rect.anchorMin = Vector2.right;
+            rect.anchorMax = Vector2.one;
+            rect.pivot = Vector2.one;
+            rect.sizeDelta = new Vector2(20f, 0f);
+            return bar;
+        }
+
         public static GameObject CreateScrollView(Resources resources)
         {
             var root = Part("Scroll View", null, typeof(Image), typeof(ScrollRect));
@@ -82,16 +99,7 @@ namespace UnityEngine.UI
             hRect.anchorMax = Vector2.right;
             hRect.pivot = Vector2.zero;
             hRect.sizeDelta = new Vector2(0f, 20f);
-            var vertical = CreateScrollbar(resources);
-            vertical.name = "Scrollbar Vertical";
-            vertical.transform.SetParent(root.transform, false);
-            var vBar = vertical.GetComponent<Scrollbar>();
-            vBar.direction = Scrollbar.Direction.BottomToTop;
-            var vRect = (RectTransform)vertical.transform;
-            vRect.anchorMin = Vector2.right;
-            vRect.anchorMax = Vector2.one;
-            vRect.pivot = Vector2.one;
-            vRect.sizeDelta = new Vector2(20f, 0f);
+            var vBar = VerticalScrollbar("Scrollbar Vertical", root.transform, resources);
 
             var scroll = root.GetComponent<ScrollRect>();
             scroll.content = contentRect;
