@@ -540,20 +540,24 @@ namespace TortaTra.Config
             return TakeOldPlace(SecMap, "Compass X", "Compass Y", out units);
         }
 
-        /// <summary>Each slot key was one shared by all slots before slots had keys of
-        /// their own; a slot's key keeps the old shared key as its modifier, so
-        /// what was set up before keeps working.</summary>
-        private static void AdoptOldSlotKeys(ConfigFile file)
+        private static ConfigEntry<KeyCode>[] RetiredSlotKeys(ConfigFile file)
         {
             // Each retired shared key is bound hidden with the modifier that is also the current
             // default for its slots: LeftAlt for quick and ammo slots, LeftShift (SlotKeys[4]) for
             // food slots.
-            var old = new[]
+            return new[]
             {
                 Retired(file, PreUI, "Quick slot key", SlotKeys[0]),
                 Retired(file, PreUI, "Food slot key", SlotKeys[4]),
                 Retired(file, PreUI, "Ammo slot key", SlotKeys[0])
             };
+        }
+
+        /// <summary>Each slot key was one shared by all slots before slots had keys of
+        /// their own; a slot's key keeps the old shared key as its modifier, so
+        /// what was set up before keeps working.</summary>
+        private static void AdoptOldSlotKeys(ConfigEntry<KeyCode>[] old)
+        {
             // Quick slot i gets the digit key i+1. With 8 quick slots that is Alpha1 through
             // Alpha8, the same main keys their defaults use.
             Adopt(old[0], QuickSlotKeys, i => (KeyCode)(KeyCode.Alpha1 + i));
@@ -1191,12 +1195,13 @@ namespace TortaTra.Config
                 "https://thunderstore.io/c/valheim/p/ZendeRen/?section=all",
                 "The page that entry opens. Must start with https://.");
 
-            // The order matters. AdoptRenamed needs every current entry bound, because it skips
-            // targets the file does not contain. AdoptOldSlotKeys must see the carried-over slot
-            // keys. ForgetRetired comes last, because it removes the hidden Retired entries the
-            // steps above read.
+            // The order matters. AdoptRenamed needs every current entry bound, the retired slot
+            // keys too, because it skips targets the file does not contain. AdoptOldSlotKeys must
+            // see the carried-over slot keys. ForgetRetired comes last, because it removes the
+            // hidden Retired entries the steps above read.
+            var oldSlotKeys = RetiredSlotKeys(file);
             AdoptRenamed(file);
-            AdoptOldSlotKeys(file);
+            AdoptOldSlotKeys(oldSlotKeys);
             ForgetRetired(file);
         }
 

@@ -56,6 +56,7 @@ namespace TortaTra.Info
         /// The UI look version the window was built for; -1 forces a build the first time.
         /// </summary>
         private static int _look = -1;
+        private static int _closedFrame = -1;
 
         /// <summary>Whether a death may offer to use up a totem and rise at the grave.</summary>
         public static bool KeepsTotem =>
@@ -130,6 +131,8 @@ namespace TortaTra.Info
 
         private static void Close()
         {
+            // The frame is kept so the Escape that closed the window does not also open the menu.
+            if (IsVisible) _closedFrame = Time.frameCount;
             if (_panel != null) _panel.SetActive(false);
             SetBlocked(false);
         }
@@ -300,7 +303,7 @@ namespace TortaTra.Info
             private static bool Prefix()
             {
                 // Only the Esc press is swallowed; the menu updates as usual otherwise.
-                return !IsVisible || !Input.GetKeyDown(KeyCode.Escape);
+                return (!IsVisible && _closedFrame != Time.frameCount) || !Input.GetKeyDown(KeyCode.Escape);
             }
         }
     }

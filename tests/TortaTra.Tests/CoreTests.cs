@@ -55,6 +55,7 @@ namespace TortaTra.Tests
             File.WriteAllText(Path.Combine(dir, "zenderen.valheim.easywork.cfg"),
                 "[2 - Sources]\nUse ground items = true\nContainer range = 60\n[4 - Refill]\nMaterial reserve = 12\n" +
                 "[9 - Inventory]\nExtra inventory = true\n[12 - Interface (local)]\nQuick slot key = RightControl\n" +
+                "[6 - Interface (local)]\nFood slot key = RightControl\n" +
                 "[13 - Positions (local)]\nHud slots X = 120\nHud slots Y = 40\n");
             try
             {
@@ -66,6 +67,7 @@ namespace TortaTra.Tests
                 Assert.Equal(60f, Cfg.CraftRange.Value);               // retired ranges
                 Assert.Equal(12, Cfg.KeepInContainer.Value);           // retired reserves
                 Assert.Equal(new KeyboardShortcut(KeyCode.Alpha1, KeyCode.RightControl), Cfg.QuickSlotKeys[0].Value);
+                Assert.Equal(new KeyboardShortcut(KeyCode.Alpha1, KeyCode.RightControl), Cfg.FoodSlotKeys[0].Value); // oldest section
                 Assert.True(Cfg.TakeOldHudSlotsPlace(out Vector2 place));
                 Assert.Equal(new Vector2(120, 40), place);
                 Assert.False(Cfg.TakeOldHudSlotsPlace(out _));
@@ -74,6 +76,7 @@ namespace TortaTra.Tests
                 Assert.Contains("[11 - Keys (local)]", text);
                 Assert.DoesNotContain("[4 - Refill]", text);
                 Assert.DoesNotContain("Hud slots X", text);
+                Assert.DoesNotContain("Food slot key", text);
                 // Adopted once: a second start keeps the file it has.
                 Cfg.AdoptOldFile(new ConfigFile(path, false));
                 Assert.Equal(text, File.ReadAllText(path));

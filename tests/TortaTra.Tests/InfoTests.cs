@@ -186,8 +186,8 @@ namespace TortaTra.Tests
             }
         }
 
-        [Fact]
-        public void DeathWithATotemOffersTheGraveAndRisesThereForOneTotem()
+        // Moves a totem into the equipment page's totem cell; returns that page's grid.
+        private static InventoryGrid WearTotem()
         {
             ItemDrop.ItemData totem = Give("GoblinTotem");
             InventoryGui.instance.Show(null);
@@ -198,7 +198,13 @@ namespace TortaTra.Tests
             gear.OnLeftClick(gear.GetElement(1, 3, 8));
             Assert.Equal("GoblinTotem", gear.GetInventory().GetItemAt(1, 3)?.m_dropPrefab.name);
             InventoryGui.instance.Hide();
+            return gear;
+        }
 
+        [Fact]
+        public void DeathWithATotemOffersTheGraveAndRisesThereForOneTotem()
+        {
+            InventoryGrid gear = WearTotem();
             Player dead = Me;
             TombStone grave = null;
             try
@@ -232,6 +238,36 @@ namespace TortaTra.Tests
                 Engine.Frame();
             }
             Assert.NotNull(Me.GetInventory().GetItemAt(0, 0));
+        }
+
+        [Fact]
+        public void OneEscapeOnTheRiseWindowChoosesTheBedAndLeavesTheGameMenuShut()
+        {
+            WearTotem();
+            Player dead = Me;
+            TombStone grave = null;
+            try
+            {
+                Die();
+                grave = Object.FindObjectsOfType<TombStone>(false).Single(t => t.GetOwner() == dead.GetPlayerID());
+                Assert.True(DeathRespawn.IsVisible);
+                Keys.Tap(KeyCode.Escape);
+                Engine.Frame();
+                Assert.False(DeathRespawn.IsVisible);
+                Assert.False(Menu.IsVisible());
+                Engine.Frames(400, 0.05f);
+                Assert.NotSame(dead, Me);
+                Assert.NotEqual(grave.transform.position + Vector3.up * 0.5f, Me.transform.position);
+                Assert.False(Menu.IsVisible());
+            }
+            finally
+            {
+                if (Me == dead) Engine.Frames(400, 0.05f);
+                if (grave != null) grave.Interact(Me, false, false);
+                Me.transform.position = Vector3.zero;
+                Engine.Frame();
+                Assert.True(UI.ExtraInventory.UseTotem());
+            }
         }
     }
 }
