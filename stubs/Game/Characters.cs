@@ -328,7 +328,7 @@ public class Humanoid : Character
     {
         if (InAttack() || IsDead()) return false;
         ItemDrop.ItemData weapon = GetCurrentWeapon();
-        Attack attack = weapon == null ? new Attack() : (secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack)?.Clone() ?? new Attack();
+        Attack attack = weapon == null ? new Attack() : (secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack).Clone();
         if (!attack.Start(this, GetComponent<Rigidbody>(), GetComponent<ZSyncAnimation>(), GetComponentInChildren<CharacterAnimEvent>(), m_visEquipment, weapon, m_currentAttack, 0f, 0f)) return false;
         m_currentAttack = attack;
         return true;

@@ -534,6 +534,8 @@ public class Player : Humanoid
         m_skills.OnDeath();
         if (Game.instance != null && this == m_localPlayer)
         {
+            // A death pin marks the grave on the map.
+            if (Minimap.instance != null) Minimap.instance.AddPin(transform.position, Minimap.PinType.Death, "", true, false);
             Game.instance.IncrementPlayerStat(PlayerStatType.Deaths);
             Game.instance.RequestRespawn(10f, true);
         }
@@ -551,6 +553,9 @@ public class Player : Humanoid
         Container container = go.GetComponent<Container>() ?? go.AddComponent<Container>();
         TombStone stone = go.GetComponent<TombStone>() ?? go.AddComponent<TombStone>();
         Inventory grave = container.GetInventory();
+        // The grave is as big as the player's inventory, so all that was carried fits.
+        grave.m_width = m_inventory.GetWidth();
+        grave.SetHeight(m_inventory.GetHeight());
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToArray())
             if (grave.AddItem(item)) m_inventory.RemoveItem(item);
         stone.Setup(m_playerName, m_playerID);

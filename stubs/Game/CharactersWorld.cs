@@ -476,9 +476,14 @@ public class CharacterAnimEvent : MonoBehaviour
         m_character = GetComponentInParent<Character>();
     }
 
-    public void Update() => CustomFixedUpdate(Time.deltaTime);
+    public void FixedUpdate() => CustomFixedUpdate(Time.fixedDeltaTime);
 
-    public void CustomFixedUpdate(float fixedDeltaTime) { }
+    // Outside attacks, minor actions and emotes, while the character can move, the animator runs at normal speed.
+    public void CustomFixedUpdate(float fixedDeltaTime)
+    {
+        if (m_character != null && m_animator != null && !m_character.InAttack() && !m_character.InMinorAction() && !m_character.InEmote() && m_character.CanMove())
+            m_animator.speed = 1f;
+    }
 
     public void Speed(float speedScale)
     {

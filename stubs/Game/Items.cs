@@ -797,8 +797,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_deflectionForcePerLevel;
             public float m_timedBlockBonus = 1.5f;
             public string m_ammoType = "";
-            public Attack m_attack;
-            public Attack m_secondaryAttack;
+            public Attack m_attack = new Attack();
+            public Attack m_secondaryAttack = new Attack();
             public Skills.SkillType m_skillType;
             public EffectList m_hitEffect = new EffectList();
             public EffectList m_equipEffect = new EffectList();

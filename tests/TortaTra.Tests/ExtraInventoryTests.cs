@@ -27,6 +27,7 @@ namespace TortaTra.Tests
             DestroyAll(_spawned);
             foreach (Inventory inv in All()) Empty(inv, unequip: true);
             foreach (Action undo in _undo) undo();
+            Unpin();
             Engine.Frame();
         }
 

@@ -198,6 +198,12 @@ namespace TortaTra.Tests
             return dead;
         }
 
+        // The death pins off the map again, after a test in which the player died.
+        public static void Unpin()
+        {
+            foreach (Minimap.PinData pin in Minimap.instance.m_pins.FindAll(p => p.m_type == Minimap.PinType.Death)) Minimap.instance.RemovePin(pin);
+        }
+
         // The player back at the world's centre.
         public static void Home()
         {

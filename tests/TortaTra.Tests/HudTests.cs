@@ -292,12 +292,16 @@ namespace TortaTra.Tests
         {
             Cfg.Compass.Value = Cfg.CompassMarkers.Value = true;
             Assert.Equal(MarkerStore.AddResult.Added, MarkerStore.Add("Copper", new Vector3(0f, 0f, 100f)));
-            Minimap.PinData grave = Minimap.instance.AddPin(new Vector3(10f, 0f, 0f), Minimap.PinType.Death, "", false, false);
             Minimap.PinData boss = Minimap.instance.AddPin(new Vector3(0f, 0f, -300f), Minimap.PinType.Boss, "Eikthyr", false, false);
             Transform camera = Utils.GetMainCamera().transform;
             try
             {
-                Engine.Frame();
+                // The player dies 10 m east of the world's centre and rises there.
+                Me.transform.position = new Vector3(10f, 0f, 0f);
+                Die();
+                Engine.Frames(400, 0.05f);
+                Minimap.PinData grave = Minimap.instance.m_pins.Single(p => p.m_type == Minimap.PinType.Death);
+                TombStone stone = Object.FindObjectsOfType<TombStone>(false).Single(t => t.transform.position == grave.m_pos);
                 GameObject compass = Find("BV_Compass");
                 TMP_Text[] texts = compass.GetComponentsInChildren<TMP_Text>();
                 TMP_Text north = texts.First(t => t.text == Loc.T("compass.n")), east = texts.First(t => t.text == Loc.T("compass.e"));
@@ -313,12 +317,9 @@ namespace TortaTra.Tests
                 Assert.Contains("EIKTHYR  300 m", Texts(compass));
 
                 // The pin leaves the map once the player has stood at it and the own grave is gone.
-                var stone = new GameObject("Player_tombstone", typeof(ZNetView), typeof(Container), typeof(TombStone));
-                stone.transform.position = grave.m_pos;
-                stone.GetComponent<TombStone>().Setup("Tester", Game.instance.GetPlayerProfile().GetPlayerID());
                 Engine.Frames(200);
                 Assert.Contains(grave, Minimap.instance.m_pins);
-                Object.Destroy(stone);
+                Assert.True(stone.Interact(Me, false, false));
                 Engine.Frames(30);
                 Assert.DoesNotContain(grave, Minimap.instance.m_pins);
                 Assert.Contains(boss, Minimap.instance.m_pins);
@@ -328,7 +329,7 @@ namespace TortaTra.Tests
             {
                 camera.rotation = Quaternion.identity;
                 MarkerStore.Remove(MarkerStore.All.First(m => m.Name == "Copper"));
-                Minimap.instance.RemovePin(grave);
+                Unpin();
                 Minimap.instance.RemovePin(boss);
                 Cfg.Compass.Value = Cfg.CompassMarkers.Value = false;
                 Engine.Frame();
@@ -427,6 +428,7 @@ namespace TortaTra.Tests
             {
                 Cfg.AutoEquipArmor.Value = false;
                 if (grave != null) Object.Destroy(grave.gameObject);
+                Unpin();
                 Empty(Me.GetInventory(), unequip: true);
                 Engine.Frame();
             }

@@ -61,7 +61,7 @@ namespace TortaTra.Tests
         [Fact]
         public void TooltipComparesWithTheHeldSword()
         {
-            ItemDrop.ItemData bronze = Give("SwordBronze"), iron = Give("SwordIron"), torch = Give("Torch");
+            ItemDrop.ItemData bronze = Give("SwordBronze"), iron = Give("SwordIron"), torch = Give("Torch"), axe = Give("AxeFlint");
             try
             {
                 RightClick(bronze);
@@ -70,12 +70,14 @@ namespace TortaTra.Tests
                 Assert.Contains("<color=#86E07A>+20</color>", text);
                 Assert.Contains("$item_weight: <color=#86E07A>-0.5</color>", text);
                 Assert.DoesNotContain("$item_blockarmor", text);
+                // The axe's attack costs more stamina than the sword's.
+                Assert.Contains("$item_staminause: <color=#FF7A6E>+10</color>", Tooltip(axe));
                 Assert.DoesNotContain("<color=#86E07A>", Tooltip(bronze));
                 // A torch is never set against a sword.
                 Assert.DoesNotContain("<color=#", Tooltip(torch));
                 Assert.Empty(Engine.Errors);
             }
-            finally { TakeAway(bronze, iron, torch); }
+            finally { TakeAway(bronze, iron, torch, axe); }
         }
 
         [Fact]
@@ -165,6 +167,7 @@ namespace TortaTra.Tests
                 Engine.Frame();
                 Assert.Equal(1.25f, Me.GetComponentInChildren<Animator>().speed);
                 Engine.Frames(60);
+                Assert.Equal(1f, Me.GetComponentInChildren<Animator>().speed);
 
                 InventoryGui.instance.Show(null);
                 InventoryGui.instance.OnOpenSkills();
@@ -181,7 +184,6 @@ namespace TortaTra.Tests
                 TakeAway(sword);
                 Cfg.CaltabexSkills.Value = Cfg.CombatTempo.Value = false;
                 Me.GetSkills().m_skillData.Remove(AttackSpeed.Skill);
-                Me.GetComponentInChildren<Animator>().speed = 1f;
                 Engine.Frame();
             }
         }
@@ -228,10 +230,40 @@ namespace TortaTra.Tests
                 if (DeathRespawn.IsVisible) Keys.Tap(KeyCode.Escape);
                 if (Me == dead) Engine.Frames(400, 0.05f);
                 if (grave != null) grave.Interact(Me, false, false);
+                Unpin();
                 Me.transform.position = Vector3.zero;
                 Engine.Frame();
             }
             Assert.NotNull(Me.GetInventory().GetItemAt(0, 0));
+        }
+
+        [Fact]
+        public void TheGraveHoldsAllThatWasCarried()
+        {
+            string[] stacks = { "Wood", "Stone", "Coal", "Resin", "Flint", "Copper", "Tin", "Iron" };
+            foreach (string prefab in stacks) Give(prefab, 5);
+            Player dead = Me;
+            TombStone grave = null;
+            try
+            {
+                Die();
+                grave = Object.FindObjectsOfType<TombStone>(false).Single(t => t.GetOwner() == dead.GetPlayerID());
+                Engine.Frames(400, 0.05f);
+                Assert.NotSame(dead, Me);
+                Assert.Equal(0, Me.GetInventory().NrOfItems());
+                Assert.True(grave.Interact(Me, false, false));
+                Engine.Frame();
+                Assert.All(stacks, prefab => Assert.Equal(5, Carried(prefab)));
+                Assert.Equal(1, Carried("Hammer"));
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                if (grave != null) Object.Destroy(grave.gameObject);
+                Unpin();
+                Empty(Me.GetInventory());
+                Engine.Frame();
+            }
         }
     }
 }
