@@ -44,10 +44,13 @@ namespace TortaTra.Host
             foreach (string name in new[] { "Wood", "FineWood", "RoundLog", "ElderBark", "Stone", "Coal", "Resin", "LeatherScraps",
                                             "DeerHide", "Flint", "Iron", "IronOre", "Copper", "CopperOre", "Tin", "TinOre", "Bronze",
                                             "BronzeNails", "Obsidian", "Tar", "BlackMarble", "Crystal", "Grausten", "FreezeGland",
-                                            "QueenBee", "Honey", "Raspberry", "Blueberries", "Carrot", "Turnip", "Barley" })
+                                            "QueenBee", "Honey", "Raspberry", "Blueberries", "Carrot", "Turnip", "Barley",
+                                            "SurtlingCore", "GreydwarfEye", "Silver" })
                 Item(name, Type.Material, 50, 1f);
             Item("RawMeat", Type.Material, 20, 1f);
-            Item("CookedMeat", Type.Consumable, 20, 1f).m_food = 30f;
+            ItemDrop.ItemData.SharedData meat = Item("CookedMeat", Type.Consumable, 20, 1f);
+            meat.m_food = 30f;
+            meat.m_foodBurnTime = 1200f;
             Item("Torch", Type.Torch, 1, 1f);
             Item("BeltStrength", Type.Utility, 1, 1f);
             Item("ShieldWood", Type.Shield, 1, 4f);
@@ -88,24 +91,48 @@ namespace TortaTra.Host
             scene.SetActive(true);
         }
 
+        // The game's main menu, a scene of its own before the world: the start menu with its corner
+        // links, and the popups it asks through.
+        public static GameObject MakeMainMenu()
+        {
+            var menu = new GameObject("_StartGUI", typeof(RectTransform), typeof(Canvas));
+            Under(menu.transform, typeof(FejdStartup));
+            Under(menu.transform, typeof(UnifiedPopup));
+            return menu;
+        }
+
         public static void MakeGui()
         {
             var gui = new GameObject("_GUI", typeof(RectTransform), typeof(Canvas));
-            new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+            new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>().gameObject
+                .AddComponent<UnityEngine.InputSystem.UI.InputSystemUIInputModule>();
+            // The map lies under the HUD's root, beside the HUD's parts.
             foreach (System.Type type in new[] { typeof(Hud), typeof(InventoryGui), typeof(Minimap), typeof(MessageHud), typeof(Chat),
                                                  typeof(Menu), typeof(TextInput), typeof(KeyHints), typeof(EnemyHud), typeof(DamageText), typeof(UnifiedPopup) })
-            {
-                var go = new GameObject(type.Name, typeof(RectTransform));
-                go.transform.SetParent(gui.transform, false);
-                go.AddComponent(type);
-            }
+                Under(type == typeof(Minimap) ? Hud.instance.m_rootObject.transform : gui.transform, type);
+        }
+
+        private static void Under(Transform parent, System.Type type)
+        {
+            var go = new GameObject(type.Name, typeof(RectTransform));
+            go.transform.SetParent(parent, false);
+            go.AddComponent(type);
         }
 
         public static Player SpawnPlayer(Vector3 position)
         {
             GameObject prefab = Prefab("Player");
             prefab.AddComponent<ZNetView>();
-            prefab.AddComponent<VisEquipment>();
+            // The body model: a mesh skinned to two bones, hips and spine.
+            var body = new GameObject("body");
+            body.transform.SetParent(prefab.transform, false);
+            SkinnedMeshRenderer skin = body.AddComponent<SkinnedMeshRenderer>();
+            skin.sharedMesh = new Mesh { vertices = new[] { new Vector3(-0.3f, 0f, -0.2f), new Vector3(0.3f, 0f, -0.2f), new Vector3(0.3f, 1.8f, 0.2f), new Vector3(-0.3f, 1.8f, 0.2f) } };
+            skin.sharedMesh.bindposes = new[] { Matrix4x4.identity, Matrix4x4.identity };
+            skin.bones = new[] { new GameObject("Hips").transform, new GameObject("Spine").transform };
+            foreach (Transform bone in skin.bones) bone.SetParent(prefab.transform, false);
+            skin.bones[1].localPosition = Vector3.up * 1.4f;
+            prefab.AddComponent<VisEquipment>().m_bodyModel = skin;
             prefab.AddComponent<Player>();
             Game.instance.m_playerPrefab = prefab;
             GameObject player = Game.instance.SpawnPlayer(position);

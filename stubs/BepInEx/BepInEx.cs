@@ -82,6 +82,7 @@ namespace BepInEx
         public static string BepInExRootPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
         public static string CachePath => Path.Combine(BepInExRootPath, "cache");
+        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
     }
 }
 

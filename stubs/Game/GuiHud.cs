@@ -29,6 +29,14 @@ public class Hud : MonoBehaviour
         instance = this;
         if (m_rootObject != null) return;
         Transform root = (m_rootObject = GuiMake.Rect("hudroot", transform).gameObject).transform;
+        // The HUD and its root cover the whole screen.
+        foreach (RectTransform full in new[] { transform as RectTransform, (RectTransform)root })
+            if (full != null)
+            {
+                full.anchorMin = Vector2.zero;
+                full.anchorMax = Vector2.one;
+                full.offsetMin = full.offsetMax = Vector2.zero;
+            }
         m_healthPanel = GuiMake.Rect("HealthPanel", root);
         GuiMake.Place(m_healthPanel, -860f, -440f, 220f, 60f);
         m_healthText = GuiMake.Text("HealthText", m_healthPanel, "");

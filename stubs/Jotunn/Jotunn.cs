@@ -242,7 +242,12 @@ namespace Jotunn.Managers
         private readonly Dictionary<string, GameObject> _prefabs = new Dictionary<string, GameObject>();
         private GameObject _container;
 
-        public static void RaiseVanillaPrefabsAvailable() => OnVanillaPrefabsAvailable?.Invoke();
+        // The prefabs added before the scene woke go into it first.
+        public static void RaiseVanillaPrefabsAvailable()
+        {
+            foreach (GameObject prefab in Instance._prefabs.Values) ToScene(prefab);
+            OnVanillaPrefabsAvailable?.Invoke();
+        }
 
         public static class Cache
         {
@@ -283,6 +288,11 @@ namespace Jotunn.Managers
         public void AddPrefab(GameObject prefab)
         {
             _prefabs[prefab.name] = prefab;
+            ToScene(prefab);
+        }
+
+        private static void ToScene(GameObject prefab)
+        {
             ZNetScene scene = ZNetScene.instance;
             if (scene == null || scene.m_prefabs.Contains(prefab)) return;
             scene.m_prefabs.Add(prefab);

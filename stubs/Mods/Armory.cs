@@ -1,6 +1,7 @@
 // Stand-in for Armory (another mod): its plug-in, and its forge "Armory_TW", whose storage sits on a child
-// with the forge's own network view as its root override.
+// with the forge's own network view as its root override, registered through Jotunn from its Awake.
 using BepInEx;
+using Jotunn.Managers;
 using UnityEngine;
 
 namespace Armory
@@ -22,7 +23,7 @@ namespace Armory
             chest.m_name = "$armory_forge";
             chest.m_width = 4;
             chest.m_rootObjectOverride = view;
-            ZNetScene.instance.m_prefabs.Add(forge);
+            PrefabManager.Instance.AddPrefab(forge);
         }
     }
 }

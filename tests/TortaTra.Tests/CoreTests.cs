@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
@@ -13,6 +12,7 @@ using TortaTra.Config;
 using TortaTra.Compat;
 using TortaTra.Core;
 using TortaTra.Crafting;
+using TortaTra.Host;
 using TortaTra.Portals;
 using TMPro;
 using TortaTra.UI;
@@ -244,16 +244,15 @@ namespace TortaTra.Tests
             Assert.Empty(Engine.Errors);
         }
 
-        // ---- Compatibility: the other mods' stand-ins (stubs/Mods) are loaded here, and only here.
+        // ---- Compatibility: the other mods' stand-ins (stubs/Mods) are put into BepInEx/plugins here, and
+        // only here, and the start loads them.
 
-        private static Assembly _mods;
+        private static string ModsFile => Path.Combine(Paths.PluginPath, "Mods.dll");
 
-        private static BaseUnityPlugin Install(string type)
+        private static List<BaseUnityPlugin> Install()
         {
-            _mods ??= Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "Mods.dll"));
-            var plugin = (BaseUnityPlugin)new GameObject(type).AddComponent(_mods.GetType(type, true));
-            Chainloader.PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
-            return plugin;
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "Mods.dll"), ModsFile, true);
+            return Start.LoadPlugins();
         }
 
         private static void Again(Type compat, string flag = "_tried") => AccessTools.Field(compat, flag).SetValue(null, false);
@@ -295,13 +294,12 @@ namespace TortaTra.Tests
             Assert.False(PortalNetwork.StoodDown);
             Assert.Null(ContainerIndex.BuiltInView);
             Assert.Null(Salvage.IsEnchanted);
-            var tabs = new[] { ("LetsBuild.LetsBuildPlugin", "cat.letsbuild", "Snap to grid"),
-                               ("CaltabexCompanion.CaltabexCompanionPlugin", "cat.caltabexcompanion", "Companion follows"),
-                               ("CaltabexTame.CaltabexTamePlugin", "cat.caltabextame", "Creature health display") };
-            foreach (var (_, title, _) in tabs) Assert.Null(TabButton(Loc.T(title)));
+            var tabs = new[] { ("cat.letsbuild", "Snap to grid"), ("cat.caltabexcompanion", "Companion follows"),
+                               ("cat.caltabextame", "Creature health display") };
+            foreach (var (title, _) in tabs) Assert.Null(TabButton(Loc.T(title)));
             Assert.True(HealthShown());
 
-            var installed = new List<BaseUnityPlugin>();
+            List<BaseUnityPlugin> installed = null;
             Player me = Player.m_localPlayer;
             GameObject forge = null;
             Container chest = null;
@@ -309,8 +307,8 @@ namespace TortaTra.Tests
             try
             {
                 // World Control 2.8.0 runs its own portal network, so TortaTra's stands down.
-                installed.Add(Install("WorldControl.WorldControlPlugin"));
-                installed.Add(Install("Armory.ArmoryPlugin"));
+                installed = Install();
+                Assert.Equal(5, installed.Count);
                 Rehook();
                 Assert.True(PortalNetwork.StoodDown);
 
@@ -350,11 +348,10 @@ namespace TortaTra.Tests
                 Assert.True(Salvage.IsEnchanted(stone));
 
                 // Let's Build, the companion and CaltabexTame get their tabs in the F11 window.
-                foreach (var (type, _, _) in tabs) installed.Add(Install(type));
                 Again(typeof(TortaTra.Compat.CaltabexTame), "_looked");
                 TortaTraPanel.Destroy();
                 TortaTraPanel.Build();
-                foreach (var (_, title, setting) in tabs)
+                foreach (var (title, setting) in tabs)
                 {
                     TabButton(Loc.T(title)).onClick.Invoke();
                     Assert.Contains(PanelTexts(), t => t.text == setting);
@@ -364,11 +361,12 @@ namespace TortaTra.Tests
             }
             finally
             {
-                foreach (BaseUnityPlugin plugin in installed)
+                foreach (BaseUnityPlugin plugin in installed ?? new List<BaseUnityPlugin>())
                 {
                     Chainloader.PluginInfos.Remove(plugin.Info.Metadata.GUID);
-                    Object.Destroy(plugin.gameObject);
+                    Object.Destroy(plugin);
                 }
+                File.Delete(ModsFile);
                 Empty(me.GetInventory());
                 if (helmet != null) { me.UnequipItem(helmet, false); ExtraInventory.Holding(me, helmet)?.RemoveItem(helmet); }
                 if (forge != null) ZNetScene.instance.Destroy(forge);

@@ -5,6 +5,7 @@ using StandIn;
 using TMPro;
 using TortaTra.Config;
 using TortaTra.Core;
+using TortaTra.Host;
 using TortaTra.Markers;
 using TortaTra.UI;
 using UnityEngine;
@@ -160,8 +161,6 @@ namespace TortaTra.Tests
             rested.m_ttl = 300f;
             ItemDrop.ItemData meat = Item("CookedMeat");
             ItemDrop.ItemData helmet = Give("HelmetLeather");
-            float burn = meat.m_shared.m_foodBurnTime;
-            meat.m_shared.m_foodBurnTime = 1800f;
             TMP_FontAsset gameFont = Hud.instance.m_hoverName.font;
             try
             {
@@ -194,7 +193,6 @@ namespace TortaTra.Tests
                 Me.UnequipItem(helmet, false);
                 Me.GetInventory().RemoveItem(helmet);
                 Me.m_hitPoints = Me.GetMaxHealth();
-                meat.m_shared.m_foodBurnTime = burn;
                 Cfg.CaltabexUi.Value = false;
                 Engine.Frame();
             }
@@ -254,9 +252,9 @@ namespace TortaTra.Tests
         [Fact]
         public void MainMenuLinkOpensOnlyAnHttpsAddressAfterYes()
         {
-            var startup = new GameObject("FejdStartup", typeof(RectTransform));
-            startup.transform.SetParent(Hud.instance.transform.parent, false);
-            startup.AddComponent<FejdStartup>();
+            // The main menu as the start opens it before the world, with popups of its own.
+            UnifiedPopup game = UnifiedPopup.instance;
+            GameObject menu = Content.MakeMainMenu();
             Application.m_openedUrls.Clear();
             try
             {
@@ -279,8 +277,35 @@ namespace TortaTra.Tests
             }
             finally
             {
-                Object.Destroy(startup);
+                Object.DestroyImmediate(menu);
+                UnifiedPopup.instance = game;
                 Cfg.MoreFromLink.Value = (string)Cfg.MoreFromLink.DefaultValue;
+                Engine.Frame();
+            }
+        }
+
+        [Fact]
+        public void OpeningTheLargeMapDrawsItOverTheCompassAndTheCornerHud()
+        {
+            var undo = new System.Collections.Generic.List<System.Action>();
+            Set(undo, Cfg.Compass, true);
+            Set(undo, Cfg.CaltabexUi, true);
+            try
+            {
+                Engine.Frame();
+                Transform map = Minimap.instance.transform, compass = Find("BV_Compass").transform, corner = Find("EW_CornerHud").transform;
+                Press(KeyCode.M);
+                Assert.True(Minimap.IsOpen());
+                Assert.True(compass.parent == map.parent && compass.GetSiblingIndex() < map.GetSiblingIndex());
+                Assert.True(corner.parent == map.parent && corner.GetSiblingIndex() < map.GetSiblingIndex());
+                Press(KeyCode.M);
+                Assert.False(Minimap.IsOpen());
+                Assert.Empty(Engine.Errors);
+            }
+            finally
+            {
+                Minimap.instance.SetMapMode(Minimap.MapMode.Small);
+                foreach (System.Action step in undo) step();
                 Engine.Frame();
             }
         }

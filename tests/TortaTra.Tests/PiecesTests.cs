@@ -235,26 +235,10 @@ namespace TortaTra.Tests
             }
         }
 
-        // The player's model as the game's prefab has it: a body skinned to two bones.
-        private static VisEquipment Body()
-        {
-            var body = new GameObject("body");
-            body.transform.SetParent(Me.transform, false);
-            SkinnedMeshRenderer skin = body.AddComponent<SkinnedMeshRenderer>();
-            skin.sharedMesh = new Mesh { vertices = new[] { new Vector3(-0.3f, 0f, -0.2f), new Vector3(0.3f, 0f, -0.2f), new Vector3(0.3f, 1.8f, 0.2f), new Vector3(-0.3f, 1.8f, 0.2f) } };
-            skin.sharedMesh.bindposes = new[] { Matrix4x4.identity, Matrix4x4.identity };
-            skin.bones = new[] { new GameObject("Hips").transform, new GameObject("Spine").transform };
-            foreach (Transform bone in skin.bones) bone.SetParent(Me.transform, false);
-            skin.bones[1].localPosition = Vector3.up * 1.4f;
-            VisEquipment look = Me.gameObject.AddComponent<VisEquipment>();
-            look.m_bodyModel = skin;
-            return look;
-        }
-
         [Fact]
         public void AWornBackpackShowsOnTheBackWhileThatSettingIsOn()
         {
-            VisEquipment look = Body();
+            VisEquipment look = Me.GetComponent<VisEquipment>();
             ItemDrop.ItemData bag = Give("BV_Backpack");
             try
             {
@@ -274,8 +258,6 @@ namespace TortaTra.Tests
                 Cfg.BackpackOnBack.Value = true;
                 Me.UseItem(null, bag, true);
                 Engine.Frames(6, 0.2f);
-                Object.Destroy(look);
-                foreach (Transform part in look.m_bodyModel.bones.Append(look.m_bodyModel.transform)) Object.Destroy(part.gameObject);
                 Clear("BV_Backpack");
             }
         }

@@ -115,7 +115,7 @@ namespace TortaTra.Tests
             Recipe recipe = ObjectDB.instance.m_recipes.Single(r => r.m_item != null && r.m_item.gameObject == rune);
             Assert.True(recipe.m_enabled);
             Assert.Equal("$piece_artisanstation", recipe.m_craftingStation.m_name);
-            Assert.Equal(new[] { "FreezeGland:1", "RoundLog:10" }, recipe.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
+            Assert.Equal(new[] { "SurtlingCore:1", "FreezeGland:1", "RoundLog:10", "GreydwarfEye:10", "Silver:1" }, recipe.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
             GameObject far = Portal("Far", new Vector3(0f, 0f, -400f), 180f);
             ItemDrop.ItemData runes = Give("BV_TravelRune", 2);
             try
