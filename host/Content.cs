@@ -1,5 +1,6 @@
 // The stand-in game's content: the network, the scene's prefab registry and ObjectDB with blank
-// placeholder prefabs under the names the plug-in clones or looks up, the GUI, and the player.
+// placeholder prefabs under the names the plug-in clones or looks up, the main menu, the GUI, and the
+// player.
 using System.Collections.Generic;
 using UnityEngine;
 using Type = ItemDrop.ItemData.ItemType;

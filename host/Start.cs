@@ -35,7 +35,7 @@ namespace TortaTra.Host
             // frame, which is the main menu's.
             _manager = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(_manager);
-            Plugin = LoadPlugins()[0];
+            Plugin = LoadPlugins().First(p => p.Info.Metadata.GUID == TortaTra.Plugin.Guid);
             GameObject menu = Content.MakeMainMenu();
             Engine.Frame();
             // The player starts the game: the menu's scene goes and the main scene comes.
