@@ -215,15 +215,23 @@ public class Humanoid : Character
                 m_rightItem = item; break;
         }
         item.m_equipped = true;
+        if (m_rightItem == item) SetPlaceMode(item.m_shared.m_buildPieces);
         SetupEquipment();
         if (triggerEquipEffects) TriggerEquipEffect(item);
         return true;
     }
 
+    // A tool with build pieces in the right hand puts its user in place mode with them (null: out of it).
+    public virtual void SetPlaceMode(PieceTable buildPieces) { }
+
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null) return;
-        if (m_rightItem == item) m_rightItem = null;
+        if (m_rightItem == item)
+        {
+            m_rightItem = null;
+            SetPlaceMode(null);
+        }
         if (m_leftItem == item) m_leftItem = null;
         if (m_chestItem == item) m_chestItem = null;
         if (m_legItem == item) m_legItem = null;

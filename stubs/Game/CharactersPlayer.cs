@@ -1,4 +1,4 @@
-// Stand-in for the game's player: Player (stats, food, equipment queue, crafting requirements, save data), its controller, profile, camera and tombstone (global namespace).
+// Stand-in for the game's player: Player (stats, food, equipment queue, crafting requirements, place mode, save data), its controller, profile, camera and tombstone (global namespace).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -184,6 +184,7 @@ public class Player : Humanoid
             if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
         if (ZInput.GetButtonDown("Use")) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
         if (InPlaceMode() && ZInput.GetButtonDown("Remove")) RemovePiece();
+        if (InPlaceMode() && ZInput.GetButtonDown("Attack")) PlacePiece(GetSelectedPiece());
         if (!InPlaceMode() && ZInput.GetButtonDown("Attack")) StartAttack(null, false);
     }
 
@@ -208,6 +209,28 @@ public class Player : Humanoid
         if (wear != null) wear.Remove();
         else ZNetScene.instance.Destroy(piece.gameObject);
         m_removeEffects.Create(piece.transform.position, Quaternion.identity);
+        return true;
+    }
+
+    public override void SetPlaceMode(PieceTable buildPieces)
+    {
+        m_buildPieces = buildPieces;
+        UpdateAvailablePiecesList();
+    }
+
+    // The hammer's place: the piece goes up two metres in front of the player, who pays for it, when
+    // the player has what it needs.
+    public bool PlacePiece(Piece piece)
+    {
+        if (piece == null) return false;
+        if (!HaveRequirements(piece, RequirementMode.CanBuild))
+        {
+            Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            return false;
+        }
+        GameObject go = Instantiate(piece.gameObject, transform.position + transform.forward * 2f, transform.rotation);
+        go.GetComponent<Piece>().SetCreator(m_playerID);
+        if (!m_noPlacementCost) ConsumeResources(piece.m_resources, 0);
         return true;
     }
 

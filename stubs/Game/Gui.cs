@@ -51,7 +51,8 @@ public class InventoryGui : MonoBehaviour
         if (m_inventoryRoot != null) return;
         m_inventoryRoot = GuiMake.Rect("root", transform);
         m_player = GuiMake.Rect("Player", m_inventoryRoot);
-        GuiMake.Rect("Bkg", m_player, typeof(Image));
+        // The box round the player grid's 8x4 slots (70 apart, the first at the grid's middle).
+        GuiMake.Place(GuiMake.Rect("Bkg", m_player, typeof(Image)), 245f, -105f, 570f, 290f);
         m_playerGrid = GuiMake.Rect("PlayerGrid", m_player).gameObject.AddComponent<InventoryGrid>();
         foreach (string chip in new[] { "Armor", "Weight" })
         {
@@ -92,22 +93,15 @@ public class InventoryGui : MonoBehaviour
         m_repairButton = GuiMake.Button("RepairButton", repair, "", RepairOneItem);
         RectTransform reqs = GuiMake.Rect("Requirements", m_crafting);
         m_recipeRequirementList = new GameObject[4];
-        for (int i = 0; i < 4; i++)
-        {
-            RectTransform slot = GuiMake.Rect("res_" + i, reqs, typeof(Image), typeof(UITooltip));
-            GuiMake.Rect("res_icon", slot, typeof(Image));
-            GuiMake.Text("res_name", slot, "");
-            GuiMake.Text("res_amount", slot, "");
-            m_recipeRequirementList[i] = slot.gameObject;
-        }
+        for (int i = 0; i < 4; i++) m_recipeRequirementList[i] = GuiMake.Requirement("res_" + i, reqs);
         m_craftButton.gameObject.AddComponent<UITooltip>();
         m_uiGroups = new[] { m_containerGrid.m_uiGroup, m_playerGrid.m_uiGroup, m_crafting.gameObject.AddComponent<UIGroupHandler>() };
         m_playerGrid.m_onSelected = OnSelectedItem;
         m_playerGrid.m_onRightClick = OnRightClickItem;
         m_containerGrid.m_onSelected = OnSelectedItem;
         m_containerGrid.m_onRightClick = OnRightClickItem;
-        m_playerGrid.OnMoveToUpperInventoryGrid = MoveToUpperInventoryGrid;
-        m_containerGrid.OnMoveToLowerInventoryGrid = MoveToLowerInventoryGrid;
+        m_playerGrid.OnMoveToLowerInventoryGrid = MoveToLowerInventoryGrid;
+        m_containerGrid.OnMoveToUpperInventoryGrid = MoveToUpperInventoryGrid;
         m_skillsDialog = GuiMake.Rect("SkillsDialog", transform).gameObject.AddComponent<SkillsDialog>();
         m_skillsDialog.gameObject.SetActive(false);
         m_textsDialog = GuiMake.Rect("TextsDialog", transform).gameObject.AddComponent<TextsDialog>();
@@ -344,17 +338,19 @@ public class InventoryGui : MonoBehaviour
         m_currentContainer.StackAll();
     }
 
+    // Down from the player's grid: the chest's top row below it.
     public void MoveToLowerInventoryGrid(Vector2i previousGridPosition)
-    {
-        SetActiveGroup(1, false);
-        m_playerGrid.SetGamepadSelection(new Vector2i(previousGridPosition.x, 0));
-    }
-
-    public void MoveToUpperInventoryGrid(Vector2i previousGridPosition)
     {
         if (m_currentContainer == null) return;
         SetActiveGroup(0, false);
-        m_containerGrid.SetGamepadSelection(new Vector2i(previousGridPosition.x, Mathf.Max(0, m_containerGrid.GetInventory().GetHeight() - 1)));
+        m_containerGrid.SetGamepadSelection(new Vector2i(previousGridPosition.x, 0));
+    }
+
+    // Up from the chest's grid: the player's bottom row above it.
+    public void MoveToUpperInventoryGrid(Vector2i previousGridPosition)
+    {
+        SetActiveGroup(1, false);
+        m_playerGrid.SetGamepadSelection(new Vector2i(previousGridPosition.x, Mathf.Max(0, m_playerGrid.GetInventory().GetHeight() - 1)));
     }
 
     public RectTransform GetSelectedGamepadElement()
@@ -623,6 +619,7 @@ public class InventoryGrid : MonoBehaviour
         prefab.GetComponent<Image>().sprite = Sprite.Create(new Texture2D(64, 64), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f));
         InventoryElement element = m_elementPrefab.GetComponent<InventoryElement>();
         element.m_button = m_elementPrefab.GetComponent<Button>();
+        element.m_button.targetGraphic = prefab.GetComponent<Image>();
         element.m_tooltip = m_elementPrefab.GetComponent<UITooltip>();
         element.m_icon = GuiMake.Rect("icon", prefab, typeof(Image)).GetComponent<Image>();
         element.m_durability = GuiMake.Rect("durability", prefab, typeof(GuiBar)).GetComponent<GuiBar>();
@@ -706,9 +703,19 @@ public class InventoryGrid : MonoBehaviour
         }
     }
 
+    // The d-pad moves the active grid's selection; up from its top row or down from its bottom row
+    // hands over to the grid above or below.
     public void UpdateGamepad()
     {
         if (m_inventory == null) return;
+        if (m_uiGroup != null && m_uiGroup.IsActive)
+        {
+            int dx = (ZInput.GetButtonDown("JoyDPadRight") ? 1 : 0) - (ZInput.GetButtonDown("JoyDPadLeft") ? 1 : 0);
+            int dy = (ZInput.GetButtonDown("JoyDPadDown") ? 1 : 0) - (ZInput.GetButtonDown("JoyDPadUp") ? 1 : 0);
+            if (dy < 0 && m_selected.y <= 0) OnMoveToUpperInventoryGrid?.Invoke(m_selected);
+            else if (dy > 0 && m_selected.y >= m_inventory.GetHeight() - 1) OnMoveToLowerInventoryGrid?.Invoke(m_selected);
+            else m_selected = new Vector2i(m_selected.x + dx, m_selected.y + dy);
+        }
         m_selected = new Vector2i(Mathf.Clamp(m_selected.x, 0, Mathf.Max(0, m_inventory.GetWidth() - 1)), Mathf.Clamp(m_selected.y, 0, Mathf.Max(0, m_inventory.GetHeight() - 1)));
     }
 
@@ -764,11 +771,8 @@ public class InventoryGrid : MonoBehaviour
 
     public void ResetView() { m_selected = new Vector2i(0, 0); }
 
-    public void SetGamepadSelection(Vector2i pos)
-    {
-        m_selected = pos;
-        UpdateGamepad();
-    }
+    // Clamped to the grid on its next update.
+    public void SetGamepadSelection(Vector2i pos) { m_selected = pos; }
 
     public RectTransform GetGamepadSelectedElement()
     {
@@ -821,6 +825,16 @@ namespace StandIn
             TMP_Text label = Rect(name, parent, typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
             label.text = text;
             return label;
+        }
+
+        // A requirement row: the item's icon, name and amount.
+        public static GameObject Requirement(string name, Transform parent)
+        {
+            RectTransform row = Rect(name, parent, typeof(Image), typeof(UITooltip));
+            Rect("res_icon", row, typeof(Image));
+            Text("res_name", row, "");
+            Text("res_amount", row, "");
+            return row.gameObject;
         }
 
         public static Button Button(string name, Transform parent, string label, UnityEngine.Events.UnityAction onClick)

@@ -1,4 +1,4 @@
-// Stand-in for the game's HUD: bars, food and status-effect tiles, hover and action texts, loading screen, hotbar, key hints, damage texts and messages (global namespace).
+// Stand-in for the game's HUD: bars, food and status-effect tiles, hover and action texts, the build HUD's requirement rows, loading screen, hotbar, key hints, damage texts and messages (global namespace).
 using System;
 using System.Collections.Generic;
 using TMPro;
@@ -10,6 +10,7 @@ public class Hud : MonoBehaviour
 {
     public static Hud instance;
     public GameObject m_rootObject, m_actionBarRoot, m_eventBar, m_mountPanel, m_buildHud, m_loadingProgress, m_pieceSelectionWindow, m_statusEffectTemplate;
+    public GameObject[] m_requirementItems = new GameObject[5];
     public RectTransform m_healthPanel, m_gpRoot, m_statusEffectListRoot;
     public TMP_Text m_healthText, m_staminaText, m_eitrText, m_hoverName, m_actionName, m_loadingTip, m_eventName;
     public GuiBar m_healthBarFast, m_healthBarSlow, m_staminaBar2Fast, m_staminaBar2Slow, m_eitrBarFast, m_eitrBarSlow, m_actionProgress;
@@ -74,6 +75,7 @@ public class Hud : MonoBehaviour
         m_buildHud = GuiMake.Rect("BuildHud", root).gameObject;
         m_pieceSelectionWindow = GuiMake.Rect("PieceSelection", m_buildHud.transform).gameObject;
         m_buildUi = m_buildHud.AddComponent<BuildUi>();
+        for (int i = 0; i < m_requirementItems.Length; i++) m_requirementItems[i] = GuiMake.Requirement("res_" + i, m_buildHud.transform);
         m_pieceSelectionWindow.SetActive(false);
         m_buildHud.SetActive(false);
         GuiMake.Rect("HotKeyBar", root).gameObject.AddComponent<HotkeyBar>();
@@ -115,7 +117,17 @@ public class Hud : MonoBehaviour
         Hoverable hoverable = hover != null ? hover.GetComponentInParent<Hoverable>() : null;
         m_hoverName.text = hoverable != null ? hoverable.GetHoverText() : "";
         m_buildHud.SetActive(player.InPlaceMode());
-        if (!player.InPlaceMode()) m_pieceSelectionWindow.SetActive(false);
+        if (player.InPlaceMode()) UpdateBuild(player);
+        else m_pieceSelectionWindow.SetActive(false);
+    }
+
+    // The selected piece's requirement rows, set up as the inventory's are.
+    public void UpdateBuild(Player player)
+    {
+        Piece piece = player.GetSelectedPiece();
+        for (int i = 0; i < m_requirementItems.Length; i++)
+            if (piece != null && i < piece.m_resources.Length) InventoryGui.SetupRequirement(m_requirementItems[i].transform, piece.m_resources[i], player, false, 0);
+            else InventoryGui.HideRequirement(m_requirementItems[i].transform);
     }
 
     public void UpdateBlackScreen(Player player, float dt)

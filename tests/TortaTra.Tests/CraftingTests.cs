@@ -54,6 +54,21 @@ namespace TortaTra.Tests
 
         private static string Row(int index) => Gui.m_recipeRequirementList[index].transform.Find("res_amount").GetComponent<TMP_Text>().text;
 
+        // Takes up the hammer, which the player knows the piece for, and chooses the piece in its menu.
+        private void Pick(string prefab)
+        {
+            PieceTable table = Hammer;
+            Piece piece = table.m_pieces.Single(p => p.name == prefab).GetComponent<Piece>();
+            Know(piece.m_name);
+            ItemDrop.ItemData hammer = Me.GetInventory().GetItem("$item_hammer");
+            Piece.PieceCategory category = table.m_selectedCategory;
+            _undo.Add(() => { Me.UnequipItem(hammer, false); table.m_selectedCategory = category; });
+            Assert.True(Me.EquipItem(hammer));
+            table.m_selectedCategory = piece.m_category;
+            int at = table.m_availablePieces[(int)piece.m_category].IndexOf(piece);
+            table.m_selectedPiece[(int)piece.m_category] = new Vector2i(at % 15, at / 15);
+        }
+
         [Fact]
         public void CraftingCountsAndSpendsStorageAndGroundWithinCraftRange()
         {
@@ -145,16 +160,7 @@ namespace TortaTra.Tests
         public void FetchKeyBringsTheChosenPiecesMaterialsFromNearbyStorage()
         {
             Container chest = Chest(_spawned, 3f, 0f, ("Wood", 30), ("Iron", 1));
-            PieceTable hammer = Hammer;
-            Piece box = hammer.m_pieces.Single(p => p.name == "BV_BeeBox").GetComponent<Piece>();
-            Know(box.m_name);
-            Piece.PieceCategory category = hammer.m_selectedCategory;
-            _undo.Add(() => (Me.m_buildPieces, hammer.m_selectedCategory) = (null, category));
-            Me.m_buildPieces = hammer;
-            Me.UpdateAvailablePiecesList();
-            hammer.m_selectedCategory = box.m_category;
-            int at = hammer.m_availablePieces[(int)box.m_category].IndexOf(box);
-            hammer.m_selectedPiece[(int)box.m_category] = new Vector2i(at % 15, at / 15);
+            Pick("BV_BeeBox");
 
             Keys.Press(KeyCode.LeftControl);
             Keys.Tap(KeyCode.Mouse2);
@@ -165,6 +171,26 @@ namespace TortaTra.Tests
             Assert.Equal(10, Carried("Wood"));
             Assert.Equal(1, Carried("Iron"));
             Assert.Equal(20, Count(chest, "Wood"));
+            Assert.Equal(0, Count(chest, "Iron"));
+        }
+
+        [Fact]
+        public void TheHammerBuildsWithMaterialsFromANearbyChestWhichPaysTheShortfallAndTheBuildHudShowsHeldOverCost()
+        {
+            Container chest = Chest(_spawned, 3f, 0f, ("Wood", 30), ("Iron", 2));
+            Carry("Wood", 4, 0, 1);
+            Pick("BV_BeeBox");
+            Engine.Frame();
+            Assert.Equal(new[] { "34/10", "2/2" }, Hud.instance.m_requirementItems.Take(2).Select(r => r.transform.Find("res_amount").GetComponent<TMP_Text>().text));
+
+            Press(KeyCode.Mouse0);
+            Piece built = Piece.s_allPieces.Last();
+            _spawned.Add(built.gameObject);
+
+            Assert.Empty(Engine.Errors);
+            Assert.Equal("BV_BeeBox(Clone)", built.name);
+            Assert.Equal(0, Carried("Wood"));
+            Assert.Equal(24, Count(chest, "Wood"));
             Assert.Equal(0, Count(chest, "Iron"));
         }
 

@@ -5,6 +5,7 @@ using StandIn;
 using TortaTra.Config;
 using TortaTra.UI;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
 
@@ -111,6 +112,57 @@ namespace TortaTra.Tests
             Assert.False(panel.activeSelf);
             Click("EW_ExtraCollapse");
             Assert.True(panel.activeSelf);
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void TheDPadMovesFromTheInventoryDownThroughThePagesAndBackUp()
+        {
+            PagesOn();
+            _undo.Add(() => Keys.GamepadActive = false);
+            InventoryGui.instance.Show(null);
+            Engine.Frame();
+            void Pad(GamepadButton button, int times)
+            {
+                for (int i = 0; i < times; i++)
+                {
+                    Keys.Tap(button);
+                    Engine.Frame();
+                }
+            }
+
+            // Down the player's four rows and on to the first page, then down its five rows to the second.
+            Pad(GamepadButton.DpadDown, 4);
+            Assert.Same(Pages()[0], ExtraInventory.Current);
+            Pad(GamepadButton.DpadDown, 7);
+            Assert.Same(Pages()[1], ExtraInventory.Current);
+            Assert.Equal(new Vector2i(0, 2), Grid(Pages()[1].GetName()).m_selected);
+            Pad(GamepadButton.DpadUp, 3);
+            Assert.Same(Pages()[0], ExtraInventory.Current);
+            Assert.Equal(new Vector2i(0, 4), Grid(Pages()[0].GetName()).m_selected);
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void ADropRuleMarksTheCellsItRefusesWhileAnItemIsDragged()
+        {
+            Func<Inventory, Vector2i, ItemDrop.ItemData, bool> rule = (inventory, cell, item) => cell.x != 5;
+            TortaTra.Compat.CompanionApi.AddDropRule(rule);
+            _undo.Add(() => DropMark.Rules.Remove(rule));
+            Carry("Wood", 5, 0, 1);
+            InventoryGrid main = InventoryGui.instance.m_playerGrid;
+            InventoryGui.instance.Show(null);
+            Engine.Frame();
+            Color Cell(int x) => main.GetElement(x, 2, 8).m_button.targetGraphic.color;
+            Color was = Cell(5);
+
+            main.OnLeftClick(main.GetElement(0, 1, 8));
+            Engine.Frame();
+            Assert.NotEqual(was, Cell(5));
+            Assert.Equal(was, Cell(4));
+            main.OnLeftClick(main.GetElement(0, 1, 8));
+            Engine.Frame();
+            Assert.Equal(was, Cell(5));
             Assert.Empty(Engine.Errors);
         }
 

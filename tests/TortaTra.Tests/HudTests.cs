@@ -201,7 +201,7 @@ namespace TortaTra.Tests
         }
 
         [Fact]
-        public void InventoryGetsItsSideColumnAndRepairWindowAndTheBinDestroysWhatIsDroppedOnIt()
+        public void InventoryGetsItsSideColumnWithTheBinAndRepairWindowAndTheBinDestroysWhatIsDroppedOnIt()
         {
             ItemDrop.ItemData wood = Give("Wood", 20);
             try
@@ -212,6 +212,11 @@ namespace TortaTra.Tests
                 gui.Show(null);
                 Engine.Frames(3);
                 Assert.NotNull(Find("CaltabexUI Side"));
+                // The bin stands in the side column, level with the player grid's bottom row.
+                Vector3 Middle(Transform part) => part.TransformPoint(((RectTransform)part).rect.center);
+                Vector3 bin = Middle(gui.m_player.Find("EW_Trash"));
+                Assert.Equal(Middle(Find("CaltabexUI Side").transform).x, bin.x, 1);
+                Assert.Equal(Middle(gui.m_playerGrid.GetElement(7, 3, 8).transform).y, bin.y, 1);
                 Assert.Contains(Loc.T("inv.armour"), Texts(gui.m_player.gameObject));
                 var flap = (RectTransform)gui.m_crafting.Find("RepairSimple");
                 Assert.True(flap.sizeDelta.x > 0f);
