@@ -266,11 +266,17 @@ namespace TortaTra.Tests
         private static Button TabButton(string title) =>
             PanelTexts().Where(t => t.text == title).Select(t => t.GetComponentInParent<Button>(true)).FirstOrDefault(b => b != null);
 
-        private static bool HealthShown()
+        private static bool HealthShown() => BarShows(1, hud => hud.m_healthText.gameObject.activeSelf);
+
+        // TortaTra's own row of stars, beyond the game's two, over a creature of the fourth level.
+        private static bool StarsShown() => BarShows(4, hud => hud.m_level2.parent.Find("TortaTra_Stars")?.gameObject.activeSelf == true);
+
+        private static bool BarShows(int level, Func<EnemyHud.HudData, bool> part)
         {
             GameObject neck = Spawn("Neck", new Vector3(3f, 0f, 0f));
+            neck.GetComponent<Character>().m_level = level;
             Engine.Frames(2);
-            bool shown = EnemyHud.instance.m_huds[neck.GetComponent<Character>()].m_healthText.gameObject.activeSelf;
+            bool shown = part(EnemyHud.instance.m_huds[neck.GetComponent<Character>()]);
             ZNetScene.instance.Destroy(neck);
             Engine.Frame();
             return shown;
@@ -301,17 +307,18 @@ namespace TortaTra.Tests
                                ("cat.caltabextame", "Creature health display") };
             foreach (var (title, _) in tabs) Assert.Null(TabButton(Loc.T(title)));
             Assert.True(HealthShown());
+            Assert.True(StarsShown());
 
             List<BaseUnityPlugin> installed = null;
             Player me = Player.m_localPlayer;
-            GameObject forge = null;
+            GameObject forge = null, bench = null;
             Container chest = null;
             ItemDrop.ItemData helmet = null;
             try
             {
                 // World Control 2.8.0 runs its own portal network, so TortaTra's stands down.
                 installed = Install();
-                Assert.Equal(5, installed.Count);
+                Assert.Equal(7, installed.Count);
                 Rehook();
                 Assert.True(PortalNetwork.StoodDown);
 
@@ -361,6 +368,39 @@ namespace TortaTra.Tests
                 }
                 // CaltabexTame's own creature display covers the health bar.
                 Assert.False(HealthShown());
+
+                // With that display off, Creature Level & Loot Control's own level indicators show the
+                // stars: the bars draw none and the F11 window's star setting can't be changed, until
+                // its indicators are set off in its config.
+                installed.Single(p => p.Info.Metadata.GUID == "zenderen.valheim.betrtame").Config["7 - Display", "Creature health display"].BoxedValue = false;
+                Again(typeof(CllcCompat), "_looked");
+                Assert.Contains(Logged(() => Assert.False(StarsShown())), l => l.Contains("Creature Level & Loot Control found"));
+                Button EnemyStars()
+                {
+                    TabButton(Loc.T("cat.hud")).onClick.Invoke();
+                    Engine.Frame();
+                    return PanelTexts().First(t => t.text == Loc.T("EnemyStars")).transform.parent.GetComponentInChildren<Button>(true);
+                }
+                Assert.False(EnemyStars().interactable);
+                ConfigEntryBase indicators = installed.Single(p => p.Info.Metadata.GUID == "org.bepinex.plugins.creaturelevelcontrol").Config["1 - General", "Visual indicators for level"];
+                indicators.SetSerializedValue("Off");
+                Assert.True(StarsShown());
+                Assert.True(EnemyStars().interactable);
+
+                // MultiCraft crafts in batches itself: the crafting window has no batch controls and crafts once.
+                me.m_knownRecipes.Add("$item_arrowflint");
+                bench = Spawn("piece_workbench", new Vector3(0f, 0f, 2f));
+                bench.GetComponent<Piece>().SetCreator(me.GetPlayerID());
+                Give("Wood", 16);
+                Give("Flint", 4);
+                bench.GetComponent<CraftingStation>().Interact(me, false, false);
+                Engine.Frame();
+                InventoryGui.instance.m_availableRecipes.Single(r => r.Recipe.name == "Recipe_ArrowFlint").InterfaceElement.GetComponent<Button>().onClick.Invoke();
+                Engine.Frame();
+                Assert.DoesNotContain(InventoryGui.instance.m_crafting.Find("Bkg").GetComponentsInChildren<TMP_Text>(), t => t.text == "Max");
+                InventoryGui.instance.m_craftButton.onClick.Invoke();
+                Engine.Frames(400, 0.02f);
+                Assert.Equal(20, Carried("ArrowFlint"));
             }
             finally
             {
@@ -370,6 +410,10 @@ namespace TortaTra.Tests
                     Object.Destroy(plugin);
                 }
                 File.Delete(ModsFile);
+                InventoryGui.instance.Hide();
+                me.SetCraftingStation(null);
+                me.m_knownRecipes.Remove("$item_arrowflint");
+                if (bench != null) ZNetScene.instance.Destroy(bench);
                 Empty(me.GetInventory());
                 if (helmet != null) { me.UnequipItem(helmet, false); ExtraInventory.Holding(me, helmet)?.RemoveItem(helmet); }
                 if (forge != null) ZNetScene.instance.Destroy(forge);
@@ -380,6 +424,9 @@ namespace TortaTra.Tests
                 Salvage.IsEnchanted = null;
                 foreach (string field in new[] { "_display", "_starCount" }) AccessTools.Field(typeof(TortaTra.Compat.CaltabexTame), field).SetValue(null, null);
                 Again(typeof(TortaTra.Compat.CaltabexTame), "_looked");
+                AccessTools.Field(typeof(CllcCompat), "_entry").SetValue(null, null);
+                Again(typeof(CllcCompat), "_shows");
+                Again(typeof(CllcCompat), "_looked");
                 EnemyBars.StarSettings.Clear();
                 TortaTraPanel.Destroy();
                 TortaTraPanel.Build();
@@ -387,6 +434,7 @@ namespace TortaTra.Tests
             }
             Assert.False(PortalNetwork.StoodDown);
             Assert.True(HealthShown());
+            Assert.True(StarsShown());
             Assert.Empty(Engine.Errors);
         }
     }
