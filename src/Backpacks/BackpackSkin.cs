@@ -265,7 +265,6 @@ internal static class BackpackSkin
         Vector3[] normals = source.normals;
         Vector2[] uvs = source.uv;
         Color[] colours = source.colors;
-        int[] triangles = source.triangles;
 
         // Collisions in this hash would weld unrelated corners together. Key also wraps on
         // overflow, since long arithmetic here is unchecked.
@@ -302,12 +301,6 @@ internal static class BackpackSkin
             remap[i] = index;
         }
 
-        int[] remapped = new int[triangles.Length];
-        for (int i = 0; i < triangles.Length; i++)
-        {
-            remapped[i] = remap[triangles[i]];
-        }
-
         Mesh mesh = new Mesh { name = "BV_BackpackSkinned" };
         // With more than 65535 points, 16-bit indices can no longer address them all.
         if (writtenVertices.Count > 65535)
@@ -323,7 +316,16 @@ internal static class BackpackSkin
         {
             mesh.SetColors(writtenColours);
         }
-        mesh.SetTriangles(remapped, 0);
+        mesh.subMeshCount = source.subMeshCount;
+        for (int s = 0; s < source.subMeshCount; s++)
+        {
+            int[] part = source.GetTriangles(s);
+            for (int i = 0; i < part.Length; i++)
+            {
+                part[i] = remap[part[i]];
+            }
+            mesh.SetTriangles(part, s);
+        }
         mesh.RecalculateTangents();
         return mesh;
     }
