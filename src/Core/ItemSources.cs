@@ -738,6 +738,8 @@ namespace TortaTra.Core
             {
                 ItemDrop.ItemData item = items[i];
                 if (!Matches(item, sharedName, quality, matchWorldLevel)) continue;
+                // A station take asks for one prefab; other prefabs sharing the name stay put.
+                if (keepReserve && _bookingPrefab != null && Prefab.NameOf(item) != _bookingPrefab) continue;
 
                 int step = Mathf.Min(item.m_stack, wanted - removed);
                 int tier = item.m_quality;
