@@ -724,7 +724,7 @@ namespace TortaTra.Crafting
             }
             else
             {
-                inventory.RemoveItem(item);
+                inventory.RemoveItem(item, 1);
             }
 
             for (int i = 0; i < Returns.Count; i++)

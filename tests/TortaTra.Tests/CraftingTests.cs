@@ -232,6 +232,25 @@ namespace TortaTra.Tests
             Assert.NotNull(Me.GetInventory().GetItemAt(3, 0));
             Assert.Equal(3, Carried("Wood"));
             Assert.Equal(5, Carried("Flint"));
+
+            // A stack made one at a time loses one unit for one unit's share.
+            Recipe bronze = ScriptableObject.CreateInstance<Recipe>();
+            bronze.name = "Recipe_Bronze";
+            bronze.m_item = ObjectDB.instance.GetItemPrefab("Bronze").GetComponent<ItemDrop>();
+            bronze.m_craftingStation = ZNetScene.instance.GetPrefab("forge").GetComponent<CraftingStation>();
+            bronze.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Copper").GetComponent<ItemDrop>(), m_amount = 2 } };
+            ObjectDB.instance.m_recipes.Add(bronze);
+            _undo.Add(() => ObjectDB.instance.m_recipes.Remove(bronze));
+            Carry("Bronze", 5, 4, 1);
+            Gui.Hide();
+            AtStation("forge", "Bronze");
+            Click(Gui.m_tabUpgrade.transform.parent.Find("BV_SalvageTab").GetComponent<Button>());
+            Choose("Bronze");
+            Click(Gui.m_craftButton);
+            Engine.Frames(120, 0.02f);
+
+            Assert.Equal(4, Carried("Bronze"));
+            Assert.Equal(2, Carried("Copper"));
         }
     }
 }
