@@ -706,6 +706,9 @@ namespace TortaTra.Drawers
 			List<Vector2> uvs = FileUvs(parts, vertices.Count);
 
 			Mesh mesh = new Mesh { name = "EW_DrawerMesh" };
+			// Past 65535 vertices the default 16-bit index format cannot address them all.
+			if (vertices.Count > UInt16.MaxValue) mesh.indexFormat =
+				UnityEngine.Rendering.IndexFormat.UInt32;
 			mesh.SetVertices(vertices);
 			mesh.SetUVs(0, uvs);
 			// One submesh per part, in file order, so material slots follow the part order.
