@@ -477,8 +477,8 @@ namespace TortaTra.UI
                     // bottom, in rail units, less one button and one step for the sort button
                     // below it.
                     float lowest = -((Corners[1].y - bottom) / scale - ButtonSize - step);
-                    // Both values are negative, so Min picks the lower of the two.
-                    y = Mathf.Min(below, lowest);
+                    // Both values are negative, so Max picks the higher of the two.
+                    y = Mathf.Max(below, lowest);
                 }
             }
             SetRailY(_packButton, y);
