@@ -16,7 +16,7 @@ internal static class HudFonts
 
     private static readonly List<Part> Parts = new List<Part>();
     private static int _look = -1;
-    private static readonly Dictionary<Material, Material> Twins = new Dictionary<Material, Material>();
+    private static readonly Dictionary<(Material, TMP_FontAsset), Material> Twins = new Dictionary<(Material, TMP_FontAsset), Material>();
 
     public static void Tick()
     {
@@ -125,9 +125,9 @@ internal static class HudFonts
     private static Material Twin(Material game, TMP_FontAsset font)
     {
         Material twin;
-        // One twin per game material, shared by every text that uses it; a destroyed twin is
-        // rebuilt.
-        if (Twins.TryGetValue(game, out twin) && twin != null)
+        // One twin per game material and font, shared by every text that uses both; a destroyed
+        // twin is rebuilt.
+        if (Twins.TryGetValue((game, font), out twin) && twin != null)
         {
             return twin;
         }
@@ -165,7 +165,7 @@ internal static class HudFonts
         {
             twin.SetFloat(ShaderUtilities.ID_WeightBold, font.boldStyle);
         }
-        Twins[game] = twin;
+        Twins[(game, font)] = twin;
         return twin;
     }
 
