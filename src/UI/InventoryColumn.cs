@@ -206,7 +206,8 @@ internal static class InventoryColumn
 			if (ground.anchoredPosition != Vector2.zero) ground.anchoredPosition = Vector2.zero;
 			// The box is restyled here every time the card is stood, before any tile colour is
 			// applied.
-			CaltabexUi.GroupField(image, image.sprite, image.color);
+			if (!Tints.ContainsKey(image)) Tints[image] = image.color;
+			CaltabexUi.GroupField(image, image.sprite, Tints[image]);
 			if (tile.HasValue && image.color != tile.Value)
 				image.color = tile.Value;
 		}
@@ -331,6 +332,7 @@ internal static class InventoryColumn
 	private static readonly Dictionary<RectTransform, Place> Kept = new Dictionary<RectTransform, Place>(); // each rect's own place before the window moved it
 	private static readonly Dictionary<TMP_Text, TextAlignmentOptions> Aligned = new Dictionary<TMP_Text, TextAlignmentOptions>(); // a kept word's alignment, asked once
 	private static readonly Dictionary<TMP_Text, Vector4> Margins = new Dictionary<TMP_Text, Vector4>(); // and its inset, asked once
+	private static readonly Dictionary<Image, Color> Tints = new Dictionary<Image, Color>(); // a card box's own colour before any tile tinted it
 	private static int _look = -1; // the look the window was built to
 	private static int _language = -1; // the language the words were written in
 	private static readonly Vector3[] Corners = new Vector3[4];
