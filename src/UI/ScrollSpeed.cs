@@ -31,7 +31,7 @@ namespace TortaTra.UI
         /// Used when the input module is not the Input System's, or reports no step per
         /// notch.
         /// </summary>
-        private const float FallbackSensitivity = 1500f;
+        private const float FallbackSensitivity = PixelsPerNotch;
 
         /// <summary>Sets how far one notch of the wheel scrolls this view.</summary>
         public static void Apply(ScrollRect scroll)
