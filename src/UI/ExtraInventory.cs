@@ -260,7 +260,7 @@ namespace TortaTra.UI
         private static void MarkOldWornBackpack() {
             // Runs once per character per session; the saved mark keeps it from running again
             // after a reload.
-            if ((UnityEngine.Object)_owner == (UnityEngine.Object)null || (UnityEngine.Object)_wornMarkFor == (UnityEngine.Object)_owner) {
+            if (_owner == null || _wornMarkFor == _owner) {
                 return;
             }
             _wornMarkFor = _owner;
@@ -564,7 +564,7 @@ namespace TortaTra.UI
             float total = 0f;
             // Bags in the main inventory always count; bags on an extra page count only when
             // Counts allows that page.
-            AddBackpackWeights(Items.Invoke(((Humanoid)_owner).GetInventory()), ref total);
+            AddBackpackWeights(Items.Invoke(_owner.GetInventory()), ref total);
             for (int i = 0; i < _pages.Length; ++i) {
                 if (Counts(i)) {
                     AddBackpackWeights(Items.Invoke(_pages[i]), ref total);
@@ -593,7 +593,7 @@ namespace TortaTra.UI
 
         private static int CarriedBackpackFlags() {
             int flags = 0;
-            foreach (ItemDrop.ItemData item in Items.Invoke(((Humanoid)_owner).GetInventory())) {
+            foreach (ItemDrop.ItemData item in Items.Invoke(_owner.GetInventory())) {
                 if (BackpackItem.Is(item)) {
                     flags |= StoredFlags(item);
                 }
@@ -742,7 +742,7 @@ namespace TortaTra.UI
         }
 
         private static void RemoveRejectedBackpack(ItemDrop.ItemData item) {
-            RemoveRejectedBackpack(((Humanoid)_owner).GetInventory(), item);
+            RemoveRejectedBackpack(_owner.GetInventory(), item);
             if (_pages != null) {
                 foreach (Inventory page in _pages) {
                     if (page != null) {

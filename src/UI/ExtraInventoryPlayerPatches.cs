@@ -286,7 +286,7 @@ static partial class ExtraInventory
             }
             Inventory backpack = PickupBackpack;
             // On a pickup, items allowed in the backpack go there before any other place.
-            if (_picker != null && backpack != null && Allowed(item) && InventoryTransfers.Deposit(BackpackAlone, (Inventory)null, item))
+            if (_picker != null && backpack != null && Allowed(item) && InventoryTransfers.Deposit(BackpackAlone, null, item))
             {
                 __result = true;
                 return false;
@@ -301,7 +301,7 @@ static partial class ExtraInventory
                 // otherwise the main inventory is filled first and the pages take what is left.
                 __result = _picker != null && !MainFirst
                     ? InventoryTransfers.Deposit(Visible, __instance, item)
-                    : InventoryTransfers.Deposit(new[] { __instance }, (Inventory)null, item) || InventoryTransfers.Deposit(Visible, (Inventory)null, item);
+                    : InventoryTransfers.Deposit(new[] { __instance }, null, item) || InventoryTransfers.Deposit(Visible, null, item);
                 return false;
             }
             finally { _routingAdd = false; }
