@@ -354,9 +354,8 @@ namespace TortaTra.UI
             Rect head = default, chest = default;
             bool haveHead = false, haveChest = false;
 
-            foreach (Cell item in cells)
+            foreach (Cell c in cells)
             {
-                Cell c = item;
                 // Unknown slots and picture slots take no part in the lane.
                 if (!c.Spot.Known || c.Spot.InPicture) continue;
                 if (c.Spot.Col == 1) left = Mathf.Max(left, c.Box.xMax);
@@ -556,9 +555,8 @@ namespace TortaTra.UI
 
             Rect trinket = default;
             bool have = false;
-            foreach (Cell item in cells)
+            foreach (Cell cell in cells)
             {
-                Cell cell = item;
                 if (cell.Spot.InPicture && !cell.Spot.PictureLeft) { trinket = cell.Box; have = true; break; }
             }
             if (!have) return;
