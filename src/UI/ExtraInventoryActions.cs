@@ -107,9 +107,9 @@ namespace TortaTra.UI
         public static void ShownPages(List<Inventory> into, bool withEquipment)
         {
             if (!Available) return;
-            foreach (Inventory slot in Visible)
+            foreach (Inventory page in Visible)
             {
-                if (slot != null) into.Add(slot);
+                if (page != null) into.Add(page);
             }
             if (withEquipment && EquipmentOn && Equipment != null) into.Add(Equipment);
         }
@@ -360,10 +360,10 @@ namespace TortaTra.UI
         }
 
         // The first free slot of an inventory; with the flag set, the first row is tried last.
-        private static Vector2i FreeSlot(Inventory target, bool backpack)
+        private static Vector2i FreeSlot(Inventory target, bool firstRowLast)
         {
             int width = target.GetWidth(), height = target.GetHeight();
-            int firstRow = backpack ? 1 : 0;
+            int firstRow = firstRowLast ? 1 : 0;
             for (int pass = 0; pass < 2; pass++)
             {
                 // First pass goes from firstRow to the bottom, second pass covers rows above
@@ -699,9 +699,9 @@ namespace TortaTra.UI
         private static ItemDrop.ItemData TotemItem()
         {
             if (!Ready || !EquipmentOn) return null;
-            Inventory rows = Equipment;
+            Inventory equipment = Equipment;
             Vector2i slot = EquipmentSlots.Slot(EquipmentSlots.Kind.Totem, 1);
-            ItemDrop.ItemData item = rows != null && slot.x >= 0 ? rows.GetItemAt(slot.x, slot.y) : null;
+            ItemDrop.ItemData item = equipment != null && slot.x >= 0 ? equipment.GetItemAt(slot.x, slot.y) : null;
             if (!EquipmentSlots.IsTotem(item)) return null;
             return item;
         }
@@ -715,10 +715,10 @@ namespace TortaTra.UI
         // Spends one totem from the slot and saves; false when there is none.
         internal static bool UseTotem()
         {
-            ItemDrop.ItemData take = TotemItem();
-            if (take == null) return false;
+            ItemDrop.ItemData totem = TotemItem();
+            if (totem == null) return false;
             // Saved right away so a spent totem is not back after a reload.
-            Equipment.RemoveItem(take, 1);
+            Equipment.RemoveItem(totem, 1);
             Write(_owner);
             return true;
         }
@@ -744,17 +744,17 @@ namespace TortaTra.UI
         // Tops up matching stacks in the equipment from the item; returns how many went in.
         private static int TopUpEquipment(ItemDrop.ItemData item)
         {
-            Inventory rows = Equipment;
-            if (!EquipmentOn || rows == null || item == null || item.m_stack <= 0 || item.m_shared.m_maxStackSize <= 1) return 0;
+            Inventory equipment = Equipment;
+            if (!EquipmentOn || equipment == null || item == null || item.m_stack <= 0 || item.m_shared.m_maxStackSize <= 1) return 0;
             // Never more than the item has or more than the equipment's stacks can take, so the
             // add can only top up existing stacks.
-            int move = System.Math.Min(item.m_stack, Core.InventoryTransfers.StackSpace(rows, item));
+            int move = System.Math.Min(item.m_stack, Core.InventoryTransfers.StackSpace(equipment, item));
             if (move <= 0) return 0;
             ItemDrop.ItemData added = item.Clone();
             added.m_stack = move;
             bool was = _routingAdd;
             _routingAdd = true;
-            try { rows.AddItem(added); }
+            try { equipment.AddItem(added); }
             finally { _routingAdd = was; }
             // AddItem lowers the clone's stack by what could not be added; anything left on the
             // clone did not go in.

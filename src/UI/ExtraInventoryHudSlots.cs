@@ -222,10 +222,10 @@ namespace TortaTra.UI
                 float side = host.rect.width;
                 // Example: a 70-wide slot in a 35-wide host is scaled by 0.5. A zero width keeps
                 // scale 1 so there is no division by zero.
-                float mat = slot.Size.x > 0f ? side / slot.Size.x : 1f;
-                if (!Mathf.Approximately(rect.localScale.x, mat))
+                float scale = slot.Size.x > 0f ? side / slot.Size.x : 1f;
+                if (!Mathf.Approximately(rect.localScale.x, scale))
                 {
-                    rect.localScale = new Vector3(mat, mat, 1f);
+                    rect.localScale = new Vector3(scale, scale, 1f);
                 }
             }
             return hosted;
@@ -547,7 +547,7 @@ namespace TortaTra.UI
             int number, int row)
         {
             Vector2i target = EquipmentSlots.Slot(kind, number);
-            Vector2i column = HudCell(kind, number);
+            Vector2i cell = HudCell(kind, number);
 
             GameObject go = UnityEngine.Object.Instantiate(bar.m_elementPrefab, _hud);
             go.name = "EW_HudSlot_" + kind + number;
@@ -555,7 +555,7 @@ namespace TortaTra.UI
             RectTransform rect = (RectTransform)go.transform;
             rect.anchorMin = rect.anchorMax = new Vector2(0f, 1f);
             rect.pivot = new Vector2(0f, 1f);
-            rect.anchoredPosition = new Vector2(column.x * _hudStep, -column.y * _hudStep);
+            rect.anchoredPosition = new Vector2(cell.x * _hudStep, -cell.y * _hudStep);
 
             // The cloned slots are display only; they take no clicks and block no input to the
             // world.
@@ -633,7 +633,7 @@ namespace TortaTra.UI
             return new HudSlot
             {
                 Pos = target,
-                Cell = column,
+                Cell = cell,
                 Kind = kind,
                 Number = number,
                 Row = row,
@@ -652,9 +652,9 @@ namespace TortaTra.UI
         private static bool WorkingPart(Transform part, Transform slot)
         {
             // An image counts when it or any parent below the slot root has a working name.
-            for (Transform force = part; force != null && force != slot; force = force.parent)
+            for (Transform node = part; node != null && node != slot; node = node.parent)
             {
-                if (HudParts.Contains(force.name))
+                if (HudParts.Contains(node.name))
                 {
                     return true;
                 }

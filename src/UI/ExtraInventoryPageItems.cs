@@ -227,13 +227,13 @@ namespace TortaTra.UI
                 _restoreEquipment = false;
                 // Items flagged equipped but not worn are cleared and equipped again; EquipItem
                 // may refuse, so the flag ends as the game decides.
-                for (int kind = 0; kind < _pages.Length; kind++)
+                for (int page = 0; page < _pages.Length; page++)
                 {
                     // Copied first, since equipping can change the page's item list while it is
                     // walked.
-                    foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(Items(_pages[kind])))
+                    foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(Items(_pages[page])))
                     {
-                        if (Counts(kind) && item.m_equipped && !_owner.IsItemEquiped(item))
+                        if (Counts(page) && item.m_equipped && !_owner.IsItemEquiped(item))
                         {
                             item.m_equipped = false;
                             _owner.EquipItem(item, false);
@@ -286,14 +286,14 @@ namespace TortaTra.UI
             }
 
             List<ItemDrop.ItemData> extra = new List<ItemDrop.ItemData>();
-            for (int kind = 0; kind < _pages.Length; kind++)
+            for (int page = 0; page < _pages.Length; page++)
             {
-                if (!Counts(kind))
+                if (!Counts(page))
                 {
                     continue;
                 }
 
-                foreach (ItemDrop.ItemData item in Items(_pages[kind]))
+                foreach (ItemDrop.ItemData item in Items(_pages[page]))
                 {
                     if (item.m_equipped)
                     {
@@ -568,11 +568,11 @@ namespace TortaTra.UI
                 return;
             }
 
-            for (int kind = 0; kind < _pages.Length; kind++)
+            for (int page = 0; page < _pages.Length; page++)
             {
-                if (Counts(kind) && _pages[kind] != null)
+                if (Counts(page) && _pages[page] != null)
                 {
-                    into.AddRange(Items(_pages[kind]));
+                    into.AddRange(Items(_pages[page]));
                 }
             }
 
@@ -625,11 +625,11 @@ namespace TortaTra.UI
                 return all;
             }
 
-            for (int kind = 0; kind < _pages.Length; kind++)
+            for (int page = 0; page < _pages.Length; page++)
             {
-                if (Counts(kind))
+                if (Counts(page))
                 {
-                    all.AddRange(Items(_pages[kind]));
+                    all.AddRange(Items(_pages[page]));
                 }
             }
 
@@ -651,13 +651,13 @@ namespace TortaTra.UI
         /// </summary>
         private static List<ItemDrop.ItemData> AllPlayerItems(Inventory main)
         {
-            List<ItemDrop.ItemData> main_items = Items(main);
-            int count = main_items.Count;
-            for (int kind = 0; kind < _pages.Length; kind++)
+            List<ItemDrop.ItemData> mainItems = Items(main);
+            int count = mainItems.Count;
+            for (int page = 0; page < _pages.Length; page++)
             {
-                if (Counts(kind))
+                if (Counts(page))
                 {
-                    count += Items(_pages[kind]).Count;
+                    count += Items(_pages[page]).Count;
                 }
             }
 
@@ -668,12 +668,12 @@ namespace TortaTra.UI
             }
 
             List<ItemDrop.ItemData> all = new List<ItemDrop.ItemData>(count);
-            all.AddRange(main_items);
-            for (int kind = 0; kind < _pages.Length; kind++)
+            all.AddRange(mainItems);
+            for (int page = 0; page < _pages.Length; page++)
             {
-                if (Counts(kind))
+                if (Counts(page))
                 {
-                    all.AddRange(Items(_pages[kind]));
+                    all.AddRange(Items(_pages[page]));
                 }
             }
 
@@ -694,11 +694,11 @@ namespace TortaTra.UI
         {
             QueryItems.Clear();
             QueryItems.AddRange(Items(main));
-            for (int kind = 0; kind < _pages.Length; kind++)
+            for (int page = 0; page < _pages.Length; page++)
             {
-                if (Counts(kind))
+                if (Counts(page))
                 {
-                    QueryItems.AddRange(Items(_pages[kind]));
+                    QueryItems.AddRange(Items(_pages[page]));
                 }
             }
 
@@ -815,9 +815,9 @@ namespace TortaTra.UI
             {
                 if (_tabs != null)
                 {
-                    foreach (Button page in _tabs)
+                    foreach (Button tab in _tabs)
                     {
-                        CaltabexUiChosen.Mark(page);
+                        CaltabexUiChosen.Mark(tab);
                     }
                 }
 
@@ -849,9 +849,9 @@ namespace TortaTra.UI
         private static List<StoredItem>[] NoKept()
         {
             List<StoredItem>[] kept = new List<StoredItem>[6];
-            for (int kind = 0; kind < 6; kind++)
+            for (int page = 0; page < 6; page++)
             {
-                kept[kind] = new List<StoredItem>();
+                kept[page] = new List<StoredItem>();
             }
 
             return kept;
@@ -926,46 +926,46 @@ namespace TortaTra.UI
             List<StoredItem>[] pages = new List<StoredItem>[6];
             HashSet<Vector2i>[] taken = new HashSet<Vector2i>[6];
             List<(StoredItem Item, int Home)> displaced = new List<(StoredItem, int)>();
-            for (int kind = 0; kind < 6; kind++)
+            for (int page = 0; page < 6; page++)
             {
-                pages[kind] = new List<StoredItem>();
-                taken[kind] = new HashSet<Vector2i>();
-                if (stored[kind] == null)
+                pages[page] = new List<StoredItem>();
+                taken[page] = new HashSet<Vector2i>();
+                if (stored[page] == null)
                 {
                     continue;
                 }
 
-                foreach (StoredItem entry in stored[kind])
+                foreach (StoredItem entry in stored[page])
                 {
                     byte[] record = entry.Bytes;
                     int prefab = entry.Prefab;
                     if (!Known(prefab))
                     {
-                        kept[kind].Add(entry);
+                        kept[page].Add(entry);
                         continue;
                     }
 
                     Vector2i slot = new Vector2i(record[4], record[5]);
                     // Pages 3 and 4 are never filled directly; their items always go through the
                     // displaced pass.
-                    if (kind >= 3 && kind < 5)
+                    if (page >= 3 && page < 5)
                     {
-                        displaced.Add((entry, kind));
+                        displaced.Add((entry, page));
                         continue;
                     }
 
                     // Accepted only inside the 8 by 5 grid, on a slot not yet taken, and on
                     // equipment page 5 only where the item fits.
-                    if ((kind != 5 || EquipmentSlots.Fits(slot, PrefabItem(prefab))) &&
+                    if ((page != 5 || EquipmentSlots.Fits(slot, PrefabItem(prefab))) &&
                         slot.x < 8 &&
-                        slot.y < 5 && taken[kind].Add(slot))
+                        slot.y < 5 && taken[page].Add(slot))
                     {
-                        pages[kind].Add(entry);
+                        pages[page].Add(entry);
                     }
 
                     else
                     {
-                        displaced.Add((entry, kind));
+                        displaced.Add((entry, page));
                     }
                 }
             }
@@ -980,19 +980,19 @@ namespace TortaTra.UI
                 int start = home < 3 ? home : 0;
                 for (int step = 0; step < 3 && !placed; step++)
                 {
-                    int kind = (start + step) % 3;
+                    int page = (start + step) % 3;
                     for (int y = 0; y < 5 && !placed; y++)
                     {
                         for (int x = 0; x < 8 && !placed; x++)
                         {
-                            if (!taken[kind].Add(new Vector2i(x, y)))
+                            if (!taken[page].Add(new Vector2i(x, y)))
                             {
                                 continue;
                             }
 
                             record[4] = (byte)x;
                             record[5] = (byte)y;
-                            pages[kind].Add(entry);
+                            pages[page].Add(entry);
                             placed = true;
                         }
                     }
@@ -1022,12 +1022,12 @@ namespace TortaTra.UI
             }
 
             Inventory[] inventories = new Inventory[6];
-            for (int kind = 0; kind < 6; kind++)
+            for (int page = 0; page < 6; page++)
             {
-                inventories[kind] = NewPage(kind);
+                inventories[page] = NewPage(page);
                 // Records are grouped by format, since one package header carries a single format.
                 Dictionary<int, List<StoredItem>> groups = new Dictionary<int, List<StoredItem>>();
-                foreach (StoredItem entry in pages[kind])
+                foreach (StoredItem entry in pages[page])
                 {
                     if (!groups.TryGetValue(entry.Format, out List<StoredItem> group))
                     {
@@ -1048,7 +1048,7 @@ namespace TortaTra.UI
                     }
 
                     package.SetPos(0);
-                    Inventory expected = NewPage(kind);
+                    Inventory expected = NewPage(page);
                     _loadingPages = true;
                     try
                     {
@@ -1066,11 +1066,11 @@ namespace TortaTra.UI
                         throw new InvalidOperationException("An item could not be made; original data preserved");
                     }
 
-                    Items(inventories[kind]).AddRange(Items(expected));
+                    Items(inventories[page]).AddRange(Items(expected));
                 }
 
-                Notify(inventories[kind]);
-                if (Items(inventories[kind]).Count < pages[kind].Count)
+                Notify(inventories[page]);
+                if (Items(inventories[page]).Count < pages[page].Count)
                 {
                     throw new InvalidOperationException("An item could not be made; original data preserved");
                 }
