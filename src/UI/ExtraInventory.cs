@@ -686,7 +686,7 @@ namespace TortaTra.UI
                 return 0;
             }
             // Buttons are spaced 50 units per row down the rail.
-            _backpackButton.transform.GetComponent<RectTransform>().anchoredPosition = new Vector2(0f, -row * 50f);
+            _backpackButton.transform.GetComponent<RectTransform>().anchoredPosition = new Vector2(0f, -row * RailButtonSize);
             // The button stays clickable while the panel is hidden, even when the bag page is the
             // current page.
             _backpackButton.interactable = hidden || _page != BackpackPage;

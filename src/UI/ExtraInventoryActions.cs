@@ -208,7 +208,7 @@ namespace TortaTra.UI
             if (_switchOwner != _owner)
             {
                 _switchOwner = _owner;
-                _switchAfter = Time.time + 5f;
+                _switchAfter = Time.time + SwitchOffGrace;
                 // Taking everything as on before means the first real check sees a switch-off as a
                 // change, so anything already in a switched-off page is moved out.
                 _backpackWasOn = _equipmentWasOn = _pagesWereOn = true;
@@ -250,7 +250,7 @@ namespace TortaTra.UI
             {
                 Targets.Clear();
                 Targets.Add(body);
-                Empty(_pages[5], ref moved, ref left);
+                Empty(_pages[EquipmentPage], ref moved, ref left);
             }
             // The backpack's own slot keeps up with the switch.
             EmptyBackpackSlot(body, ref moved, ref left);
@@ -389,7 +389,7 @@ namespace TortaTra.UI
             if (Items(_owner.GetInventory()).Contains(item)) return true;
             if (_backpack != null && Items(_backpack).Contains(item))
             {
-                page = 6;
+                page = BackpackPage;
                 return true;
             }
             if (_pages == null) return false;
@@ -420,8 +420,8 @@ namespace TortaTra.UI
             // -1 body, 6 backpack, 5 equipment only while switched on, 0 to 4 only while pages are
             // on and below the current count; anything else falls back to null.
             Inventory target = page == -1 ? _owner.GetInventory()
-                : page == 6 ? (WornBackpack)
-                : page == 5 ? (EquipmentOn ? _pages[5] : null)
+                : page == BackpackPage ? (WornBackpack)
+                : page == EquipmentPage ? (EquipmentOn ? _pages[EquipmentPage] : null)
                 : (page >= 0 && page < PageCount && PagesOn) ? _pages[page] : null;
             if (target == null || x < 0 || y < 0 || x >= target.GetWidth() || y >= target.GetHeight()) return false;
             if (target.GetItemAt(x, y) != null) return false;
@@ -460,7 +460,7 @@ namespace TortaTra.UI
         // Below the last page button, but never lower than the visible panel's bottom allows.
         private static void ArrangeTidyButtons(int nextSlot)
         {
-            float step = 50f;
+            float step = RailButtonSize;
             // Each rail slot is 50 units down; with nextSlot 3 and a gap of 10, the pack button
             // sits at -160.
             float below = -nextSlot * step - TidyRailGap;
@@ -609,7 +609,7 @@ namespace TortaTra.UI
         // open, otherwise every page in use.
         private static Inventory[] TidyPages()
         {
-            if (_page == 6 && _backpack != null)
+            if (_page == BackpackPage && _backpack != null)
             {
                 OnlyBackpack[0] = _backpack;
                 // A shared array of one is reused, so nothing new is made on each click.

@@ -33,15 +33,15 @@ namespace TortaTra.UI
             if (order < 0 || order > last) return;
             _nextWheelTurn = Time.unscaledTime + WheelPause;
             // Page 6 is the backpack and 5 the equipment page; carried pages are numbered from 0.
-            ChangePage(order < first ? 6 : order - first < PageCount ? order - first : 5);
+            ChangePage(order < first ? BackpackPage : order - first < PageCount ? order - first : EquipmentPage);
         }
 
         /// <summary>A page's place in wheel order: backpack first, then the carried pages, then equipment.</summary>
         private static int PageOrder(int page)
         {
             int first = WornBackpack != null ? 1 : 0;
-            if (page == 6) return 0;
-            if (page == 5) return first + PageCount;
+            if (page == BackpackPage) return 0;
+            if (page == EquipmentPage) return first + PageCount;
             return first + page;
         }
     }

@@ -279,15 +279,15 @@ namespace TortaTra.UI
             if (step < 1f) return false;
 
             // Eight columns and five rows when there is no inventory to read them from.
-            int width = Current != null ? Current.GetWidth() : 8;
-            int rows = Current != null ? Mathf.Min(Current.GetHeight(), 5) : 5;
+            int width = Current != null ? Current.GetWidth() : Width;
+            int rows = Current != null ? Mathf.Min(Current.GetHeight(), Height) : Height;
 
             RectTransform gridRoot = _grid.m_gridRoot;
             float rootPivotY = gridRoot != null ? gridRoot.pivot.y : 1f;
             // With fewer than five rows, the origin moves by (5 - rows) steps times the root
             // pivot's distance from its middle. Four rows on a top-pivoted root give -0.5 step.
             origin = new Vector2(bounds.rect.width * 0.5f - width * step * 0.5f,
-                                 -(5 - rows) * step * (rootPivotY - 0.5f));
+                                 -(Height - rows) * step * (rootPivotY - 0.5f));
 
             // The columns centred in the bounds, minding the first slot's pivot.
             List<InventoryElement> elements = Elements.Invoke(_grid);
@@ -504,7 +504,7 @@ namespace TortaTra.UI
             {
                 _figureFieldLook = look;
                 _figureFieldFor = _figureFieldImage;
-                CaltabexUiDecor.Window(_figureFieldImage, CaltabexUi.On && live, 0.5f);
+                CaltabexUiDecor.Window(_figureFieldImage, CaltabexUi.On && live, FieldEdge);
             }
 
             if (_figureFieldImage != null && _figureFieldImage.enabled != live)
@@ -538,8 +538,8 @@ namespace TortaTra.UI
             // The hint is pinned by its bottom-right corner, 8 units in from each edge, at half
             // the sprite's size.
             rt.pivot = rt.anchorMax = rt.anchorMin = new Vector2(1f, 0f);
-            rt.sizeDelta = sprite.rect.size * 0.5f;
-            rt.anchoredPosition = new Vector2(-8f, 8f);
+            rt.sizeDelta = sprite.rect.size * TurnHintScale;
+            rt.anchoredPosition = new Vector2(-TurnHintMargin, TurnHintMargin);
 
             Image image = go.GetComponent<Image>();
             image.sprite = sprite;
@@ -667,10 +667,10 @@ namespace TortaTra.UI
 
             // Page -1 is the owner's own inventory. Other numbers need their page switched on, and
             // any other value ends the return with 0.
-            Inventory target = page == -1
+            Inventory target = page == MainHome
                 ? _owner.GetInventory()
                 : page >= 0 && page < PageCount && PagesOn ? _pages[page]
-                : page == 5 && EquipmentOn ? _pages[5]
+                : page == EquipmentPage && EquipmentOn ? _pages[EquipmentPage]
                 : null;
             if (target == null) return 0;
 
@@ -725,9 +725,9 @@ namespace TortaTra.UI
         private static bool HasEquipmentHome(ItemDrop.ItemData item)
         {
             // Page 5 is the equipment page.
-            if (!EquipmentOn || !TryHome(item, out int page, out Vector2i pos) || page != 5) return false;
+            if (!EquipmentOn || !TryHome(item, out int page, out Vector2i pos) || page != EquipmentPage) return false;
 
-            Inventory target = _pages[5];
+            Inventory target = _pages[EquipmentPage];
             foreach (Vector2i cell in HomeCells(target, pos))
             {
                 if (!EquipmentSlots.Takes(cell, item)) continue;

@@ -223,7 +223,7 @@ namespace TortaTra.UI
                 __state = new DeathState { Main = main, MainItems = Items(main), Height = main.GetHeight() };
                 List<ItemDrop.ItemData> all = new List<ItemDrop.ItemData>(__state.MainItems);
                 foreach (ItemDrop.ItemData item in __state.MainItems)
-                    MarkHome(item, -1, item.m_gridPos);
+                    MarkHome(item, MainHome, item.m_gridPos);
                 int count = 0;
                 for (int i = 0; i < _pages.Length; i++)
                 {
@@ -231,7 +231,7 @@ namespace TortaTra.UI
                     {
                         // Page index 5 is the equipment page. When the respawn setting keeps
                         // totems, the totem slot stays out of the grave.
-                        if (i == 5 && Info.DeathRespawn.KeepsTotem && EquipmentSlots.At(item.m_gridPos) == EquipmentSlots.Kind.Totem)
+                        if (i == EquipmentPage && Info.DeathRespawn.KeepsTotem && EquipmentSlots.At(item.m_gridPos) == EquipmentSlots.Kind.Totem)
                         {
                             __state.Kept.Add(item);
                             continue;
@@ -526,9 +526,9 @@ namespace TortaTra.UI
                 foreach (Inventory page in Visible)
                 {
                     // These loops search 8 columns by 5 rows on every page.
-                    for (int row = 0; row < 5; row++)
+                    for (int row = 0; row < Height; row++)
                     {
-                        for (int column = 0; column < 8; column++)
+                        for (int column = 0; column < Width; column++)
                         {
                             if (page.GetItemAt(column, row) == null)
                                 return Move(player, slots, item, page, new Vector2i(column, row));

@@ -514,7 +514,7 @@ namespace TortaTra.UI
 
             _hudBindingsValid = false;
             RefreshHudBindings();
-            Log.Info("Equipment slots on the HUD: " + HudSlots.Count + " in " + 3 + " rows, "
+            Log.Info("Equipment slots on the HUD: " + HudSlots.Count + " in " + HudGridRows + " rows, "
                      + (foodSquare != null
                          ? "styled after the food square '" + foodSquare.name + "'."
                          : "no food square found, plain dark squares."));
@@ -794,7 +794,7 @@ namespace TortaTra.UI
             first.GetWorldCorners(Corners);
             // The gap from the health panel is 30% of a slot's world width, measured after the
             // rescale above.
-            float spacing = (Corners[2].x - Corners[0].x) * 0.3f;
+            float spacing = (Corners[2].x - Corners[0].x) * HudGap;
 
             // The right edge is float.MinValue only when neither the health panel nor the gp root
             // is active, so the HUD is not pulled beside them then.

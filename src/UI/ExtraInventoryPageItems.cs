@@ -352,7 +352,7 @@ namespace TortaTra.UI
             _grid.OnMoveToUpperInventoryGrid = pos => {
                 // Page order upward is backpack (6), then stored pages 0 and up; the equipment
                 // page 5 and the backpack do not step up through pages.
-                if (_page > 0 && _page != 5 && _page != 6)
+                if (_page > 0 && _page != EquipmentPage && _page != BackpackPage)
                 {
                     ChangePage(_page - 1);
                     Focus(gui, _grid, pos.x, 4);
@@ -360,7 +360,7 @@ namespace TortaTra.UI
 
                 else if (_page == 0 && WornBackpack != null)
                 {
-                    ChangePage(6);
+                    ChangePage(BackpackPage);
                     Focus(gui, _grid, pos.x, 4);
                 }
 
@@ -374,13 +374,13 @@ namespace TortaTra.UI
             _grid.OnMoveToLowerInventoryGrid = pos => {
                 // Moving down from the backpack goes to the first stored page, and from the last
                 // page to an open chest that is not one of these pages.
-                if (_page == 6 && PagesOn)
+                if (_page == BackpackPage && PagesOn)
                 {
                     ChangePage(0);
                     Focus(gui, _grid, pos.x, 0);
                 }
 
-                else if (_page != 6 && _page < PageCount - 1)
+                else if (_page != BackpackPage && _page < PageCount - 1)
                 {
                     ChangePage(_page + 1);
                     Focus(gui, _grid, pos.x, 0);
@@ -399,19 +399,19 @@ namespace TortaTra.UI
         /// </summary>
         private static void ChangePage(int page)
         {
-            if (page == 6 && WornBackpack != null)
+            if (page == BackpackPage && WornBackpack != null)
             {
-                _page = 6;
+                _page = BackpackPage;
             }
 
             else
             {
                 if (!PagesOn && EquipmentOn)
                 {
-                    page = 5;
+                    page = EquipmentPage;
                 }
 
-                _page = page == 5 && EquipmentOn ? 5 : Mathf.Clamp(page, 0, PageCount - 1);
+                _page = page == EquipmentPage && EquipmentOn ? EquipmentPage : Mathf.Clamp(page, 0, PageCount - 1);
             }
 
             if (_grid == null)
@@ -848,8 +848,8 @@ namespace TortaTra.UI
 
         private static List<StoredItem>[] NoKept()
         {
-            List<StoredItem>[] kept = new List<StoredItem>[6];
-            for (int page = 0; page < 6; page++)
+            List<StoredItem>[] kept = new List<StoredItem>[StoredPages];
+            for (int page = 0; page < StoredPages; page++)
             {
                 kept[page] = new List<StoredItem>();
             }
@@ -911,22 +911,22 @@ namespace TortaTra.UI
         {
             // Equipment slots saved under an older layout are moved to layout 4 before placement,
             // by rewriting bytes 4 and 5.
-            if (stored[5] != null && layout != 4)
+            if (stored[EquipmentPage] != null && layout != CurrentLayout)
             {
-                foreach ((byte[] bytes, int prefab) in stored[5])
+                foreach ((byte[] bytes, int prefab) in stored[EquipmentPage])
                 {
                     Vector2i slot = EquipmentSlots.FromLayout(layout, new Vector2i(bytes[4], bytes[5]));
                     bytes[4] = (byte)slot.x;
                     bytes[5] = (byte)slot.y;
                 }
 
-                Core.Log.Info("Equipment page moved from layout " + layout + " to layout " + 4 + ".");
+                Core.Log.Info("Equipment page moved from layout " + layout + " to layout " + CurrentLayout + ".");
             }
 
-            List<StoredItem>[] pages = new List<StoredItem>[6];
-            HashSet<Vector2i>[] taken = new HashSet<Vector2i>[6];
+            List<StoredItem>[] pages = new List<StoredItem>[StoredPages];
+            HashSet<Vector2i>[] taken = new HashSet<Vector2i>[StoredPages];
             List<(StoredItem Item, int Home)> displaced = new List<(StoredItem, int)>();
-            for (int page = 0; page < 6; page++)
+            for (int page = 0; page < StoredPages; page++)
             {
                 pages[page] = new List<StoredItem>();
                 taken[page] = new HashSet<Vector2i>();
@@ -956,9 +956,9 @@ namespace TortaTra.UI
 
                     // Accepted only inside the 8 by 5 grid, on a slot not yet taken, and on
                     // equipment page 5 only where the item fits.
-                    if ((page != 5 || EquipmentSlots.Fits(slot, PrefabItem(prefab))) &&
-                        slot.x < 8 &&
-                        slot.y < 5 && taken[page].Add(slot))
+                    if ((page != EquipmentPage || EquipmentSlots.Fits(slot, PrefabItem(prefab))) &&
+                        slot.x < Width &&
+                        slot.y < Height && taken[page].Add(slot))
                     {
                         pages[page].Add(entry);
                     }
@@ -981,9 +981,9 @@ namespace TortaTra.UI
                 for (int step = 0; step < 3 && !placed; step++)
                 {
                     int page = (start + step) % 3;
-                    for (int y = 0; y < 5 && !placed; y++)
+                    for (int y = 0; y < Height && !placed; y++)
                     {
-                        for (int x = 0; x < 8 && !placed; x++)
+                        for (int x = 0; x < Width && !placed; x++)
                         {
                             if (!taken[page].Add(new Vector2i(x, y)))
                             {
@@ -1021,8 +1021,8 @@ namespace TortaTra.UI
                 }
             }
 
-            Inventory[] inventories = new Inventory[6];
-            for (int page = 0; page < 6; page++)
+            Inventory[] inventories = new Inventory[StoredPages];
+            for (int page = 0; page < StoredPages; page++)
             {
                 inventories[page] = NewPage(page);
                 // Records are grouped by format, since one package header carries a single format.

@@ -953,7 +953,7 @@ namespace TortaTra.UI
             _sized = true;
 
             // Room for five rows of slots and the grid's padding.
-            float want = 5f * _grid.m_elementSpace + 4f - viewport.rect.height;
+            float want = Height * _grid.m_elementSpace + 4f - viewport.rect.height;
             if (want <= 0.5f) return;
 
             ((RectTransform)_panel.transform).sizeDelta += new Vector2(0f, want);

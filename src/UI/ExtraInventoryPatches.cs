@@ -28,14 +28,14 @@ namespace TortaTra.UI
                 if (!__result || !CarriesPages(__instance)) return;
                 int flags = CarriedBackpackFlags();
                 // Bit 1 marks contents that may never teleport, whatever the world settings.
-                if ((flags & 2) != 0)
+                if ((flags & FlagNever) != 0)
                 {
                     __result = false;
                     return;
                 }
                 // Bit 1 clear and bit 0 set: blocked unless all items are allowed by the call or
                 // the world key.
-                if ((flags & 1) != 0 && !allowAllItems
+                if ((flags & FlagNoPortal) != 0 && !allowAllItems
                     && (ZoneSystem.instance == null || !ZoneSystem.instance.GetGlobalKey(GlobalKeys.TeleportAll)))
                     __result = false;
             }
