@@ -535,7 +535,7 @@ namespace TortaTra.UI
             }
             // An unparseable value caches and returns 0, so a damaged entry adds no weight.
             float.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out parsed);
-            // For example, the 257th distinct string empties the cache before it is added.
+            // For example, the 258th distinct string empties the cache before it is added.
             if (ParsedWeights.Count > 256) {
                 ParsedWeights.Clear();
             }

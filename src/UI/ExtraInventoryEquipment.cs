@@ -388,8 +388,8 @@ namespace TortaTra.UI
             }
 
             float gap = _grid.m_elementSpace - head.width;
-            // The inset is the gap between cells, but never under 6. A step of 70 with 64-wide
-            // cells gives a gap of 6 and an inset of 6.
+            // The inset is the gap between cells less 3, but never under 6. A step of 70 with
+            // 64-wide cells gives a gap of 6 and an inset of 6.
             float inset = Mathf.Max(6f, gap - 3f);
             left += inset;
             right -= inset;

@@ -11,7 +11,7 @@ namespace TortaTra.UI
     internal static partial class ExtraInventory
     {
         /// <summary>
-        /// Each group spans two columns and two rows of cells.
+        /// Each group is a block of cells: first and last column, then first and last row.
         /// </summary>
         private static readonly Group[] PageGroups = new[] {
             new Group(0, 0, 0, 3), new Group(1, 1, 0, 3),

@@ -360,7 +360,7 @@ namespace TortaTra.UI
                         slot.Durability.SetValue(1f);
                         slot.LastDurability = 1f;
                     }
-                    // A broken item shows a full bar blinking red, five times a second.
+                    // A broken item shows a full bar blinking red, about 1.6 times a second.
                     slot.Durability.SetColor(Mathf.Sin(Time.time * 10f) > 0f ? Color.red : new Color(0f, 0f, 0f, 0f));
                 }
                 else
@@ -825,9 +825,9 @@ namespace TortaTra.UI
                 Vector2i cell = slot.Cell;
                 float y = -cell.y * _hudStep;
                 // Cell row 0 is the top, and food squares are indexed from the bottom, so cell row
-                // 0 pairs with food square 2. A row past the cached three makes row negative and
-                // falls to FoodSquare, which returns null for a negative index only if an icon
-                // exists there, otherwise it keeps the even step.
+                // 0 pairs with food square 2. HudCell gives only rows 0 to 2; a row past the cached
+                // three would make row negative and go to FoodSquare, which has no guard for a
+                // negative index. Without a square the row keeps the even step.
                 int row = 2 - cell.y;
                 Image square = row >= 0 && row < HudFoodSquares.Length ? HudFoodSquares[row] : FoodSquare(hud, row);
                 if (square != null)

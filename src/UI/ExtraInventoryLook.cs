@@ -43,7 +43,7 @@ namespace TortaTra.UI
 
         private static bool _pagesWereOn = true, _equipmentWasOn = true;
         /// <summary>
-        /// Five is the default page count, so an unchanged default is not treated as a change.
+        /// Starts at five, all the paged slots, so the first check treats any lower page count as a change.
         /// </summary>
         private static int _countWas = 5;
     }
