@@ -6,7 +6,7 @@ namespace TortaTra.UI
     /// Scale the menu's windows down when the client asks for less of the screen.
     /// </summary>
     /// <remarks>
-    /// F5: Valheim is resizable, and at its smallest some windows did not fit — they are
+    /// Valheim is resizable, and at its smallest some windows did not fit — they are
     /// sized in canvas units, which is indifferent to what the client is actually showing.
     ///
     /// <para>
