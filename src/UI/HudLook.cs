@@ -29,7 +29,7 @@ namespace TortaTra.UI
         /// Every slot's ground dimmed alike, so an empty slot sits as well as one
         /// with an item in it.
         /// </summary>
-        public static readonly Color SlotShade = new Color(0x1E / 255f, 0x15 / 255f, 0x0D / 255f, 0.92f);
+        public static readonly Color SlotShade = new Color(0x1E / 255f, 0x15 / 255f, 0x0D / 255f, SeeThrough);
 
         private static readonly List<Held> SlotGrounds = new();
         private static readonly List<Held> HeldMarks = new();
