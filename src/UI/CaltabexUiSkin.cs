@@ -426,7 +426,7 @@ namespace TortaTra.UI
                     CaltabexUi.Reface(look.Text, look.Style, !look.Body);
                     // The flat font runs with spacing 22 lower than recorded; a spacing of 0
                     // becomes -22. The recorded value is put back when switched off.
-                    look.Text.lineSpacing = look.LineSpacing - 22f;
+                    look.Text.lineSpacing = look.LineSpacing + CaltabexUi.TallLines;
                 }
                 else
                 {
