@@ -563,13 +563,13 @@ namespace TortaTra.UI
             bool matched = false;
             int shown = 0;
             // A match on any row of a block, or on the block's own name, shows the whole block.
-            HashSet<int> inGate = new HashSet<int>();
+            HashSet<int> matchedBlocks = new HashSet<int>();
             // A block shows whole when any of its rows, or its own name, matches the search.
             foreach (KeyValuePair<GameObject, int> entry in RowBlock)
                 if (RowTexts.TryGetValue(entry.Key, out string t)
-                    && t.IndexOf(_query, StringComparison.CurrentCultureIgnoreCase) >= 0) inGate.Add(entry.Value);
-            foreach (KeyValuePair<int, string> gate in BlockNames)
-                if (gate.Value.IndexOf(_query, StringComparison.CurrentCultureIgnoreCase) >= 0) inGate.Add(gate.Key);
+                    && t.IndexOf(_query, StringComparison.CurrentCultureIgnoreCase) >= 0) matchedBlocks.Add(entry.Value);
+            foreach (KeyValuePair<int, string> block in BlockNames)
+                if (block.Value.IndexOf(_query, StringComparison.CurrentCultureIgnoreCase) >= 0) matchedBlocks.Add(block.Key);
             for (int i = 0; i < _content.childCount; i++)
             {
                 GameObject go = _content.GetChild(i).gameObject;
@@ -584,7 +584,7 @@ namespace TortaTra.UI
                 }
                 // Rows in a block follow their block. Loose rows match on their own text. Anything
                 // without text, such as a hint, is hidden.
-                bool show = RowBlock.TryGetValue(go, out int gate) ? inGate.Contains(gate)
+                bool show = RowBlock.TryGetValue(go, out int block) ? matchedBlocks.Contains(block)
                     : RowTexts.TryGetValue(go, out string text) && text.IndexOf(_query, StringComparison.CurrentCultureIgnoreCase) >= 0;
                 if (go.activeSelf != show) go.SetActive(show);
                 if (!show) continue;
