@@ -209,9 +209,9 @@ namespace TortaTra.UI
                 string key = KeyOf(entry);
                 // The mod's own keys have no prefix: section and key slugs joined by a dot, with
                 // ".d" added for the description.
-                string own_ = Slug(entry.Definition.Section) + "." + Slug(entry.Definition.Key);
-                Loc.Default(key,       Own(own, own_)       ?? kvp.Key.Key);
-                Loc.Default(key + ".d",Own(own, own_ + ".d") ?? entry.Description?.Description ?? string.Empty);
+                string ownKey = Slug(entry.Definition.Section) + "." + Slug(entry.Definition.Key);
+                Loc.Default(key,       Own(own, ownKey)       ?? kvp.Key.Key);
+                Loc.Default(key + ".d",Own(own, ownKey + ".d") ?? entry.Description?.Description ?? string.Empty);
 
                 sec.Entries.Add(entry);
             }
