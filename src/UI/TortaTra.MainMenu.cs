@@ -54,12 +54,12 @@ namespace TortaTra.UI
             Name(entry, Loc.T("menu.more"));
             Place(entry, links);
 
-            Button again = entry.GetComponent<Button>();
-            if (again != null)
+            Button button = entry.GetComponent<Button>();
+            if (button != null)
             {
                 // The copy also carries the original's click; removing it keeps only ours.
-                again.onClick.RemoveAllListeners();
-                again.onClick.AddListener(Open);
+                button.onClick.RemoveAllListeners();
+                button.onClick.AddListener(Open);
             }
             Log.Debug("Main menu link added.");
         }
