@@ -108,7 +108,7 @@ namespace TortaTra.UI
             tex.wrapMode = TextureWrapMode.Clamp;
             tex.filterMode = FilterMode.Bilinear;
             Color32[] px = new Color32[size * size];
-            float half = 0f;
+            float bottom = 0f;
             float top = size;
             for (int y = 0; y < size; y++)
             {
@@ -118,8 +118,8 @@ namespace TortaTra.UI
                     float fy = y + 0.5f;
                     // Distance past the inner square on each axis, measured at pixel centres;
                     // negative inside.
-                    float dx = Mathf.Max(half + radius - fx, fx - (top - radius));
-                    float dy = Mathf.Max(half + radius - fy, fy - (top - radius));
+                    float dx = Mathf.Max(bottom + radius - fx, fx - (top - radius));
+                    float dy = Mathf.Max(bottom + radius - fy, fy - (top - radius));
                     // Signed distance to the rounded square: positive outside, negative inside,
                     // zero on the curve.
                     float d = Mathf.Sqrt(Mathf.Max(dx, 0f) * Mathf.Max(dx, 0f) + Mathf.Max(dy, 0f) * Mathf.Max(dy, 0f))
@@ -190,8 +190,8 @@ namespace TortaTra.UI
                 {
                     return;
                 }
-                GameObject add = Edge(window.transform);
-                parts = new Parts { Edge = add, Line = add.GetComponent<Image>() };
+                GameObject edgeObject = Edge(window.transform);
+                parts = new Parts { Edge = edgeObject, Line = edgeObject.GetComponent<Image>() };
                 Decorated[window] = parts;
             }
             if (parts.Edge != null && parts.Edge.activeSelf != on)
