@@ -1006,26 +1006,26 @@ namespace TortaTra.UI
             if (label != null) label.color = on ? Accent : ControlText;
             if (!On) return;
 
-            var go = button.transform.Find("CaltabexUI Frame");
-            if (go == null)
+            var frame = button.transform.Find("CaltabexUI Frame");
+            if (frame == null)
             {
                 // A ring is created only when one is first needed. Afterwards it is just shown or
                 // hidden.
                 if (!on) return;            // nothing drawn and nothing wanted - leave the prefab alone
-                go = new GameObject("CaltabexUI Frame", typeof(RectTransform), typeof(Image)) { layer = 5 }.transform;
-                go.SetParent(button.transform, false);
-                var rect = (RectTransform)go;
+                frame = new GameObject("CaltabexUI Frame", typeof(RectTransform), typeof(Image)) { layer = 5 }.transform;
+                frame.SetParent(button.transform, false);
+                var rect = (RectTransform)frame;
                 rect.anchorMin = Vector2.zero;
                 rect.anchorMax = Vector2.one;
                 rect.offsetMin = rect.offsetMax = Vector2.zero;
-                var image = go.GetComponent<Image>();
+                var image = frame.GetComponent<Image>();
                 image.sprite = Ring();      // interior untouched, so the button's own fill reads through
                 image.type = Image.Type.Sliced;
                 image.color = LitColour;
                 image.raycastTarget = false;
             }
             // Found by name, so "CaltabexUI Frame" must stay unique among the button's children.
-            if (go.gameObject.activeSelf != on) go.gameObject.SetActive(on);
+            if (frame.gameObject.activeSelf != on) frame.gameObject.SetActive(on);
         }
 
         /// <summary>
