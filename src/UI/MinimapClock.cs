@@ -8,7 +8,7 @@ using TortaTra.Config;
 namespace TortaTra.UI
 {
     /// <summary>
-    /// F7 / G9 — an in-game clock on the minimap.
+    /// An in-game clock on the minimap.
     /// </summary>
     /// <remarks>
     /// It sits in the lower right corner of the small minimap image, and is a child of

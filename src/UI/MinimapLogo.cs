@@ -6,7 +6,7 @@ using TortaTra.Config;
 
 namespace TortaTra.UI
 {
-    /// <summary>F2 / F6 — the logo under the minimap.</summary>
+    /// <summary>The logo under the minimap.</summary>
     /// <remarks>
     /// A child of the minimap's <b>small</b> root, hanging just below its lower edge,
     /// so it is hidden with the small map and returns with it. The large map is a

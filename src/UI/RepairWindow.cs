@@ -6,7 +6,7 @@ using TortaTra.Core;
 
 namespace TortaTra.UI
 {
-    /// <summary>F6 — the repair window, and a slot to repair with.</summary>
+    /// <summary>The repair window, and a slot to repair with.</summary>
     /// <remarks>
     /// The crafting panel's <c>RepairSimple</c> flap is drawn as one of the menu's own
     /// windows, set to the left of the panel's upper corner, a square a slot wide, with
