@@ -793,15 +793,15 @@ internal static class CornerHud
         {
             return null;
         }
-        if (!UseOf.TryGetValue(SlotKey(kind, number), out int value))
+        if (!UseOf.TryGetValue(SlotKey(kind, number), out int use))
         {
             return null;
         }
-        if (SlotGroups[value] == null || !SlotGroups[value].activeSelf)
+        if (SlotGroups[use] == null || !SlotGroups[use].activeSelf)
         {
             return null;
         }
-        return SlotHosts[value];
+        return SlotHosts[use];
     }
 
     /// <summary>
