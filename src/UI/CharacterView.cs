@@ -116,10 +116,10 @@ namespace TortaTra.UI
         /// Draws the head, close, once, into a small texture kept for the row's tiles
         private static void DrawFace(Player player)
         {
-            // The room is normally switched off while no panel is open, so "alive" means it has to
+            // The room is normally switched off while no panel is open, so "wake" means it has to
             // be switched on for this drawing and switched off again in the finally block; if a
             // panel is open the room stays as it is.
-            bool alive = !_room.activeSelf;
+            bool wake = !_room.activeSelf;
             Transform camT = _camera.transform;
             Vector3 camPos = camT.localPosition;
             Quaternion camRot = camT.localRotation;
@@ -137,7 +137,7 @@ namespace TortaTra.UI
                 // The plate's earlier state is restored afterwards.
                 _camera.backgroundColor = Color.clear;
                 if (plateOn) _plate.SetActive(false);
-                if (alive) { _room.SetActive(true); StandUp(); }
+                if (wake) { _room.SetActive(true); StandUp(); }
                 Dress(player);
                 // Two updates so the equipment is on the body before it is drawn
                 _look.CustomUpdate(0f, Time.time);
@@ -181,7 +181,7 @@ namespace TortaTra.UI
                 _camera.backgroundColor = bg;
                 if (plateOn) _plate.SetActive(true);
                 if (big != null) RenderTexture.ReleaseTemporary(big);
-                if (alive && _open == 0) _room.SetActive(false);
+                if (wake && _open == 0) _room.SetActive(false);
             }
         }
 
