@@ -152,13 +152,13 @@ internal static class TrashBin
     /// case the icon is hidden. Returns the icon Image so its colour can answer for it,
     /// or null when there is no icon to answer with.
     /// </summary>
-    private static Image Dress(Transform chip, Sprite bin)
+    private static Image Dress(Transform chip, Sprite picture)
     {
         Transform text = chip.Find(TextChild);
         TMP_Text label = text != null ? text.GetComponent<TMP_Text>() : null;
         if (label != null)
         {
-            label.text = bin != null ? string.Empty : Loc.T("trash.label");
+            label.text = picture != null ? string.Empty : Loc.T("trash.label");
         }
         Transform icon = chip.Find(IconChild);
         Image image = icon != null ? icon.GetComponent<Image>() : null;
@@ -166,14 +166,14 @@ internal static class TrashBin
         {
             return null;
         }
-        if (bin == null)
+        if (picture == null)
         {
             image.gameObject.SetActive(false);
             return null;
         }
         // Every property the armour icon might carry is reset so that only the bin picture shows,
         // centred at 36 by 36.
-        image.sprite = bin;
+        image.sprite = picture;
         image.overrideSprite = null;
         image.color = Color.white;
         image.material = null;
@@ -538,17 +538,17 @@ internal static class TrashBin
             }
             if (_weight != null)
             {
-                Vector3 topleft = _armour.TransformPoint(new Vector3(_armour.rect.center.x, _armour.rect.yMin, 0f));
+                Vector3 gapTop = _armour.TransformPoint(new Vector3(_armour.rect.center.x, _armour.rect.yMin, 0f));
                 Vector3 bottom = _weight.TransformPoint(new Vector3(_weight.rect.center.x, _weight.rect.yMax, 0f));
                 Vector3 me = _chip.TransformPoint(_chip.rect.center);
                 float height = _chip.TransformVector(new Vector3(0f, _chip.rect.height, 0f)).y;
-                float clearance = topleft.y - bottom.y;
+                float clearance = gapTop.y - bottom.y;
                 float gap = _armour.TransformVector(new Vector3(0f, ChipGap, 0f)).y;
                 // It fits between the panels only with one ChipGap of space above and below it,
                 // all measured in world units.
                 if (clearance >= height + 2f * gap)
                 {
-                    Vector3 offset = new Vector3(topleft.x, (topleft.y + bottom.y) * 0.5f, me.z) - me;
+                    Vector3 offset = new Vector3(gapTop.x, (gapTop.y + bottom.y) * 0.5f, me.z) - me;
                     // Tiny offsets are skipped so the position is not rewritten every frame for no
                     // change.
                     if (offset.sqrMagnitude > 0.0001f)
@@ -558,13 +558,13 @@ internal static class TrashBin
                     return;
                 }
             }
-            RectTransform topmost = _weight != null ? _weight : _armour;
-            Vector3 top = topmost.TransformPoint(new Vector3(topmost.rect.center.x, topmost.rect.yMin, 0f));
-            Vector3 bottomLeft = _chip.TransformPoint(new Vector3(_chip.rect.center.x, _chip.rect.yMax, 0f));
-            Vector3 rise = topmost.TransformVector(new Vector3(0f, ChipGap, 0f));
+            RectTransform above = _weight != null ? _weight : _armour;
+            Vector3 top = above.TransformPoint(new Vector3(above.rect.center.x, above.rect.yMin, 0f));
+            Vector3 chipTop = _chip.TransformPoint(new Vector3(_chip.rect.center.x, _chip.rect.yMax, 0f));
+            Vector3 rise = above.TransformVector(new Vector3(0f, ChipGap, 0f));
             // The chip's top edge is placed one gap below the lower edge of Weight, or of Armor
             // when there is no Weight panel.
-            Vector3 delta = top - rise - bottomLeft;
+            Vector3 delta = top - rise - chipTop;
             if (delta.sqrMagnitude > 0.0001f)
             {
                 _chip.position += delta;
