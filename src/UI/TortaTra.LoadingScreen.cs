@@ -156,8 +156,8 @@ namespace TortaTra.UI
         private static void Animate(Hud hud, float since)
         {
             // The layer follows the game's loading screen.
-            RectTransform out_ = hud.m_loadingScreen.transform as RectTransform;
-            if (out_ != null) Follow(_root, out_);
+            RectTransform gameScreen = hud.m_loadingScreen.transform as RectTransform;
+            if (gameScreen != null) Follow(_root, gameScreen);
             Vector2 size = _root.rect.size;
 
             // The picture covers the whole layer; it is enlarged and cropped, never distorted,
@@ -269,15 +269,15 @@ namespace TortaTra.UI
             if (_version != null)
             {
                 // The TortaTra build in the lower left corner.
-                float size_ = size.y * VersionShare;
-                if (!Mathf.Approximately(size_, _versionSize))
+                float versionSize = size.y * VersionShare;
+                if (!Mathf.Approximately(versionSize, _versionSize))
                 {
-                    _versionSize = size_;
-                    _version.fontSize = size_;
+                    _versionSize = versionSize;
+                    _version.fontSize = versionSize;
                 }
                 float spacing = size.y * SpinnerMargin;
                 RectTransform place = _version.rectTransform;
-                place.sizeDelta = new Vector2(size.x * 0.5f, size_ * 1.5f);
+                place.sizeDelta = new Vector2(size.x * 0.5f, versionSize * 1.5f);
                 place.anchoredPosition = new Vector2(-size.x * 0.5f + spacing, -size.y * 0.5f + spacing);
             }
 
@@ -327,8 +327,8 @@ namespace TortaTra.UI
                 for (Transform up = graphic.transform.parent; up != null && up != area; up = up.parent)
                     place = up.name + "/" + place;
                 graphic.rectTransform.GetWorldCorners(corners);
-                Vector2 topLeft = RectTransformUtility.WorldToScreenPoint(camera, corners[0]);
-                Vector2 bottomRight = RectTransformUtility.WorldToScreenPoint(camera, corners[2]);
+                Vector2 bottomLeft = RectTransformUtility.WorldToScreenPoint(camera, corners[0]);
+                Vector2 topRight = RectTransformUtility.WorldToScreenPoint(camera, corners[2]);
                 Image image = graphic as Image;
                 string sprite = image != null && image.sprite != null ? image.sprite.name : "-";
                 line.Append("\n  ").Append(place)
@@ -336,7 +336,7 @@ namespace TortaTra.UI
                     .Append(sign != null && graphic.transform.IsChildOf(sign) ? " [loading sign]" : "")
                     .Append(" sprite ").Append(sprite)
                     .Append(" alpha ").Append(graphic.color.a.ToString("0.00"))
-                    .Append(" from ").Append(topLeft.ToString("0")).Append(" to ").Append(bottomRight.ToString("0"));
+                    .Append(" from ").Append(bottomLeft.ToString("0")).Append(" to ").Append(topRight.ToString("0"));
             }
             Log.Info(line.ToString());
         }
@@ -392,7 +392,7 @@ namespace TortaTra.UI
                 _root.SetAsLastSibling();
             }
             _root.pivot = _root.anchorMax = _root.anchorMin = new Vector2(0.5f, 0.5f);
-            if (screen is RectTransform copied) Follow(_root, copied);
+            if (screen is RectTransform screenRect) Follow(_root, screenRect);
             // The mask crops the enlarged background to the screen's rectangle.
             root.AddComponent<RectMask2D>();
 
