@@ -123,10 +123,10 @@ internal static class GameWindows
                 return;
             }
             // Nothing to do while the grid still holds the elements it had when it was last dressed.
-            InventoryElement hover;
+            InventoryElement dressedFirst;
             // Rebuilding a grid replaces its elements, so a different first element means the grid
             // needs dressing again.
-            if (DressedGrids.TryGetValue(__instance, out hover) && hover == elements[0])
+            if (DressedGrids.TryGetValue(__instance, out dressedFirst) && dressedFirst == elements[0])
             {
                 return;
             }
@@ -391,11 +391,11 @@ internal static class GameWindows
         title.rectTransform.GetWorldCorners(HeaderCorners);
         // The mean of the bottom-left and top-left corner heights, the vertical middle of the
         // title.
-        float top = (HeaderCorners[0].y + HeaderCorners[1].y) * 0.5f;
+        float titleMiddle = (HeaderCorners[0].y + HeaderCorners[1].y) * 0.5f;
         RectTransform rect = (RectTransform)button.transform;
         rect.GetWorldCorners(HeaderCorners);
-        float now = (HeaderCorners[0].y + HeaderCorners[1].y) * 0.5f;
-        float gap = top - now;
+        float buttonMiddle = (HeaderCorners[0].y + HeaderCorners[1].y) * 0.5f;
+        float gap = titleMiddle - buttonMiddle;
         // Gaps of a hundredth of a unit or less are ignored so the button is not moved by
         // rounding.
         if (Mathf.Abs(gap) > 0.01f)
