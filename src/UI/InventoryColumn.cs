@@ -121,16 +121,16 @@ internal static class InventoryColumn
 		var background = _background.rect;
 		// This is the box's bottom-right corner and the next line its top-right, both in the
 		// parent's space. Their y values give the window's height.
-		var right = parent.InverseTransformPoint(_background.TransformPoint(new Vector3(background.xMax, background.yMin, 0f)));
-		var top = parent.InverseTransformPoint(_background.TransformPoint(new Vector3(background.xMax, background.yMax, 0f)));
+		var bottomRight = parent.InverseTransformPoint(_background.TransformPoint(new Vector3(background.xMax, background.yMin, 0f)));
+		var topRight = parent.InverseTransformPoint(_background.TransformPoint(new Vector3(background.xMax, background.yMax, 0f)));
 		var slot = SlotSize();
-		var full = new Vector2(slot.x + Padding * 2, top.y - right.y);
+		var full = new Vector2(slot.x + Padding * 2, topRight.y - bottomRight.y);
 		// A size is written only when it differs by more than 0.1 units, so a steady layout is not
 		// rewritten every frame.
 		if ((_side.sizeDelta - full).sqrMagnitude > 0.01f) _side.sizeDelta = full;
 		// The window's centre is half its width past the gap. With the box's right edge at 300, a
 		// Gap of 6 and a width of 80, the centre x is 346.
-		var position = new Vector2(right.x + Gap + full.x * 0.5f, (right.y + top.y) * 0.5f);
+		var position = new Vector2(bottomRight.x + Gap + full.x * 0.5f, (bottomRight.y + topRight.y) * 0.5f);
 		var centre = parent.rect.center;
 		// The anchors sit at the parent's middle, so the anchored position is the offset from the
 		// parent rect's centre.
@@ -218,11 +218,11 @@ internal static class InventoryColumn
 		var want = new Vector2(Mathf.Abs(topRight.x - bottomLeft.x), Mathf.Abs(topRight.y - bottomLeft.y));
 		if ((chip.sizeDelta - want).sqrMagnitude > 0.01f) chip.sizeDelta = want;
 		// The middle: the row's own height, read at the window's centreline.
-		var mouth = slot.TransformPoint(slot.rect.center);
+		var slotMiddle = slot.TransformPoint(slot.rect.center);
 		var line = _side.TransformPoint(_side.rect.center);
 		// The card takes its x from the window's centreline and its y from the slot's middle, so
 		// it lines up with that row.
-		var at = new Vector3(line.x, mouth.y, 0f);
+		var at = new Vector3(line.x, slotMiddle.y, 0f);
 		var had = chip.TransformPoint(chip.rect.center);
 		var delta = at - had;
 		delta.z = 0f;
@@ -293,19 +293,19 @@ internal static class InventoryColumn
 			return;
 		}
 		// The caption stands in the upper half of the card, above the value.
-		var label_ = caption != null ? caption.GetComponent<TMP_Text>() : null;
-		if (label_ == null)
+		var captionText = caption != null ? caption.GetComponent<TMP_Text>() : null;
+		if (captionText == null)
 		{
-			label_ = CaltabexUi.Label("", chip, 12f, false, CaltabexUi.Muted);
-			label_.name = Caption;
-			label_.alignment = TextAlignmentOptions.Center;
-			label_.raycastTarget = false;
-			var ridx = label_.rectTransform;
-			ridx.anchorMin = new Vector2(0f, 0.52f); ridx.anchorMax = new Vector2(1f, 0.92f);
-			ridx.offsetMin = ridx.offsetMax = Vector2.zero;
+			captionText = CaltabexUi.Label("", chip, 12f, false, CaltabexUi.Muted);
+			captionText.name = Caption;
+			captionText.alignment = TextAlignmentOptions.Center;
+			captionText.raycastTarget = false;
+			var captionRect = captionText.rectTransform;
+			captionRect.anchorMin = new Vector2(0f, 0.52f); captionRect.anchorMax = new Vector2(1f, 0.92f);
+			captionRect.offsetMin = captionRect.offsetMax = Vector2.zero;
 		}
-		label_.gameObject.SetActive(true);
-		if (label_.text != words) label_.text = words;
+		captionText.gameObject.SetActive(true);
+		if (captionText.text != words) captionText.text = words;
 	}
 
 	/// <summary>Remembers a rect's place the first time it is moved.</summary>
