@@ -157,9 +157,9 @@ namespace TortaTra.UI
             if (item.m_equipped || (item.m_shared.m_useDurability && item.m_durability <= 0f))
                 return;
 
-            Inventory holded = ExtraInventory.Holding(player, item);
+            Inventory holding = ExtraInventory.Holding(player, item);
             // Equips only items actually held and only into an empty slot.
-            if (holded == null || Worn(player, item.m_shared.m_itemType) != null)
+            if (holding == null || Worn(player, item.m_shared.m_itemType) != null)
                 return;
 
             List<Player.MinorActionData> actions = Actions(player);
