@@ -60,13 +60,13 @@ namespace TortaTra.UI
             if (!CaltabexUi.On || !_root.gameObject.activeSelf || !_fill || !player)
                 return;
 
-            player.GetActionProgress(out _, out float width, out _);
+            player.GetActionProgress(out _, out float progress, out _);
             // The fill is written only when progress changed.
-            if (Mathf.Approximately(width, _shown))
+            if (Mathf.Approximately(progress, _shown))
                 return;
 
-            _shown = width;
-            _fill.fillAmount = Mathf.Clamp01(width);
+            _shown = progress;
+            _fill.fillAmount = Mathf.Clamp01(progress);
         }
 
         private static void Switch(bool on)
