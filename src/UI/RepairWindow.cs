@@ -135,13 +135,13 @@ namespace TortaTra.UI
             float   side = slot.x + 16f;
 
             Rect   r = _background.rect;
-            Vector3 tr = parent.InverseTransformPoint(
+            Vector3 topLeft = parent.InverseTransformPoint(
                 _background.TransformPoint(new Vector3(r.xMin, r.yMax, 0f)));
 
             // The top left corner of the background, brought into the parent's space; the flap's
             // centre lies 6 units left of it plus half the square, and half the square down, so
             // its top lines up with the panel's.
-            Vector2 at = new Vector2(tr.x - 6f - side * 0.5f, tr.y - side * 0.5f);
+            Vector2 at = new Vector2(topLeft.x - 6f - side * 0.5f, topLeft.y - side * 0.5f);
             // With centre anchors, anchoredPosition is measured from the parent's rect centre,
             // hence the subtraction.
             Set(_flap, new Vector2(side, side), at - parent.rect.center);
