@@ -560,7 +560,7 @@ namespace TortaTra.UI
             rect.SetParent(parent, false);
 
             TextMeshProUGUI text = GameText.Add(obj, model, enrich: true);
-            CaltabexUiSkin.Dress(text.gameObject, (Transform)null);
+            CaltabexUiSkin.Dress(text.gameObject, null);
             text.alignment = alignment;
             text.textWrappingMode = TextWrappingModes.NoWrap;
             text.raycastTarget = false;
