@@ -890,7 +890,6 @@ internal static class CornerHud
         {
             foodIcon.rectTransform.GetWorldCorners(Corners);
             float iconWidth = Corners[2].x - Corners[0].x;
-            float iconPixels = SizeIconPixels;
             Transform parent = _root.parent;
             float parentScale = ((parent != null) ? Mathf.Abs(parent.lossyScale.x) : 1f);
             if (iconWidth > 0f && parentScale > 0f)
@@ -898,7 +897,7 @@ internal static class CornerHud
                 // Scale matches the stock icon's world width against 104 reference pixels, undoes
                 // the parent scale, then applies 0.45 and the size setting in percent; an icon of
                 // 104 units under a unit-scale parent at 100 percent gives 0.45.
-                float scale = iconWidth / iconPixels / parentScale * BaseSize * Cfg.CornerHudSize.Value / 100f;
+                float scale = iconWidth / SizeIconPixels / parentScale * BaseSize * Cfg.CornerHudSize.Value / 100f;
                 Vector3 wanted = new Vector3(scale, scale, 1f);
                 if ((_root.localScale - wanted).sqrMagnitude > 1E-07f)
                 {

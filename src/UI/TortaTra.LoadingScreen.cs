@@ -495,8 +495,7 @@ namespace TortaTra.UI
             RectTransform place = (RectTransform)wordObject.transform;
             place.SetParent(_root, false);
             place.pivot = place.anchorMax = place.anchorMin = new Vector2(0.5f, 0.5f);
-            TMP_Text original = hud.m_loadingTip;
-            TextMeshProUGUI word = GameText.Add(wordObject, original, true);
+            TextMeshProUGUI word = GameText.Add(wordObject, hud.m_loadingTip, true);
             CaltabexUiSkin.Dress(word.gameObject);
             word.alignment = TextAlignmentOptions.Center;
             word.textWrappingMode = TextWrappingModes.NoWrap;

@@ -206,8 +206,7 @@ internal static class TrashBin
         // the two paths can both fire safely.
         go.GetComponent<Button>().onClick.AddListener(Discard);
         go.GetComponent<UIDragHandler>().m_onReleasedOn += _ => Discard();
-        Canvas canvas = go.GetComponent<Canvas>();
-        return canvas;
+        return go.GetComponent<Canvas>();
     }
 
     private static void Discard()
