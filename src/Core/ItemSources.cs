@@ -340,9 +340,9 @@ namespace TortaTra.Core
                 string prefabName = Prefab.NameOf(item);
                 if (!string.IsNullOrEmpty(prefabName))
                 {
-                    int total2;
-                    PerSourcePrefab.TryGetValue(prefabName, out total2);
-                    PerSourcePrefab[prefabName] = total2 + item.m_stack;
+                    int prefabTotal;
+                    PerSourcePrefab.TryGetValue(prefabName, out prefabTotal);
+                    PerSourcePrefab[prefabName] = prefabTotal + item.m_stack;
                 }
             }
 
