@@ -597,12 +597,12 @@ namespace TortaTra.Core
             _bookingShared = sharedName;
             // Any shared-name reserve turns off booking of container takes; TakeFromContainer then
             // keeps the reserve and its container is refreshed instead.
-            bool allowContainers = Filters.ReserveForShared(sharedName) == 0;
+            bool bookContainers = Filters.ReserveForShared(sharedName) == 0;
 
             bool drawersFirst = Cfg.DrawersBeforeChests;
             if (drawersFirst) taken += StationFromDrawers(origin, prefabName, amount, capture);
             if (taken < amount)
-                taken += StationFromContainers(origin, sharedName, amount - taken, allowContainers, capture);
+                taken += StationFromContainers(origin, sharedName, amount - taken, bookContainers, capture);
             if (!drawersFirst && taken < amount)
                 taken += StationFromDrawers(origin, prefabName, amount - taken, capture);
             if (taken < amount && Cfg.UseGroundItems.Value)
