@@ -560,8 +560,8 @@ namespace TortaTra.Config
         {
             // Quick slot i gets the digit key i+1. With 8 quick slots that is Alpha1 through
             // Alpha8, the same main keys their defaults use.
-            Adopt(old[0], QuickSlotKeys, i => (KeyCode)(KeyCode.Alpha1 + i));
-            Adopt(old[1], FoodSlotKeys, i => (KeyCode)(KeyCode.Alpha1 + i));
+            Adopt(old[0], QuickSlotKeys, i => KeyCode.Alpha1 + i);
+            Adopt(old[1], FoodSlotKeys, i => KeyCode.Alpha1 + i);
             // Only the three ammo letters exist, so this relies on AmmoSlotKeys having exactly
             // three entries. A longer array would throw here.
             Adopt(old[2], AmmoSlotKeys, i => OldAmmoLetters[i]);
