@@ -116,13 +116,13 @@ namespace TortaTra.Compat
             if (!Plugin.Active || __0 == null || player == null) {
                 return;
             }
-            ItemDrop.ItemData result = UpgradeItem(__0);
-            Inventory holder = ExtraInventory.Holding(player, result);
+            ItemDrop.ItemData upgraded = UpgradeItem(__0);
+            Inventory holder = ExtraInventory.Holding(player, upgraded);
             if (holder == null || holder == player.GetInventory()) {
                 return;
             }
             _page = holder;
-            _spot = result.m_gridPos;
+            _spot = upgraded.m_gridPos;
         }
 
         /// <summary>The lookup answers on the page the clone went to; with none, CST looks as it always did.</summary>
