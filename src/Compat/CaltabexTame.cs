@@ -30,7 +30,7 @@ namespace TortaTra.Compat
             TortaTraPanel.WhyOffElsewhere.Add(WhyOff);
         }
 
-        private static void Joined()
+        private static void AddStarCountSetting()
         {
             if (_starCount != null && !EnemyBars.StarSettings.Contains(_starCount)) {
                 EnemyBars.StarSettings.Add(_starCount);
@@ -49,7 +49,7 @@ namespace TortaTra.Compat
             }
             config.TryGetEntry(Section, "Creature health display", out _display);
             config.TryGetEntry(Section, "Star count above two", out _starCount);
-            Joined();
+            AddStarCountSetting();
         }
 
         /// <summary>Whether CaltabexTame's creature display is on.</summary>
