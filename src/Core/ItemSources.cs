@@ -915,8 +915,8 @@ namespace TortaTra.Core
                     // rather than counted as taken.
                     if (ZNetScene.instance == null) continue;
                     int whole = drop.m_itemData.m_stack;
-                    // The whole stack is counted here, which can exceed the step when the reserve
-                    // is not in force.
+                    // The whole stack is counted here, which is never more than the step: this
+                    // branch is only taken when the step covers the stack.
                     removed += whole;
                     ZNetScene.instance.Destroy(drop.gameObject);
                     if (sink != null) sink(position, SourceKind.Ground, tier, whole);
