@@ -590,8 +590,8 @@ internal static class MultiplayerDiagnostics
             // in the next.
             if (ContainerInUseState.TryGetValue(id, out bool previous) && previous == __result) return;
             ContainerInUseState[id] = __result;
-            // Only a transition into in-use is logged. A first sighting that is not in use, or a
-            // change back to released, stays quiet unless the cached state was previously true. On
+            // A transition into in-use is logged, and so is a change back to released, since the
+            // cached state was then true. Only a first sighting that is not in use stays quiet: on
             // a first sighting TryGetValue leaves previous false, so a first-seen free container
             // is never logged.
             if (!__result && !previous) return;
