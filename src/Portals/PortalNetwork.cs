@@ -750,19 +750,19 @@ namespace TortaTra.Portals
                     var source = PortalById(sourceId);
                     if (source == null || !SenderNear(sender, source)) return;
                 }
-                var package2 = new ZPackage();
-                package2.Write(sourceId);
-                package2.Write(targetId);
-                package2.Write(target.GetPosition());
-                package2.Write(target.GetRotation());
+                var answer = new ZPackage();
+                answer.Write(sourceId);
+                answer.Write(targetId);
+                answer.Write(target.GetPosition());
+                answer.Write(target.GetRotation());
                 // The host handles its own answer in place instead of routing it to itself.
                 if (localHost)
                 {
-                    package2.SetPos(0);
-                    HandleTravel(package2);
+                    answer.SetPos(0);
+                    HandleTravel(answer);
                 }
                 else if (ZRoutedRpc.instance != null)
-                    ZRoutedRpc.instance.InvokeRoutedRPC(sender, TravelRpc, package2);
+                    ZRoutedRpc.instance.InvokeRoutedRPC(sender, TravelRpc, answer);
             }
             catch (Exception e) { Log.Debug("Portal travel request rejected: " + e.Message); }
         }
