@@ -625,10 +625,10 @@ namespace TortaTra.Markers
             string count = group.Left < group.Markers.Count
                 ? group.Left + "/" + group.Markers.Count
                 : group.Markers.Count.ToString();
-            Button open_button = MarkerUi.Button((open ? "- " : "+ ") + name + "  (" + count + ")", row.transform, 14);
+            Button openButton = MarkerUi.Button((open ? "- " : "+ ") + name + "  (" + count + ")", row.transform, 14);
             // The checkbox owns the left edge; the group name gets the remaining width.
-            MarkerUi.Span(open_button.gameObject, 32, 80);
-            TMPro.TMP_Text buttonText = open_button.GetComponentInChildren<TMPro.TMP_Text>();
+            MarkerUi.Span(openButton.gameObject, 32, 80);
+            TMPro.TMP_Text buttonText = openButton.GetComponentInChildren<TMPro.TMP_Text>();
             buttonText.alignment = CaltabexUi.Align(TextAnchor.MiddleLeft);
             RectTransform buttonTextRect = buttonText.rectTransform;
             // Moves the button's text 4 pixels further right.
@@ -642,7 +642,7 @@ namespace TortaTra.Markers
             {
                 buttonText.color = DoneColour;
             }
-            open_button.onClick.AddListener(() =>
+            openButton.onClick.AddListener(() =>
             {
                 // Closing a group also folds its long list back.
                 if (!Open.Remove(name))
@@ -724,7 +724,7 @@ namespace TortaTra.Markers
             float roomTools = ToolsFromRight(remove, rename, only);
 
             MarkerRowHover hover = Hover(row, new GameObject[] { distance.gameObject },
-                new Button[] { only, rename, remove }, (RectTransform)open_button.transform, roomRest, roomTools);
+                new Button[] { only, rename, remove }, (RectTransform)openButton.transform, roomRest, roomTools);
             // A pending confirmation must not sit hidden behind a closed hover pane.
             if (armed)
             {
@@ -741,8 +741,8 @@ namespace TortaTra.Markers
             Color tint = marker.Done ? DoneColour : CaltabexUi.Text;
 
             // The whole row is the button that shows the marker on the map.
-            Button go = RowButton(row);
-            go.onClick.AddListener(() =>
+            Button showOnMap = RowButton(row);
+            showOnMap.onClick.AddListener(() =>
             {
                 if (Minimap.instance != null)
                 {
