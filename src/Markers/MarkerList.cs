@@ -565,11 +565,10 @@ namespace TortaTra.Markers
             float right = 2;
             foreach (Button button in buttons)
             {
-                Component c = button;
                 // Buttons from MarkerIcons carry a child named "Icon"; MarkerUi buttons with a
                 // word do not.
-                float side = c.transform.Find("Icon") != null ? ToolSide : ToolText;
-                MarkerUi.FromRight(c.gameObject, right, side);
+                float side = button.transform.Find("Icon") != null ? ToolSide : ToolText;
+                MarkerUi.FromRight(button.gameObject, right, side);
                 right += side + 2;
             }
             return right;
