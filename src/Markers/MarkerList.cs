@@ -631,7 +631,7 @@ namespace TortaTra.Markers
             buttonText.alignment = CaltabexUi.Align(TextAnchor.MiddleLeft);
             RectTransform buttonTextRect = buttonText.rectTransform;
             // Moves the button's text 4 pixels further right.
-            buttonTextRect.offsetMin = new Vector2(buttonTextRect.offsetMin.x + 10 - 6, buttonTextRect.offsetMin.y);
+            buttonTextRect.offsetMin = new Vector2(buttonTextRect.offsetMin.x + 10 - MarkerUi.LabelInset, buttonTextRect.offsetMin.y);
             // Hidden groups and finished ones are dimmed.
             if (MarkerStore.IsHidden(name))
             {

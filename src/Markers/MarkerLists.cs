@@ -247,7 +247,7 @@ namespace TortaTra.Markers
                     break;
                 case MarkerStore.AddResult.Full:
                     player.Message(MessageHud.MessageType.Center,
-                        string.Format(Loc.T("marker.full"), 2000));
+                        string.Format(Loc.T("marker.full"), MarkerStore.MaxMarkers));
                     break;
             }
         }
