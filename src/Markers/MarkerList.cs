@@ -40,8 +40,8 @@ namespace TortaTra.Markers
         private static TMPro.TMP_Text _collapseLabel;
         private static TMPro.TMP_Text _allLabel;
         /// <summary>
-        /// The show-all button starts here, just right of the title. The title is placed 18 in and
-        /// 204 wide, so the two do not overlap.
+        /// The show-all button starts here, just right of the title. The title is placed 18 in from
+        /// the left and 204 in from the right, so the two do not overlap.
         /// </summary>
         private const float HeaderToggleLeft = 142;
         private static TMPro.TMP_InputField _search;
