@@ -502,10 +502,10 @@ namespace TortaTra.Portals {
 
                 CraftingStation station = recipe.m_craftingStation;
                 // With no station, or no way to ask, the station level is taken as known.
-                bool level = station == null || KnowsStation == null
+                bool levelKnown = station == null || KnowsStation == null
                     || KnowsStation(__instance, station.m_name, recipe.m_minStationLevel);
                 HashSet<string> known = KnownMaterial(__instance);
-                __result = level && _unlockShared != null && known != null
+                __result = levelKnown && _unlockShared != null && known != null
                     && known.Contains(_unlockShared);
                 // The game's own check is skipped, so the unlock depends only on the level and the
                 // unlock item.
