@@ -252,9 +252,9 @@ internal static class MarkerStore
 
     private static void Changed()
     {
-        int shape = Revision + 1;
-        Revision = shape;
-        ShapeRevision = shape;
+        int next = Revision + 1;
+        Revision = next;
+        ShapeRevision = next;
         Write();
     }
 
@@ -333,9 +333,9 @@ internal static class MarkerStore
         }
 
         // The list has changed, whether it was read or emptied by a failed read.
-        int shape = Revision + 1;
-        Revision = shape;
-        ShapeRevision = shape;
+        int next = Revision + 1;
+        Revision = next;
+        ShapeRevision = next;
     }
 
     /// <summary>What adding a spot led to.</summary>
