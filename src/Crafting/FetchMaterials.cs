@@ -88,11 +88,11 @@ namespace TortaTra.Crafting {
                 }
             }
 
-            string piece_ = Localization.instance.Localize(piece.m_name);
+            string pieceName = Localization.instance.Localize(piece.m_name);
             // The missing list only shows when something was taken; when nothing was taken at all,
             // one "none" message replaces both lists.
             if (any) {
-                string taken = Loc.T("fetch.taken").Replace("{0}", piece_) + ": " + Text;
+                string taken = Loc.T("fetch.taken").Replace("{0}", pieceName) + ": " + Text;
                 string left = missing.Length > 0 ? Loc.T("fetch.missing") + ": " + missing : null;
                 // The center message holds both lines together, while the top-left log gets them
                 // as separate entries.
@@ -101,7 +101,7 @@ namespace TortaTra.Crafting {
                 if (left != null) player.Message(MessageHud.MessageType.TopLeft, left);
                 MarkerKeys.PlayWritingSound(player.transform.position);
             } else {
-                player.Message(MessageHud.MessageType.Center, Loc.T("fetch.none").Replace("{0}", piece_));
+                player.Message(MessageHud.MessageType.Center, Loc.T("fetch.none").Replace("{0}", pieceName));
             }
         }
 
