@@ -168,10 +168,10 @@ namespace TortaTra.Crafting
                 ? elementRoot.Find("res_amount")?.GetComponent<TMP_Text>()
                 : null;
             // Skipped when the text is not a plain number, so the prefix is never added twice.
-            if (text == null || !int.TryParse(text.text, out int has))
+            if (text == null || !int.TryParse(text.text, out int cost))
                 return;
             // Example: 40 held against a cost of 5 reads "40/5".
-            text.text = held + "/" + has;
+            text.text = held + "/" + cost;
             text.textWrappingMode = TextWrappingModes.NoWrap;
             text.overflowMode = TextOverflowModes.Overflow;
         }
