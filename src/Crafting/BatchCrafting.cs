@@ -474,7 +474,7 @@ internal static class BatchCrafting
 
         var interactable = _queued == null && Timer(gui) < 0;
         _minus.interactable = interactable && _chosen > 1;
-        _plus.interactable = interactable && _chosen < 999;
+        _plus.interactable = interactable && _chosen < BatchMath.Limit;
         _max.interactable = interactable && _maximum > 0;
         _amount.interactable = interactable;
         var amountChanged = _textChosen != _chosen;
@@ -575,7 +575,7 @@ internal static class BatchCrafting
             return;
         }
 
-        _chosen = Mathf.Clamp(value, 1, 999);
+        _chosen = Mathf.Clamp(value, 1, BatchMath.Limit);
         _amount.SetTextWithoutNotify(_chosen.ToString());
     }
 

@@ -123,7 +123,7 @@ internal static class BatchMaterials
         // recipes.
         if (NoCost(player) && !recipe.m_requireOnlyOneIngredient)
         {
-            return 999;
+            return BatchMath.Limit;
         }
 
         Costs.Clear();
