@@ -79,18 +79,18 @@ internal static class DrawerModel
         }
 
         // The body is drawn at two thirds of its modelled size.
-        body.transform.localScale = Vector3.one * 0.6666667f;
+        body.transform.localScale = Vector3.one * DrawerScale.Width;
 
         // The collider, the face and the snap points follow the scaled body.
         var surface = filter.sharedMesh.bounds;
         // Every scaled value uses the same 0.6666667 as the body's localScale; change one and the
         // collider, face and snap points drift off the drawn mesh. A 1.2 m wide model, for
         // instance, gives a 0.8 m wide box.
-        Bounds bounds = new Bounds(surface.center * 0.6666667f, surface.size * 0.6666667f);
+        Bounds bounds = new Bounds(surface.center * DrawerScale.Width, surface.size * DrawerScale.Width);
         // Anchor and Size are in the prefab's space, not the body's, so they take the body's scale
         // by hand. On the built-in shape the 0.7 x 0.5 panel becomes about 0.467 x 0.333.
-        spec.Anchor *= 0.6666667f;
-        spec.Size *= 0.6666667f;
+        spec.Anchor *= DrawerScale.Width;
+        spec.Size *= DrawerScale.Width;
 
         var collider = new GameObject("EW_DrawerCollider");
         collider.transform.SetParent(prefab.transform, false);
