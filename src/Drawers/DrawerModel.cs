@@ -61,16 +61,16 @@ internal static class DrawerModel
         var filter = body.AddComponent<MeshFilter>();
         var rend = body.AddComponent<MeshRenderer>();
 
-        FbxReader.Result tex = LoadModel(modelFile, front);
-        if (tex != null)
+        FbxReader.Result model = LoadModel(modelFile, front);
+        if (model != null)
         {
-            filter.sharedMesh = tex.Mesh;
+            filter.sharedMesh = model.Mesh;
             // Only keep the model's own UVs when the texture genuinely belongs to this shape.
-            if (PaintedFor(tex))
-                OwnUvs.Add(tex.Mesh);
-            Reproject(tex.Mesh);
-            rend.sharedMaterials = Skins(borrowed, tex, tex.Mesh.subMeshCount, spec, out _);
-            Place(spec, tex.Mesh);
+            if (PaintedFor(model))
+                OwnUvs.Add(model.Mesh);
+            Reproject(model.Mesh);
+            rend.sharedMaterials = Skins(borrowed, model, model.Mesh.subMeshCount, spec, out _);
+            Place(spec, model.Mesh);
         }
         else
         {
@@ -128,11 +128,11 @@ internal static class DrawerModel
         string name, out FbxReader.Fit fitted)
     {
         fitted = null;
-        FbxReader.Result tex = LoadModel(modelFile, FbxReader.Front.Read);
-        if (tex == null)
+        FbxReader.Result model = LoadModel(modelFile, FbxReader.Front.Read);
+        if (model == null)
             return false;
 
-        fitted = tex.Fitted;
+        fitted = model.Fitted;
 
         Material borrowed = BorrowMaterial(prefab);
         // The material is borrowed first for the same reason: the fallback reads renderers that
@@ -145,13 +145,13 @@ internal static class DrawerModel
         var filter = body.AddComponent<MeshFilter>();
         var rend = body.AddComponent<MeshRenderer>();
 
-        filter.sharedMesh = tex.Mesh;
+        filter.sharedMesh = model.Mesh;
         // The same ordering rule as in Build: register the mesh in OwnUvs before Reproject reads
         // the set.
-        if (PaintedFor(tex))
-            OwnUvs.Add(tex.Mesh);
-        Reproject(tex.Mesh);
-        rend.sharedMaterials = Skins(borrowed, tex, tex.Mesh.subMeshCount, null, out _);
+        if (PaintedFor(model))
+            OwnUvs.Add(model.Mesh);
+        Reproject(model.Mesh);
+        rend.sharedMaterials = Skins(borrowed, model, model.Mesh.subMeshCount, null, out _);
 
         // The body is scaled by size; the collider and the snap points follow it
         body.transform.localScale = Vector3.one * size;
@@ -185,8 +185,8 @@ internal static class DrawerModel
             return null;
         // The fit handed back by BuildPlain is reused, so this part lands in the same parent space
         // as the body it joins.
-        FbxReader.Result tex = FbxReader.Load(modelFile, 1.0f, FbxReader.Front.Read, fitted);
-        if (tex == null)
+        FbxReader.Result model = FbxReader.Load(modelFile, 1.0f, FbxReader.Front.Read, fitted);
+        if (model == null)
             return null;
 
         var part = new GameObject(name);
@@ -195,13 +195,13 @@ internal static class DrawerModel
         part.transform.localScale = Vector3.one * size;
         var filter = part.AddComponent<MeshFilter>();
         var rend = part.AddComponent<MeshRenderer>();
-        filter.sharedMesh = tex.Mesh;
+        filter.sharedMesh = model.Mesh;
         // The same ordering rule again: OwnUvs has to be filled before Reproject runs on this
         // mesh.
-        if (PaintedFor(tex))
-            OwnUvs.Add(tex.Mesh);
-        Reproject(tex.Mesh);
-        rend.sharedMaterials = Skins(BorrowMaterial(prefab), tex, tex.Mesh.subMeshCount, null, out _);
+        if (PaintedFor(model))
+            OwnUvs.Add(model.Mesh);
+        Reproject(model.Mesh);
+        rend.sharedMaterials = Skins(BorrowMaterial(prefab), model, model.Mesh.subMeshCount, null, out _);
         return part;
     }
 
