@@ -153,8 +153,8 @@ namespace TortaTra.Drawers
         // The front of the style that uses the given model; Read when no style uses it.
         private static FbxReader.Front FrontOf(string modelFile)
         {
-            foreach (var model in Looks)
-                if (string.Equals(model.Model, modelFile, StringComparison.OrdinalIgnoreCase)) return model.Front;
+            foreach (var look in Looks)
+                if (string.Equals(look.Model, modelFile, StringComparison.OrdinalIgnoreCase)) return look.Front;
             return FbxReader.Front.Read;
         }
 
