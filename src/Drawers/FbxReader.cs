@@ -112,7 +112,7 @@ namespace TortaTra.Drawers
 				// UnitScaleFactor is centimetres per file unit, so dividing by 100 gives metres: 1
 				// becomes 0.01 and 100 becomes 1. A missing value falls back to 1, which gives
 				// 0.01.
-				float raw = (float)(Setting(root, "UnitScaleFactor", 1d) / 100d);
+				float unitScale = (float)(Setting(root, "UnitScaleFactor", 1d) / 100d);
 				// The model node's own placement, read from the file.
 				UnityEngine.Vector3 translation = Triple(models[0], "Lcl Translation", 0f);
 				UnityEngine.Vector3 rotation = Triple(models[0], "Lcl Rotation", 0f);
@@ -127,15 +127,15 @@ namespace TortaTra.Drawers
 				// Scaling is not uniform.
 				UnityEngine.Matrix4x4 normalTransform = geometric.inverse.transpose;
 				Part only = parts[0];
-				List<UnityEngine.Vector3> places =
+				List<UnityEngine.Vector3> positions =
 					new List<UnityEngine.Vector3>(only.PolygonIndices.Length);
-				List<UnityEngine.Vector3> dressing =
+				List<UnityEngine.Vector3> normals =
 					new List<UnityEngine.Vector3>(only.PolygonIndices.Length);
-				List<UnityEngine.Color> dyes = only.Colors != null
+				List<UnityEngine.Color> colors = only.Colors != null
 					? new List<UnityEngine.Color>(only.PolygonIndices.Length) : null;
-				List<int> ways = new List<int>(only.PolygonIndices.Length * 2);
+				List<int> triangles = new List<int>(only.PolygonIndices.Length * 2);
 				List<int> corners = new List<int>(8);
-				bool have = only.Normals != null;
+				bool hasNormals = only.Normals != null;
 				for (int index = 0; index < only.PolygonIndices.Length; index++)
 				{
 					int corner = only.PolygonIndices[index];
@@ -144,8 +144,8 @@ namespace TortaTra.Drawers
 					// it, e.g. -3 becomes 2.
 					if (last) corner = ~corner;
 					UnityEngine.Vector3 point = geometric.MultiplyPoint3x4(Raw(only.Vertices, corner));
-					places.Add(Mirrored(Convert(point, axes)) * raw);
-					if (have)
+					positions.Add(Mirrored(Convert(point, axes)) * unitScale);
+					if (hasNormals)
 					{
 						// ByVertex normals are indexed by control point; otherwise they are
 						// indexed by polygon-vertex position.
@@ -154,51 +154,51 @@ namespace TortaTra.Drawers
 							record = record < only.NormalIndices.Length ? only.NormalIndices[record] : -1;
 						// One unreadable normal drops all of the file's normals for this mesh, and
 						// they are recalculated instead. A partial list is never set.
-						if (record < 0 || record * 3 + 2 >= only.Normals.Length) have = false;
-						else dressing.Add(Mirrored(Convert(
+						if (record < 0 || record * 3 + 2 >= only.Normals.Length) hasNormals = false;
+						else normals.Add(Mirrored(Convert(
 							normalTransform.MultiplyVector(Raw(only.Normals, record)), axes)).normalized);
 					}
-					if (dyes != null)
+					if (colors != null)
 					{
 						int record = only.ColorsByVertex ? corner : index;
 						if (only.ColorIndices != null)
 							record = record < only.ColorIndices.Length ? only.ColorIndices[record] : -1;
 						// Colours behave the same way: one bad record discards every colour, so
 						// the counts never mismatch.
-						if (record < 0 || record * 4 + 3 >= only.Colors.Length) dyes = null;
-						else dyes.Add(new UnityEngine.Color(
+						if (record < 0 || record * 4 + 3 >= only.Colors.Length) colors = null;
+						else colors.Add(new UnityEngine.Color(
 							(float)only.Colors[record * 4], (float)only.Colors[record * 4 + 1],
 							(float)only.Colors[record * 4 + 2], (float)only.Colors[record * 4 + 3]));
 					}
-					corners.Add(places.Count - 1);
+					corners.Add(positions.Count - 1);
 					// A polygon ends where its index is negated, and polygons of more than
 					// three corners are cut from their first corner.
 					if (last)
 					{
 						for (int rim = 1; rim + 1 < corners.Count; rim++)
-						{ ways.Add(corners[0]); ways.Add(corners[rim + 1]); ways.Add(corners[rim]); }
+						{ triangles.Add(corners[0]); triangles.Add(corners[rim + 1]); triangles.Add(corners[rim]); }
 						corners.Clear();
 					}
 				}
-				Mesh unity = new Mesh { name = "BV_UnityMesh" };
+				Mesh mesh = new Mesh { name = "BV_UnityMesh" };
 				// Past 65535 vertices the default 16-bit index format cannot address them all.
-				if (places.Count > UInt16.MaxValue) unity.indexFormat =
+				if (positions.Count > UInt16.MaxValue) mesh.indexFormat =
 					UnityEngine.Rendering.IndexFormat.UInt32;
-				unity.SetVertices(places);
-				// FileUvs yields one UV per polygon vertex in file order, which matches places
+				mesh.SetVertices(positions);
+				// FileUvs yields one UV per polygon vertex in file order, which matches positions
 				// because there is exactly one part.
-				unity.SetUVs(0, FileUvs(parts, places.Count));
-				unity.SetTriangles(ways, 0);
-				if (dyes != null && dyes.Count == places.Count) unity.SetColors(dyes);
-				if (have) unity.SetNormals(dressing);
-				else unity.RecalculateNormals();
-				unity.RecalculateTangents();
-				unity.RecalculateBounds();
-				Result result = new Result { Mesh = unity, Fitted = new Fit { Scale = raw } };
+				mesh.SetUVs(0, FileUvs(parts, positions.Count));
+				mesh.SetTriangles(triangles, 0);
+				if (colors != null && colors.Count == positions.Count) mesh.SetColors(colors);
+				if (hasNormals) mesh.SetNormals(normals);
+				else mesh.RecalculateNormals();
+				mesh.RecalculateTangents();
+				mesh.RecalculateBounds();
+				Result result = new Result { Mesh = mesh, Fitted = new Fit { Scale = unitScale } };
 				result.TextureName = FindTexture(root);
 				CollectSkins(root, result.Skins);
-				Log.Info("  FBX read as Unity places it: " + unity.bounds.size.ToString("0.000")
-					+ " m, " + (have ? "own normals" : "normals recalculated") + ".");
+				Log.Info("  FBX read as Unity places it: " + mesh.bounds.size.ToString("0.000")
+					+ " m, " + (hasNormals ? "own normals" : "normals recalculated") + ".");
 				return result;
 			}
 			catch (Exception ex)
