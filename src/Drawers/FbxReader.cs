@@ -718,14 +718,13 @@ namespace TortaTra.Drawers
 			mesh.RecalculateTangents();
 			mesh.RecalculateBounds();
 
-			Result result = new Result
+			return new Result
 			{
 				Mesh = mesh,
 				PanelBounds = panelBounds,
 				HasPanel = hasPanel,
 				Fitted = new Fit { Scale = scale, Offset = offset },
 			};
-			return result;
 		}
 
 		/// <summary>Re-spreads UVs over a mesh's own submesh triangles by projecting each one onto its 2D extent, preserving the mesh's original winding and topology.</summary>
