@@ -97,41 +97,41 @@ namespace TortaTra.Backpacks
 
             // The shared data is changed on the clone, so every backpack instance sees these
             // values.
-            ItemDrop.ItemData.SharedData itemData = _prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
-            itemData.m_itemType = ItemDrop.ItemData.ItemType.Misc;
+            ItemDrop.ItemData.SharedData shared = _prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_itemType = ItemDrop.ItemData.ItemType.Misc;
 
             // The quality is the level.
-            itemData.m_maxQuality = MaxLevel;
+            shared.m_maxQuality = MaxLevel;
 
             // One per slot, because each backpack carries custom data of its own.
-            itemData.m_maxStackSize = 1;
+            shared.m_maxStackSize = 1;
 
-            itemData.m_weight = Weight;
+            shared.m_weight = Weight;
 
             // Zero keeps the weight the same at every level.
-            itemData.m_scaleWeightByQuality = 0;
+            shared.m_scaleWeightByQuality = 0;
 
-            itemData.m_useDurability = false;
-            itemData.m_canBeReparied = false;
-            itemData.m_destroyBroken = false;
+            shared.m_useDurability = false;
+            shared.m_canBeReparied = false;
+            shared.m_destroyBroken = false;
 
-            itemData.m_teleportable = true;
+            shared.m_teleportable = true;
 
             // Nothing of the belt's effects, set or armour is kept.
-            itemData.m_setName = string.Empty;
-            itemData.m_setSize = 0;
-            itemData.m_movementModifier = 0;
-            itemData.m_armor = 0;
-            itemData.m_armorPerLevel = 0;
-            itemData.m_equipStatusEffect = null;
-            itemData.m_setStatusEffect = null;
-            itemData.m_value = 0;
+            shared.m_setName = string.Empty;
+            shared.m_setSize = 0;
+            shared.m_movementModifier = 0;
+            shared.m_armor = 0;
+            shared.m_armorPerLevel = 0;
+            shared.m_equipStatusEffect = null;
+            shared.m_setStatusEffect = null;
+            shared.m_value = 0;
 
             // The equip time is the deer hide cape's.
             GameObject cape = PrefabManager.Instance.GetPrefab(CapeName);
             ItemDrop capeDrop = cape != null ? cape.GetComponent<ItemDrop>() : null;
             // Without the cape prefab the backpack equips instantly rather than failing.
-            itemData.m_equipDuration = capeDrop != null ? capeDrop.m_itemData.m_shared.m_equipDuration : 0f;
+            shared.m_equipDuration = capeDrop != null ? capeDrop.m_itemData.m_shared.m_equipDuration : 0f;
 
             Dress(_prefab);
 
