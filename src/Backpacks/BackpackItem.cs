@@ -402,9 +402,9 @@ namespace TortaTra.Backpacks
 
             private static void Prefix(InventoryGui __instance)
             {
-                ItemDrop.ItemData box = UpgradeItem(__instance);
+                ItemDrop.ItemData item = UpgradeItem(__instance);
                 // Copied, so the data is kept even after the old item is removed for the upgrade.
-                _upgrading = Is(box) ? new Dictionary<string, string>(box.m_customData) : null;
+                _upgrading = Is(item) ? new Dictionary<string, string>(item.m_customData) : null;
             }
 
             /// <summary>
