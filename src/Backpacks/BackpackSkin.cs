@@ -71,19 +71,19 @@ internal static class BackpackSkin
 
         //The model is either in the player's space or in the body mesh's: whichever puts it
         //nearer the body mesh's bounds is taken as the space it was made in.
-        Matrix4x4 toModel = equipment.transform.worldToLocalMatrix * body.transform.localToWorldMatrix;
+        Matrix4x4 bodyToPlayer = equipment.transform.worldToLocalMatrix * body.transform.localToWorldMatrix;
         // This maps the player's local space into the body mesh's space. The model is tried in
         // both spaces below.
-        Matrix4x4 toPlayer = toModel.inverse;
+        Matrix4x4 playerToBody = bodyToPlayer.inverse;
 
         Bounds meshBounds = key.bounds;
         Vector3 probe = source.bounds.center;
         float asModel = Off(meshBounds, probe);
-        float asPlayer = Off(meshBounds, toPlayer.MultiplyPoint3x4(probe));
+        float asPlayer = Off(meshBounds, playerToBody.MultiplyPoint3x4(probe));
         // The distances are squared and are zero when the probe lies inside the bounds. On a tie
         // the body mesh's space is kept.
         bool playerSpace = asPlayer < asModel;
-        Matrix4x4 alignment = playerSpace ? toPlayer : Matrix4x4.identity;
+        Matrix4x4 alignment = playerSpace ? playerToBody : Matrix4x4.identity;
         Core.Log.Info("Backpack: modelled in the " + (playerSpace ? "player's" : "body mesh's")
             + " space (off the body by " + Mathf.Sqrt(asModel).ToString("0.###") + " as mesh, "
             + Mathf.Sqrt(asPlayer).ToString("0.###") + " as player); body bounds " + meshBounds.ToString("0.###") + ".");
