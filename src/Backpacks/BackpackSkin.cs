@@ -141,17 +141,17 @@ internal static class BackpackSkin
         for (int i = 0; i < weights.Length; i++)
         {
             // The part of the point that stays rigid. With red 0.25 it is 0.75.
-            float free = 1f - Mathf.Clamp01(mask[i].r);
-            if (free <= 0f)
+            float rigidShare = 1f - Mathf.Clamp01(mask[i].r);
+            if (rigidShare <= 0f)
             {
                 continue;
             }
 
             rigid++;
-            Add(left, weights[i].boneIndex0, weights[i].weight0 * free);
-            Add(left, weights[i].boneIndex1, weights[i].weight1 * free);
-            Add(left, weights[i].boneIndex2, weights[i].weight2 * free);
-            Add(left, weights[i].boneIndex3, weights[i].weight3 * free);
+            Add(left, weights[i].boneIndex0, weights[i].weight0 * rigidShare);
+            Add(left, weights[i].boneIndex1, weights[i].weight1 * rigidShare);
+            Add(left, weights[i].boneIndex2, weights[i].weight2 * rigidShare);
+            Add(left, weights[i].boneIndex3, weights[i].weight3 * rigidShare);
         }
 
         // Either every red is at least 1 or the model has no colours, so the body's weights stand
