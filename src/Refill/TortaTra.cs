@@ -85,7 +85,7 @@ internal sealed class ManualRefill : MonoBehaviour
 		private static void Postfix(Component __instance)
 		{
 			ZNetView component = __instance.GetComponent<ZNetView>();
-			if (component != null && component.IsValid() && (Object)(object)__instance.GetComponent<ManualRefill>() == (Object)null)
+			if (component != null && component.IsValid() && __instance.GetComponent<ManualRefill>() == null)
 			{
 				__instance.gameObject.AddComponent<ManualRefill>();
 			}
@@ -99,7 +99,7 @@ internal sealed class ManualRefill : MonoBehaviour
 		{
 			// The manual fill is only used when the player has no suitable item in hand or
 			// inventory; otherwise the normal game path runs.
-			if (!Local(user) || (object)item != null || (object)SmelterItem(__instance, user.GetInventory()) != null)
+			if (!Local(user) || item != null || SmelterItem(__instance, user.GetInventory()) != null)
 			{
 				return true;
 			}
@@ -114,7 +114,7 @@ internal sealed class ManualRefill : MonoBehaviour
 	{
 		private static bool Prefix(Smelter __instance, Humanoid user, ItemDrop.ItemData item, ref bool __result)
 		{
-			if (!Local(user) || (object)item != null || FuelHeld(user, __instance.m_fuelItem))
+			if (!Local(user) || item != null || FuelHeld(user, __instance.m_fuelItem))
 			{
 				return true;
 			}
@@ -128,7 +128,7 @@ internal sealed class ManualRefill : MonoBehaviour
 	{
 		private static bool Prefix(CookingStation __instance, Humanoid user, ItemDrop.ItemData item, ref bool __result)
 		{
-			if (!Local(user) || (object)item != null || FuelHeld(user, __instance.m_fuelItem))
+			if (!Local(user) || item != null || FuelHeld(user, __instance.m_fuelItem))
 			{
 				return true;
 			}
@@ -142,7 +142,7 @@ internal sealed class ManualRefill : MonoBehaviour
 	{
 		private static bool Prefix(CookingStation __instance, Humanoid user, ref bool __result)
 		{
-			if (!Local(user) || Done(__instance) || (object)CookingItem(__instance, user.GetInventory()) != null)
+			if (!Local(user) || Done(__instance) || CookingItem(__instance, user.GetInventory()) != null)
 			{
 				return true;
 			}
@@ -156,10 +156,10 @@ internal sealed class ManualRefill : MonoBehaviour
 	{
 		private static bool Prefix(Fermenter __instance, Humanoid user, bool hold, ref bool __result)
 		{
-			ZNetView component = ((Component)__instance).GetComponent<ZNetView>();
+			ZNetView component = __instance.GetComponent<ZNetView>();
 			// A fermenter with content other than zero is left to the game, so interacting with a
 			// full or finished fermenter keeps its normal behaviour.
-			if (!Local(user) || hold || (Object)component == (Object)null || !component.IsValid() || component.GetZDO().GetInt(ZDOVars.s_content, 0) != 0 || (object)FermenterItem(__instance, user.GetInventory()) != null)
+			if (!Local(user) || hold || component == null || !component.IsValid() || component.GetZDO().GetInt(ZDOVars.s_content, 0) != 0 || FermenterItem(__instance, user.GetInventory()) != null)
 			{
 				return true;
 			}
@@ -177,8 +177,8 @@ internal sealed class ManualRefill : MonoBehaviour
 			{
 				return true;
 			}
-			ManualRefill component = ((Component)__instance).GetComponent<ManualRefill>();
-			if ((Object)component == (Object)null || (Object)component._view == (Object)null || !component._view.IsValid())
+			ManualRefill component = __instance.GetComponent<ManualRefill>();
+			if (component == null || component._view == null || !component._view.IsValid())
 			{
 				return true;
 			}
@@ -277,13 +277,13 @@ internal sealed class ManualRefill : MonoBehaviour
 
 	private void Awake()
 	{
-		_view = ((Component)this).GetComponent<ZNetView>();
-		_smelter = ((Component)this).GetComponent<Smelter>();
-		_cooking = ((Component)this).GetComponent<CookingStation>();
-		_fire = ((Component)this).GetComponent<Fireplace>();
-		_fermenter = ((Component)this).GetComponent<Fermenter>();
-		_collider = ((Component)this).GetComponentInChildren<Collider>();
-		if (!((Object)_view == (Object)null) && _view.IsValid())
+		_view = GetComponent<ZNetView>();
+		_smelter = GetComponent<Smelter>();
+		_cooking = GetComponent<CookingStation>();
+		_fire = GetComponent<Fireplace>();
+		_fermenter = GetComponent<Fermenter>();
+		_collider = GetComponentInChildren<Collider>();
+		if (!(_view == null) && _view.IsValid())
 		{
 			// Both handlers are registered on every copy, because any client may become the owner
 			// that receives requests and every client may get replies.
@@ -296,14 +296,14 @@ internal sealed class ManualRefill : MonoBehaviour
 	{
 		if (On && Plugin.Active)
 		{
-			return (Object)user == (Object)Player.m_localPlayer;
+			return user == Player.m_localPlayer;
 		}
 		return false;
 	}
 
 	private static bool FuelHeld(Humanoid user, ItemDrop fuel)
 	{
-		if ((Object)fuel != (Object)null)
+		if (fuel != null)
 		{
 			return user.GetInventory().HaveItem(fuel.m_itemData.m_shared.m_name, true);
 		}
@@ -315,7 +315,7 @@ internal sealed class ManualRefill : MonoBehaviour
 		// Clears entries older than 10 seconds in unscaled time before counting, so lost replies
 		// do not block new requests forever; at most 32 may be outstanding.
 		ManualRefill component = station.GetComponent<ManualRefill>();
-		if ((Object)component == (Object)null || (Object)component._view == (Object)null || !component._view.IsValid())
+		if (component == null || component._view == null || !component._view.IsValid())
 		{
 			return false;
 		}
@@ -351,7 +351,7 @@ internal sealed class ManualRefill : MonoBehaviour
 		component._pending[num] = new Pending
 		{
 			Owner = component._view.GetZDO().GetOwner(),
-			Cooking = (kind == Kind.Material && (Object)component._cooking != (Object)null),
+			Cooking = (kind == Kind.Material && component._cooking != null),
 			Sent = unscaledTime
 		};
 		component._view.InvokeRPC("TortaTra_ManualFill", (int)kind, num);
@@ -367,9 +367,9 @@ internal sealed class ManualRefill : MonoBehaviour
 			_pending.Remove(ticket);
 			// Cooking skill is raised locally on success, at 0.4 per added item, because the
 			// owner's side cannot raise the requester's skill.
-			if (filled && value.Cooking && (Object)_cooking != (Object)null && _cooking.m_skill != 0 && (Object)Player.m_localPlayer != (Object)null)
+			if (filled && value.Cooking && _cooking != null && _cooking.m_skill != 0 && Player.m_localPlayer != null)
 			{
-				((Character)Player.m_localPlayer).RaiseSkill(_cooking.m_skill, 0.4f);
+				Player.m_localPlayer.RaiseSkill(_cooking.m_skill, 0.4f);
 			}
 		}
 	}
@@ -378,7 +378,7 @@ internal sealed class ManualRefill : MonoBehaviour
 	{
 		// Only the current owner acts, and kind must be 0 or 1 (Fuel or Material); any other
 		// request gets no reply and expires on the requester.
-		if (!On || (Object)_view == (Object)null || !_view.IsValid() || !_view.IsOwner() || kind < 0 || kind > 1)
+		if (!On || _view == null || !_view.IsValid() || !_view.IsOwner() || kind < 0 || kind > 1)
 		{
 			return;
 		}
@@ -387,12 +387,12 @@ internal sealed class ManualRefill : MonoBehaviour
 		Player player = null;
 		foreach (Player allPlayer in Player.GetAllPlayers())
 		{
-			if ((Object)allPlayer == (Object)null)
+			if (allPlayer == null)
 			{
 				continue;
 			}
-			ZNetView component = ((Component)allPlayer).GetComponent<ZNetView>();
-			if ((Object)component != (Object)null && component.IsValid() && component.GetZDO().GetOwner() == sender)
+			ZNetView component = allPlayer.GetComponent<ZNetView>();
+			if (component != null && component.IsValid() && component.GetZDO().GetOwner() == sender)
 			{
 				player = allPlayer;
 				break;
@@ -400,7 +400,7 @@ internal sealed class ManualRefill : MonoBehaviour
 		}
 		// Distance is measured to the closest point on the station's collider, with 1.5 units of
 		// slack over the player's interact distance.
-		if (!((Object)player == (Object)null) && !((Character)player).IsDead() && !(Vector3.Distance(((Collider)_collider != (Object)null) ? ((Collider)_collider).ClosestPoint(((Component)player).transform.position) : ((Component)this).transform.position, ((Component)player).transform.position) > player.m_maxInteractDistance + 1.5f))
+		if (!(player == null) && !player.IsDead() && !(Vector3.Distance((_collider != null) ? _collider.ClosestPoint(player.transform.position) : transform.position, player.transform.position) > player.m_maxInteractDistance + 1.5f))
 		{
 			bool flag = false;
 			try
@@ -408,9 +408,9 @@ internal sealed class ManualRefill : MonoBehaviour
 				// Storage access and the ward check run on behalf of the requesting player.
 				using (new SourceAccess.Scope(player))
 				{
-					if (!SourceAccess.Ward(((Component)this).transform.position))
+					if (!SourceAccess.Ward(transform.position))
 					{
-						((Character)player).Message(MessageHud.MessageType.Center, "$msg_cantopen");
+						player.Message(MessageHud.MessageType.Center, "$msg_cantopen");
 					}
 					else
 					{
@@ -439,7 +439,7 @@ internal sealed class ManualRefill : MonoBehaviour
 		{
 			ItemDrop val = ((_smelter != null) ? _smelter.m_fuelItem : ((_cooking != null) ? _cooking.m_fuelItem : ((_fire != null) ? _fire.m_fuelItem : null)));
 			float num = ((_smelter != null) ? _smelter.m_maxFuel : ((_cooking != null) ? _cooking.m_maxFuel : ((_fire != null) ? _fire.m_maxFuel : 0f)));
-			if ((Object)val == (Object)null || ((Object)_fire != (Object)null && (!_fire.m_canRefill || _fire.m_infiniteFuel)))
+			if (val == null || (_fire != null && (!_fire.m_canRefill || _fire.m_infiniteFuel)))
 			{
 				return false;
 			}
@@ -447,19 +447,19 @@ internal sealed class ManualRefill : MonoBehaviour
 			// Fires count as full once fuel rounded up reaches the maximum; other stations need at
 			// least one whole unit of free room. Example: with a maximum of 10, a fire at 9.2 is
 			// full, and a smelter at 9.2 is also full because it is above 10 minus 1.
-			room = () => _view.IsOwner() && (((Object)_fire != (Object)null) ? ((float)Mathf.CeilToInt(zDO.GetFloat(ZDOVars.s_fuel, 0f)) < num) : (zDO.GetFloat(ZDOVars.s_fuel, 0f) <= num - 1f));
+			room = () => _view.IsOwner() && ((_fire != null) ? ((float)Mathf.CeilToInt(zDO.GetFloat(ZDOVars.s_fuel, 0f)) < num) : (zDO.GetFloat(ZDOVars.s_fuel, 0f) <= num - 1f));
 			if (!room())
 			{
-				((Character)actor).Message(MessageHud.MessageType.Center, "$msg_itsfull");
+				actor.Message(MessageHud.MessageType.Center, "$msg_itsfull");
 				return false;
 			}
 			bool num2 = Transfer(actor, val, room, delegate(ItemDrop.ItemData item)
 			{
-				if ((Object)_smelter != (Object)null)
+				if (_smelter != null)
 				{
 					SmelterFuel(_smelter, sender);
 				}
-				else if ((Object)_cooking != (Object)null)
+				else if (_cooking != null)
 				{
 					CookingFuel(_cooking, sender);
 				}
@@ -470,17 +470,17 @@ internal sealed class ManualRefill : MonoBehaviour
 			}, () => zDO.GetFloat(ZDOVars.s_fuel, 0f) > before);
 			if (!num2)
 			{
-				((Character)actor).Message(MessageHud.MessageType.Center, "$msg_donthaveany " + val.m_itemData.m_shared.m_name);
+				actor.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + val.m_itemData.m_shared.m_name);
 			}
 			return num2;
 		}
-		if ((Object)_smelter != (Object)null)
+		if (_smelter != null)
 		{
 			int before = zDO.GetInt(ZDOVars.s_queued, 0);
 			room = () => _view.IsOwner() && zDO.GetInt(ZDOVars.s_queued, 0) < _smelter.m_maxOre;
 			if (!room())
 			{
-				((Character)actor).Message(MessageHud.MessageType.Center, "$msg_itsfull");
+				actor.Message(MessageHud.MessageType.Center, "$msg_itsfull");
 				return false;
 			}
 			Smelter.ItemConversion[] conversion = _smelter.m_conversion;
@@ -488,20 +488,20 @@ internal sealed class ManualRefill : MonoBehaviour
 			// accepted ends the fill; one item is moved per request.
 			foreach (Smelter.ItemConversion val2 in conversion)
 			{
-				if ((Object)val2?.m_from != (Object)null && Transfer(actor, val2.m_from, room, delegate(ItemDrop.ItemData item)
+				if (val2?.m_from != null && Transfer(actor, val2.m_from, room, delegate(ItemDrop.ItemData item)
 				{
-					AddOre(_smelter, sender, ((Object)item.m_dropPrefab).name, item.m_cheated);
+					AddOre(_smelter, sender, item.m_dropPrefab.name, item.m_cheated);
 				}, () => zDO.GetInt(ZDOVars.s_queued, 0) > before))
 				{
 					return true;
 				}
 			}
 		}
-		else if ((Object)_cooking != (Object)null)
+		else if (_cooking != null)
 		{
 			if (!StationRules.CookingAccepts(_cooking))
 			{
-				((Character)actor).Message(MessageHud.MessageType.Center, "$msg_needfire");
+				actor.Message(MessageHud.MessageType.Center, "$msg_needfire");
 				return false;
 			}
 			// Acceptance is judged by the count of filled slots rising, because a free slot alone
@@ -510,52 +510,52 @@ internal sealed class ManualRefill : MonoBehaviour
 			room = () => _view.IsOwner() && FreeSlot(_cooking) >= 0;
 			if (!room())
 			{
-				((Character)actor).Message(MessageHud.MessageType.Center, "$msg_nocookroom");
+				actor.Message(MessageHud.MessageType.Center, "$msg_nocookroom");
 				return false;
 			}
 			CookingStation.ItemConversion[] conversion = _cooking.m_conversion;
 			foreach (CookingStation.ItemConversion val3 in conversion)
 			{
-				if ((Object)val3?.m_from != (Object)null && Transfer(actor, val3.m_from, room, delegate(ItemDrop.ItemData item)
+				if (val3?.m_from != null && Transfer(actor, val3.m_from, room, delegate(ItemDrop.ItemData item)
 				{
-					AddFood(_cooking, sender, ((Object)item.m_dropPrefab).name, item.m_cheated);
+					AddFood(_cooking, sender, item.m_dropPrefab.name, item.m_cheated);
 				}, () => Occupied() > before))
 				{
 					return true;
 				}
 			}
 		}
-		else if ((Object)_fermenter != (Object)null)
+		else if (_fermenter != null)
 		{
 			// Updates the roof and exposure state right away so the acceptance check below uses
 			// current data.
 			Cover(_fermenter, 0f, true);
 			if (!StationRules.FermenterAccepts(_fermenter))
 			{
-				((Character)actor).Message(MessageHud.MessageType.Center, Roof(_fermenter) ? "$piece_fermenter_exposed" : "$piece_fermenter_needroof");
+				actor.Message(MessageHud.MessageType.Center, Roof(_fermenter) ? "$piece_fermenter_exposed" : "$piece_fermenter_needroof");
 				return false;
 			}
 			room = () => _view.IsOwner() && zDO.GetInt(ZDOVars.s_content, 0) == 0;
 			if (!room())
 			{
-				((Character)actor).Message(MessageHud.MessageType.Center, "$msg_itsfull");
+				actor.Message(MessageHud.MessageType.Center, "$msg_itsfull");
 				return false;
 			}
 			Fermenter.ItemConversion[] conversion = _fermenter.m_conversion;
 			foreach (Fermenter.ItemConversion val4 in conversion)
 			{
-				if ((Object)val4?.m_from != (Object)null && Transfer(actor, val4.m_from, room, delegate(ItemDrop.ItemData item)
+				if (val4?.m_from != null && Transfer(actor, val4.m_from, room, delegate(ItemDrop.ItemData item)
 				{
 					// The fermenter is given the stable hash of the prefab name, not the name
 					// itself.
-					AddBase(_fermenter, sender, ((Object)item.m_dropPrefab).name.GetStableHashCode(), item.m_cheated);
+					AddBase(_fermenter, sender, item.m_dropPrefab.name.GetStableHashCode(), item.m_cheated);
 				}, () => zDO.GetInt(ZDOVars.s_content, 0) != 0))
 				{
 					return true;
 				}
 			}
 		}
-		((Character)actor).Message(MessageHud.MessageType.Center, "$msg_noprocessableitems");
+		actor.Message(MessageHud.MessageType.Center, "$msg_noprocessableitems");
 		return false;
 	}
 
@@ -587,7 +587,7 @@ internal sealed class ManualRefill : MonoBehaviour
 			ItemDrop.ItemData taken = null;
 			// Takes a single item from storage near the station; taken stays null when none is
 			// found, which makes Run return false.
-			ItemSources.TakeStationPrefab(((Component)this).transform.position, prefab, 1, delegate(ItemDrop.ItemData item)
+			ItemSources.TakeStationPrefab(transform.position, prefab, 1, delegate(ItemDrop.ItemData item)
 			{
 				taken = item;
 			});
@@ -596,11 +596,11 @@ internal sealed class ManualRefill : MonoBehaviour
 		{
 			// Returned items are dropped one unit above the requester rather than put back into
 			// storage.
-			ItemDrop.DropItem(item, item.m_stack, ((Component)actor).transform.position + Vector3.up, Quaternion.identity);
+			ItemDrop.DropItem(item, item.m_stack, actor.transform.position + Vector3.up, Quaternion.identity);
 		});
 		if (num)
 		{
-			((Character)actor).Message(MessageHud.MessageType.Center, "$msg_added " + material.m_itemData.m_shared.m_name);
+			actor.Message(MessageHud.MessageType.Center, "$msg_added " + material.m_itemData.m_shared.m_name);
 		}
 		return num;
 	}
