@@ -483,10 +483,9 @@ internal sealed class ManualRefill : MonoBehaviour
 				actor.Message(MessageHud.MessageType.Center, "$msg_itsfull");
 				return false;
 			}
-			Smelter.ItemConversion[] conversion = _smelter.m_conversion;
 			// Conversions are tried in order, and the first input that can be taken and is
 			// accepted ends the fill; one item is moved per request.
-			foreach (Smelter.ItemConversion val2 in conversion)
+			foreach (Smelter.ItemConversion val2 in _smelter.m_conversion)
 			{
 				if (val2?.m_from != null && Transfer(actor, val2.m_from, room, delegate(ItemDrop.ItemData item)
 				{
@@ -513,8 +512,7 @@ internal sealed class ManualRefill : MonoBehaviour
 				actor.Message(MessageHud.MessageType.Center, "$msg_nocookroom");
 				return false;
 			}
-			CookingStation.ItemConversion[] conversion = _cooking.m_conversion;
-			foreach (CookingStation.ItemConversion val3 in conversion)
+			foreach (CookingStation.ItemConversion val3 in _cooking.m_conversion)
 			{
 				if (val3?.m_from != null && Transfer(actor, val3.m_from, room, delegate(ItemDrop.ItemData item)
 				{
@@ -541,8 +539,7 @@ internal sealed class ManualRefill : MonoBehaviour
 				actor.Message(MessageHud.MessageType.Center, "$msg_itsfull");
 				return false;
 			}
-			Fermenter.ItemConversion[] conversion = _fermenter.m_conversion;
-			foreach (Fermenter.ItemConversion val4 in conversion)
+			foreach (Fermenter.ItemConversion val4 in _fermenter.m_conversion)
 			{
 				if (val4?.m_from != null && Transfer(actor, val4.m_from, room, delegate(ItemDrop.ItemData item)
 				{
