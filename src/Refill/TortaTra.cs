@@ -23,12 +23,12 @@ internal static class ManualTransfer
 		{
 			return false;
 		}
-		T val = take();
-		if (val == null)
+		T item = take();
+		if (item == null)
 		{
 			return false;
 		}
-		bool flag = false;
+		bool inserted = false;
 		try
 		{
 			// Room is checked again after taking, because taking can change station state; if it
@@ -39,17 +39,17 @@ internal static class ManualTransfer
 			}
 			// Set just before insert, so a failure before this point always gives the item back
 			// without calling accepted().
-			flag = true;
-			insert(val);
+			inserted = true;
+			insert(item);
 			return accepted();
 		}
 		finally
 		{
 			// accepted() is read a second time here, so a station that reported acceptance but
 			// then changed state still gets the item back.
-			if (!flag || !accepted())
+			if (!inserted || !accepted())
 			{
-				giveBack(val);
+				giveBack(item);
 			}
 		}
 	}
@@ -84,8 +84,8 @@ internal sealed class ManualRefill : MonoBehaviour
 
 		private static void Postfix(Component __instance)
 		{
-			ZNetView component = __instance.GetComponent<ZNetView>();
-			if (component != null && component.IsValid() && __instance.GetComponent<ManualRefill>() == null)
+			ZNetView view = __instance.GetComponent<ZNetView>();
+			if (view != null && view.IsValid() && __instance.GetComponent<ManualRefill>() == null)
 			{
 				__instance.gameObject.AddComponent<ManualRefill>();
 			}
@@ -156,10 +156,10 @@ internal sealed class ManualRefill : MonoBehaviour
 	{
 		private static bool Prefix(Fermenter __instance, Humanoid user, bool hold, ref bool __result)
 		{
-			ZNetView component = __instance.GetComponent<ZNetView>();
+			ZNetView view = __instance.GetComponent<ZNetView>();
 			// A fermenter with content other than zero is left to the game, so interacting with a
 			// full or finished fermenter keeps its normal behaviour.
-			if (!Local(user) || hold || component == null || !component.IsValid() || component.GetZDO().GetInt(ZDOVars.s_content, 0) != 0 || FermenterItem(__instance, user.GetInventory()) != null)
+			if (!Local(user) || hold || view == null || !view.IsValid() || view.GetZDO().GetInt(ZDOVars.s_content, 0) != 0 || FermenterItem(__instance, user.GetInventory()) != null)
 			{
 				return true;
 			}
@@ -177,20 +177,20 @@ internal sealed class ManualRefill : MonoBehaviour
 			{
 				return true;
 			}
-			ManualRefill component = __instance.GetComponent<ManualRefill>();
-			if (component == null || component._view == null || !component._view.IsValid())
+			ManualRefill refill = __instance.GetComponent<ManualRefill>();
+			if (refill == null || refill._view == null || !refill._view.IsValid())
 			{
 				return true;
 			}
 			// A lit fire that can be turned off keeps its plain-press toggle; only hold or alt
 			// presses, or an empty fire, go to refilling.
-			if (__instance.m_canTurnOff && !hold && !alt && component._view.GetZDO().GetFloat(ZDOVars.s_fuel, 0f) > 0f)
+			if (__instance.m_canTurnOff && !hold && !alt && refill._view.GetZDO().GetFloat(ZDOVars.s_fuel, 0f) > 0f)
 			{
 				return true;
 			}
 			// Hold presses are throttled by the fireplace's own repeat interval; an interval of
 			// zero or less disables hold refills entirely.
-			if (hold && (__instance.m_holdRepeatInterval <= 0f || Time.time - component._lastFireUse < __instance.m_holdRepeatInterval))
+			if (hold && (__instance.m_holdRepeatInterval <= 0f || Time.time - refill._lastFireUse < __instance.m_holdRepeatInterval))
 			{
 				__result = false;
 				return false;
@@ -198,7 +198,7 @@ internal sealed class ManualRefill : MonoBehaviour
 			__result = Send(__instance, Kind.Fuel);
 			if (__result)
 			{
-				component._lastFireUse = Time.time;
+				refill._lastFireUse = Time.time;
 			}
 			return !__result;
 		}
@@ -314,47 +314,47 @@ internal sealed class ManualRefill : MonoBehaviour
 	{
 		// Clears entries older than 10 seconds in unscaled time before counting, so lost replies
 		// do not block new requests forever; at most 32 may be outstanding.
-		ManualRefill component = station.GetComponent<ManualRefill>();
-		if (component == null || component._view == null || !component._view.IsValid())
+		ManualRefill refill = station.GetComponent<ManualRefill>();
+		if (refill == null || refill._view == null || !refill._view.IsValid())
 		{
 			return false;
 		}
 		float unscaledTime = Time.unscaledTime;
-		foreach (KeyValuePair<int, Pending> item in component._pending)
+		foreach (KeyValuePair<int, Pending> entry in refill._pending)
 		{
-			if (unscaledTime - item.Value.Sent > 10f)
+			if (unscaledTime - entry.Value.Sent > 10f)
 			{
-				component._expired.Add(item.Key);
+				refill._expired.Add(entry.Key);
 			}
 		}
-		foreach (int item2 in component._expired)
+		foreach (int key in refill._expired)
 		{
-			component._pending.Remove(item2);
+			refill._pending.Remove(key);
 		}
-		component._expired.Clear();
-		if (component._pending.Count >= 32)
+		refill._expired.Clear();
+		if (refill._pending.Count >= 32)
 		{
 			return false;
 		}
 		// An unowned station is claimed first, so the request always has an owner to go to.
-		if (!component._view.HasOwner())
+		if (!refill._view.HasOwner())
 		{
-			component._view.ClaimOwnership();
+			refill._view.ClaimOwnership();
 		}
-		if (!component._view.HasOwner())
+		if (!refill._view.HasOwner())
 		{
 			return false;
 		}
 		// Tickets only increase within this component; the owner recorded here is later checked
 		// against the reply's sender.
-		int num = ++component._nextRequest;
-		component._pending[num] = new Pending
+		int ticket = ++refill._nextRequest;
+		refill._pending[ticket] = new Pending
 		{
-			Owner = component._view.GetZDO().GetOwner(),
-			Cooking = (kind == Kind.Material && component._cooking != null),
+			Owner = refill._view.GetZDO().GetOwner(),
+			Cooking = (kind == Kind.Material && refill._cooking != null),
 			Sent = unscaledTime
 		};
-		component._view.InvokeRPC("TortaTra_ManualFill", (int)kind, num);
+		refill._view.InvokeRPC("TortaTra_ManualFill", (int)kind, ticket);
 		return true;
 	}
 
@@ -385,16 +385,16 @@ internal sealed class ManualRefill : MonoBehaviour
 		// The requester is resolved from the sender id through the owner of their player object,
 		// not from any data in the request.
 		Player player = null;
-		foreach (Player allPlayer in Player.GetAllPlayers())
+		foreach (Player candidate in Player.GetAllPlayers())
 		{
-			if (allPlayer == null)
+			if (candidate == null)
 			{
 				continue;
 			}
-			ZNetView component = allPlayer.GetComponent<ZNetView>();
-			if (component != null && component.IsValid() && component.GetZDO().GetOwner() == sender)
+			ZNetView view = candidate.GetComponent<ZNetView>();
+			if (view != null && view.IsValid() && view.GetZDO().GetOwner() == sender)
 			{
-				player = allPlayer;
+				player = candidate;
 				break;
 			}
 		}
@@ -402,7 +402,7 @@ internal sealed class ManualRefill : MonoBehaviour
 		// slack over the player's interact distance.
 		if (!(player == null) && !player.IsDead() && !(Vector3.Distance((_collider != null) ? _collider.ClosestPoint(player.transform.position) : transform.position, player.transform.position) > player.m_maxInteractDistance + 1.5f))
 		{
-			bool flag = false;
+			bool filled = false;
 			try
 			{
 				// Storage access and the ward check run on behalf of the requesting player.
@@ -414,7 +414,7 @@ internal sealed class ManualRefill : MonoBehaviour
 					}
 					else
 					{
-						flag = Fill(player, sender, (Kind)kind);
+						filled = Fill(player, sender, (Kind)kind);
 					}
 				}
 			}
@@ -426,34 +426,34 @@ internal sealed class ManualRefill : MonoBehaviour
 			{
 				// A reply is always sent once range checks pass, even after an exception, so the
 				// requester's pending entry is cleared.
-				_view.InvokeRPC(sender, "TortaTra_ManualFilled", ticket, flag);
+				_view.InvokeRPC(sender, "TortaTra_ManualFilled", ticket, filled);
 			}
 		}
 	}
 
 	private bool Fill(Player actor, long sender, Kind kind)
 	{
-		ZDO zDO = _view.GetZDO();
+		ZDO zdo = _view.GetZDO();
 		Func<bool> room;
 		if (kind == Kind.Fuel)
 		{
-			ItemDrop val = ((_smelter != null) ? _smelter.m_fuelItem : ((_cooking != null) ? _cooking.m_fuelItem : ((_fire != null) ? _fire.m_fuelItem : null)));
-			float num = ((_smelter != null) ? _smelter.m_maxFuel : ((_cooking != null) ? _cooking.m_maxFuel : ((_fire != null) ? _fire.m_maxFuel : 0f)));
-			if (val == null || (_fire != null && (!_fire.m_canRefill || _fire.m_infiniteFuel)))
+			ItemDrop fuel = ((_smelter != null) ? _smelter.m_fuelItem : ((_cooking != null) ? _cooking.m_fuelItem : ((_fire != null) ? _fire.m_fuelItem : null)));
+			float maxFuel = ((_smelter != null) ? _smelter.m_maxFuel : ((_cooking != null) ? _cooking.m_maxFuel : ((_fire != null) ? _fire.m_maxFuel : 0f)));
+			if (fuel == null || (_fire != null && (!_fire.m_canRefill || _fire.m_infiniteFuel)))
 			{
 				return false;
 			}
-			float before = zDO.GetFloat(ZDOVars.s_fuel, 0f);
+			float before = zdo.GetFloat(ZDOVars.s_fuel, 0f);
 			// Fires count as full once fuel rounded up reaches the maximum; other stations need at
 			// least one whole unit of free room. Example: with a maximum of 10, a fire at 9.2 is
 			// full, and a smelter at 9.2 is also full because it is above 10 minus 1.
-			room = () => _view.IsOwner() && ((_fire != null) ? ((float)Mathf.CeilToInt(zDO.GetFloat(ZDOVars.s_fuel, 0f)) < num) : (zDO.GetFloat(ZDOVars.s_fuel, 0f) <= num - 1f));
+			room = () => _view.IsOwner() && ((_fire != null) ? ((float)Mathf.CeilToInt(zdo.GetFloat(ZDOVars.s_fuel, 0f)) < maxFuel) : (zdo.GetFloat(ZDOVars.s_fuel, 0f) <= maxFuel - 1f));
 			if (!room())
 			{
 				actor.Message(MessageHud.MessageType.Center, "$msg_itsfull");
 				return false;
 			}
-			bool num2 = Transfer(actor, val, room, delegate(ItemDrop.ItemData item)
+			bool moved = Transfer(actor, fuel, room, delegate(ItemDrop.ItemData item)
 			{
 				if (_smelter != null)
 				{
@@ -467,17 +467,17 @@ internal sealed class ManualRefill : MonoBehaviour
 				{
 					FireFuel(_fire, sender);
 				}
-			}, () => zDO.GetFloat(ZDOVars.s_fuel, 0f) > before);
-			if (!num2)
+			}, () => zdo.GetFloat(ZDOVars.s_fuel, 0f) > before);
+			if (!moved)
 			{
-				actor.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + val.m_itemData.m_shared.m_name);
+				actor.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + fuel.m_itemData.m_shared.m_name);
 			}
-			return num2;
+			return moved;
 		}
 		if (_smelter != null)
 		{
-			int before = zDO.GetInt(ZDOVars.s_queued, 0);
-			room = () => _view.IsOwner() && zDO.GetInt(ZDOVars.s_queued, 0) < _smelter.m_maxOre;
+			int before = zdo.GetInt(ZDOVars.s_queued, 0);
+			room = () => _view.IsOwner() && zdo.GetInt(ZDOVars.s_queued, 0) < _smelter.m_maxOre;
 			if (!room())
 			{
 				actor.Message(MessageHud.MessageType.Center, "$msg_itsfull");
@@ -485,12 +485,12 @@ internal sealed class ManualRefill : MonoBehaviour
 			}
 			// Conversions are tried in order, and the first input that can be taken and is
 			// accepted ends the fill; one item is moved per request.
-			foreach (Smelter.ItemConversion val2 in _smelter.m_conversion)
+			foreach (Smelter.ItemConversion conversion in _smelter.m_conversion)
 			{
-				if (val2?.m_from != null && Transfer(actor, val2.m_from, room, delegate(ItemDrop.ItemData item)
+				if (conversion?.m_from != null && Transfer(actor, conversion.m_from, room, delegate(ItemDrop.ItemData item)
 				{
 					AddOre(_smelter, sender, item.m_dropPrefab.name, item.m_cheated);
-				}, () => zDO.GetInt(ZDOVars.s_queued, 0) > before))
+				}, () => zdo.GetInt(ZDOVars.s_queued, 0) > before))
 				{
 					return true;
 				}
@@ -512,9 +512,9 @@ internal sealed class ManualRefill : MonoBehaviour
 				actor.Message(MessageHud.MessageType.Center, "$msg_nocookroom");
 				return false;
 			}
-			foreach (CookingStation.ItemConversion val3 in _cooking.m_conversion)
+			foreach (CookingStation.ItemConversion conversion in _cooking.m_conversion)
 			{
-				if (val3?.m_from != null && Transfer(actor, val3.m_from, room, delegate(ItemDrop.ItemData item)
+				if (conversion?.m_from != null && Transfer(actor, conversion.m_from, room, delegate(ItemDrop.ItemData item)
 				{
 					AddFood(_cooking, sender, item.m_dropPrefab.name, item.m_cheated);
 				}, () => Occupied() > before))
@@ -533,20 +533,20 @@ internal sealed class ManualRefill : MonoBehaviour
 				actor.Message(MessageHud.MessageType.Center, Roof(_fermenter) ? "$piece_fermenter_exposed" : "$piece_fermenter_needroof");
 				return false;
 			}
-			room = () => _view.IsOwner() && zDO.GetInt(ZDOVars.s_content, 0) == 0;
+			room = () => _view.IsOwner() && zdo.GetInt(ZDOVars.s_content, 0) == 0;
 			if (!room())
 			{
 				actor.Message(MessageHud.MessageType.Center, "$msg_itsfull");
 				return false;
 			}
-			foreach (Fermenter.ItemConversion val4 in _fermenter.m_conversion)
+			foreach (Fermenter.ItemConversion conversion in _fermenter.m_conversion)
 			{
-				if (val4?.m_from != null && Transfer(actor, val4.m_from, room, delegate(ItemDrop.ItemData item)
+				if (conversion?.m_from != null && Transfer(actor, conversion.m_from, room, delegate(ItemDrop.ItemData item)
 				{
 					// The fermenter is given the stable hash of the prefab name, not the name
 					// itself.
 					AddBase(_fermenter, sender, item.m_dropPrefab.name.GetStableHashCode(), item.m_cheated);
-				}, () => zDO.GetInt(ZDOVars.s_content, 0) != 0))
+				}, () => zdo.GetInt(ZDOVars.s_content, 0) != 0))
 				{
 					return true;
 				}
@@ -559,11 +559,11 @@ internal sealed class ManualRefill : MonoBehaviour
 	private int Occupied()
 	{
 		int result = 0;
-		ZDO zDO = _view.GetZDO();
+		ZDO zdo = _view.GetZDO();
 		for (int i = 0; i < _cooking.m_slots.Length; i++)
 		{
 			// A slot counts as occupied when its stored name is not empty.
-			if (!string.IsNullOrEmpty(zDO.GetString("slot" + i, "")))
+			if (!string.IsNullOrEmpty(zdo.GetString("slot" + i, "")))
 			{
 				result++;
 			}
@@ -579,7 +579,7 @@ internal sealed class ManualRefill : MonoBehaviour
 		{
 			return false;
 		}
-		bool num = ManualTransfer.Run(room, delegate
+		bool moved = ManualTransfer.Run(room, delegate
 		{
 			ItemDrop.ItemData taken = null;
 			// Takes a single item from storage near the station; taken stays null when none is
@@ -595,10 +595,10 @@ internal sealed class ManualRefill : MonoBehaviour
 			// storage.
 			ItemDrop.DropItem(item, item.m_stack, actor.transform.position + Vector3.up, Quaternion.identity);
 		});
-		if (num)
+		if (moved)
 		{
 			actor.Message(MessageHud.MessageType.Center, "$msg_added " + material.m_itemData.m_shared.m_name);
 		}
-		return num;
+		return moved;
 	}
 }
