@@ -270,16 +270,16 @@ namespace TortaTra.Refill
         private static int _hoverLanguage = -1;
         private static bool _hoverGamepad, _hoverPaused;
 
-        private static string HoverText(Component smelter, string raw, bool paused, int until, bool gamepad)
+        private static string HoverText(Component station, string raw, bool paused, int until, bool gamepad)
         {
             // Hover text is rebuilt only when one of its inputs changes. Any new input that
             // affects the text must be added to this check, or a stale string will be shown.
-            if (_hoverText != null && _hoverFor == smelter && _hoverRaw == raw
+            if (_hoverText != null && _hoverFor == station && _hoverRaw == raw
                 && _hoverLanguage == Loc.Version && _hoverGamepad == gamepad
                 && _hoverPaused == paused && _hoverUntil == until)
                 return _hoverText;
 
-            _hoverFor = smelter; _hoverRaw = raw;
+            _hoverFor = station; _hoverRaw = raw;
             _hoverLanguage = Loc.Version; _hoverGamepad = gamepad;
             _hoverPaused = paused; _hoverUntil = until;
 
@@ -297,7 +297,7 @@ namespace TortaTra.Refill
             {
                 HashSet<string> skip = SetOf(raw);
                 List<string> only = new List<string>();
-                foreach (ItemDrop material in Materials(smelter))
+                foreach (ItemDrop material in Materials(station))
                     if (!skip.Contains(Prefab.NameOf(material)))
                         only.Add(material.m_itemData.m_shared.m_name);
 
@@ -314,18 +314,18 @@ namespace TortaTra.Refill
         }
 
         // The materials shown: those already switched off, and those there is some of nearby.
-        private static List<ItemDrop> Nearby(Component smelter)
+        private static List<ItemDrop> Nearby(Component station)
         {
             List<ItemDrop> list = new List<ItemDrop>();
             Player player = Player.m_localPlayer;
-            Vector3 ppos = player != null ? player.transform.position : smelter.transform.position;
+            Vector3 ppos = player != null ? player.transform.position : station.transform.position;
 
-            foreach (ItemDrop material in Materials(smelter))
+            foreach (ItemDrop material in Materials(station))
             {
                 string name = Prefab.NameOf(material);
                 // A material that is switched off is always listed, even when none is nearby, so
                 // it can still be switched back on.
-                if (Skip.Contains(name) || ItemSources.CountStationPrefab(ppos, smelter.transform.position, name) > 0)
+                if (Skip.Contains(name) || ItemSources.CountStationPrefab(ppos, station.transform.position, name) > 0)
                     list.Add(material);
             }
             return list;
@@ -342,13 +342,13 @@ namespace TortaTra.Refill
         private static Image _pauseBack, _untilBack;
 
         // Fills the window from the station's saved choice and shows it.
-        private static void Open(Component smelter)
+        private static void Open(Component station)
         {
             if (!Build()) return;
 
-            _station = smelter;
+            _station = station;
             Skip.Clear();
-            ZNetView view = ViewOf(smelter);
+            ZNetView view = ViewOf(station);
             ZDO zdo = view != null && view.IsValid() ? view.GetZDO() : null;
             if (zdo != null)
                 foreach (string name in SetOf(zdo.GetString(SkipKey, "")))
@@ -363,8 +363,8 @@ namespace TortaTra.Refill
             Rows.Clear();
 
             // With a single material there is nothing to choose; only the limits are shown.
-            bool choice = Materials(smelter).Count > 1;
-            List<ItemDrop> shown = choice ? Nearby(smelter) : new List<ItemDrop>();
+            bool choice = Materials(station).Count > 1;
+            List<ItemDrop> shown = choice ? Nearby(station) : new List<ItemDrop>();
             for (int i = 0; i < shown.Count; i++)
                 Rows.Add(NewRow(shown[i], i));
             // The limit rows are placed right after the material rows, so their indices match
@@ -375,7 +375,7 @@ namespace TortaTra.Refill
             // between the fixed title and footer bands. With 3 materials it is 64 + 5*40 + 120 =
             // 384.
             float height = Top + (shown.Count + 2) * RowHeight + Bottom;
-            _title.text = Localization.instance.Localize(NameOf(smelter));
+            _title.text = Localization.instance.Localize(NameOf(station));
             _note.text = !choice ? Loc.T("choice.limits")
                 : !Cfg.RefillMaterial.Value ? Loc.T("choice.off")
                 : shown.Count == 0 ? Loc.T("choice.empty")
