@@ -346,7 +346,7 @@ namespace TortaTra.Refill
                         long rpcTicks = Stopwatch.GetTimestamp() - tRpc;
                         _rpcFuelTicks += rpcTicks;
                         _rpcFuelCalls++;
-                        NoteWorstRpc(rpcTicks, "RPC_AddFuel", ((Object)smelter).name, fuelName);
+                        NoteWorstRpc(rpcTicks, "RPC_AddFuel", smelter.name, fuelName);
                         budget--;
                         LastPassTransfers++;
                         NotePending(nview, fuel: true);
@@ -370,7 +370,7 @@ namespace TortaTra.Refill
                         long rpcTicks = Stopwatch.GetTimestamp() - tRpc;
                         _rpcMaterialTicks += rpcTicks;
                         _rpcMaterialCalls++;
-                        NoteWorstRpc(rpcTicks, "RPC_AddOre", ((Object)smelter).name, ore);
+                        NoteWorstRpc(rpcTicks, "RPC_AddOre", smelter.name, ore);
                         budget--;
                         LastPassTransfers++;
                         NotePending(nview, fuel: false);
@@ -431,7 +431,7 @@ namespace TortaTra.Refill
                     long rpcTicks = Stopwatch.GetTimestamp() - tRpc;
                     _rpcFuelTicks += rpcTicks;
                     _rpcFuelCalls++;
-                    NoteWorstRpc(rpcTicks, "RPC_AddFuel", ((Object)fireplace).name, name);
+                    NoteWorstRpc(rpcTicks, "RPC_AddFuel", fireplace.name, name);
                     budget--;
                     LastPassTransfers++;
                     NotePending(nview, fuel: true);
@@ -502,7 +502,7 @@ namespace TortaTra.Refill
                         long rpcTicks = Stopwatch.GetTimestamp() - tRpc;
                         _rpcFuelTicks += rpcTicks;
                         _rpcFuelCalls++;
-                        NoteWorstRpc(rpcTicks, "RPC_AddFuel", ((Object)cooker).name, fuelName);
+                        NoteWorstRpc(rpcTicks, "RPC_AddFuel", cooker.name, fuelName);
                         budget--;
                         LastPassTransfers++;
                         NotePending(nview, fuel: true);
@@ -526,7 +526,7 @@ namespace TortaTra.Refill
                         long rpcTicks = Stopwatch.GetTimestamp() - tRpc;
                         _rpcItemTicks += rpcTicks;
                         _rpcItemCalls++;
-                        NoteWorstRpc(rpcTicks, "RPC_AddItem", ((Object)cooker).name, pick);
+                        NoteWorstRpc(rpcTicks, "RPC_AddItem", cooker.name, pick);
                         budget--;
                         LastPassTransfers++;
                     }
@@ -593,7 +593,7 @@ namespace TortaTra.Refill
                 long rpcTicks = Stopwatch.GetTimestamp() - tRpc;
                 _rpcItemTicks += rpcTicks;
                 _rpcItemCalls++;
-                NoteWorstRpc(rpcTicks, "RPC_AddItem", ((Object)fermenter).name, name);
+                NoteWorstRpc(rpcTicks, "RPC_AddItem", fermenter.name, name);
                 budget--;
                 LastPassTransfers++;
             }
