@@ -378,7 +378,7 @@ internal static class ChestRulesWindow
     private static void Priority(int step)
     {
         // Priority stays within 1..9. At either end a click does nothing.
-        int next = Mathf.Clamp(_rules.Priority + step, 1, 9);
+        int next = Mathf.Clamp(_rules.Priority + step, ChestRules.MinPriority, ChestRules.MaxPriority);
         if (next == _rules.Priority) return;
         _rules.Priority = next;
         // Rules that are still empty are not saved just because the priority changed. Only the
@@ -413,7 +413,7 @@ internal static class ChestRulesWindow
     {
         if (_chest == null || TextInput.instance == null) return;
         // The name box accepts up to 40 characters.
-        TextInput.instance.RequestText(new NameInput(_chest), Core.Loc.T("chestrules.name"), 40);
+        TextInput.instance.RequestText(new NameInput(_chest), Core.Loc.T("chestrules.name"), ChestRules.NameLength);
     }
 
     public static void Tick()
