@@ -118,8 +118,7 @@ namespace TortaTra.Storage
                     }
                     else
                     {
-                        int chests = IntoChests(source, item);
-                        moved += chests;
+                        moved += IntoChests(source, item);
                         if (!Gone(source, item)) moved += IntoDrawers(source, item);
                     }
                 }
@@ -178,8 +177,7 @@ namespace TortaTra.Storage
                 }
                 else
                 {
-                    int chests = IntoChests(source, item);
-                    moved += chests;
+                    moved += IntoChests(source, item);
                     if (!Gone(source, item)) moved += IntoDrawers(source, item);
                 }
             }
