@@ -259,7 +259,7 @@ namespace TortaTra.Storage
                 if (inv == null || !ChestRules.Suits(chest, inv, item, out rank)) continue;
                 // A "made for" pass, used for unstackable items, skips chests whose rule rank is
                 // only a loose match.
-                if (madeFor && rank.Level <= 1) continue;
+                if (madeFor && rank.Level <= ChestRules.LevelHolds) continue;
                 Choices.Add(new Choice { Chest = chest, Rank = rank, Near = i });
             }
 
