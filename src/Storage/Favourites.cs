@@ -112,7 +112,7 @@ namespace TortaTra.Storage
             // draws behind the content. Otherwise it copies the icon's rect and sits just after
             // it, drawing over the icon.
             bool whole = icon.transform == slot.transform;
-            Transform parent = whole ? (Transform)slot.transform : icon.transform.parent;
+            Transform parent = whole ? slot.transform : icon.transform.parent;
             GameObject go = new GameObject("EW_Favourite", typeof(RectTransform), typeof(Image));
             RectTransform r = (RectTransform)go.transform;
             r.SetParent(parent, false);
