@@ -114,24 +114,24 @@ namespace TortaTra.Storage
             bool whole = icon.transform == slot.transform;
             Transform parent = whole ? slot.transform : icon.transform.parent;
             GameObject go = new GameObject("EW_Favourite", typeof(RectTransform), typeof(Image));
-            RectTransform r = (RectTransform)go.transform;
-            r.SetParent(parent, false);
+            RectTransform markRect = (RectTransform)go.transform;
+            markRect.SetParent(parent, false);
             if (whole)
             {
-                r.anchorMin = Vector2.zero;
-                r.anchorMax = Vector2.one;
-                r.offsetMin = r.offsetMax = Vector2.zero;
-                r.SetAsFirstSibling();
+                markRect.anchorMin = Vector2.zero;
+                markRect.anchorMax = Vector2.one;
+                markRect.offsetMin = markRect.offsetMax = Vector2.zero;
+                markRect.SetAsFirstSibling();
             }
             else
             {
-                RectTransform i = icon.rectTransform;
-                r.anchorMin = i.anchorMin;
-                r.anchorMax = i.anchorMax;
-                r.pivot = i.pivot;
-                r.anchoredPosition = i.anchoredPosition;
-                r.sizeDelta = i.sizeDelta;
-                r.SetSiblingIndex(icon.transform.GetSiblingIndex() + 1);
+                RectTransform iconRect = icon.rectTransform;
+                markRect.anchorMin = iconRect.anchorMin;
+                markRect.anchorMax = iconRect.anchorMax;
+                markRect.pivot = iconRect.pivot;
+                markRect.anchoredPosition = iconRect.anchoredPosition;
+                markRect.sizeDelta = iconRect.sizeDelta;
+                markRect.SetSiblingIndex(icon.transform.GetSiblingIndex() + 1);
             }
             Image mark = go.GetComponent<Image>();
             mark.sprite = icon.sprite;
