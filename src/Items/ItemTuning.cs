@@ -249,13 +249,12 @@ namespace TortaTra.Items
                 foreach (Overflow overflow in Over)
                 {
                     // The current stack size of the kind; the whole rest when it is unknown.
-                    Overflow item = overflow;
                     ItemDrop.ItemData.SharedData shared =
-                        SharedOf(ObjectDB.instance.GetItemPrefab(item.PrefabHash));
+                        SharedOf(ObjectDB.instance.GetItemPrefab(overflow.PrefabHash));
                     // A stack size below 1 is treated as 1, so the inner loop always makes
                     // progress.
-                    int room = shared != null ? Math.Max(1, shared.m_maxStackSize) : item.Stack;
-                    int pieces = item.Stack;
+                    int room = shared != null ? Math.Max(1, shared.m_maxStackSize) : overflow.Stack;
+                    int pieces = overflow.Stack;
                     while (pieces > 0)
                     {
                         // Free slots are searched anew each time because each add fills one.
@@ -268,10 +267,10 @@ namespace TortaTra.Items
                         // For example 250 extra pieces with a size of 100 become stacks of 100,
                         // 100 and 50.
                         int place = Math.Min(pieces, room);
-                        AddLoaded(inventory, item.PrefabHash, place, item.Durability, slot, false,
-                            item.Quality, item.Variant, item.CrafterID, item.CrafterName,
-                            new Dictionary<string, string>(item.CustomData), item.WorldLevel, item.PickedUp,
-                            item.Cheated, false);
+                        AddLoaded(inventory, overflow.PrefabHash, place, overflow.Durability, slot, false,
+                            overflow.Quality, overflow.Variant, overflow.CrafterID, overflow.CrafterName,
+                            new Dictionary<string, string>(overflow.CustomData), overflow.WorldLevel, overflow.PickedUp,
+                            overflow.Cheated, false);
 
                         // A full inventory refuses the slot; do not loop over it.
                         if (inventory.GetItemAt(slot.x, slot.y) == null)
@@ -287,7 +286,7 @@ namespace TortaTra.Items
                     {
                         // No free slot left in the inventory itself - the rest stays on
                         // its stack (at the cost of the size), not lost.
-                        ItemDrop.ItemData left = inventory.GetItemAt(item.Pos.x, item.Pos.y);
+                        ItemDrop.ItemData left = inventory.GetItemAt(overflow.Pos.x, overflow.Pos.y);
                         if (left != null)
                         {
                             // This stack may end up over the size again; keeping the pieces is
