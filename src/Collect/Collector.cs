@@ -341,7 +341,7 @@ internal static class Collector
         {
             if (d == null || d.ItemName != prefabName || d.FreeSpace < amount) continue;
             float sqDist = (d.transform.position - at).sqrMagnitude;
-            // The strict `>=` lets the first drawer win a tie in distance.
+            // The `>=` (not a strict `>`) lets the first drawer win a tie in distance.
             if (sqDist > range * range || sqDist >= drawerSqDist) continue;
             drawer = d;
             drawerSqDist = sqDist;
