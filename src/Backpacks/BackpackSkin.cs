@@ -71,19 +71,19 @@ internal static class BackpackSkin
 
         //The model is either in the player's space or in the body mesh's: whichever puts it
         //nearer the body mesh's bounds is taken as the space it was made in.
-        Matrix4x4 toModel = equipment.transform.worldToLocalMatrix * body.transform.localToWorldMatrix;
+        Matrix4x4 bodyToPlayer = equipment.transform.worldToLocalMatrix * body.transform.localToWorldMatrix;
         // This maps the player's local space into the body mesh's space. The model is tried in
         // both spaces below.
-        Matrix4x4 toPlayer = toModel.inverse;
+        Matrix4x4 playerToBody = bodyToPlayer.inverse;
 
         Bounds meshBounds = key.bounds;
         Vector3 probe = source.bounds.center;
         float asModel = Off(meshBounds, probe);
-        float asPlayer = Off(meshBounds, toPlayer.MultiplyPoint3x4(probe));
+        float asPlayer = Off(meshBounds, playerToBody.MultiplyPoint3x4(probe));
         // The distances are squared and are zero when the probe lies inside the bounds. On a tie
         // the body mesh's space is kept.
         bool playerSpace = asPlayer < asModel;
-        Matrix4x4 alignment = playerSpace ? toPlayer : Matrix4x4.identity;
+        Matrix4x4 alignment = playerSpace ? playerToBody : Matrix4x4.identity;
         Core.Log.Info("Backpack: modelled in the " + (playerSpace ? "player's" : "body mesh's")
             + " space (off the body by " + Mathf.Sqrt(asModel).ToString("0.###") + " as mesh, "
             + Mathf.Sqrt(asPlayer).ToString("0.###") + " as player); body bounds " + meshBounds.ToString("0.###") + ".");
@@ -141,17 +141,17 @@ internal static class BackpackSkin
         for (int i = 0; i < weights.Length; i++)
         {
             // The part of the point that stays rigid. With red 0.25 it is 0.75.
-            float free = 1f - Mathf.Clamp01(mask[i].r);
-            if (free <= 0f)
+            float rigidShare = 1f - Mathf.Clamp01(mask[i].r);
+            if (rigidShare <= 0f)
             {
                 continue;
             }
 
             rigid++;
-            Add(left, weights[i].boneIndex0, weights[i].weight0 * free);
-            Add(left, weights[i].boneIndex1, weights[i].weight1 * free);
-            Add(left, weights[i].boneIndex2, weights[i].weight2 * free);
-            Add(left, weights[i].boneIndex3, weights[i].weight3 * free);
+            Add(left, weights[i].boneIndex0, weights[i].weight0 * rigidShare);
+            Add(left, weights[i].boneIndex1, weights[i].weight1 * rigidShare);
+            Add(left, weights[i].boneIndex2, weights[i].weight2 * rigidShare);
+            Add(left, weights[i].boneIndex3, weights[i].weight3 * rigidShare);
         }
 
         // Either every red is at least 1 or the model has no colours, so the body's weights stand
@@ -265,7 +265,6 @@ internal static class BackpackSkin
         Vector3[] normals = source.normals;
         Vector2[] uvs = source.uv;
         Color[] colours = source.colors;
-        int[] triangles = source.triangles;
 
         // Collisions in this hash would weld unrelated corners together. Key also wraps on
         // overflow, since long arithmetic here is unchecked.
@@ -302,12 +301,6 @@ internal static class BackpackSkin
             remap[i] = index;
         }
 
-        int[] remapped = new int[triangles.Length];
-        for (int i = 0; i < triangles.Length; i++)
-        {
-            remapped[i] = remap[triangles[i]];
-        }
-
         Mesh mesh = new Mesh { name = "BV_BackpackSkinned" };
         // With more than 65535 points, 16-bit indices can no longer address them all.
         if (writtenVertices.Count > 65535)
@@ -323,7 +316,16 @@ internal static class BackpackSkin
         {
             mesh.SetColors(writtenColours);
         }
-        mesh.SetTriangles(remapped, 0);
+        mesh.subMeshCount = source.subMeshCount;
+        for (int s = 0; s < source.subMeshCount; s++)
+        {
+            int[] part = source.GetTriangles(s);
+            for (int i = 0; i < part.Length; i++)
+            {
+                part[i] = remap[part[i]];
+            }
+            mesh.SetTriangles(part, s);
+        }
         mesh.RecalculateTangents();
         return mesh;
     }

@@ -340,9 +340,9 @@ namespace TortaTra.Core
                 string prefabName = Prefab.NameOf(item);
                 if (!string.IsNullOrEmpty(prefabName))
                 {
-                    int total2;
-                    PerSourcePrefab.TryGetValue(prefabName, out total2);
-                    PerSourcePrefab[prefabName] = total2 + item.m_stack;
+                    int prefabTotal;
+                    PerSourcePrefab.TryGetValue(prefabName, out prefabTotal);
+                    PerSourcePrefab[prefabName] = prefabTotal + item.m_stack;
                 }
             }
 
@@ -597,12 +597,12 @@ namespace TortaTra.Core
             _bookingShared = sharedName;
             // Any shared-name reserve turns off booking of container takes; TakeFromContainer then
             // keeps the reserve and its container is refreshed instead.
-            bool allowContainers = Filters.ReserveForShared(sharedName) == 0;
+            bool bookContainers = Filters.ReserveForShared(sharedName) == 0;
 
             bool drawersFirst = Cfg.DrawersBeforeChests;
             if (drawersFirst) taken += StationFromDrawers(origin, prefabName, amount, capture);
             if (taken < amount)
-                taken += StationFromContainers(origin, sharedName, amount - taken, allowContainers, capture);
+                taken += StationFromContainers(origin, sharedName, amount - taken, bookContainers, capture);
             if (!drawersFirst && taken < amount)
                 taken += StationFromDrawers(origin, prefabName, amount - taken, capture);
             if (taken < amount && Cfg.UseGroundItems.Value)
@@ -738,6 +738,8 @@ namespace TortaTra.Core
             {
                 ItemDrop.ItemData item = items[i];
                 if (!Matches(item, sharedName, quality, matchWorldLevel)) continue;
+                // A station take asks for one prefab; other prefabs sharing the name stay put.
+                if (keepReserve && _bookingPrefab != null && Prefab.NameOf(item) != _bookingPrefab) continue;
 
                 int step = Mathf.Min(item.m_stack, wanted - removed);
                 int tier = item.m_quality;
@@ -913,8 +915,8 @@ namespace TortaTra.Core
                     // rather than counted as taken.
                     if (ZNetScene.instance == null) continue;
                     int whole = drop.m_itemData.m_stack;
-                    // The whole stack is counted here, which can exceed the step when the reserve
-                    // is not in force.
+                    // The whole stack is counted here, which is never more than the step: this
+                    // branch is only taken when the step covers the stack.
                     removed += whole;
                     ZNetScene.instance.Destroy(drop.gameObject);
                     if (sink != null) sink(position, SourceKind.Ground, tier, whole);

@@ -40,8 +40,8 @@ namespace TortaTra.Markers
         private static TMPro.TMP_Text _collapseLabel;
         private static TMPro.TMP_Text _allLabel;
         /// <summary>
-        /// The show-all button starts here, just right of the title. The title is placed 18 in and
-        /// 204 wide, so the two do not overlap.
+        /// The show-all button starts here, just right of the title. The title is placed 18 in from
+        /// the left and 204 in from the right, so the two do not overlap.
         /// </summary>
         private const float HeaderToggleLeft = 142;
         private static TMPro.TMP_InputField _search;
@@ -565,11 +565,10 @@ namespace TortaTra.Markers
             float right = 2;
             foreach (Button button in buttons)
             {
-                Component c = button;
                 // Buttons from MarkerIcons carry a child named "Icon"; MarkerUi buttons with a
                 // word do not.
-                float side = c.transform.Find("Icon") != null ? ToolSide : ToolText;
-                MarkerUi.FromRight(c.gameObject, right, side);
+                float side = button.transform.Find("Icon") != null ? ToolSide : ToolText;
+                MarkerUi.FromRight(button.gameObject, right, side);
                 right += side + 2;
             }
             return right;
@@ -625,14 +624,14 @@ namespace TortaTra.Markers
             string count = group.Left < group.Markers.Count
                 ? group.Left + "/" + group.Markers.Count
                 : group.Markers.Count.ToString();
-            Button open_button = MarkerUi.Button((open ? "- " : "+ ") + name + "  (" + count + ")", row.transform, 14);
+            Button openButton = MarkerUi.Button((open ? "- " : "+ ") + name + "  (" + count + ")", row.transform, 14);
             // The checkbox owns the left edge; the group name gets the remaining width.
-            MarkerUi.Span(open_button.gameObject, 32, 80);
-            TMPro.TMP_Text buttonText = open_button.GetComponentInChildren<TMPro.TMP_Text>();
+            MarkerUi.Span(openButton.gameObject, 32, 80);
+            TMPro.TMP_Text buttonText = openButton.GetComponentInChildren<TMPro.TMP_Text>();
             buttonText.alignment = CaltabexUi.Align(TextAnchor.MiddleLeft);
             RectTransform buttonTextRect = buttonText.rectTransform;
             // Moves the button's text 4 pixels further right.
-            buttonTextRect.offsetMin = new Vector2(buttonTextRect.offsetMin.x + 10 - 6, buttonTextRect.offsetMin.y);
+            buttonTextRect.offsetMin = new Vector2(buttonTextRect.offsetMin.x + 10 - MarkerUi.LabelInset, buttonTextRect.offsetMin.y);
             // Hidden groups and finished ones are dimmed.
             if (MarkerStore.IsHidden(name))
             {
@@ -642,7 +641,7 @@ namespace TortaTra.Markers
             {
                 buttonText.color = DoneColour;
             }
-            open_button.onClick.AddListener(() =>
+            openButton.onClick.AddListener(() =>
             {
                 // Closing a group also folds its long list back.
                 if (!Open.Remove(name))
@@ -724,7 +723,7 @@ namespace TortaTra.Markers
             float roomTools = ToolsFromRight(remove, rename, only);
 
             MarkerRowHover hover = Hover(row, new GameObject[] { distance.gameObject },
-                new Button[] { only, rename, remove }, (RectTransform)open_button.transform, roomRest, roomTools);
+                new Button[] { only, rename, remove }, (RectTransform)openButton.transform, roomRest, roomTools);
             // A pending confirmation must not sit hidden behind a closed hover pane.
             if (armed)
             {
@@ -741,8 +740,8 @@ namespace TortaTra.Markers
             Color tint = marker.Done ? DoneColour : CaltabexUi.Text;
 
             // The whole row is the button that shows the marker on the map.
-            Button go = RowButton(row);
-            go.onClick.AddListener(() =>
+            Button showOnMap = RowButton(row);
+            showOnMap.onClick.AddListener(() =>
             {
                 if (Minimap.instance != null)
                 {

@@ -118,8 +118,7 @@ namespace TortaTra.Storage
                     }
                     else
                     {
-                        int chests = IntoChests(source, item);
-                        moved += chests;
+                        moved += IntoChests(source, item);
                         if (!Gone(source, item)) moved += IntoDrawers(source, item);
                     }
                 }
@@ -178,8 +177,7 @@ namespace TortaTra.Storage
                 }
                 else
                 {
-                    int chests = IntoChests(source, item);
-                    moved += chests;
+                    moved += IntoChests(source, item);
                     if (!Gone(source, item)) moved += IntoDrawers(source, item);
                 }
             }
@@ -261,7 +259,7 @@ namespace TortaTra.Storage
                 if (inv == null || !ChestRules.Suits(chest, inv, item, out rank)) continue;
                 // A "made for" pass, used for unstackable items, skips chests whose rule rank is
                 // only a loose match.
-                if (madeFor && rank.Level <= 1) continue;
+                if (madeFor && rank.Level <= ChestRules.LevelHolds) continue;
                 Choices.Add(new Choice { Chest = chest, Rank = rank, Near = i });
             }
 

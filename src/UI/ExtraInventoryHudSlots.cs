@@ -222,10 +222,10 @@ namespace TortaTra.UI
                 float side = host.rect.width;
                 // Example: a 70-wide slot in a 35-wide host is scaled by 0.5. A zero width keeps
                 // scale 1 so there is no division by zero.
-                float mat = slot.Size.x > 0f ? side / slot.Size.x : 1f;
-                if (!Mathf.Approximately(rect.localScale.x, mat))
+                float scale = slot.Size.x > 0f ? side / slot.Size.x : 1f;
+                if (!Mathf.Approximately(rect.localScale.x, scale))
                 {
-                    rect.localScale = new Vector3(mat, mat, 1f);
+                    rect.localScale = new Vector3(scale, scale, 1f);
                 }
             }
             return hosted;
@@ -360,7 +360,7 @@ namespace TortaTra.UI
                         slot.Durability.SetValue(1f);
                         slot.LastDurability = 1f;
                     }
-                    // A broken item shows a full bar blinking red, five times a second.
+                    // A broken item shows a full bar blinking red, about 1.6 times a second.
                     slot.Durability.SetColor(Mathf.Sin(Time.time * 10f) > 0f ? Color.red : new Color(0f, 0f, 0f, 0f));
                 }
                 else
@@ -514,7 +514,7 @@ namespace TortaTra.UI
 
             _hudBindingsValid = false;
             RefreshHudBindings();
-            Log.Info("Equipment slots on the HUD: " + HudSlots.Count + " in " + 3 + " rows, "
+            Log.Info("Equipment slots on the HUD: " + HudSlots.Count + " in " + HudGridRows + " rows, "
                      + (foodSquare != null
                          ? "styled after the food square '" + foodSquare.name + "'."
                          : "no food square found, plain dark squares."));
@@ -547,7 +547,7 @@ namespace TortaTra.UI
             int number, int row)
         {
             Vector2i target = EquipmentSlots.Slot(kind, number);
-            Vector2i column = HudCell(kind, number);
+            Vector2i cell = HudCell(kind, number);
 
             GameObject go = UnityEngine.Object.Instantiate(bar.m_elementPrefab, _hud);
             go.name = "EW_HudSlot_" + kind + number;
@@ -555,7 +555,7 @@ namespace TortaTra.UI
             RectTransform rect = (RectTransform)go.transform;
             rect.anchorMin = rect.anchorMax = new Vector2(0f, 1f);
             rect.pivot = new Vector2(0f, 1f);
-            rect.anchoredPosition = new Vector2(column.x * _hudStep, -column.y * _hudStep);
+            rect.anchoredPosition = new Vector2(cell.x * _hudStep, -cell.y * _hudStep);
 
             // The cloned slots are display only; they take no clicks and block no input to the
             // world.
@@ -633,7 +633,7 @@ namespace TortaTra.UI
             return new HudSlot
             {
                 Pos = target,
-                Cell = column,
+                Cell = cell,
                 Kind = kind,
                 Number = number,
                 Row = row,
@@ -652,9 +652,9 @@ namespace TortaTra.UI
         private static bool WorkingPart(Transform part, Transform slot)
         {
             // An image counts when it or any parent below the slot root has a working name.
-            for (Transform force = part; force != null && force != slot; force = force.parent)
+            for (Transform node = part; node != null && node != slot; node = node.parent)
             {
-                if (HudParts.Contains(force.name))
+                if (HudParts.Contains(node.name))
                 {
                     return true;
                 }
@@ -794,7 +794,7 @@ namespace TortaTra.UI
             first.GetWorldCorners(Corners);
             // The gap from the health panel is 30% of a slot's world width, measured after the
             // rescale above.
-            float spacing = (Corners[2].x - Corners[0].x) * 0.3f;
+            float spacing = (Corners[2].x - Corners[0].x) * HudGap;
 
             // The right edge is float.MinValue only when neither the health panel nor the gp root
             // is active, so the HUD is not pulled beside them then.
@@ -825,9 +825,9 @@ namespace TortaTra.UI
                 Vector2i cell = slot.Cell;
                 float y = -cell.y * _hudStep;
                 // Cell row 0 is the top, and food squares are indexed from the bottom, so cell row
-                // 0 pairs with food square 2. A row past the cached three makes row negative and
-                // falls to FoodSquare, which returns null for a negative index only if an icon
-                // exists there, otherwise it keeps the even step.
+                // 0 pairs with food square 2. HudCell gives only rows 0 to 2; a row past the cached
+                // three would make row negative and go to FoodSquare, which has no guard for a
+                // negative index. Without a square the row keeps the even step.
                 int row = 2 - cell.y;
                 Image square = row >= 0 && row < HudFoodSquares.Length ? HudFoodSquares[row] : FoodSquare(hud, row);
                 if (square != null)

@@ -107,9 +107,9 @@ namespace TortaTra.UI
         public static void ShownPages(List<Inventory> into, bool withEquipment)
         {
             if (!Available) return;
-            foreach (Inventory slot in Visible)
+            foreach (Inventory page in Visible)
             {
-                if (slot != null) into.Add(slot);
+                if (page != null) into.Add(page);
             }
             if (withEquipment && EquipmentOn && Equipment != null) into.Add(Equipment);
         }
@@ -208,7 +208,7 @@ namespace TortaTra.UI
             if (_switchOwner != _owner)
             {
                 _switchOwner = _owner;
-                _switchAfter = Time.time + 5f;
+                _switchAfter = Time.time + SwitchOffGrace;
                 // Taking everything as on before means the first real check sees a switch-off as a
                 // change, so anything already in a switched-off page is moved out.
                 _backpackWasOn = _equipmentWasOn = _pagesWereOn = true;
@@ -250,7 +250,7 @@ namespace TortaTra.UI
             {
                 Targets.Clear();
                 Targets.Add(body);
-                Empty(_pages[5], ref moved, ref left);
+                Empty(_pages[EquipmentPage], ref moved, ref left);
             }
             // The backpack's own slot keeps up with the switch.
             EmptyBackpackSlot(body, ref moved, ref left);
@@ -360,10 +360,10 @@ namespace TortaTra.UI
         }
 
         // The first free slot of an inventory; with the flag set, the first row is tried last.
-        private static Vector2i FreeSlot(Inventory target, bool backpack)
+        private static Vector2i FreeSlot(Inventory target, bool firstRowLast)
         {
             int width = target.GetWidth(), height = target.GetHeight();
-            int firstRow = backpack ? 1 : 0;
+            int firstRow = firstRowLast ? 1 : 0;
             for (int pass = 0; pass < 2; pass++)
             {
                 // First pass goes from firstRow to the bottom, second pass covers rows above
@@ -389,7 +389,7 @@ namespace TortaTra.UI
             if (Items(_owner.GetInventory()).Contains(item)) return true;
             if (_backpack != null && Items(_backpack).Contains(item))
             {
-                page = 6;
+                page = BackpackPage;
                 return true;
             }
             if (_pages == null) return false;
@@ -420,8 +420,8 @@ namespace TortaTra.UI
             // -1 body, 6 backpack, 5 equipment only while switched on, 0 to 4 only while pages are
             // on and below the current count; anything else falls back to null.
             Inventory target = page == -1 ? _owner.GetInventory()
-                : page == 6 ? (WornBackpack)
-                : page == 5 ? (EquipmentOn ? _pages[5] : null)
+                : page == BackpackPage ? (WornBackpack)
+                : page == EquipmentPage ? (EquipmentOn ? _pages[EquipmentPage] : null)
                 : (page >= 0 && page < PageCount && PagesOn) ? _pages[page] : null;
             if (target == null || x < 0 || y < 0 || x >= target.GetWidth() || y >= target.GetHeight()) return false;
             if (target.GetItemAt(x, y) != null) return false;
@@ -460,7 +460,7 @@ namespace TortaTra.UI
         // Below the last page button, but never lower than the visible panel's bottom allows.
         private static void ArrangeTidyButtons(int nextSlot)
         {
-            float step = 50f;
+            float step = RailButtonSize;
             // Each rail slot is 50 units down; with nextSlot 3 and a gap of 10, the pack button
             // sits at -160.
             float below = -nextSlot * step - TidyRailGap;
@@ -477,8 +477,8 @@ namespace TortaTra.UI
                     // bottom, in rail units, less one button and one step for the sort button
                     // below it.
                     float lowest = -((Corners[1].y - bottom) / scale - ButtonSize - step);
-                    // Both values are negative, so Min picks the lower of the two.
-                    y = Mathf.Min(below, lowest);
+                    // Both values are negative, so Max picks the higher of the two.
+                    y = Mathf.Max(below, lowest);
                 }
             }
             SetRailY(_packButton, y);
@@ -609,7 +609,7 @@ namespace TortaTra.UI
         // open, otherwise every page in use.
         private static Inventory[] TidyPages()
         {
-            if (_page == 6 && _backpack != null)
+            if (_page == BackpackPage && _backpack != null)
             {
                 OnlyBackpack[0] = _backpack;
                 // A shared array of one is reused, so nothing new is made on each click.
@@ -699,9 +699,9 @@ namespace TortaTra.UI
         private static ItemDrop.ItemData TotemItem()
         {
             if (!Ready || !EquipmentOn) return null;
-            Inventory rows = Equipment;
+            Inventory equipment = Equipment;
             Vector2i slot = EquipmentSlots.Slot(EquipmentSlots.Kind.Totem, 1);
-            ItemDrop.ItemData item = rows != null && slot.x >= 0 ? rows.GetItemAt(slot.x, slot.y) : null;
+            ItemDrop.ItemData item = equipment != null && slot.x >= 0 ? equipment.GetItemAt(slot.x, slot.y) : null;
             if (!EquipmentSlots.IsTotem(item)) return null;
             return item;
         }
@@ -715,10 +715,10 @@ namespace TortaTra.UI
         // Spends one totem from the slot and saves; false when there is none.
         internal static bool UseTotem()
         {
-            ItemDrop.ItemData take = TotemItem();
-            if (take == null) return false;
+            ItemDrop.ItemData totem = TotemItem();
+            if (totem == null) return false;
             // Saved right away so a spent totem is not back after a reload.
-            Equipment.RemoveItem(take, 1);
+            Equipment.RemoveItem(totem, 1);
             Write(_owner);
             return true;
         }
@@ -744,17 +744,17 @@ namespace TortaTra.UI
         // Tops up matching stacks in the equipment from the item; returns how many went in.
         private static int TopUpEquipment(ItemDrop.ItemData item)
         {
-            Inventory rows = Equipment;
-            if (!EquipmentOn || rows == null || item == null || item.m_stack <= 0 || item.m_shared.m_maxStackSize <= 1) return 0;
+            Inventory equipment = Equipment;
+            if (!EquipmentOn || equipment == null || item == null || item.m_stack <= 0 || item.m_shared.m_maxStackSize <= 1) return 0;
             // Never more than the item has or more than the equipment's stacks can take, so the
             // add can only top up existing stacks.
-            int move = System.Math.Min(item.m_stack, Core.InventoryTransfers.StackSpace(rows, item));
+            int move = System.Math.Min(item.m_stack, Core.InventoryTransfers.StackSpace(equipment, item));
             if (move <= 0) return 0;
             ItemDrop.ItemData added = item.Clone();
             added.m_stack = move;
             bool was = _routingAdd;
             _routingAdd = true;
-            try { rows.AddItem(added); }
+            try { equipment.AddItem(added); }
             finally { _routingAdd = was; }
             // AddItem lowers the clone's stack by what could not be added; anything left on the
             // clone did not go in.
