@@ -538,7 +538,7 @@ namespace TortaTra.Core
             foreach (Container container in ContainerBuffer)
             {
                 if (taken >= amount) break;
-                taken += TakeFromContainer(container, sharedName, amount - taken, quality, matchWorldLevel, false, capture);
+                taken += TakeFromContainer(container, sharedName, null, amount - taken, quality, matchWorldLevel, false, capture);
             }
             return taken;
         }
@@ -602,7 +602,7 @@ namespace TortaTra.Core
             bool drawersFirst = Cfg.DrawersBeforeChests;
             if (drawersFirst) taken += StationFromDrawers(origin, prefabName, amount, capture);
             if (taken < amount)
-                taken += StationFromContainers(origin, sharedName, amount - taken, bookContainers, capture);
+                taken += StationFromContainers(origin, sharedName, prefabName, amount - taken, bookContainers, capture);
             if (!drawersFirst && taken < amount)
                 taken += StationFromDrawers(origin, prefabName, amount - taken, capture);
             if (taken < amount && Cfg.UseGroundItems.Value)
@@ -613,7 +613,7 @@ namespace TortaTra.Core
 
         // When a take is not booked into the snapshot, the container it came from is marked
         // for refresh, or the counts are dropped when the snapshot does not know it.
-        private static int StationFromContainers(Vector3 origin, string sharedName, int amount,
+        private static int StationFromContainers(Vector3 origin, string sharedName, string prefabName, int amount,
             bool bookContainers, Action<ItemDrop.ItemData> capture)
         {
             int taken = 0;
@@ -622,7 +622,7 @@ namespace TortaTra.Core
             for (int i = 0; i < containers.Count && taken < amount; i++)
             {
                 int before = taken;
-                taken += TakeFromContainer(containers[i], sharedName, amount - taken,
+                taken += TakeFromContainer(containers[i], sharedName, prefabName, amount - taken,
                     -1, true, true, capture, bookContainers ? BookTake : null);
                 if (!bookContainers && taken > before)
                 {
@@ -704,7 +704,7 @@ namespace TortaTra.Core
             return reduced;
         }
 
-        private static int TakeFromContainer(Container container, string sharedName, int amount, int quality,
+        private static int TakeFromContainer(Container container, string sharedName, string prefabName, int amount, int quality,
             bool matchWorldLevel, bool keepReserve, Action<ItemDrop.ItemData> capture = null, TakeSink sink = null)
         {
             if (container == null || amount <= 0) return 0;
@@ -739,7 +739,7 @@ namespace TortaTra.Core
                 ItemDrop.ItemData item = items[i];
                 if (!Matches(item, sharedName, quality, matchWorldLevel)) continue;
                 // A station take asks for one prefab; other prefabs sharing the name stay put.
-                if (keepReserve && _bookingPrefab != null && Prefab.NameOf(item) != _bookingPrefab) continue;
+                if (prefabName != null && Prefab.NameOf(item) != prefabName) continue;
 
                 int step = Mathf.Min(item.m_stack, wanted - removed);
                 int tier = item.m_quality;
