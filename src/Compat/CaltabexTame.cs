@@ -42,11 +42,11 @@ namespace TortaTra.Compat
             if (_looked) {
                 return;
             }
-            _looked = true;
             ConfigFile config = _tab?.Config;
             if (config == null) {
                 return;
             }
+            _looked = true;
             config.TryGetEntry(Section, "Creature health display", out _display);
             config.TryGetEntry(Section, "Star count above two", out _starCount);
             AddStarCountSetting();
@@ -122,10 +122,10 @@ namespace TortaTra.Compat
 
         private static void Look()
         {
-            _looked = true;
             if (!Chainloader.PluginInfos.TryGetValue(Guid, out PluginInfo info) || info?.Instance == null) {
                 return;
             }
+            _looked = true;
             ConfigFile config = info.Instance.Config;
             ConfigDefinition def = new ConfigDefinition(Section, Key);
             if (!config.ContainsKey(def)) {

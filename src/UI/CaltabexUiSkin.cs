@@ -139,13 +139,15 @@ namespace TortaTra.UI
         {
             if (copy == null) { return null; }
             CaltabexUiSkin old = original != null ? original.GetComponentInParent<CaltabexUiSkin>(true) : null;
-            // A copy that already carries a skin goes through `Dress`, which returns that skin
-            // unchanged and only applies the setting.
-            if (old == null || copy.GetComponent<CaltabexUiSkin>() != null)
+            CaltabexUiSkin skin = copy.GetComponent<CaltabexUiSkin>();
+            // A copy that already carries a live skin goes through `Dress`, which returns that skin
+            // unchanged and only applies the setting. A skin copied along with a dressed root has
+            // none of its records and is in no list, so it is filled here like a new one.
+            if (old == null || (skin != null && All.Contains(skin)))
             {
                 return Dress(copy, null);
             }
-            CaltabexUiSkin skin = copy.AddComponent<CaltabexUiSkin>();
+            if (skin == null) { skin = copy.AddComponent<CaltabexUiSkin>(); }
             All.Add(skin);
             foreach (TMP_Text text in copy.GetComponentsInChildren<TMP_Text>(true))
             {

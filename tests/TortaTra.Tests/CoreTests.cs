@@ -357,10 +357,10 @@ namespace TortaTra.Tests
                 stone.m_customData["EpicLoot.MagicItem"] = "1";
                 Assert.True(Salvage.IsEnchanted(stone));
 
-                // Let's Build, the companion and CaltabexTame get their tabs in the F11 window.
-                Again(typeof(TortaTra.Compat.CaltabexTame), "_looked");
+                // Let's Build, the companion and CaltabexTame get their tabs in the F11 window, and
+                // Creature Level & Loot Control, not there when first asked, is found now.
                 TortaTraPanel.Destroy();
-                TortaTraPanel.Build();
+                Assert.Contains(Logged(TortaTraPanel.Build), l => l.Contains("Creature Level & Loot Control found"));
                 foreach (var (title, setting) in tabs)
                 {
                     TabButton(Loc.T(title)).onClick.Invoke();
@@ -373,8 +373,7 @@ namespace TortaTra.Tests
                 // stars: the bars draw none and the F11 window's star setting can't be changed, until
                 // its indicators are set off in its config.
                 installed.Single(p => p.Info.Metadata.GUID == "zenderen.valheim.betrtame").Config["7 - Display", "Creature health display"].BoxedValue = false;
-                Again(typeof(CllcCompat), "_looked");
-                Assert.Contains(Logged(() => Assert.False(StarsShown())), l => l.Contains("Creature Level & Loot Control found"));
+                Assert.False(StarsShown());
                 Button EnemyStars()
                 {
                     TabButton(Loc.T("cat.hud")).onClick.Invoke();

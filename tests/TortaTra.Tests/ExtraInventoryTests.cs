@@ -113,6 +113,12 @@ namespace TortaTra.Tests
             Assert.False(panel.activeSelf);
             Click("EW_ExtraCollapse");
             Assert.True(panel.activeSelf);
+            // The fold button, a copy of a tab, turns with the look as the tabs do.
+            TMPro.TMP_Text Label(string name) =>
+                InventoryGui.instance.transform.root.GetComponentsInChildren<Button>(false).First(b => b.name == name).GetComponentInChildren<TMPro.TMP_Text>(true);
+            Set(_undo, Cfg.CaltabexUi, true);
+            Engine.Frame();
+            Assert.Same(Label("EW_RailButton3").font, Label("EW_ExtraCollapse").font);
             Assert.Empty(Engine.Errors);
         }
 
