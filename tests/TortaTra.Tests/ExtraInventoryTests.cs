@@ -49,11 +49,15 @@ namespace TortaTra.Tests
             Engine.Frame();
         }
 
+        // The shown button of that name or label.
+        private static Button Shown(string name) =>
+            InventoryGui.instance.transform.root.GetComponentsInChildren<Button>(false)
+                .First(b => b.name == name || b.GetComponentInChildren<TMPro.TMP_Text>(true)?.text == name);
+
         // Clicks the shown button of that name or label.
         private static void Click(string name)
         {
-            InventoryGui.instance.transform.root.GetComponentsInChildren<Button>(false)
-                .First(b => b.name == name || b.GetComponentInChildren<TMPro.TMP_Text>(true)?.text == name).onClick.Invoke();
+            Shown(name).onClick.Invoke();
             Engine.Frame();
         }
 
@@ -114,8 +118,7 @@ namespace TortaTra.Tests
             Click("EW_ExtraCollapse");
             Assert.True(panel.activeSelf);
             // The fold button, a copy of a tab, turns with the look as the tabs do.
-            TMPro.TMP_Text Label(string name) =>
-                InventoryGui.instance.transform.root.GetComponentsInChildren<Button>(false).First(b => b.name == name).GetComponentInChildren<TMPro.TMP_Text>(true);
+            TMPro.TMP_Text Label(string name) => Shown(name).GetComponentInChildren<TMPro.TMP_Text>(true);
             Set(_undo, Cfg.CaltabexUi, true);
             Engine.Frame();
             Assert.Same(Label("EW_RailButton3").font, Label("EW_ExtraCollapse").font);
